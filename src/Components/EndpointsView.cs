@@ -289,7 +289,7 @@ string GetDownloadTokenForFile(UID128 fileUID, TimeSpan validity) => null;
                             // code; if the user typed during the request, the error positions
                             // would point at the wrong text.
                             if(codeEditor.Text == code)
-                                codeEditor.SetModelMarkers( r.Errors );
+                                codeEditor.SetModelMarkers( r.Errors, "" );
 
                             // Only the first error goes into the toast; a failed result is assumed
                             // to carry at least one error. Line numbers come back zero-based, so a

@@ -16,11 +16,8 @@ using H5;
 using static H5.Core.dom;
 using static H5.Core.es5;
 using static TNT.Internal.TemplateString;
-using static Mosaik.Components.SchemaEditor;
+using static Mosaik.Settings.SchemaEditor;
 using TNT.Internal;
-using System.ComponentModel;
-using static Mosaik.Components.GraphCircles;
-using static Mosaik.Components.QueryControl;
 
 namespace Mosaik.Components
 {
@@ -173,7 +170,7 @@ namespace Mosaik.Components
                     // Markers are set only if the editor text still matches what was sent; if the
                     // user edited during the request, the line positions could point at the wrong
                     // code.
-                    if(codeEditor.Text == code) codeEditor.SetModelMarkers(codeExecutionResult.Errors);
+                    if(codeEditor.Text == code) codeEditor.SetModelMarkers(codeExecutionResult.Errors, "");
 
                     var firstError = codeExecutionResult.Errors[0];
 
@@ -351,7 +348,7 @@ namespace Mosaik.Components
                 {
                     if(codeExecutionResult.Errors != null)
                     {
-                        if(codeEditor.Text == code) codeEditor.SetModelMarkers(codeExecutionResult.Errors);
+                        if(codeEditor.Text == code) codeEditor.SetModelMarkers(codeExecutionResult.Errors, "");
 
                         var firstError = codeExecutionResult.Errors[0];
 
@@ -474,16 +471,15 @@ namespace Mosaik.Components
             }
             else
             {
-                // H5 arrays are JavaScript arrays, so Splice inserts in place and the length
-                // grows; the newest entry goes first so GetHistory's order is most recent first.
-                history.Splice(0, 0, code);
+                // The newest entry goes first so GetHistory's order is most recent first.
+                history = new[] { code }.Concat(history).ToArray();
 
-                // Caps the stored history at 10 entries: with 11 after the insert, Splice(10, 1)
-                // drops the oldest one. Only new entries are capped here, since a move to the
-                // front keeps the length unchanged.
+                // Caps the stored history at 10 entries: with 11 after the insert, the oldest one
+                // is dropped. Only new entries are capped here, since a move to the front keeps
+                // the length unchanged.
                 if(history.Length > 10)
                 {
-                    history.Splice(10, history.Length - 10);
+                    history = history.Take(10).ToArray();
                 }                
             }
 

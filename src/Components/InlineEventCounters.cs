@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Tesserae;
 using static Tesserae.UI;
-using H5.Core.dom;
+using static H5.Core.dom;
 using H5;
 using Mosaik.Helpers;
 using System.Threading;

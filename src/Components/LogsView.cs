@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using H5;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.API;
 using Mosaik.Helpers;
 using TNT;
@@ -32,7 +32,7 @@ namespace Mosaik.Components
 
             App.ShowDefault(content, "Logs");
 
-            return TaskExtensions.Completed;
+            return Tesserae.TaskExtensions.Completed;
         }
 
         private static IComponent CreateView()

@@ -7,7 +7,7 @@ using H5;
 using static H5.Core.dom;
 using Mosaik.API;
 using Mosaik.Extensions;
-using Mosaik.FrontEnd.Helpers.CSV;
+using CSV = Mosaik.FrontEnd.Helpers.CSV;
 using Mosaik.Schema;
 using Mosaik.Schema.DataImport;
 using Tesserae;
@@ -133,7 +133,7 @@ namespace Mosaik.Components {
                             .SetIcon(UIcons.file_download)
                             .Primary()
                             .OnClick((___, ____) => {
-                                Nodes.DownloadAliasesForNodeType(
+                                API.Nodes.DownloadAliasesForNodeType(
                                     new GetAliasesForNodeTypeRequest {
                                         NodeType = _nodeType,
                                         IncludeAliasesAsWellAsKeys = includeExistingAliases.IsChecked,
@@ -282,7 +282,7 @@ namespace Mosaik.Components {
                     if (!SchemaManager.Nodes.TryGetValue(_nodeType, out var schema))
                         throw new Exception("Alias Preview: Couldn't retrieve schema for node type " + _nodeType);
 
-                    var importResponse = await Nodes.AddAliases(
+                    var importResponse = await API.Nodes.AddAliases(
                         new AddAliasesRequest {
                             NodeType = _nodeType,
                             Aliases = aliasesToImport.Select(entry => new AddAliasesRequest.AliasesForKey {

@@ -7,6 +7,7 @@ using Tesserae;
 using TNT;
 using static H5.Core.dom;
 using static Mosaik.UI;
+using static Tesserae.UI;
 
 namespace Mosaik.Components
 {

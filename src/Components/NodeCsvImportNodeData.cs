@@ -11,7 +11,6 @@ using static Tesserae.UI;
 using Mosaik.Helpers;
 using Mosaik.Schema;
 using Mosaik.Schema.DataImport;
-using System.Collections;
 
 namespace Mosaik.Components
 {
@@ -690,11 +689,11 @@ namespace Mosaik.Components
                                     noButton: b => b.Primary().SetText("Update"),
                                     cancelButton: b => b.SetText(T.t("Cancel")));
 
-                    if (replace != Dialog.Response.Cancel)
+                    if (replace != Tesserae.Dialog.Response.Cancel)
                     {
                         // "Yes" overwrites the existing schema and "No" updates it. Either way the
                         // schema list is not refreshed on this path.
-                        string mode = replace == Dialog.Response.Yes ?
+                        string mode = replace == Tesserae.Dialog.Response.Yes ?
                                             "overwrite" : "update";
 
                         try
@@ -993,12 +992,12 @@ namespace Mosaik.Components
             var selectField = TextBlock("");
             if (!found)
             {
-                selectField.Danger().Text(T.t("* select a field *")).Tiny();
+                selectField.Danger().SetText(T.t("* select a field *")).Tiny();
                 col.Ignore = true;
             }
             else
             {
-                selectField.Secondary().Text(T.t("Ignore column"));
+                selectField.Secondary().SetText(T.t("Ignore column"));
             }
 
             var emptyItem = DropdownItem(TextBlock(T.t("Ignore column")).Danger(), selectField)
@@ -1011,7 +1010,7 @@ namespace Mosaik.Components
                                 // the neutral label.
                                 if (!firstCall)
                                 {
-                                    selectField.Secondary().Text(T.t("Ignore column"));
+                                    selectField.Secondary().SetText(T.t("Ignore column"));
                                 }
 
                                 firstCall = false;

@@ -178,7 +178,7 @@ namespace Mosaik.Components
 
 		public static Stack EditNodeStack(SchemaDefinition schema, Dictionary<string, TextBox> fieldsDict, Node existingNode = null, HashSet<string> filterFields = null, bool @ignoreNonEditable = false)
 		{
-			Stack stack = Tesserae.UI.Stack(Stack.Orientation.Vertical).Vertical().PR(8);
+			Stack stack = Tesserae.UI.Stack(Tesserae.Stack.Orientation.Vertical).Vertical().PR(8);
 
 			if (schema.Fields.Any())
 			{

@@ -10,8 +10,10 @@ using Mosaik.Components.NodeRendering;
 using Mosaik.FrontEnd.Api;
 using Mosaik.FrontEnd.Components.Nodes;
 using Mosaik.Schema;
+using Node = Mosaik.Schema.Node;
 using Tesserae;
 using static Mosaik.UI;
+using static Tesserae.UI;
 using TNT;
 
 namespace Mosaik.Components
@@ -123,8 +125,8 @@ namespace Mosaik.Components
 						debounceAction = window.setTimeout(_ => _preview.Refresh(), 250);
 						saveBtn.IsEnabled = true;
 					},
-					onItemPreview: item => _previewContentRenderer.IfTrackingRenderedItems.Highlight(item),
-					onItemExitPreview: item => _previewContentRenderer.IfTrackingRenderedItems.RemoveHighlight(item)
+					mouseEntered: item => _previewContentRenderer.IfTrackingRenderedItems.Highlight(item),
+					mouseLeft: item => _previewContentRenderer.IfTrackingRenderedItems.RemoveHighlight(item)
 				)
 				.Height(10.px())
 				.Grow();

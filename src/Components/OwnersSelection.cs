@@ -4,7 +4,7 @@ using System.Linq;
 using Mosaik;
 using Mosaik.Components.Nodes;
 using Mosaik.Schema;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Tesserae;
 using UID;
 using static TNT.T;
@@ -16,7 +16,7 @@ namespace Mosaik.Components
         /// <summary>
         /// Renders the UI for selecting owners. Returns the rendered component and an observable for monitoring its selection validity.
         /// </summary>
-        public static (IComponent rendered, IObservable<OwnerState> state) Render(ReadOnlyArray<UID128> ownerUIDs)
+        public static (IComponent rendered, Tesserae.IObservable<OwnerState> state) Render(ReadOnlyArray<UID128> ownerUIDs)
         {
             // The Public group is removed from the editable list because it is shown by the toggle
             // instead of the selector.

@@ -4,7 +4,6 @@ using Mosaik.FrontEnd.Desktop;
 using Mosaik.Helpers;
 using Mosaik.Schema;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -460,7 +459,7 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                     // Markers are applied only if the editor text is unchanged since the check
                     // started, so errors are not drawn over newer edits.
                     if (codeEditor.Text == code)
-                        codeEditor.SetModelMarkers(errors);
+                        codeEditor.SetModelMarkers(errors, "");
 
                     var error = errors.First();
 
@@ -489,7 +488,7 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                 if (!result.Success)
                 {
                     if (codeEditor.Text == code)
-                        codeEditor.SetModelMarkers(errors);
+                        codeEditor.SetModelMarkers(errors, "");
 
                     var error = errors.First();
 

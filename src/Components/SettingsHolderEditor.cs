@@ -135,7 +135,7 @@ namespace Mosaik.Components {
 							} else if (type == "string" && setting.Name.Contains("Code") && codeVerificationEndpoint != null && extraCodeForMonaco != null) {
 
 								var codeEditorRun = new Mosaik.Helpers.CodeEditor().SetLanguage("csharp").SetText(setting.Value ?? setting.Default ?? "")
-									.ShowCompilationErrorsAsContentIsEntered(source: (code) => REQ.New(codeVerificationEndpoint).WithStringBody(code).PostAsync<ReadOnlyArray<CompileError>>(), extraCodeForMonaco: extraCodeForMonaco)
+									.ShowCompilationErrorsAsContentIsEntered(verifier: (code) => REQ.New(codeVerificationEndpoint).WithStringBody(code).PostAsync<ReadOnlyArray<CompileError>>(), extraCode: extraCodeForMonaco)
 									.OnCompletion((m, p) => Mosaik.Helpers.CodeEditor.DefaultCSharpCompletion(m, p, extraCodeForMonaco));
 								codeEditorRun.OnChanged(() => setting.Value = codeEditorRun.Text);
 								

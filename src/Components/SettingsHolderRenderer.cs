@@ -1,6 +1,6 @@
 using Mosaik.Schema;
 using UID;
-using static Mosaik.API;
+using Mosaik.API;
 
 namespace Mosaik.Components;
 

@@ -107,8 +107,8 @@ Microsoft.Extensions.Logging.ILogger Logger;
                 },
                 code => REQ.New("code").WithStringBody(code),
                 code => REQ.New("code", "resultsonly").WithStringBody(code).TryToDownloadViaPostAsync("results.json"),
-                defaultCodeCompletionValues: extraCodeAdvanced,
-                historyLocalStorageKey: "CodeView-History");
+                extraCode: extraCodeAdvanced,
+                localStorageKeyForHistory: "CodeView-History");
 
             return r;
         }
@@ -124,9 +124,9 @@ Microsoft.Extensions.Logging.ILogger Logger;
                 code => REQ.New("query", "geterrors").WithStringBody(code).PostAsync<ReadOnlyArray<CompileError>>(),
                 code => REQ.New("query").WithStringBody(code),
                 code => REQ.New("query", "resultsonly").WithStringBody(code).TryToDownloadViaPostAsync("results.json"),
-                defaultCodeCompletionValues: extraCodeSimple,
-                historyLocalStorageKey: "QueryView-History",
-                isQuery: true);
+                extraCode: extraCodeSimple,
+                localStorageKeyForHistory: "QueryView-History",
+                simpleGraphQueryResults: true);
 
             return r;
         }

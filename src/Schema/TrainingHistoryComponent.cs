@@ -1,4 +1,4 @@
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.Components;
 using Mosaik.Helpers;
 using PlotlyH5;

@@ -52,7 +52,7 @@ namespace Mosaik.Settings
                 }
                 // Each row gets a callback that reloads this whole list, so a change made on one
                 // row is shown everywhere.
-                indexesWithSearch.AddRange(indexes.OrderBy(n => NodeRenderer.GetDisplayName(n.NodeType)).Select(i => new SearchableMiniLMIndexConfig(i, refreshIndexList: () => Refresh().FireAndForget()))); 
+                indexesWithSearch.AddRange(indexes.OrderBy(n => NodeRenderer.GetDisplayName(n.NodeType)).Select(i => new SearchableMiniLMIndexConfig(i, refresh: () => Refresh().FireAndForget()))); 
             }
 
             Refresh().FireAndForget();

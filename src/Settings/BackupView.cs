@@ -130,14 +130,14 @@ namespace Mosaik.Settings
                 destroyOnHide: true)
                 .OkCancelAsync(b => b.SetText(TNT.T.t("I Understand")).SetIcon(UIcons.Fingerprint).Danger());
 
-            if (firstResp == Dialog.Response.Ok)
+            if (firstResp == Tesserae.Dialog.Response.Ok)
             {
                 var secondResp = await Tesserae.UI.Dialog(
                     T.t($"This operation cannot be undone nor should be stopped. If your system is manually restarted, you might have to start it again to trigger the restore!"),
                     destroyOnHide: true)
                     .OkCancelAsync(b => b.SetText(T.t("Continue with Restore")).SetIcon(UIcons.Fingerprint).Danger());
 
-                if (secondResp == Dialog.Response.Ok)
+                if (secondResp == Tesserae.Dialog.Response.Ok)
                 {
                     // The restore is addressed by the backup's index, not its tag or timestamp,
                     // which are only shown to the user.

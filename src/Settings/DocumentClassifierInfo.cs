@@ -16,8 +16,8 @@ namespace Mosaik.Settings
         {
             var view = NodeRenderer.GetStyle(labelNodeType);
             return new(
-                infoRequest: () => REQ.New("index", "train", (string)indexUID, "info"),
-                labelLoader: uids => Aggregated.GetMultipleNodeLabelsAsync(uids.ToArray(), view.LabelField, true)
+                getRequest: () => REQ.New("index", "train", (string)indexUID, "info"),
+                getLabelsMap: uids => Aggregated.GetMultipleNodeLabelsAsync(uids.ToArray(), view.LabelField, true)
             );
         }
 
@@ -26,8 +26,8 @@ namespace Mosaik.Settings
             // Training-model results already carry readable labels, so each label maps to itself
             // and no lookup request is made.
             return new(
-                infoRequest: () => REQ.New("training", "classifier", "test", "output", (string)trainingUID, (string)testUID, "results"),
-                labelLoader: labels => Task.FromResult(labels.ToDictionary(label => label, label => label))
+                getRequest: () => REQ.New("training", "classifier", "test", "output", (string)trainingUID, (string)testUID, "results"),
+                getLabelsMap: labels => Task.FromResult(labels.ToDictionary(label => label, label => label))
             );
         }
     }

@@ -36,12 +36,12 @@ class EntitySettings : ISettingsPage
         // Update runs once now, then again through the refresh callbacks handed to the list items
         // and the editor. Each run replaces the list contents with a fresh server copy rather than
         // merging.
-        TaskExtensions.FireAndForget(Update());
+        Tesserae.TaskExtensions.FireAndForget(Update());
 
         // The view is rebuilt whenever obsEntities changes, so the first render shows an empty
         // list until Update completes.
         var defer = UI.Defer(obsEntities, entities =>
-            Task.FromResult(CreateEntitiesSearch(entities, () => TaskExtensions.FireAndForget(Update())))).S();
+            Task.FromResult(CreateEntitiesSearch(entities, () => Tesserae.TaskExtensions.FireAndForget(Update())))).S();
 
         var queryString = RouteQueryString.TryToGet("model");
         if (UID.UID128.LooksValid(queryString))
@@ -54,7 +54,7 @@ class EntitySettings : ISettingsPage
                 var entities = await NLP.GetEntities();
                 var entity = entities.FirstOrDefault(e => e.ModelUID == modelUID);
                 if (entity != null)
-                    EntityEditor.ShowFor(entity, () => TaskExtensions.FireAndForget(Update()), _onlyForSearch);
+                    EntityEditor.ShowFor(entity, () => Tesserae.TaskExtensions.FireAndForget(Update()), _onlyForSearch);
             });
         }
         return defer.AsTask();

@@ -47,7 +47,7 @@ namespace Mosaik.Settings
                 }
                 // Rows are sorted by node display name, and each row can trigger a full reload of
                 // this list.
-                indexesWithSearch.AddRange(indexes.OrderBy(n => NodeRenderer.GetDisplayName(n.NodeType)).Select(i => new SearchableFullTextIndexConfig(i, refreshIndexList: () => Refresh().FireAndForget()))); 
+                indexesWithSearch.AddRange(indexes.OrderBy(n => NodeRenderer.GetDisplayName(n.NodeType)).Select(i => new SearchableFullTextIndexConfig(i, refresh: () => Refresh().FireAndForget()))); 
             }
 
             Refresh().FireAndForget();

@@ -8,10 +8,11 @@ using TNT;
 using Tide.Web.Plotly;
 using tss;
 using H5;
-using H5.Core.dom;
+using static H5.Core.dom;
 using UID;
 
 using static Tesserae.UI;
+using static Mosaik.UI;
 using Mosaik.Helpers;
 using Mosaik.Schema;
 
@@ -201,7 +202,7 @@ namespace Mosaik.Settings
             var word = matches.Length > 1 ? "indexes" : "index";
 
             var response = await UI.Dialog($"Confirm recreating {matches.Length} {word}? This operation will execute in the background.", true).OkCancelAsync(b => b.SetText($"Recreate {word}").SetIcon(UIcons.ReloadRegular).Primary());
-            if(response == Dialog.Response.Ok)
+            if(response == Tesserae.Dialog.Response.Ok)
             {
                 var progress = 0;
                 var pm = UI.ProgressModal().Title($"Recreating {word}").Progress(0, matches.Length).Show();
@@ -230,7 +231,7 @@ namespace Mosaik.Settings
 
         public HTMLElement Render() => _content.Render();
 
-        enum WhenToShowIndex
+        internal enum WhenToShowIndex
         {
             Always,
             WhenQueueNotEmpty,

@@ -301,7 +301,7 @@ namespace Mosaik.Settings
             async Task<IComponent> CreateHtmlEditor()
             {
                 var html = await Graph.GetExtraHTML();
-                var codeEditor = new CodeEditor(isResizable: true)
+                var codeEditor = new CodeEditor(autoresizeToDisableVerticalScrolling: true)
                     .SetLanguage("html")
                     .SetText(html);
 
@@ -332,7 +332,7 @@ namespace Mosaik.Settings
             async Task<IComponent> CreateCssEditor()
             {
                 var css = await Graph.GetExtraCSS();
-                var codeEditor = new CodeEditor(isResizable: true)
+                var codeEditor = new CodeEditor(autoresizeToDisableVerticalScrolling: true)
                     .SetLanguage("css")
                     .SetText(css);
 

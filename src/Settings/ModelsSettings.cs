@@ -160,9 +160,9 @@ namespace Mosaik.Settings
                         return;
 
                     if (isRestricted)
-                        CreatePatternSpotterModelForNodeTypeAsync(restrictToNodeType!, lang.SelectedItem ?? Language.Any, md, refresh).FireAndForget();
+                        CreatePatternSpotterModelForNodeTypeAsync(restrictToNodeType!, lang.SelectedItem.GetValueOrDefault(Language.Any), md, refresh).FireAndForget();
                     else
-                        CreatePatternSpotterModelAsync(name.Text.Trim(), lang.SelectedItem ?? Language.Any, md, refresh).FireAndForget();
+                        CreatePatternSpotterModelAsync(name.Text.Trim(), lang.SelectedItem.GetValueOrDefault(Language.Any), md, refresh).FireAndForget();
                 });
 
             md.Content(
@@ -258,7 +258,7 @@ namespace Mosaik.Settings
                 // The language is read once, when the footer is built for the current data-source
                 // selection; changing only the language dropdown afterwards does not rebuild this
                 // button, so the earlier value is sent.
-                var selectedLanguage = lang.SelectedItem ?? Language.Any;
+                var selectedLanguage = lang.SelectedItem.GetValueOrDefault(Language.Any);
 
                 return btn.OnClick(() =>
                 {

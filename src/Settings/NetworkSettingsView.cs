@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.API;
 using Mosaik.Components;
 using Mosaik.Schema;

@@ -1,5 +1,5 @@
 using H5.Core;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.API;
 using Mosaik.Components;
 using Mosaik.Helpers;
@@ -319,7 +319,7 @@ namespace Mosaik.Settings
             );
         }
 
-        private static IComponent NotificationPreview(IObservable<Notification> notification)
+        private static IComponent NotificationPreview(Tesserae.IObservable<Notification> notification)
         {
             return UI.Defer(
                        notification,

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Mosaik.API;
 using Mosaik.Components;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Tesserae;
 using TNT;

@@ -44,7 +44,7 @@ namespace Mosaik.Settings
 				relatedFacets.Clear();
 				relatedFacets.AddRange(fc.DefaultRelatedFacets
 					.OrderBy(n=>NodeRenderer.GetDisplayName(n))
-					.Select(n => new SearchableRelatedFacetConfig(n)));
+					.Select(n => new SearchableRelatedFacetConfig(n, true)));
 
 				// The UI settings are reloaded so other parts of the app pick up the new facet
 				// list.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.API;
 using Mosaik.Helpers;
 using Mosaik.Schema;

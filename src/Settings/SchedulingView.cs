@@ -419,7 +419,7 @@ internal class SchedulingView : IComponent
         return _content.Render();
     }
 
-    internal class SearchableTask : ISearchableGroupedItem
+    internal class SearchableTask : ISearchableGroupedItem, IComponent
     {
         private readonly ScheduledTask _scheduledTask;
         private readonly Action<SearchableTask> _onCardClick;

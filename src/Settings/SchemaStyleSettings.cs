@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Tesserae;
 using Mosaik.Components;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using static TNT.T;
 using static Tesserae.Validation;

@@ -144,8 +144,8 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
                 _boostText.Text = TNT.T.t("demote {0:n1}x", 1F / bf);
             }
 
-            _boostText.Foreground = (bf > 1F) ?
-                "var(--tss-success-background-color)" : "var(--tss-danger-background-color)";
+            _boostText.Foreground((bf > 1F) ?
+                "var(--tss-success-background-color)" : "var(--tss-danger-background-color)");
         }
     }
 

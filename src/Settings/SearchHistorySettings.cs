@@ -38,7 +38,7 @@ namespace Mosaik.Settings
 				// Clearing first makes each refresh a full replacement, sorted by display name.
 				relatedFacets.Clear();
 				relatedFacets.AddRange(fc.SaveViewsOf
-					.OrderBy(n=>NodeRenderer.GetDisplayName(n)).Select(n => new SearchableSaveViewsOf(n)));
+					.OrderBy(n=>NodeRenderer.GetDisplayName(n)).Select(n => new SearchableSaveViewsOf(n, true)));
 
 				await App.RefreshUISettings();
 			}

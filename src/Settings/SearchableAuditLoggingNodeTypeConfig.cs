@@ -1,11 +1,11 @@
 using System.Linq;
 using System.Threading.Tasks;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Tesserae;
 using Mosaik.API;
 using Mosaik.Components;
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using static TNT.T;
 
 namespace Mosaik.Settings

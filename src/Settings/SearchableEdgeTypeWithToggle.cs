@@ -1,7 +1,7 @@
 using System.Linq;
 using Tesserae;
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 
 namespace Mosaik.Settings

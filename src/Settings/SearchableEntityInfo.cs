@@ -1,4 +1,4 @@
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using System;
 using System.Linq;
 using Mosaik.Schema;
@@ -35,7 +35,7 @@ internal class SearchableEntityInfo : ISearchableItem
 					.OnClick(() => Edit());
 
 			_card = Card(
-				Stack(Stack.Orientation.Vertical).S().Children(
+				Stack(Tesserae.Stack.Orientation.Vertical).S().Children(
 					HStack()
 						.AlignItemsCenter()
 						.WS()
@@ -52,8 +52,8 @@ internal class SearchableEntityInfo : ISearchableItem
 						ReadOnlyArray<LinkingInfo> refs = await GetLinking(_entityInfo.Name);
 						SearchLinkingInfo searchRef = await GetSearchLinking(_entityInfo.Name);
 
-						Stack linking = Stack(Stack.Orientation.Vertical).AlignItemsCenter().Horizontal();
-						Stack searchLinking = Stack(Stack.Orientation.Vertical).AlignItemsCenter().Horizontal();
+						Stack linking = Stack(Tesserae.Stack.Orientation.Vertical).AlignItemsCenter().Horizontal();
+						Stack searchLinking = Stack(Tesserae.Stack.Orientation.Vertical).AlignItemsCenter().Horizontal();
 
 						// When neither data linking nor search linking exists, a single "No
 						// linking configured" warning replaces both rows.

@@ -1,7 +1,7 @@
 using System;
 using H5;
 using H5.Core;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Newtonsoft.Json.Linq;
 using Tesserae;

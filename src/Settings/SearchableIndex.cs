@@ -1,6 +1,6 @@
-using H5.Core.dom;
+using static H5.Core.dom;
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
@@ -9,7 +9,7 @@ using Tesserae;
 
 namespace Mosaik.Settings
 {
-	internal class SearchableIndex : ISearchableGroupedItem
+	internal class SearchableIndex : ISearchableGroupedItem, IComponent
 	{
 		public IndexInfo IndexInfo { get; }
 
@@ -18,10 +18,10 @@ namespace Mosaik.Settings
 		private readonly string _searchText;
 		public string Group { get; private set; }
 
-		public SearchableIndex(IndexInfo indexInfo, IndexStatus status, IObservable<IndexesView.WhenToShowIndex> whenToShow, bool readOnly)
+		public SearchableIndex(IndexInfo indexInfo, IndexStatus indexStatus, Tesserae.IObservable<IndexesView.WhenToShowIndex> whenToShow, bool readOnly)
 		{
 			this.IndexInfo = indexInfo;
-			this._indexStatus = new SettableObservable<IndexStatus>(status);
+			this._indexStatus = new SettableObservable<IndexStatus>(indexStatus);
 			this.Group = indexInfo.Type.GetIndexName();
 			var style = NodeRenderer.GetStyle(indexInfo.NodeType);
 			// Stays null when SecondaryNodeType is empty; a NodeDenormalization index without one
@@ -169,13 +169,13 @@ namespace Mosaik.Settings
 			content.onmouseenter = a =>
 			{
 				options.Show();
-				this._content.Background = "var(--tss-secondary-background-color)";
+				this._content.Background("var(--tss-secondary-background-color)");
 			};
 
 			content.onmouseleave = a =>
 			{
 				options.Fade();
-				this._content.Background = "";
+				this._content.Background("");
 			};
 		}
 

@@ -1,4 +1,4 @@
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Tesserae;
 using TNT;
@@ -9,7 +9,7 @@ namespace Mosaik.Settings;
 /// <summary>
 /// Grouped search entry for a language model, grouped by its model type.
 /// </summary>
-internal sealed class SearchableModel : ISearchableGroupedItem
+internal sealed class SearchableModel : ISearchableGroupedItem, IComponent
 {
 	readonly ModelInfo _modelInfo;
 	readonly System.Action _onEdit;
@@ -38,7 +38,7 @@ internal sealed class SearchableModel : ISearchableGroupedItem
 					.Inline();
 
 		Card card = Card(
-			Stack(Stack.Orientation.Vertical).S().Children(
+			Stack(Tesserae.Stack.Orientation.Vertical).S().Children(
 				HStack()
 					.AlignItemsCenter()
 					.WS()

@@ -1,5 +1,5 @@
 using System;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Tesserae;
 using TNT;

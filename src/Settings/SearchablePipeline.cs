@@ -1,5 +1,5 @@
 using System.Linq;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Tesserae;
 using TNT;
@@ -31,7 +31,7 @@ internal class SearchablePipeline : ISearchableItem
 					.OnClick(() => EditPipeline());
 
 			return Card(
-				Stack(Stack.Orientation.Vertical).S().Children(
+				Stack(Tesserae.Stack.Orientation.Vertical).S().Children(
 					HStack()
 						.AlignItemsCenter()
 						.WS()

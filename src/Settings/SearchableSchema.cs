@@ -1,5 +1,5 @@
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Tesserae;
 

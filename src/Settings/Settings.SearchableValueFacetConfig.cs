@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using static TNT.T;
 using Tesserae;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using System;
 

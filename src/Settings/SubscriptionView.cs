@@ -1,5 +1,5 @@
 using Mosaik.FrontEnd.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ using static TNT.T;
 using static Mosaik.Schema.Types;
 using Mosaik.FrontEnd.Desktop;
 using static Mosaik.UI;
+using static Tesserae.UI;
 using TNT;
 
 namespace Mosaik.Settings
@@ -224,7 +225,7 @@ namespace Mosaik.Settings
             // Same unlimited threshold as UsageIndicator: limits above int.MaxValue / 2 show as
             // "Unlimited".
             var unlimited = int.MaxValue / 2;
-            var view = UI.Stack(Stack.Orientation.Vertical).WS().Children(
+            var view = UI.Stack(Tesserae.Stack.Orientation.Vertical).WS().Children(
                 UI.If(!string.IsNullOrEmpty(license.LicensedTo),
                     UI.Label(t("Licensed To"))
                             .Inline()
@@ -327,7 +328,7 @@ namespace Mosaik.Settings
             validator.OnValidation(isValid => CheckValidationState());
 
             md.Content(
-               UI.Stack(Stack.Orientation.Vertical).S().Children(
+               UI.Stack(Tesserae.Stack.Orientation.Vertical).S().Children(
                     UI.HorizontalSeparator(UI.TextBlock(t("Enter license data")).SemiBold()),
 
                     UI.Label(t("Licensed To"))
@@ -425,7 +426,7 @@ namespace Mosaik.Settings
                  .OkCancelAsync(ok =>
                     ok.Danger().SetText("DELETE LICENSE").SetIcon(UIcons.FileCircleXmark));
 
-            if (response == Dialog.Response.Ok)
+            if (response == Tesserae.Dialog.Response.Ok)
             {
                 await API.License.ResetLicense();
                 UI.Toast().Success(t("License removed successfully"));

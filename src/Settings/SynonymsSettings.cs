@@ -271,7 +271,7 @@ namespace Mosaik.Settings
 
         internal class SynonymsSettingsObservable
         {
-            public ObservableList<(string,bool)> Synonyms;
+            public ObservableList<(string word, bool isLinked)> Synonyms;
 
             public ObservableList<string> Alternates;
 

@@ -61,7 +61,7 @@ namespace Mosaik.Settings
             _tasks.AddRange(tasks.Where(t => Enum.TryParse( t.TaskType, out ScheduledTaskType _)));
         }
 
-        internal class SearchableTask : ISearchableGroupedItem
+        internal class SearchableTask : ISearchableGroupedItem, IComponent
         {
             private readonly ScheduledTask _scheduledTask;
 

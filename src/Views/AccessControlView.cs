@@ -8,12 +8,12 @@ using System.Threading.Tasks;
 using Tesserae;
 using Tesserae.HTML;
 using static Mosaik.Settings.SchemaSelectors;
-using static Mosaik.Settings.UI;
+using Mosaik.Settings;
 using static Mosaik.UI;
 using static Tesserae.UI;
 using static TNT.T;
 
-using static Mosaik.API;
+using Mosaik.API;
 
 namespace Mosaik.Views
 {

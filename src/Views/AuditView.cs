@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Mosaik.Components;
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Schema;
 using Mosaik.Settings;
 using Mosaik.Shared;

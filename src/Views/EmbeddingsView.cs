@@ -11,6 +11,7 @@ using TNT;
 using UID;
 using static H5.Core.dom;
 using static Mosaik.UI;
+using static Tesserae.UI;
 using static TNT.T;
 
 namespace Mosaik.Views

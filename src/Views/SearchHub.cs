@@ -2,7 +2,7 @@ using H5;
 using H5.Core;
 using Mosaik.Components;
 using Mosaik.Helpers;
-using Mosaik.Helpers.JS;
+using static Mosaik.Helpers.JS;
 using Mosaik.Settings;
 using PlotlyH5;
 using System;

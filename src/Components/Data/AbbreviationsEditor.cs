@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using H5;
-using H5.Core.dom;
+using static H5.Core.dom;
 using H5.Core.Json;
 using Mosaik.FrontEnd.Helpers.CSV;
 using Mosaik.FrontEnd.Layouts;

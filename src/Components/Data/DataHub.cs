@@ -1,3 +1,9 @@
+using Mosaik.FrontEnd.Helpers;
+using Mosaik.Helpers;
+using Mosaik.Schema;
+using Mosaik.Settings;
+using static H5.Core.dom;
+
 namespace Mosaik.Components.Data;
 
 /// <summary>

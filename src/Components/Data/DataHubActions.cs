@@ -479,7 +479,7 @@ namespace Mosaik.Components.Data
 
                     // The list gets a close callback that hides this modal, and it scrolls within
                     // 60vh so the 90vh modal never overflows.
-                    modal.Content(UI.CenteredCardWithBackground(ReparsingSettings.CreateList(fullscreen: null, onClose: () => modal.Hide()).Scroll().MaxHeight(60.vh())));
+                    modal.Content(UI.CenteredCardWithBackground(ReparsingSettings.CreateList(shouldShow: null, onTrigger: () => modal.Hide()).Scroll().MaxHeight(60.vh())));
 
                     modal
                         .Height(90.vh())

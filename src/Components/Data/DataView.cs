@@ -84,7 +84,7 @@ namespace Mosaik.Components.Data
 
             title.OnClick(() =>
             {
-                Tippy.ShowFor(title, CreateNodeTypeSelectorTooltip(_schema, _openNav), out _, TooltipAnimation.Fade, TooltipPlacement.BottomStart, 0, 400, 450, false, null, true);
+                Tippy.ShowFor(title, CreateNodeTypeSelectorTooltip(_schema, _openNav), out var _, TooltipAnimation.Fade, TooltipPlacement.BottomStart, 0, 400, 450, false, null, true);
             });
 
             // The raw schema name is only worth showing when it differs from the display name, and

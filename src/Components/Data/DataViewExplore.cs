@@ -7,7 +7,8 @@ using Mosaik.Components.Nodes;
 using Mosaik.Components.Relationships;
 using Mosaik.Helpers;
 using Mosaik.Schema;
-using Mosaik.UI;
+using static Mosaik.UI;
+using static Tesserae.UI;
 using Q = Mosaik.Helpers.Queries;
 using Tesserae;
 
@@ -107,7 +108,7 @@ namespace Mosaik.Components.Data
 
 							try
 							{
-								await Nodes.MergeAsAliases(
+								await API.Nodes.MergeAsAliases(
 									new MergeNodesRequest
 									{
                                         ToKeep = nodeToMergeAliasesInto.UID,

@@ -108,6 +108,6 @@ namespace Mosaik.Components.Data
         // │ IComponent Implemented │
         // └────────────────────────┘
 
-        public Core.dom.HTMLElement Render() => _container.Render();
+        public H5.Core.dom.HTMLElement Render() => _container.Render();
     }
 }

@@ -116,7 +116,7 @@ namespace Mosaik.Components.Data
 
                                         foreach(var m in models)
                                         {
-                                            stack.Add(new SearchableModel(m));
+                                            stack.Add(new SearchableModel(m, () => refresh().FireAndForget()));
                                         }
                                     }
                                     

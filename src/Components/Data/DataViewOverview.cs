@@ -83,7 +83,7 @@ namespace Mosaik.Components.Data
                             stop = true;
                         }
 
-                        var neighbors = await Nodes.GetNodesNeighborsSummary(uids.UIDs);
+                        var neighbors = await API.Nodes.GetNodesNeighborsSummary(uids.UIDs);
 
                         // The first page's summary becomes the accumulator. Later pages are added
                         // into it, so the counts shown are totals over every page read so far.

@@ -29,7 +29,7 @@ namespace Mosaik.Components.Data
 
 			async Task<IComponent> BuildControls()
 			{
-				ReadOnlyArray<PipelineInfo> pipelines = await NLP.GetPipelines();
+				ReadOnlyArray<PipelineInfo> pipelines = await API.NLP.GetPipelines();
 				// Picks the pipeline registered for the most fields of this node type, e.g. counts
 				// 3 and 1 pick the first. On a tie, the earlier one in the pipeline list wins
 				// because the ordering is stable. Null when no pipeline is used for this node
@@ -106,7 +106,7 @@ namespace Mosaik.Components.Data
 
 					ContextMenu.Item CreateItem(PipelineInfo pi) => UI.ContextMenuItem(CreateRender(pi)).OnClick((_, _) =>
 					{
-						NLP.RegisterForNodeAndField(pi.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
+						API.NLP.RegisterForNodeAndField(pi.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
 						{
 							UI.Toast().Success(t($"Pipeline registered for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
 							// The button label changes only after the registration call has
@@ -136,7 +136,7 @@ namespace Mosaik.Components.Data
 					{
 						cm.Add(UI.ContextMenuItem(t("Do not parse field")).OnClick((_, _) =>
 						{
-                            NLP.UnregisterForNodeAndField(inUse.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
+                            API.NLP.UnregisterForNodeAndField(inUse.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
                             {
                                 UI.Toast().Success(t($"Pipeline removed for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
                                 btn.ReplaceContent(UI.TextBlock("Not parsed").Primary());

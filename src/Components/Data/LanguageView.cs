@@ -36,7 +36,7 @@ namespace Mosaik.Components.Data
             // configuration.
             async Task UpdateStatuses()
             {
-                var pipelines = await NLP.GetPipelines();
+                var pipelines = await API.NLP.GetPipelines();
 
                 foreach (var l in languageCards)
                 {

@@ -4,6 +4,7 @@ namespace Mosaik.Components.NodeRendering
     using System.Linq;
     using System.Threading.Tasks;
     using Newtonsoft.Json;
+    using Mosaik.Schema;
     using Tesserae;
     using static Tesserae.UI;
     using static NodeRendererDefinitionEditor;
@@ -357,7 +358,7 @@ namespace Mosaik.Components.NodeRendering
             }
             PopulateChildren();
             var rendered = EditorBlock("Tabs",
-                UI.Defer(obsItems, items => UI.Stack(Stack.Orientation.Vertical)
+                UI.Defer(obsItems, items => UI.Stack(Tesserae.Stack.Orientation.Vertical)
                         .Children(items)
                         .WS()
                         .AsTask()
@@ -445,7 +446,7 @@ namespace Mosaik.Components.NodeRendering
             }
             PopulateChildren();
             var rendered = EditorBlock(This.Name,
-                UI.Defer(obsItems, items => UI.Stack(Stack.Orientation.Vertical)
+                UI.Defer(obsItems, items => UI.Stack(Tesserae.Stack.Orientation.Vertical)
                         .Children(items)
                         .WS()
                         .AsTask()
@@ -601,7 +602,7 @@ namespace Mosaik.Components.NodeRendering
             Action onChange,
             Action<INodeRendererItem, IComponent> onCustomise)
         {
-            var stack = UI.Stack(Stack.Orientation.Vertical);
+            var stack = UI.Stack(Tesserae.Stack.Orientation.Vertical);
 
             // Adds a synthetic "Timestamp" field of type Time to the schema fields, so the record
             // time can be shown like any other field.
@@ -855,7 +856,7 @@ namespace Mosaik.Components.NodeRendering
                 This.IsAlignRight = false;
             }
 
-            IComponent displayOptions = lockRenderingOptions ? UI.Raw() : UI.Stack(Stack.Orientation.Vertical).Horizontal().WS().Children(inline, alignRight);
+            IComponent displayOptions = lockRenderingOptions ? UI.Raw() : UI.Stack(Tesserae.Stack.Orientation.Vertical).Horizontal().WS().Children(inline, alignRight);
 
             var rendered = EditorBlock("Label",
                 UI.Label("Label").Inline().AutoWidth(1).SetContent(

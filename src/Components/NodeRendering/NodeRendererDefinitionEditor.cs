@@ -10,7 +10,7 @@ using TNT;
 using Mosaik.PublicAPI;
 using Mosaik.FrontEnd.Components.Nodes;
 using Mosaik.PublicAPI.API.Client.Schema;
-using H5.Core.dom;
+using static H5.Core.dom;
 
 namespace Mosaik.Components.NodeRendering
 {
@@ -99,7 +99,7 @@ namespace Mosaik.Components.NodeRendering
         public static IComponent RemovableBlock(string type, Action onRemove, params IComponent[] content)
         {
             return EditorBlock(type, content)
-                .WrapWithButton(UIcons.Delete, T.t("Remove"), _ => onRemove(), backgroundColor: "var(--tss-danger-background-color)");
+                .WrapWithButton(UIcons.Delete, T.t("Remove"), _ => onRemove(), buttonColor: "var(--tss-danger-background-color)");
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace Mosaik.Components.NodeRendering
         /// Places an icon button to the right of the block; the block takes the remaining width and
         /// the button keeps its own size.
         /// </summary>
-        public static IComponent WrapWithButton(IComponent renderedBlock, UIcons buttonIcon, string buttonTooltip, Action<Button> onClick, string buttonColor = "var(--tss-primary-background-color)")
+        public static IComponent WrapWithButton(this IComponent renderedBlock, UIcons buttonIcon, string buttonTooltip, Action<Button> onClick, string buttonColor = "var(--tss-primary-background-color)")
         {
             var button = UI.Button()
                     .SetIcon(buttonIcon, buttonColor)

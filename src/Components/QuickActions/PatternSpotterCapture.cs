@@ -7,7 +7,7 @@ using System;
 using System.Linq;
 using Tesserae;
 using static H5.Core.dom;
-using static Mosaik.API;
+using Mosaik.API;
 using static Mosaik.Components.QuickActions.CaptureComponents;
 using static Mosaik.UI;
 using static Tesserae.UI;
@@ -68,19 +68,19 @@ namespace Mosaik.Components.QuickActions
 						switch (p)
 						{
 							case PatternSpotterQuickActionPages.Pattern:
-								btn.SetText(T("Define Patterns"));
+								btn.SetText(t("Define Patterns"));
 								break;
 							case PatternSpotterQuickActionPages.Schema:
-								btn.SetText(T("Data Type"));
+								btn.SetText(t("Data Type"));
 								break;
 							case PatternSpotterQuickActionPages.Capture:
-								btn.SetText(T("Where to Capture"));
+								btn.SetText(t("Where to Capture"));
 								break;
 							case PatternSpotterQuickActionPages.SearchSettings:
-								btn.SetText(T("Search Settings"));
+								btn.SetText(t("Search Settings"));
 								break;
 							case PatternSpotterQuickActionPages.Review:
-								btn.SetText(T("Review"));
+								btn.SetText(t("Review"));
 								break;
 						}
 
@@ -149,7 +149,7 @@ namespace Mosaik.Components.QuickActions
 						}
 						break;
 					default:
-						page = UI.BackgroundArea(UI.Card(UI.TextBlock(T("Action not defined"))));
+						page = UI.BackgroundArea(UI.Card(UI.TextBlock(t("Action not defined"))));
 						help = UI.TextBlock("");
 						buttons = Button("").Disabled();
 						break;
@@ -213,7 +213,7 @@ namespace Mosaik.Components.QuickActions
 					});
 				}));
 
-			testView.Pivot("", PivotTitle(T("Interesting Patterns")), () =>
+			testView.Pivot("", PivotTitle(t("Interesting Patterns")), () =>
 			{
 				return RenderInterestingPatterns(lang.AsObservable(), observablePatterns);
 			});
@@ -222,15 +222,15 @@ namespace Mosaik.Components.QuickActions
 				VStack()
 					.Children
 					(
-						Label(T("Language:")).Inline().AutoWidth().SetContent(lang).PB(8),
+						Label(t("Language:")).Inline().AutoWidth().SetContent(lang).PB(8),
 						testView.WS().H(10.px()).Grow(1)
 					),
 				HStack()
 					.AlignItemsCenter()
 					.JustifyContent(ItemJustify.Between)
 					.Children(
-						Tiny(UI.TextBlock(T("Read more about the different model types"))).PR(8),
-						UI.Link("https://docs.example", (Tiny(Button(T("on our docs")).Link().NoMargin().NoPadding()))).MarginRight(UnitSize.Auto())
+						Tiny(UI.TextBlock(t("Read more about the different model types"))).PR(8),
+						UI.Link("https://docs.example", (Tiny(Button(t("on our docs")).Link().NoMargin().NoPadding()))).MarginRight(UnitSize.Auto())
 						),
 				Button("Next")
 				.SetIcon(UIcons.ArrowRight, size: TextSize.Small)
@@ -249,7 +249,7 @@ namespace Mosaik.Components.QuickActions
 					}));
 		}
 
-		static IComponent RenderInterestingPatterns(IObservable<Optional<Language>> observable, ObservableList<ObservableMatchingPattern> observablePatterns)
+		static IComponent RenderInterestingPatterns(Tesserae.IObservable<Optional<Language>> observable, ObservableList<ObservableMatchingPattern> observablePatterns)
 		{
 			// The shape list is reloaded whenever the language changes.
 			return observable.Defer(async lang =>
@@ -270,7 +270,7 @@ namespace Mosaik.Components.QuickActions
 				return VStack()
 					.S()
 					.Children(
-						Label(T("Frequency")).Inline().SetContent(lessOrEqual),
+						Label(t("Frequency")).Inline().SetContent(lessOrEqual),
 						obsFreq.Defer(async freq =>
 						{
 							// The range is half-open: a shape whose frequency equals the upper
@@ -303,7 +303,7 @@ namespace Mosaik.Components.QuickActions
 							.Children(
 								Button("")
 									.SetIcon(UIcons.Library, size: TextSize.Small)
-									.Tooltip(T("Add to current pattern spotter definition"))
+									.Tooltip(t("Add to current pattern spotter definition"))
 									.NoPadding()
 									.OnClick((b, _) =>
 									{
@@ -311,7 +311,7 @@ namespace Mosaik.Components.QuickActions
 									}),
 								Button("")
 									.SetIcon(UIcons.Search, size: TextSize.Small)
-									.Tooltip(T("Search for the examples captured here"))
+									.Tooltip(t("Search for the examples captured here"))
 									.NoPadding().OnClick(() =>
 									{
 										OpenSearch();
@@ -320,7 +320,7 @@ namespace Mosaik.Components.QuickActions
 									.WS()
 									.Children(
 										UI.TextBlock(se.Shape).SemiBold().Primary(),
-										UI.TextBlock(T($"1 in {1 / se.Frequency:n0}")).Secondary().Tiny(),
+										UI.TextBlock(t($"1 in {1 / se.Frequency:n0}")).Secondary().Tiny(),
 										UI.TextBlock(string.Join(", ", se.Examples)).Secondary().Tiny().WS()))
 					).NoAnimation().Compact();
 
@@ -351,13 +351,13 @@ namespace Mosaik.Components.QuickActions
 
 					btn.SetIcon(UIcons.ArrowRight, size: TextSize.Small).LightFade();
 
-					UI.Toast().Success(T("Added to pattern definition"));
+					UI.Toast().Success(t("Added to pattern definition"));
 				}
 			}
 
 			void OpenSearch()
 			{
-				UI.Modal(T($"Examples for {_se.Shape}"))
+				UI.Modal(t($"Examples for {_se.Shape}"))
 					.Content(Mosaik.UI.SearchArea(true).NoSearchBox().SearchFor(new SearchRequest("")
 					{
 						Query = new SearchQuery() { Value = $"(\"{string.Join("\") | (\"", _se.Examples.Select(e => CleanSearchTerm(e)))}\")" }

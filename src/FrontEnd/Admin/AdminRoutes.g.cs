@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Mosaik.API.Scheduling;
+using static Mosaik.API.Scheduling;
 using Mosaik.Components;
 using Mosaik.Components.Data;
 using Mosaik.FrontEnd.Helpers;

@@ -32,7 +32,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
         public PatternEditor(ObservableList<ObservableMatchingPattern> patterns)
         {
 			bool allowEdit = true;
-			_stack = UI.Stack(Stack.Orientation.Vertical).S();
+			_stack = UI.Stack(Tesserae.Stack.Orientation.Vertical).S();
 			_stack.Add(
 				UI.Defer(patterns, (updatedPatterns) =>	{
 					var stack = UI.Stack().Vertical();
@@ -74,7 +74,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
 			// contents.
 			var patterns = new ObservableList<ObservableMatchingPattern>(); // default
 
-			_stack = UI.Stack(Stack.Orientation.Vertical).S();
+			_stack = UI.Stack(Tesserae.Stack.Orientation.Vertical).S();
 			_stack.Add(
 				UI.Defer(patterns, (updatedPatterns) =>	{
 					var stack = UI.Stack().Vertical();

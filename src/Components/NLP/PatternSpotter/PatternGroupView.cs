@@ -1,5 +1,5 @@
 using System.Linq;
-using H5.Core.dom;
+using static H5.Core.dom;
 using Tesserae;
 using static Tesserae.UI;
 

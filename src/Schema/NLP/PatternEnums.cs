@@ -1,0 +1,117 @@
+namespace Mosaik.Schema.NLP
+{
+    /// <summary>Universal part-of-speech tags.</summary>
+    public enum PartOfSpeech
+    {
+        NONE,
+        ADJ,
+        ADP,
+        ADV,
+        AUX,
+        CCONJ,
+        DET,
+        INTJ,
+        NOUN,
+        NUM,
+        PART,
+        PRON,
+        PROPN,
+        PUNCT,
+        SCONJ,
+        SYM,
+        VERB,
+        X,
+    }
+
+    /// <summary>How the units of a pattern step combine.</summary>
+    public enum PatternMatchingMode
+    {
+        Single,
+        Multiple,
+        And,
+        Or,
+        Not,
+    }
+
+    /// <summary>
+    /// What one unit of a token pattern tests. A bit-flag set: one unit can carry several kinds at once.
+    /// </summary>
+    [System.Flags]
+    public enum PatternUnitType : ulong
+    {
+        None = 0,
+        Token = 1UL << 0,
+        Shape = 1UL << 1,
+        Prefix = 1UL << 2,
+        Suffix = 1UL << 3,
+        Set = 1UL << 4,
+        HasEntity = 1UL << 5,
+        IsNotEntity = 1UL << 6,
+        HasPartOfSpeech = 1UL << 7,
+        IsPartOfSpeech = 1UL << 8,
+        IsDigit = 1UL << 9,
+        IsNumeric = 1UL << 10,
+        IsAlpha = 1UL << 11,
+        IsLetterOrDigit = 1UL << 12,
+        IsEmoji = 1UL << 13,
+        IsPunctuation = 1UL << 14,
+        IsLowerCase = 1UL << 15,
+        IsUpperCase = 1UL << 16,
+        IsTitleCase = 1UL << 17,
+        LikeURL = 1UL << 18,
+        LikeEmail = 1UL << 19,
+        IsOpeningParenthesis = 1UL << 20,
+        IsClosingParenthesis = 1UL << 21,
+        HasNumeric = 1UL << 22,
+        ContainsChars = 1UL << 23,
+        HasLength = 1UL << 24,
+        IsPrefix = 1UL << 25,
+        Inflected = 1UL << 26,
+        Lemma = 1UL << 27,
+        Any = 1UL << 28,
+        Option = 1UL << 29,
+        Tokenizer = 1UL << 30,
+        Category = 1UL << 31,
+        Foreign = 1UL << 32,
+        Animacy = 1UL << 33,
+        Aspect = 1UL << 34,
+        Case = 1UL << 35,
+        Definiteness = 1UL << 36,
+        Degree = 1UL << 37,
+        Gender = 1UL << 38,
+        Mood = 1UL << 39,
+        Number = 1UL << 40,
+        NumberType = 1UL << 41,
+        Person = 1UL << 42,
+        PronType = 1UL << 43,
+        Tense = 1UL << 44,
+        VerbForm = 1UL << 45,
+        Voice = 1UL << 46,
+        WhatYouSee = 1UL << 47,
+        Regex = 1UL << 48,
+        StringMatch = 1UL << 49,
+        SegmentId = 1UL << 50,
+        SegmentNumeric = 1UL << 51,
+        SegmentStartsWith = 1UL << 52,
+        SegmentContains = 1UL << 53,
+        SegmentNotContains = 1UL << 54,
+        Sentiment = 1UL << 55,
+        ContainsTextAnnotation = 1UL << 56,
+        NotContainsTextAnnotation = 1UL << 57,
+        AbsoluteDistanceFilter = 1UL << 58,
+        Pattern = 1UL << 59,
+        Repetition = 1UL << 60,
+        Within = 1UL << 61,
+        Shingle = 1UL << 62,
+        StopWordFormatting = 1UL << 63,
+
+        // Other names of the kinds above (the flags have only 64 bits).
+        Word = Token,
+        Pos = IsPartOfSpeech,
+        PartOfSpeech = HasPartOfSpeech,
+        RegexSingleToken = Regex,
+        RelativeDistanceFilter = AbsoluteDistanceFilter,
+        SegmentRelativeContains = SegmentContains,
+        PreviousChine = Shingle,
+    }
+}
