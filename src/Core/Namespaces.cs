@@ -16,4 +16,3 @@ namespace Mosaik.Components.Messaging { internal static class NamespaceMarker { 
 namespace Mosaik.Components.CustomRenderers { internal static class NamespaceMarker { } }
 namespace GraphDB.Schema { internal static class NamespaceMarker { } }
 namespace FrontEndAdmin { internal static class NamespaceMarker { } }
-namespace Curiosity.Library { internal static class NamespaceMarker { } }

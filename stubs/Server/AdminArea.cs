@@ -29,7 +29,7 @@ namespace ServerStub
             var apps = s.Store("apps");
             foreach (var (name, url, allowed, generic, export) in new[]
             {
-                ("Curiosity for Office", "https://office.local/addin", true, false, true),
+                ("Office add-in", "https://office.local/addin", true, false, true),
                 ("Browser extension", "chrome-extension://local-extension", true, true, false),
             })
             {
@@ -75,7 +75,7 @@ namespace ServerStub
             sources.AddRange(SchedulingArea.Tasks(s).All.Select(t => (string)t["Name"]));
             return new JObject
             {
-                ["AppName"]                         = (string)s.Doc("app-name", () => "Curiosity"),
+                ["AppName"]                         = (string)s.Doc("app-name", () => "Workspace"),
                 ["Features"]                        = features,
                 ["AvailableSources"]                = new JArray(sources.Distinct()),
                 ["WorkspaceSourcesDisplaySettings"] = s.Doc<JObject>("sources-display", () => new JObject()),
@@ -298,7 +298,7 @@ namespace ServerStub
             {
                 var files = new Dictionary<string, string>
                 {
-                    ["index.html"] = "<!DOCTYPE html>\n<html><head><title>" + (string)c.State.Doc("app-name", () => "Curiosity") + "</title><link rel=\"stylesheet\" href=\"app.css\"></head><body><div id=\"app\"></div><script src=\"app.js\"></script></body></html>\n",
+                    ["index.html"] = "<!DOCTYPE html>\n<html><head><title>" + (string)c.State.Doc("app-name", () => "Workspace") + "</title><link rel=\"stylesheet\" href=\"app.css\"></head><body><div id=\"app\"></div><script src=\"app.js\"></script></body></html>\n",
                     ["app.css"] = (string)c.State.Doc("graph/extra-css", () => "") ?? "",
                     ["app.js"] = "// front-end code\n",
                     ["README.md"] = "Front-end template for " + c.State.User.Email + "\n",
@@ -318,13 +318,13 @@ namespace ServerStub
                 switch (lang)
                 {
                     case "csharp":
-                        return new FileAnswer("curiosity-csharp-template.zip", "application/zip", Zip(new Dictionary<string, string>
+                        return new FileAnswer("csharp-template.zip", "application/zip", Zip(new Dictionary<string, string>
                         {
                             ["Program.cs"] = "// connects to " + address + "\nvar server = \"" + address + "\";\nConsole.WriteLine(server);\n",
                             ["Library.csproj"] = "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType></PropertyGroup></Project>\n",
                         }));
                     case "python":
-                        return new FileAnswer("curiosity-python-template.zip", "application/zip", Zip(new Dictionary<string, string>
+                        return new FileAnswer("python-template.zip", "application/zip", Zip(new Dictionary<string, string>
                         {
                             ["main.py"] = "# connects to " + address + "\nSERVER = \"" + address + "\"\nprint(SERVER)\n",
                             ["requirements.txt"] = "requests\n",
