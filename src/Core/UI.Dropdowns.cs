@@ -93,7 +93,7 @@ namespace Mosaik
                 list.Insert(0, ("*", "*"));
             }
 
-            if (selectedItem.HasValue && !list.Contains(selectedItem.Value) && selectedItem.Value.Item1 is object)
+            if (selectedItem.HasValue && !list.Contains(selectedItem.Value) && !string.IsNullOrEmpty(selectedItem.Value.Item1))
             {
                 list.Add(selectedItem.Value);
             }

@@ -284,8 +284,7 @@ namespace BrowserStub
                 case "key": { var t = ArgText(out var n); return Key(n, t); }
                 case "upload": { var t = ArgText(out var n); return Upload(n, t.Trim().Trim('"')); }
                 case "show": return Show();
-                case "html": { ArgText(out var n); return Get(n).outerHTML + "\n"; }
-                default: throw new ArgumentException("unknown command: " + cmd + " (go <#route>, click <n>, type <n> <text>, key <n> <Key>, upload <n> <file>, html <n>, show, quit)");
+                default: throw new ArgumentException("unknown command: " + cmd + " (go <#route>, click <n>, type <n> <text>, key <n> <Key>, upload <n> <file>, show, quit)");
             }
         }
 

@@ -82,6 +82,9 @@ namespace ServerStub
             var uid = s.NewUID64();
             settings = Holder.Copy(settings);
             nodeType = string.IsNullOrEmpty(nodeType) ? Holder.Get(settings, "NodeType") : nodeType;
+            // the index's own settings name the node type it was created on
+            var ntSetting = Holder.Items(settings).FirstOrDefault(x => string.Equals(x.Str("Name"), "NodeType", StringComparison.OrdinalIgnoreCase));
+            if (ntSetting != null && string.IsNullOrEmpty(ntSetting.Str("Value")) && !string.IsNullOrEmpty(nodeType)) ntSetting["Value"] = nodeType;
             var info = new JObject
             {
                 ["IndexUID"]          = uid,

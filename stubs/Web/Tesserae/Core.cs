@@ -1,4 +1,4 @@
-// Stands in for Tesserae's small value types and helpers: ReadOnlyArray, Optional, TaskExtensions, UnitSize, Theme.
+// Stands in for Tesserae's small value types and helpers: ReadOnlyArray, TaskExtensions, UnitSize, Theme.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -49,21 +49,6 @@ namespace Tesserae
     public static class ReadOnlyArrayExtensions
     {
         public static ReadOnlyArray<T> AsReadOnlyArray<T>(this IEnumerable<T> items) => new ReadOnlyArray<T>(items.ToArray());
-    }
-
-    public readonly struct Optional<T>
-    {
-        private readonly T _value;
-
-        private Optional(T value) { _value = value; HasValue = true; }
-
-        public bool HasValue { get; }
-
-        public T Value => HasValue ? _value : throw new InvalidOperationException("Optional has no value");
-
-        public static Optional<T> None() => default;
-
-        public static Optional<T> Some(T value) => new Optional<T>(value);
     }
 
     public static class TaskExtensions
