@@ -34,10 +34,21 @@ namespace Mosaik.API
         private static double _interval = -1;
         private static long _lastSeen = -1;
         private static bool _polling;
+        private static object _page;
 
         /// <summary>Calls handler with each message of the given type while lifetimeOwner is on the page.</summary>
         public static void Subscribe(IComponent lifetimeOwner, SocketMsgType type, Action<object> handler)
         {
+            // A page load starts with none of this (as a browser's reload would), so a new page polls from its own start.
+            if (!ReferenceEquals(_page, window))
+            {
+                _page = window;
+                _subscriptions.Clear();
+                _interval = -1;
+                _lastSeen = -1;
+                _polling = false;
+            }
+
             _subscriptions.Add(new Subscription { Owner = lifetimeOwner, Type = type, Handler = handler });
 
             if (_interval < 0)

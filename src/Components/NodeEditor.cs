@@ -440,7 +440,7 @@ namespace Mosaik.Components
 							// Only fields that pass validation are copied into this plain
 							// JavaScript object, so invalid values are silently left out of the
 							// update instead of blocking the save as the create path does.
-							dynamic dataDict = new object();
+							dynamic dataDict = new Dictionary<string, object>();
 							foreach (var kv in fieldsDict)
 							{
 								var (key, textBox) = kv;

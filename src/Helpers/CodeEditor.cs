@@ -325,7 +325,7 @@ namespace Mosaik.Helpers
 
 			// With autoresize the editor never scrolls vertically, so the mouse wheel is left to
 			// scroll the page.
-			if (_autoresizeToDisableVerticalScrolling) model.scrollbar = new { alwaysConsumeMouseWheel = false };
+			if (_autoresizeToDisableVerticalScrolling) H5.Script.Write("{0}.scrollbar = {1}", model, new { alwaysConsumeMouseWheel = false });
 
 			// Callers may change or add Monaco creation options here before the editor is created.
 			options?.Invoke(model);

@@ -98,14 +98,7 @@ namespace Mosaik.Settings
         /// Asks for a name, has the server create a token through <paramref name="createToken"/>
         /// and shows the token it returns.
         /// </summary>
-        public static void NewToken(string scope, Func<string, Task<string>> createToken, Action onCreated = null) => ShowNewTokenModal(scope, createToken, onCreated, askForName: true);
-
-        /// <summary>
-        /// For a create call that takes no name: the server is asked at once and the token shown.
-        /// </summary>
-        public static void NewToken(string scope, Func<Task<string>> createToken, Action onCreated = null) => ShowNewTokenModal(scope, _ => createToken(), onCreated, askForName: false);
-
-        static void ShowNewTokenModal(string scope, Func<string, Task<string>> createToken, Action onCreated, bool askForName)
+        public static void NewToken(string scope, Func<string, Task<string>> createToken, Action onCreated = null)
         {
             var modal = Modal(TextBlock(T.t($"New {scope} Token")).SemiBold()).ShowCloseButton().MinWidth(500.px());
             var validator = Validator();
@@ -134,30 +127,20 @@ namespace Mosaik.Settings
                 onCreated?.Invoke();
             }
 
-            if (askForName)
+            var btnCreate = Button(T.t("Create")).Primary().SetIcon(UIcons.Key);
+            btnCreate.OnClickSpinWhile(async () =>
             {
-                var btnCreate = Button(T.t("Create")).Primary().SetIcon(UIcons.Key);
-                btnCreate.OnClickSpinWhile(async () =>
-                {
-                    validator.Revalidate();
-                    if (!validator.IsValid)
-                        return;
-                    name.Disabled();
-                    btnCreate.Disabled();
-                    await CreateAsync(name.Text.Trim());
-                });
-                result.Add(Label(T.t("Name")).Inline().AutoWidth().SetContent(name));
-                modal.SetFooter(btnCreate);
-                modal.Content(result);
-                modal.Show();
-            }
-            else
-            {
-                result.Add(TextBlock(T.t("Creating token...")));
-                modal.Content(result);
-                modal.Show();
-                CreateAsync(null).FireAndForget();
-            }
+                validator.Revalidate();
+                if (!validator.IsValid)
+                    return;
+                name.Disabled();
+                btnCreate.Disabled();
+                await CreateAsync(name.Text.Trim());
+            });
+            result.Add(Label(T.t("Name")).Inline().AutoWidth().SetContent(name));
+            modal.SetFooter(btnCreate);
+            modal.Content(result);
+            modal.Show();
         }
 
         public HTMLElement Render() => _content.Render();

@@ -120,7 +120,17 @@ namespace ServerStub
                 {
                     ["Name"] = id, ["FileName"] = name, ["Source"] = c.Arg("source"), ["Size"] = bytes.Length, ["Bytes"] = Convert.ToBase64String(bytes),
                 });
-                return c.Http.Request.Scheme + "://" + c.Http.Request.Host + "/api/ui/sources-display/image/" + id;
+                var imageUrl = c.Http.Request.Scheme + "://" + c.Http.Request.Host + "/api/ui/sources-display/image/" + id;
+                // the uploaded image becomes the source's display image (the page only reloads its settings)
+                var source = c.Arg("source");
+                if (!string.IsNullOrWhiteSpace(source))
+                {
+                    var display = c.State.Doc<JObject>("sources-display", () => new JObject());
+                    var entry = display[source] as JObject ?? new JObject { ["SourceName"] = source };
+                    entry["ImageUrl"] = imageUrl;
+                    display[source] = entry;
+                }
+                return imageUrl;
             });
             r.Get("ui/sources-display/image/{id}", c => StoredFile(c.State, "source-image:" + c.Need("id")));
             GraphArea.HolderDoc(r, "UI.GetOptions", "UI.SaveOptions", "ui/options", () => new JArray
@@ -141,7 +151,7 @@ namespace ServerStub
             r.Api("License.GetLicenseInformation", "GET", "license", c => c.State.License.ToInfo());
             r.Api("License.CheckLicense", "POST", "license/check", c => throw RefuseLicense(c));
             r.Api("License.SetLicense", "POST", "license", c => throw RefuseLicense(c));
-            r.Api("License.ResetLicense", "DELETE", "license", c => c.State.License.ToInfo());
+            r.Api("License.ResetLicense", "DELETE", "license", c => c.State.License.Reset());
 
             // single sign-on -------------------------------------------------------------------------------------------
             r.Api("SAML.GetConfiguration", "GET", "sso/saml", c =>

@@ -27,6 +27,7 @@ namespace ServerStub
             SearchArea.Seed(s);
             SchedulingArea.Seed(s);
             AdminArea.Seed(s);
+            NlpArea.Seed(s);
         }
     }
 
@@ -166,10 +167,18 @@ namespace ServerStub
         public static IEnumerable<string> Texts(JObject node) =>
             Fields(node).Properties().Select(p => p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString(Formatting.None));
 
+        /// <summary>A stored alias seen as a node of the internal type _Alias.</summary>
+        public static JObject AliasNode(JObject a) => a == null ? null : new JObject { ["UID"] = a["UID"], ["Type"] = "_Alias", ["Timestamp"] = Now(), ["Fields"] = new JObject { ["Value"] = a["Value"], ["Language"] = a["Language"] } };
+
         /// <summary>Nodes whose fields contain the text (case-insensitive); an empty text matches every node.</summary>
         public static IEnumerable<JObject> Search(ServerState s, string text, ICollection<string> types = null)
         {
             var all = Nodes(s).All.Where(n => types == null || types.Count == 0 || types.Contains((string)n["Type"]));
+            // Aliases are searchable as nodes of the internal type _Alias (asked for by that type only).
+            if (types != null && types.Contains("_Alias"))
+            {
+                all = all.Concat(s.Store("aliases").All.Select(AliasNode));
+            }
             if (text != null && text.Trim().StartsWith("type:", StringComparison.OrdinalIgnoreCase))
             {
                 var t = text.Trim().Substring(5).Trim();

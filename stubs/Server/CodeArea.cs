@@ -122,7 +122,7 @@ namespace ServerStub
                 var counts = new JObject();
                 foreach (Match step in Regex.Matches(rest, "\\.(Out|Skip|Take|Emit|EmitCount|Where)\\(\\s*([^)]*)\\)"))
                 {
-                    var arg = step.Groups[2].Value.Trim().Trim('"');
+                    var arg = step.Groups[2].Value.Split(',')[0].Trim().Trim('"');
                     switch (step.Groups[1].Value)
                     {
                         case "Out":
@@ -211,7 +211,7 @@ namespace ServerStub
             list.Add(new JObject
             {
                 ["UID"] = s.NewUID128(), ["Type"] = "_Exception", ["Timestamp"] = Graph.Now(),
-                ["Fields"] = new JObject { ["ExceptionType"] = type, ["Message"] = message, ["StackTrace"] = "at " + ep.Str("EndpointPath") + "(line 1)" },
+                ["ExceptionType"] = type, ["Message"] = message, ["StackTrace"] = "at " + ep.Str("EndpointPath") + "(line 1)",
             });
         }
 

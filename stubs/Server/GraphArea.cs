@@ -29,6 +29,8 @@ namespace ServerStub
         {
             PutSchema(s, Schema("_User", "Node", "Email", ("Email", "string"), ("Name", "string")));
             PutSchema(s, Schema("_FileEntry", "Node", "FileName", ("FileName", "string"), ("Extension", "string"), ("Size", "long"), ("Content", "string")));
+            // internal type of taught abbreviations; the data view of _Abbreviation (Disallowed, teach form) needs its schema
+            PutSchema(s, Schema("_Abbreviation", "Node", "Description", ("Description", "string"), ("Abbreviation", "string")));
             PutSchema(s, Schema("Person", "Node", "Name", ("Name", "string"), ("Email", "string"), ("City", "string")));
             PutSchema(s, Schema("Company", "Node", "Name", ("Name", "string"), ("Country", "string")));
             PutSchema(s, Schema("WorksAt", "Edge", null));
@@ -105,6 +107,8 @@ namespace ServerStub
             // nodes ----------------------------------------------------------------------------------------------------
             r.Api("Nodes.GetAsync", "GET", "nodes/{uid}", c =>
             {
+                var alias = Graph.AliasNode(Aliases(c.State).Get(c.Need("uid")));
+                if (alias != null) return alias;
                 var n = Node(c.State, c.Need("uid"));
                 AuditArea.Accessed(c.State, n);
                 UsageArea.CountOpened(c.State, n);
@@ -195,8 +199,7 @@ namespace ServerStub
                     {
                         foreach (var a in Aliases(c.State).All.Where(a => (string)a["NodeUID"] == nodeUID).Select(a => (string)a["UID"]).ToList()) Aliases(c.State).Remove(a);
                     }
-                    foreach (var alias in entry.Prop("Aliases").Strs()) NewAlias(c.State, nodeUID, alias, lang, req.Bool("IgnoreCase"));
-                    uids.Add(nodeUID);
+                    foreach (var alias in entry.Prop("Aliases").Strs()) uids.Add(NewAlias(c.State, nodeUID, alias, lang, req.Bool("IgnoreCase"))["UID"]);
                 }
                 return new JObject { ["UIDs"] = uids, ["Errors"] = errors };
             });

@@ -20,8 +20,10 @@ namespace ServerStub
         private static readonly Dictionary<string, string> ModelTypes = new Dictionary<string, string>
         {
             ["Spotter"]               = "Mosaik.NLP.Models.Spotter",
-            ["CaseSensitiveSpotter"]  = "Mosaik.NLP.Models.CaseSensitiveSpotter",
+            ["CaseSensitiveSpotter"]  = "Mosaik.NLP.Models.Spotter",
             ["PatternSpotter"]        = "Mosaik.NLP.Models.PatternSpotter",
+            ["SpotterCS"]             = "Mosaik.NLP.Models.Spotter",
+            ["PatternCS"]             = "Mosaik.NLP.Models.PatternSpotter",
             ["DocumentParsing"]       = "Mosaik.NLP.Models.DocumentParser",
             ["FormalKnowledgeModel"]  = "Mosaik.NLP.Models.FormalKnowledgeModel",
         };
@@ -40,6 +42,13 @@ namespace ServerStub
             };
             if (extra != null) m["Definition"] = extra.DeepClone();
             return Models(s).Put(uid, m);
+        }
+
+        /// <summary>The models written in code that every workspace has (the models page starts from their types and languages).</summary>
+        internal static void Seed(ServerState s)
+        {
+            NewModel(s, "SpotterCS", "_Country", "Any", "Countries");
+            NewModel(s, "PatternCS", "_Email", "Any", "Email addresses");
         }
 
         private static JObject Pipeline(ServerState s, string uid) => Pipelines(s).Get(uid) ?? throw new ApiError("Unknown pipeline " + uid, 404);
@@ -517,6 +526,8 @@ namespace ServerStub
                     foreach (var t in Graph.Texts(n)) foreach (var w in Regex.Split(t ?? "", @"\W+")) if (w.Length > 2) known.Add(w);
                 }
                 known.Remove(word);
+                // a synonym is linked when its own record lists the word back
+                result["Linked"] = new JArray(result["Synonyms"].Strs().Where(x => Synonyms(c.State).Get(SynKey(lang, x))?["Synonyms"].Strs().Contains(word, StringComparer.OrdinalIgnoreCase) == true));
                 var linked = new HashSet<string>(result["Synonyms"].Strs(), StringComparer.OrdinalIgnoreCase);
                 var min = tol > 0 && tol <= 1 ? tol : 0.5;
                 result["Possible"] = new JArray(known.Where(k => !linked.Contains(k))
@@ -528,15 +539,18 @@ namespace ServerStub
             {
                 var lang = c.Arg("lang", "language") ?? "Any";
                 var word = c.Need("word");
-                var s = c.Dto("s", "settings", "synonyms") as JObject ?? EmptySynonyms(word);
-                var doc = EmptySynonyms(word);
+                // the body is the record of the word linked to (its synonyms less itself, plus the word), or of the word when none is given
+                var link = c.Arg("wordToLink");
+                var owner = string.IsNullOrEmpty(link) ? word : link;
+                var s = c.Dto("s", "settings", "synonyms") as JObject ?? EmptySynonyms(owner);
+                var doc = EmptySynonyms(owner);
                 foreach (var p in s.Properties()) doc[p.Name] = p.Value.DeepClone();
-                doc["Word"] = word;
+                doc["Word"] = owner;
                 doc["Language"] = lang;
                 doc["Possible"] = new JArray();
-                var link = c.Arg("wordToLink");
-                if (!string.IsNullOrEmpty(link) && !doc["Linked"].Strs().Contains(link)) ((JArray)doc["Linked"]).Add(link);
-                Synonyms(c.State).Put(SynKey(lang, word), doc);
+                doc["Linked"] = new JArray();
+                doc["Synonyms"] = new JArray(doc["Synonyms"].Strs().Where(x => !string.Equals(x, owner, StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase));
+                Synonyms(c.State).Put(SynKey(lang, owner), doc);
                 return null;
             });
             r.Api("Synonyms.FetchSynonyms", "GET", "synonyms/{lang}", c =>

@@ -160,6 +160,15 @@ namespace ServerStub
                 {
                     lines.Add("Settings: " + string.Join(", ", Holder.Items(settings).Select(x => x.Str("Name")).Where(n => n != "Password")));
                 }
+                if ((string)t["TaskType"] == "BackupTask")
+                {
+                    // a backup run writes a new restore candidate and tells the pages
+                    var backups = c.State.Doc<JArray>("backups", () => new JArray());
+                    var index = backups.Count == 0 ? 0 : backups.Max(x => (int)x["Index"]) + 1;
+                    backups.Insert(0, new JObject { ["Timestamp"] = start.ToString("o"), ["Tag"] = (string)t["Name"], ["Index"] = index });
+                    AdminArea.Push(c.State, "GraphRestoreCandidateAvailable", index);
+                    lines.Add("Wrote backup " + index);
+                }
                 lines.Add(error == null ? "Finished" : "Failed: " + error);
                 p["ProgressMessage"] = string.Join("\n", lines);
                 c.State.AddLog(error == null ? 2 : 4, "Task " + t["Name"] + (error == null ? " ran" : " failed: " + error));

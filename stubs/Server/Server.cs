@@ -441,9 +441,24 @@ namespace ServerStub
                     break;
                 default:
                     ctx.Response.ContentType = "application/json; charset=utf-8";
-                    await ctx.Response.WriteAsync(result == null ? "null" : Json.Write(result));
+                    await ctx.Response.WriteAsync(result == null ? "null" : Json.Write(FlatNodes(result)));
                     break;
             }
+        }
+
+        /// <summary>Nodes go out as the client reads them, fields flat beside UID, Type and Timestamp (the store keeps them under "Fields").</summary>
+        private static object FlatNodes(object result)
+        {
+            var token = result as JToken ?? (result is IEnumerable<JToken> list ? new JArray(list.Select(x => x.DeepClone())) : null);
+            if (token == null) return result;
+            token = token.DeepClone();
+            foreach (var node in ((token as JContainer)?.DescendantsAndSelf() ?? Enumerable.Empty<JToken>()).OfType<JObject>().Where(o => o["UID"] != null && o["Type"] != null && o["Fields"] is JObject).ToList())
+            {
+                var fields = (JObject)node["Fields"];
+                node.Remove("Fields");
+                foreach (var p in fields.Properties()) if (node[p.Name] == null) node[p.Name] = p.Value;
+            }
+            return token;
         }
     }
 }

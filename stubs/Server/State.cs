@@ -153,6 +153,11 @@ namespace ServerStub
         };
 
         public string LicensedTo { get; set; } = "Trial";
+        /// <summary>True for the trial; a test may set false in-process to try removing a licence.</summary>
+        public bool Trial { get; set; } = true;
+        /// <summary>An online provider and its management page (none unless a test sets them in-process).</summary>
+        public string OnlineLicenseProvider { get; set; }
+        public string OnlineLicenseManageUrl { get; set; }
         public int LimitUsers { get; set; } = 5;
         public int LimitStorage { get; set; } = 10;
         public int LimitDocuments { get; set; } = 100000;
@@ -160,6 +165,15 @@ namespace ServerStub
         public DateTimeOffset ExpiresOn { get; set; } = DateTimeOffset.UtcNow.Date.AddDays(30);
 
         public bool Has(string feature) => Features.TryGetValue(feature, out var on) && on;
+
+        /// <summary>Back to the trial with every feature off (what removing the licence does).</summary>
+        internal JObject Reset()
+        {
+            Trial = true;
+            LicensedTo = "Trial";
+            foreach (var k in Features.Keys.ToList()) Features[k] = false;
+            return ToInfo();
+        }
 
         internal JObject ToInfo()
         {
@@ -177,10 +191,10 @@ namespace ServerStub
             }
             return new JObject
             {
-                ["TrialLicense"]          = true,
+                ["TrialLicense"]          = Trial,
                 ["LicensedTo"]            = LicensedTo,
-                ["OnlineLicenseProvider"] = null,
-                ["OnlineLicenseManageUrl"] = null,
+                ["OnlineLicenseProvider"] = OnlineLicenseProvider,
+                ["OnlineLicenseManageUrl"] = OnlineLicenseManageUrl,
                 ["ExpiresOn"]             = ExpiresOn.ToString("o"),
                 ["LimitUsers"]            = LimitUsers,
                 ["LimitStorage"]          = LimitStorage,

@@ -648,7 +648,7 @@ Terms that has a similarity score above the value of 'Similarity Tolerance High'
 Terms between 'Similarity Tolerance High' and 'Similarity Tolerance Low' are suggested as posssible alternates terms, and anythinb bellow 'Similarity Tolerance Low' will not be shown to users."),
                 async () =>
                 {
-                    // settings.Value may return null
+                    await GetSearchSettings(settings);
                     return CenteredStack(UI.VStack().Children(
                         UI.Toggle(t("Enable word-embedding synonyms"), t("Disable word-embeddings synonyms"))
                         .Checked(!(settings.Value.TryGet("SimilarityToleranceLow", out var simTolLowSetting) && float.TryParse(simTolLowSetting.Value, out var simTolLow)) || !(simTolLow > 0.99))

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace H5.Core
 {
@@ -43,15 +44,34 @@ namespace H5.Core
             public override SynchronizationContext CreateCopy() => this;
         }
 
+        /// <summary>The loop's task scheduler: callbacks run as its tasks, so ContinueWith and StartNew from them stay on the loop.</summary>
+        private sealed class LoopScheduler : TaskScheduler
+        {
+            protected override void QueueTask(Task task) => Post(() => TryExecuteTask(task));
+
+            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => _onLoop && TryExecuteTask(task);
+
+            protected override IEnumerable<Task> GetScheduledTasks() => Array.Empty<Task>();
+        }
+
         private static readonly object _lock = new object();
         private static readonly Queue<Action> _queue = new Queue<Action>();
         private static readonly List<Timer> _timers = new List<Timer>();
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
         private static readonly AutoResetEvent _signal = new AutoResetEvent(false);
         private static readonly LoopContext _context = new LoopContext();
+        private static readonly LoopScheduler _scheduler = new LoopScheduler();
         private static int _nextTimerId = 1;
         private static int _inFlight;
         [ThreadStatic] private static bool _onLoop;
+        private static int _offLoop;
+        // Marks the loop's execution context; counts the pool threads running work that flowed from it (e.g. Task.Run).
+        private static readonly AsyncLocal<object> _fromLoop = new AsyncLocal<object>(e =>
+        {
+            if (!e.ThreadContextChanged || _onLoop) return;
+            if (e.PreviousValue == null && e.CurrentValue != null) Interlocked.Increment(ref _offLoop);
+            else if (e.PreviousValue != null && e.CurrentValue == null) Interlocked.Decrement(ref _offLoop);
+        });
         private static string _downloadsFolder;
 
         /// <summary>The SynchronizationContext of the loop.</summary>
@@ -109,13 +129,33 @@ namespace H5.Core
         public static void BeginRequest() => Interlocked.Increment(ref _inFlight);
 
         /// <summary>Ends a request: its completion runs on the loop.</summary>
-        public static void EndRequest(Action completion)
+        public static void EndRequest(Action completion) => Post(new Ending(completion).Run);
+
+        /// <summary>The end of a request; dropped by Reset, it still stops counting as in flight.</summary>
+        private sealed class Ending
         {
-            Post(() =>
+            private readonly Action _completion;
+
+            public Ending(Action completion) => _completion = completion;
+
+            public void Run()
             {
                 Interlocked.Decrement(ref _inFlight);
-                completion?.Invoke();
-            });
+                // Awaits begun off the loop (Task.Run) captured no context; under the loop's context .NET would send
+                // their continuations to the pool. Without it they run here, on the page's one thread, as in a browser.
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
+                try
+                {
+                    _completion?.Invoke();
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
+            }
+
+            public void Drop() => Interlocked.Decrement(ref _inFlight);
         }
 
         /// <summary>A one-shot timer; Settle waits for it when it is due within <see cref="TimerWait"/> (unless waited is false).</summary>
@@ -167,8 +207,12 @@ namespace H5.Core
             var wasOnLoop = _onLoop;
             var previous = SynchronizationContext.Current;
             _onLoop = true;
+            var mark = _fromLoop.Value;
+            _fromLoop.Value = _context;
             SynchronizationContext.SetSynchronizationContext(_context);
             var started = Now;
+            var graced = false;
+            var poolWaits = 0;
             try
             {
                 while (true)
@@ -200,12 +244,27 @@ namespace H5.Core
                         _signal.WaitOne(wait);
                         continue;
                     }
+                    // Work a callback handed to Task.Run (the page's own thread in a browser) may not have sent its request yet.
+                    if ((Volatile.Read(ref _offLoop) > 0 || ThreadPool.PendingWorkItemCount > 0) && Now - started < SettleLimit.TotalMilliseconds && (poolWaits += 2) <= TimerWait.TotalMilliseconds)
+                    {
+                        _signal.WaitOne(2);
+                        graced = false;
+                        continue;
+                    }
+                    // A work item handed to Task.Run may sit unseen between the pool's queue and its thread: look once more.
+                    if (!graced)
+                    {
+                        graced = true;
+                        _signal.WaitOne(25);
+                        continue;
+                    }
                     break;
                 }
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
+                _fromLoop.Value = mark;
                 _onLoop = wasOnLoop;
             }
         }
@@ -243,14 +302,22 @@ namespace H5.Core
 
         private static void Invoke(Action action)
         {
-            try
+            Exception error = null;
+            if (action.Target is Ending)
             {
-                action();
+                // A request's end runs outside any task, so awaits begun off the loop continue here inline.
+                try { action(); } catch (Exception e) { error = e; }
             }
-            catch (Exception e)
+            else
             {
-                lock (Errors) Errors.Add(e);
-                Console.Error.WriteLine("[loop] uncaught: " + e);
+                var task = new Task(action);
+                task.RunSynchronously(_scheduler);
+                error = task.Exception?.InnerException;
+            }
+            if (error != null)
+            {
+                lock (Errors) Errors.Add(error);
+                Console.Error.WriteLine("[loop] uncaught: " + error);
             }
         }
 
@@ -282,6 +349,7 @@ namespace H5.Core
         {
             lock (_lock)
             {
+                foreach (var action in _queue) (action.Target as Ending)?.Drop();
                 _queue.Clear();
                 _timers.Clear();
             }

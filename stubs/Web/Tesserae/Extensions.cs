@@ -24,6 +24,8 @@ namespace Tesserae
         public static T Children<T>(this T container, params IComponent[] children) where T : IComponent
         {
             var el = container.Render();
+            // As in Tesserae, Children of a container (stack, grid) replaces what it held.
+            if (container is Stack || container is Grid) Html.Clear(el);
             foreach (var c in children) if (c != null) el.appendChild(c.Render());
             return container;
         }

@@ -60,8 +60,9 @@ namespace Mosaik.Components.NLP.PatternSpotter
     /// </summary>
     public class ObservableMatchingPattern
     {
-        public string Name { get; set; }
-        public ObservableList<ObservableList<PatternUnit>> Patterns { get; set; }
+        public string Name { get; set; } = "";
+        // A new pattern (the editor's + button) starts as one group holding one blank unit.
+        public ObservableList<ObservableList<PatternUnit>> Patterns { get; set; } = new ObservableList<ObservableList<PatternUnit>>(false, new ObservableList<PatternUnit>(false, new PatternUnit()));
 
         public static ObservableMatchingPattern FromResponse(SerializableMatchingPattern response)
         {

@@ -22,7 +22,18 @@ namespace Tesserae
             InnerElement.appendChild(_content);
         }
 
-        public string SelectedTab { get; private set; }
+        private string _selected;
+        private string _initial;
+
+        /// <summary>The tab shown; before the pivot is first rendered, the tab it will show.</summary>
+        public string SelectedTab { get => _selected ?? _initial; private set => _selected = value; }
+
+        /// <summary>As in Tesserae, the first (or default) tab's content is built when the pivot is rendered, not when it is added.</summary>
+        public override HTMLElement Render()
+        {
+            if (_selected == null && _initial != null) Select(_initial);
+            return InnerElement;
+        }
 
         internal void AddTab(string id, IComponent title, Func<IComponent> content, bool cached, bool isDefault)
         {
@@ -32,14 +43,15 @@ namespace Tesserae
             tab.addEventListener("click", _ => Select(id));
             _titles.appendChild(tab);
             _tabs.Add((id, tab, content, cached));
-            if (SelectedTab == null || isDefault) Select(id);
+            if (_selected != null && isDefault) Select(id);
+            else if (_initial == null || isDefault) _initial = id;
         }
 
         internal void Select(string id)
         {
             var tab = _tabs.FirstOrDefault(t => t.id == id);
             if (tab.id == null) return;
-            var previous = SelectedTab;
+            var previous = _selected;
             SelectedTab = id;
             foreach (var t in _tabs) t.title.setAttribute("aria-selected", t.id == id ? "true" : "false");
             IComponent content;
@@ -49,7 +61,7 @@ namespace Tesserae
                 if (tab.cached) _cache[id] = content;
             }
             Html.SetContent(_content, content);
-            if (previous != id) foreach (var a in _onNavigate.ToArray()) a(new PivotNavigateEvent(id, previous));
+            if (previous != null && previous != id) foreach (var a in _onNavigate.ToArray()) a(new PivotNavigateEvent(id, previous));
         }
 
         internal void OnNavigate(Action<PivotNavigateEvent> onNavigate) => _onNavigate.Add(onNavigate);

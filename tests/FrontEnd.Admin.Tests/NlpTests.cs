@@ -1,0 +1,376 @@
+using System.IO;
+using System.Linq;
+using BrowserStub;
+using Xunit;
+
+namespace FrontEnd.Admin.Tests
+{
+    /// <summary>Jobs 45–54 and 64 (NLP pipelines, models, entities, reparse), 87 (languages) and 82–86 (audit).</summary>
+    public class NlpTests
+    {
+        private const string Pipelines = "#/admin/settings/nlp?show=pipelines";
+        private const string Models = "#/admin/settings/nlp?show=models";
+
+        /// <summary>The page text from the last line that contains <paramref name="start"/> on.</summary>
+        private static string From(Browser b, string start) => b.Text.Substring(b.Text.LastIndexOf(start));
+
+        /// <summary>The number of the numbered line that reads exactly <paramref name="text"/> (e.g. "option: Person").</summary>
+        private static int Exact(Browser b, string text) =>
+            int.Parse(b.Text.Split('\n').First(l => l.StartsWith("[") && l.Substring(l.IndexOf(']') + 2) == text).Split(']')[0].TrimStart('['));
+
+        /// <summary>The line after the line that reads exactly <paramref name="label"/>.</summary>
+        private static string After(Browser b, string label)
+        {
+            var lines = b.Text.Split('\n').ToList();
+            return lines[lines.IndexOf(label) + 1];
+        }
+
+        /// <summary>Clicks the numbered line right after the line that reads exactly <paramref name="label"/>.</summary>
+        private static void ClickAfter(Browser b, string label) => b.Click(int.Parse(After(b, label).Split(']')[0].TrimStart('[')));
+
+        /// <summary>Creates a pipeline in the modal of the pipelines page (language Danish, the default) and opens it.</summary>
+        private static void NewPipeline(Browser b, bool forSearch = false, bool open = true)
+        {
+            b.ClickOn("button: New Pipeline");
+            if (forSearch) b.ClickOn("Search Query parsing");
+            b.ClickOn("button: Create");
+            if (open) b.ClickOn(forSearch ? "button: Da Search Pipeline" : "button: Da Data Pipeline");
+        }
+
+        /// <summary>Creates a spotter model of Person names on the models page; the model editor opens.</summary>
+        private static void NewPersonSpotter(Browser b)
+        {
+            b.Go(Models);
+            b.ClickOn("button: New Spotter");
+            b.ClickOn("option: Person / Name");
+            b.ClickOn("button: Create");
+        }
+
+        // 45
+        [Fact]
+        public void CreatePipelineWithNameLanguageAndUse()
+        {
+            using var b = Browser.Start(Pipelines);
+            b.ClickOn("button: New Pipeline");
+            b.ClickOn("option: English");
+            b.ClickOn("Search Query parsing");
+            Assert.Contains("textbox: English Search Pipeline", b.Text);
+            b.ClickOn("button: Create");
+            Assert.Contains("Pipeline created", b.Text);
+            Assert.Contains("button: English Search Pipeline", b.Go("#/admin/search?show=pipelines"));
+            Assert.Empty(b.NewErrors);
+        }
+
+        [Fact]
+        public void PipelineWithoutNameIsNotCreated()
+        {
+            using var b = Browser.Start(Pipelines);
+            b.ClickOn("button: New Pipeline");
+            b.TypeInto("textbox: Da Data Pipeline", "");
+            b.ClickOn("button: Create");
+            Assert.Contains("Create pipeline", b.Text);
+            Assert.DoesNotContain("Pipeline created", b.Text);
+            b.Go(Models);
+            Assert.DoesNotContain("button: Da", b.Go(Pipelines));
+        }
+
+        // 46
+        [Fact]
+        public void AddAndRemoveModelsOfPipeline()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("button: Add");
+            b.ClickOn("button: (plus)");
+            Assert.Contains("Added model", b.Text);
+            var tab = From(b, "Pipeline settings").Split("Add model to pipeline")[0];
+            Assert.Contains("Countries", tab);
+            b.ClickOn("button: (times)");
+            Assert.Contains("Removed model", b.Text);
+            tab = From(b, "Pipeline settings").Split("Add model to pipeline")[0];
+            Assert.DoesNotContain("Document parsing", tab);
+            Assert.Contains("Countries", tab);
+            Assert.Empty(b.NewErrors);
+        }
+
+        // 47
+        [Fact]
+        public void SetWhatDataPipelineParses()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("click: Used For");
+            b.ClickOn("Parsing Person > Name");
+            Assert.Contains("Pipeline registered for parsing Person > Name", b.Text);
+            b.ClickOn("Files and Web Pages parsing");
+            Assert.Contains("Pipeline registered for files and web pages parsing", b.Text);
+            var reparse = b.Go("#/admin/settings/nlp?show=reparse");
+            Assert.Contains("Person > Name", reparse);
+            Assert.Contains("File Entry > Content", reparse);
+        }
+
+        [Fact]
+        public void SearchPipelineOffersOnlySearchParsing()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b, forSearch: true);
+            b.ClickOn("click: Used For");
+            Assert.DoesNotContain("Files and Web Pages parsing", b.Text);
+            b.ClickOn("[x] Search Query parsing");
+            Assert.Contains("Pipeline removed from search query parsing", b.Text);
+            Assert.DoesNotContain("Da Search Pipeline", b.Go("#/admin/search?show=pipelines").Split("Pipeline settings")[0]);
+        }
+
+        // 48
+        [Fact]
+        public void TestPipelineOnText()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b, open: false);
+            NewPersonSpotter(b);
+            b.ClickOn("click: Used in Pipelines");
+            b.ClickOn("[ ] Not used");
+            Assert.Contains("Added Person spotter (Name) to Da Data Pipeline", b.Text);
+            b.Go(Pipelines);
+            b.ClickOn("button: Da Data Pipeline");
+            b.ClickOn("click: Test Pipeline");
+            b.Type(b.Text.Split('\n').Where(l => l.Contains("] textbox:")).Select(l => int.Parse(l.Split(']')[0].TrimStart('['))).Last(), "Yesterday Alan Turing met the board.");
+            Assert.Contains("button: Person: Alan Turing", From(b, "Parsed Document"));
+            Assert.Empty(b.NewErrors);
+        }
+
+        // 49
+        [Fact]
+        public void DeletePipelineAfterConfirming()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("click: Delete");
+            b.ClickOn("button: Delete Pipeline");
+            Assert.Contains("Confirm deleting this pipeline?", b.Text);
+            b.Click(Exact(b, "button: Delete"));
+            Assert.Contains("Pipeline deleted", b.Text);
+            Assert.DoesNotContain("Pipeline settings", b.Text);
+            b.Go(Models);
+            Assert.DoesNotContain("Da Data Pipeline", b.Go(Pipelines));
+        }
+
+        // 50
+        [Fact]
+        public void BrowseFilterAndOpenModels()
+        {
+            using var b = Browser.Start(Models);
+            Assert.Contains("button: Email addresses", b.Text);
+            b.ClickOn("option*: PatternSpotter");
+            Assert.DoesNotContain("Email addresses", b.Text);
+            b.ClickOn("button: Countries");
+            Assert.Contains("Model: Countries", b.Text);
+            Assert.Contains("_Country", From(b, "Model: Countries"));
+        }
+
+        // 51
+        [Fact]
+        public void CreateSpotterModelFromGraph()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Spotter");
+            Assert.Contains("button: Create (disabled)", b.Text);
+            b.ClickOn("option: Person / Name");
+            b.ClickOn("button: Create");
+            Assert.Contains("Model created", b.Text);
+            Assert.Contains("Model: Person spotter (Name)", b.Text);
+            Assert.Contains("Person", From(b, "Captures"));
+        }
+
+        // 52
+        [Fact]
+        public void CreatePatternSpotterModel()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Pattern");
+            b.TypeInto("textbox: (Entity Name)", "Invoice");
+            b.ClickOn("button: Create");
+            Assert.Contains("Model created", b.Text);
+            Assert.Contains("Model: Invoice patterns", b.Text);
+            Assert.Contains("Patterns", From(b, "Model: Invoice patterns"));
+            Assert.Empty(b.NewErrors);
+        }
+
+        [Fact]
+        public void PatternModelEditorTestsTypedText()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Pattern");
+            b.TypeInto("textbox: (Entity Name)", "Invoice");
+            b.ClickOn("button: Create");
+            b.TypeInto("textbox: (Type any text to try the model's patterns here.)", "Invoice 42 is due");
+            Assert.Contains("Invoice 42 is due", From(b, "Parsed text"));
+            Assert.Empty(b.NewErrors);
+        }
+
+        // 53
+        [Fact]
+        public void DownloadModelDefinitions()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: (Download model definitions as an YAML file)");
+            var file = Assert.Single(b.NewDownloads);
+            Assert.Contains("name: Email addresses", File.ReadAllText(file));
+        }
+
+        // 54
+        [Fact]
+        public void ReviewEntityLinkingAndAddLinking()
+        {
+            using var b = Browser.Start(Models);
+            NewPersonSpotter(b);
+            b.Go("#/admin/settings/nlp?show=entities");
+            Assert.Contains("button: Person [Person]", b.Text);
+            b.ClickOn("button: Person [Person]");
+            Assert.Contains("No data linking configured", From(b, "How Person is linked"));
+            b.ClickOn("option: Company > Name");
+            b.Click(Exact(b, "option: Person"));
+            b.ClickOn("button: Add Linking");
+            Assert.Contains("Linking added", b.Text);
+            Assert.Contains("Found in Company > Name, linked to Person", b.Text);
+            Assert.Contains("Links to Person for sources:", b.Text);
+        }
+
+        [Fact]
+        public void EntityEditorSetsSearchLinkingInSearchMode()
+        {
+            using var b = Browser.Start(Models);
+            NewPersonSpotter(b);
+            b.Go("#/admin/search?show=entities");
+            b.ClickOn("button: Person [Person]");
+            Assert.DoesNotContain("click: Data Linking", b.Text);
+            Assert.Contains("No search linking configured", From(b, "Person [Person]"));
+            b.Click(Exact(b, "option: Person"));
+            b.ClickOn("button: Save");
+            Assert.Contains("Search linking updated", b.Text);
+            Assert.Contains("Links to Person for search query parsing", b.Go("#/admin/settings/nlp?show=entities"));
+        }
+
+        [Fact]
+        public void ModelEditorRemovesModelFromPipeline()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.Go(Models);
+            b.ClickOn("button: Countries");
+            b.ClickOn("click: Used in Pipelines");
+            b.ClickOn("[ ] Not used");
+            b.ClickOn("[x] Used");
+            Assert.Contains("Removed Countries from Da Data Pipeline", b.Text);
+            b.Go(Pipelines);
+            b.ClickOn("button: Da Data Pipeline");
+            Assert.DoesNotContain("Countries", From(b, "Pipeline settings"));
+        }
+
+        // 64
+        [Fact]
+        public void TriggerReparseOfChosenFields()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("click: Used For");
+            b.ClickOn("Parsing Person > Name");
+            b.Go("#/admin/settings/nlp?show=reparse");
+            Assert.Contains("button: Trigger Reparse (disabled)", b.Text);
+            b.ClickOn("[ ] Skip");
+            b.ClickOn("button: Trigger Reparse");
+            Assert.Contains("Person > Name reparsing triggered", b.Text);
+            Assert.Contains("Reparsing 3 nodes of Person.Name", b.Go("#/admin/logs"));
+        }
+
+        // 87
+        [Fact]
+        public void EnableDefaultNlpForLanguage()
+        {
+            using var b = Browser.Start("#/admin/languages");
+            b.ClickOn("button: FR French Configure");
+            b.Go("#/admin/settings/nlp?show=pipelines");
+            Assert.Contains("French data", b.Text);
+            Assert.Contains("button: FR French Enabled", b.Go("#/admin/languages"));
+            Assert.Contains("button: DE German Configure", b.Text);
+        }
+
+        // 82
+        [Fact]
+        public void EnableAuditingWithDefaults()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            Assert.Contains("[x] Data Downloaded", b.Text);
+            Assert.Contains("File Entry", From(b, "Audit node types"));
+            Assert.DoesNotContain("button: Configure Auditing", b.Text);
+        }
+
+        // 83
+        [Fact]
+        public void SetRetentionPeriodAndAuditTypes()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("option: Three Months");
+            b.ClickOn("[x] Searched And Found");
+            b.Go("#/admin/languages");
+            b.Go("#/admin/audit");
+            Assert.Contains("option*: Three Months", b.Text);
+            Assert.Contains("[ ] Searched And Found", b.Text);
+            Assert.Contains("[x] File Opened", b.Text);
+        }
+
+        // 84
+        [Fact]
+        public void AddAndToggleAuditedNodeTypes()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("button: Add");
+            b.ClickOn("[ ] Not Audited");
+            b.ClickOn("button: Save");
+            Assert.Contains("Company", From(b, "Audit node types"));
+            ClickAfter(b, "File Entry");
+            b.Go("#/admin/languages");
+            b.Go("#/admin/audit");
+            Assert.EndsWith("button: Access logged", After(b, "Company"));
+            Assert.DoesNotContain("File Entry", From(b, "Audit node types"));
+        }
+
+        /// <summary>Audits Person and opens one person, so the log holds one entry.</summary>
+        private static void AuditOnePersonView(Browser b)
+        {
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("button: Add");
+            ClickAfter(b, "Person");
+            b.ClickOn("button: Save");
+            var ada = b.Server.State.Store("nodes").All.First(n => (string)n["Fields"]["Name"] == "Ada Lovelace")["UID"].ToString();
+            b.Go("#/edit/" + ada);
+            b.Go("#/admin/audit");
+            b.ClickOn("button: Open");
+        }
+
+        // 85
+        [Fact]
+        public void BrowseAuditLogWithFilters()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            AuditOnePersonView(b);
+            Assert.Contains("Ada Lovelace", From(b, "Audit logs"));
+            b.ClickOn("option: File Opened");
+            Assert.Contains("No audit logs found!", From(b, "Audit logs"));
+        }
+
+        // 86
+        [Fact]
+        public void DownloadAuditLog()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            AuditOnePersonView(b);
+            b.ClickOn("button: Download All");
+            var file = Assert.Single(b.NewDownloads);
+            Assert.Contains("DirectlyAccessed Person Ada Lovelace", File.ReadAllText(file));
+        }
+    }
+}
