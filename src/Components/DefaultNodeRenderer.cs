@@ -39,7 +39,7 @@ namespace Mosaik.Components
         public CardContent CompactView(Node node)
         {
             if (TryGetCachedRenderer(_nodeType, out var definition))
-                return CardContent.From(new NodeRendererDefinitionPreview().CompactView(definition, node));
+                return new NodeRendererDefinitionPreview().CompactView(definition, node);
 
             var style = NodeRenderer.GetStyle(node?.Type ?? _nodeType);
             var body = VStack().WS();

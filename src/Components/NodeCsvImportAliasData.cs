@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using H5;
 using static H5.Core.dom;
 using Mosaik.API;
+using Mosaik.Components.NodeRendering;
 using Mosaik.Extensions;
 using CSV = Mosaik.FrontEnd.Helpers.CSV;
 using Mosaik.Schema;

@@ -1,4 +1,5 @@
 using Mosaik.Components;
+using Mosaik.Components.NodeRendering;
 using Mosaik.Schema;
 
 namespace Mosaik

@@ -247,31 +247,3 @@ namespace Mosaik.Components.NodeRendering
         }
     }
 }
-
-namespace Mosaik.Components
-{
-    /// <summary>
-    /// The card parts as node renderers hand them out (the same as NodeRendering.CardContent, named
-    /// here so that files of Mosaik.Components see it without importing NodeRendering).
-    /// </summary>
-    public class CardContent : NodeRendering.CardContent
-    {
-        public CardContent() : base() { }
-
-        public CardContent(IComponent header, IComponent body = null, IComponent footer = null) : base(header, body, footer) { }
-
-        /// <summary>A copy of the parts of a card built by a renderer definition.</summary>
-        public static CardContent From(NodeRendering.CardContent content)
-        {
-            if (content == null) return null;
-            if (content is CardContent same) return same;
-            return new CardContent
-            {
-                Header = content.Header,
-                Body = content.Body,
-                Footer = content.Footer,
-                ExtraCommands = content.ExtraCommands
-            };
-        }
-    }
-}

@@ -61,6 +61,14 @@ namespace H5.Core
         private static readonly AutoResetEvent _signal = new AutoResetEvent(false);
         private static readonly LoopContext _context = new LoopContext();
         private static readonly LoopScheduler _scheduler = new LoopScheduler();
+
+        static EventLoop()
+        {
+            // Settle blocks its thread while work handed to Task.Run runs on the pool: keep threads ready for that work,
+            // so it does not wait for the pool to grow.
+            ThreadPool.GetMinThreads(out var workers, out var io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 16), Math.Max(io, 16));
+        }
         private static int _nextTimerId = 1;
         private static int _inFlight;
         [ThreadStatic] private static bool _onLoop;
@@ -255,7 +263,7 @@ namespace H5.Core
                     if (!graced)
                     {
                         graced = true;
-                        _signal.WaitOne(25);
+                        Thread.Sleep(25);
                         continue;
                     }
                     break;
