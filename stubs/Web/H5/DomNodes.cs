@@ -349,7 +349,6 @@ namespace H5.Core
                 _children.Insert(index, newChild);
                 newChild.parentNode = this;
                 newChild.SetOwner(ownerDocument ?? this as Document);
-                MutationObserver.Notify(this, newChild, null);
                 return newChild;
             }
 
@@ -373,7 +372,6 @@ namespace H5.Core
             {
                 _children.Remove(child);
                 child.parentNode = null;
-                MutationObserver.Notify(this, null, child);
             }
 
             internal void SetOwner(Document d)
@@ -760,82 +758,6 @@ namespace H5.Core
             public double clientWidth => 0;
             public double clientHeight => 0;
             public DOMRect getBoundingClientRect() => new DOMRect();
-            public void scrollTo(double x, double y) { scrollLeft = x; scrollTop = y; }
-            public void scrollBy(double x, double y) { scrollLeft += x; scrollTop += y; }
-
-            public Element querySelector(string selectors) => querySelectorAll(selectors).FirstOrDefault();
-
-            public Element[] querySelectorAll(string selectors) => Selector.Select(this, selectors);
-
-            public HTMLCollection getElementsByClassName(string names)
-            {
-                var wanted = names.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                return new HTMLCollection(() => Descendants().OfType<Element>().Where(e => wanted.All(e.classList.contains)).ToList());
-            }
-
-            public HTMLCollection getElementsByTagName(string name) =>
-                new HTMLCollection(() => Descendants().OfType<Element>().Where(e => name == "*" || e.localName == name.ToLowerInvariant()).ToList());
-
-            public bool matches(string selectors) => Selector.Matches(this, selectors);
-
-            public Element closest(string selectors)
-            {
-                for (Node n = this; n is Element e; n = n.parentNode) if (Selector.Matches(e, selectors)) return e;
-                return null;
-            }
-        }
-
-        /// <summary>A small CSS selector matcher: tag, #id, .class, [attr] and [attr=value], lists with commas, descendant combinator.</summary>
-        internal static class Selector
-        {
-            public static Element[] Select(Node root, string selectors) =>
-                root.Descendants().OfType<Element>().Where(e => Matches(e, selectors)).ToArray();
-
-            public static bool Matches(Element e, string selectors)
-            {
-                foreach (var sel in (selectors ?? "").Split(','))
-                {
-                    var parts = sel.Trim().Split(new[] { ' ', '>' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length == 0) continue;
-                    if (!MatchesSimple(e, parts[parts.Length - 1])) continue;
-                    var ok = true;
-                    Node current = e.parentNode;
-                    for (int i = parts.Length - 2; i >= 0 && ok; i--)
-                    {
-                        while (current is Element ce && !MatchesSimple(ce, parts[i])) current = current.parentNode;
-                        if (!(current is Element)) ok = false;
-                        else current = current.parentNode;
-                    }
-                    if (ok) return true;
-                }
-                return false;
-            }
-
-            private static bool MatchesSimple(Element e, string simple)
-            {
-                foreach (Match m in Regex.Matches(simple, @"(^[a-zA-Z*][\w-]*)|#([\w-]+)|\.([\w-]+)|\[([\w-]+)(?:([~^$*|]?=)[""']?([^""'\]]*)[""']?)?\]"))
-                {
-                    if (m.Groups[1].Success && m.Groups[1].Value != "*" && !string.Equals(m.Groups[1].Value, e.localName, StringComparison.OrdinalIgnoreCase)) return false;
-                    if (m.Groups[2].Success && e.getAttribute("id") != m.Groups[2].Value) return false;
-                    if (m.Groups[3].Success && !e.classList.contains(m.Groups[3].Value)) return false;
-                    if (m.Groups[4].Success)
-                    {
-                        var v = e.getAttribute(m.Groups[4].Value);
-                        if (v == null) return false;
-                        if (m.Groups[5].Success)
-                        {
-                            var want = m.Groups[6].Value;
-                            var op = m.Groups[5].Value;
-                            if (op == "=" && v != want) return false;
-                            if (op == "~=" && !v.Split(' ').Contains(want)) return false;
-                            if (op == "^=" && !v.StartsWith(want)) return false;
-                            if (op == "$=" && !v.EndsWith(want)) return false;
-                            if (op == "*=" && !v.Contains(want)) return false;
-                        }
-                    }
-                }
-                return true;
-            }
         }
     }
 }

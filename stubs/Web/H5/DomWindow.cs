@@ -444,10 +444,6 @@ namespace H5.Core
             public Event createEvent(string type) => new Event(type);
 
             public HTMLElement getElementById(string id) => Descendants().OfType<HTMLElement>().FirstOrDefault(e => e.getAttribute("id") == id);
-            public Element querySelector(string selectors) => documentElement.querySelector(selectors);
-            public Element[] querySelectorAll(string selectors) => documentElement.querySelectorAll(selectors);
-            public HTMLCollection getElementsByClassName(string names) => documentElement.getElementsByClassName(names);
-            public HTMLCollection getElementsByTagName(string name) => documentElement.getElementsByTagName(name);
             public bool hasFocus() => true;
 
             /// <summary>document.write: the written HTML becomes the body's text (tags stripped).</summary>
