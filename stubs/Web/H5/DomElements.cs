@@ -75,81 +75,25 @@ namespace H5.Core
             public string left { get => G("left"); set => S("left", value); }
             public string right { get => G("right"); set => S("right", value); }
             public string bottom { get => G("bottom"); set => S("bottom", value); }
-            public string zIndex { get => G("z-index"); set => S("z-index", value); }
             public string width { get => G("width"); set => S("width", value); }
             public string height { get => G("height"); set => S("height", value); }
-            public string minWidth { get => G("min-width"); set => S("min-width", value); }
             public string minHeight { get => G("min-height"); set => S("min-height", value); }
             public string maxWidth { get => G("max-width"); set => S("max-width", value); }
-            public string maxHeight { get => G("max-height"); set => S("max-height", value); }
             public string padding { get => G("padding"); set => S("padding", value); }
-            public string paddingTop { get => G("padding-top"); set => S("padding-top", value); }
-            public string paddingBottom { get => G("padding-bottom"); set => S("padding-bottom", value); }
-            public string paddingLeft { get => G("padding-left"); set => S("padding-left", value); }
-            public string paddingRight { get => G("padding-right"); set => S("padding-right", value); }
             public string margin { get => G("margin"); set => S("margin", value); }
-            public string marginTop { get => G("margin-top"); set => S("margin-top", value); }
-            public string marginBottom { get => G("margin-bottom"); set => S("margin-bottom", value); }
-            public string marginLeft { get => G("margin-left"); set => S("margin-left", value); }
-            public string marginRight { get => G("margin-right"); set => S("margin-right", value); }
             public string color { get => G("color"); set => S("color", value); }
             public string background { get => G("background"); set => S("background", value); }
             public string backgroundColor { get => G("background-color"); set => S("background-color", value); }
-            public string backgroundImage { get => G("background-image"); set => S("background-image", value); }
-            public string backgroundSize { get => G("background-size"); set => S("background-size", value); }
-            public string backgroundPosition { get => G("background-position"); set => S("background-position", value); }
-            public string backgroundRepeat { get => G("background-repeat"); set => S("background-repeat", value); }
             public string border { get => G("border"); set => S("border", value); }
-            public string borderTop { get => G("border-top"); set => S("border-top", value); }
-            public string borderBottom { get => G("border-bottom"); set => S("border-bottom", value); }
-            public string borderLeft { get => G("border-left"); set => S("border-left", value); }
-            public string borderRight { get => G("border-right"); set => S("border-right", value); }
-            public string borderColor { get => G("border-color"); set => S("border-color", value); }
-            public string borderWidth { get => G("border-width"); set => S("border-width", value); }
-            public string borderStyle { get => G("border-style"); set => S("border-style", value); }
             public string borderRadius { get => G("border-radius"); set => S("border-radius", value); }
-            public string boxShadow { get => G("box-shadow"); set => S("box-shadow", value); }
-            public string boxSizing { get => G("box-sizing"); set => S("box-sizing", value); }
             public string outline { get => G("outline"); set => S("outline", value); }
             public string font { get => G("font"); set => S("font", value); }
             public string fontSize { get => G("font-size"); set => S("font-size", value); }
-            public string fontWeight { get => G("font-weight"); set => S("font-weight", value); }
-            public string fontFamily { get => G("font-family"); set => S("font-family", value); }
-            public string fontStyle { get => G("font-style"); set => S("font-style", value); }
             public string lineHeight { get => G("line-height"); set => S("line-height", value); }
-            public string letterSpacing { get => G("letter-spacing"); set => S("letter-spacing", value); }
-            public string textAlign { get => G("text-align"); set => S("text-align", value); }
-            public string textDecoration { get => G("text-decoration"); set => S("text-decoration", value); }
-            public string textOverflow { get => G("text-overflow"); set => S("text-overflow", value); }
-            public string textTransform { get => G("text-transform"); set => S("text-transform", value); }
-            public string whiteSpace { get => G("white-space"); set => S("white-space", value); }
-            public string wordBreak { get => G("word-break"); set => S("word-break", value); }
             public string overflow { get => G("overflow"); set => S("overflow", value); }
-            public string overflowX { get => G("overflow-x"); set => S("overflow-x", value); }
-            public string overflowY { get => G("overflow-y"); set => S("overflow-y", value); }
             public string cursor { get => G("cursor"); set => S("cursor", value); }
-            public string pointerEvents { get => G("pointer-events"); set => S("pointer-events", value); }
-            public string userSelect { get => G("user-select"); set => S("user-select", value); }
             public string flex { get => G("flex"); set => S("flex", value); }
-            public string flexGrow { get => G("flex-grow"); set => S("flex-grow", value); }
-            public string flexShrink { get => G("flex-shrink"); set => S("flex-shrink", value); }
-            public string flexBasis { get => G("flex-basis"); set => S("flex-basis", value); }
-            public string flexDirection { get => G("flex-direction"); set => S("flex-direction", value); }
-            public string flexWrap { get => G("flex-wrap"); set => S("flex-wrap", value); }
-            public string alignItems { get => G("align-items"); set => S("align-items", value); }
-            public string alignSelf { get => G("align-self"); set => S("align-self", value); }
-            public string alignContent { get => G("align-content"); set => S("align-content", value); }
-            public string justifyContent { get => G("justify-content"); set => S("justify-content", value); }
-            public string justifyItems { get => G("justify-items"); set => S("justify-items", value); }
-            public string justifySelf { get => G("justify-self"); set => S("justify-self", value); }
             public string gap { get => G("gap"); set => S("gap", value); }
-            public string rowGap { get => G("row-gap"); set => S("row-gap", value); }
-            public string columnGap { get => G("column-gap"); set => S("column-gap", value); }
-            public string gridTemplateColumns { get => G("grid-template-columns"); set => S("grid-template-columns", value); }
-            public string gridTemplateRows { get => G("grid-template-rows"); set => S("grid-template-rows", value); }
-            public string gridColumn { get => G("grid-column"); set => S("grid-column", value); }
-            public string gridRow { get => G("grid-row"); set => S("grid-row", value); }
-            public string gridArea { get => G("grid-area"); set => S("grid-area", value); }
             public string transform { get => G("transform"); set => S("transform", value); }
             public string transition { get => G("transition"); set => S("transition", value); }
             public string animation { get => G("animation"); set => S("animation", value); }
@@ -157,11 +101,8 @@ namespace H5.Core
             public string animationDuration { get => G("animation-duration"); set => S("animation-duration", value); }
             public string animationIterationCount { get => G("animation-iteration-count"); set => S("animation-iteration-count", value); }
             public string animationTimingFunction { get => G("animation-timing-function"); set => S("animation-timing-function", value); }
-            public string animationDelay { get => G("animation-delay"); set => S("animation-delay", value); }
             public string fill { get => G("fill"); set => S("fill", value); }
             public string stroke { get => G("stroke"); set => S("stroke", value); }
-            public string objectFit { get => G("object-fit"); set => S("object-fit", value); }
-            public string verticalAlign { get => G("vertical-align"); set => S("vertical-align", value); }
             public string content { get => G("content"); set => S("content", value); }
             public string filter { get => G("filter"); set => S("filter", value); }
         }
@@ -178,21 +119,12 @@ namespace H5.Core
             /// <summary>data-* attributes by their camelCase names.</summary>
             public Dictionary<string, string> dataset => _dataset ??= new Dictionary<string, string>();
 
-            public string innerText { get => textContent; set => textContent = value; }
-            public string outerText => textContent;
             public string title { get => getAttribute("title") ?? ""; set => setAttribute("title", value); }
             public string lang { get => getAttribute("lang") ?? ""; set => setAttribute("lang", value); }
             public string dir { get => getAttribute("dir") ?? ""; set => setAttribute("dir", value); }
             public bool hidden { get => hasAttribute("hidden"); set => SetBoolAttribute("hidden", value); }
-            public int tabIndex { get => int.TryParse(getAttribute("tabindex"), out var i) ? i : -1; set => setAttribute("tabindex", value.ToString()); }
-            public string contentEditable { get => getAttribute("contenteditable") ?? "inherit"; set => setAttribute("contenteditable", value); }
             public bool draggable { get => getAttribute("draggable") == "true"; set => setAttribute("draggable", value ? "true" : "false"); }
             public bool spellcheck { get => getAttribute("spellcheck") != "false"; set => setAttribute("spellcheck", value ? "true" : "false"); }
-            public double offsetWidth => 0;
-            public double offsetHeight => 0;
-            public double offsetTop => 0;
-            public double offsetLeft => 0;
-            public Element offsetParent => parentElement;
 
             /// <summary>True when the element is in the document (the browser's isConnected).</summary>
             public bool IsMounted() => isConnected;
@@ -265,7 +197,6 @@ namespace H5.Core
             public HTMLCanvasElement() : base("canvas") { }
             public int width { get => int.TryParse(getAttribute("width"), out var i) ? i : 300; set => setAttribute("width", value.ToString()); }
             public int height { get => int.TryParse(getAttribute("height"), out var i) ? i : 150; set => setAttribute("height", value.ToString()); }
-            public object getContext(string contextId) => null;
         }
 
         public class HTMLScriptElement : HTMLElement
@@ -323,7 +254,6 @@ namespace H5.Core
             }
             public string defaultValue { get => getAttribute("value") ?? ""; set => setAttribute("value", value); }
             public bool @checked { get => _checked ?? hasAttribute("checked"); set => SetChecked(value); }
-            public bool defaultChecked { get => hasAttribute("checked"); set => SetBoolAttribute("checked", value); }
             public bool indeterminate { get; set; }
             public bool disabled { get => hasAttribute("disabled"); set => SetBoolAttribute("disabled", value); }
             public bool readOnly { get => hasAttribute("readonly"); set => SetBoolAttribute("readonly", value); }
@@ -347,7 +277,6 @@ namespace H5.Core
             public FileList files { get; set; } = new FileList();
 
             public void select() { selectionStart = 0; selectionEnd = value.Length; }
-            public void setSelectionRange(int start, int end) { selectionStart = start; selectionEnd = end; }
 
             protected override bool IsDisabledControl => disabled;
 
@@ -408,7 +337,6 @@ namespace H5.Core
             public int selectionStart { get; set; }
             public int selectionEnd { get; set; }
             public void select() { selectionStart = 0; selectionEnd = value.Length; }
-            public void setSelectionRange(int start, int end) { selectionStart = start; selectionEnd = end; }
             protected override bool IsDisabledControl => disabled;
         }
 
@@ -533,8 +461,6 @@ namespace H5.Core
         {
             public HTMLTableElement() : base("table") { }
             public HTMLTableSectionElement tHead => _children.OfType<HTMLTableSectionElement>().FirstOrDefault(s => s.localName == "thead");
-            public HTMLTableSectionElement tFoot => _children.OfType<HTMLTableSectionElement>().FirstOrDefault(s => s.localName == "tfoot");
-            public HTMLCollection tBodies => new HTMLCollection(() => _children.OfType<Element>().Where(s => s.localName == "tbody").ToList());
             public HTMLCollection rows => new HTMLCollection(() => Descendants().OfType<HTMLTableRowElement>().Cast<Element>().ToList());
 
             public HTMLTableRowElement insertRow(int index = -1)
@@ -543,8 +469,6 @@ namespace H5.Core
                 return body.insertRow(index);
             }
 
-            public HTMLTableSectionElement createTHead() => tHead ?? insertBefore((HTMLTableSectionElement)document.createElement("thead"), firstChild);
-            public HTMLTableSectionElement createTBody() => appendChild((HTMLTableSectionElement)document.createElement("tbody"));
         }
 
         public class HTMLTableSectionElement : HTMLElement
@@ -571,7 +495,6 @@ namespace H5.Core
         {
             public HTMLTableRowElement() : base("tr") { }
             public HTMLCollection cells => new HTMLCollection(() => _children.OfType<HTMLTableCellElement>().Cast<Element>().ToList());
-            public int rowIndex => parentNode == null ? -1 : parentNode._children.OfType<HTMLTableRowElement>().ToList().IndexOf(this);
 
             public HTMLTableCellElement insertCell(int index = -1)
             {
@@ -584,8 +507,6 @@ namespace H5.Core
         public class HTMLTableCellElement : HTMLElement
         {
             public HTMLTableCellElement(string tag) : base(tag) { }
-            public int colSpan { get => int.TryParse(getAttribute("colspan"), out var i) ? i : 1; set => setAttribute("colspan", value.ToString()); }
-            public int rowSpan { get => int.TryParse(getAttribute("rowspan"), out var i) ? i : 1; set => setAttribute("rowspan", value.ToString()); }
         }
 
         /// <summary>The element class the browser uses for a tag name.</summary>

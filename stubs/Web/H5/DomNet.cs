@@ -65,7 +65,6 @@ namespace H5.Core
             }
 
             public Task<string> text() => Task.FromResult(Encoding.UTF8.GetString(Bytes));
-            public Task<byte[]> arrayBuffer() => Task.FromResult(Bytes);
         }
 
         public class File : Blob
@@ -83,7 +82,6 @@ namespace H5.Core
 
             public string name { get; }
             public double lastModified { get; }
-            public string webkitRelativePath => "";
         }
 
         internal static string MimeOf(string path)
@@ -130,7 +128,6 @@ namespace H5.Core
             public void delete(string name) => Entries.RemoveAll(e => e.Name == name);
             public bool has(string name) => Entries.Any(e => e.Name == name);
             public object get(string name) => Entries.FirstOrDefault(e => e.Name == name).Value;
-            public object[] getAll(string name) => Entries.Where(e => e.Name == name).Select(e => e.Value).ToArray();
         }
 
         public static class URL
@@ -166,11 +163,6 @@ namespace H5.Core
             public ResizeObserver(Action callback) { OnResize = callback; }
             public Action OnResize { get; set; }
             public void Observe(Element element) { }
-            public void Unobserve(Element element) { }
-            public void Disconnect() { }
-            public void observe(Element element) { }
-            public void unobserve(Element element) { }
-            public void disconnect() { }
         }
 
         public class XMLHttpRequestUpload : EventTarget { }
@@ -185,17 +177,15 @@ namespace H5.Core
             private byte[] _body = new byte[0];
             private bool _aborted;
 
-            public const int UNSENT = 0, OPENED = 1, HEADERS_RECEIVED = 2, LOADING = 3, DONE = 4;
 
             public int readyState { get; private set; }
             public int status { get; private set; }
             public string statusText { get; private set; } = "";
             public string responseType { get; set; } = "";
-            public string responseURL => _url?.AbsoluteUri ?? "";
             public int timeout { get; set; }
-            public bool withCredentials { get; set; }
             public XMLHttpRequestUpload upload { get; } = new XMLHttpRequestUpload();
 
+            public const int UNSENT = 0, OPENED = 1, HEADERS_RECEIVED = 2, LOADING = 3, DONE = 4;
             public string responseText => readyState == DONE ? Encoding.UTF8.GetString(_body) : "";
 
             /// <summary>Text, or a Blob when responseType is "blob", bytes for "arraybuffer", parsed JSON for "json".</summary>

@@ -15,7 +15,6 @@ namespace H5.Core
         {
             public bool bubbles;
             public bool cancelable;
-            public bool composed;
         }
 
         public class Event
@@ -38,7 +37,6 @@ namespace H5.Core
             public double timeStamp { get; }
             public EventTarget target { get; set; }
             public EventTarget currentTarget { get; set; }
-            public EventTarget srcElement => target;
             public int eventPhase { get; set; }
             internal bool PropagationStopped;
             internal bool ImmediateStopped;
@@ -77,10 +75,6 @@ namespace H5.Core
             public double clientY { get; set; }
             public double x => clientX;
             public double y => clientY;
-            public double pageX { get; set; }
-            public double pageY { get; set; }
-            public double screenX { get; set; }
-            public double screenY { get; set; }
             public double offsetX { get; set; }
             public double offsetY { get; set; }
             public int button { get; set; }
@@ -228,34 +222,13 @@ namespace H5.Core
             protected void SetHandlerOf(string type, Delegate d) => SetHandler(type, d);
 
             public Action<MouseEvent> onclick { get => GetHandler<Action<MouseEvent>>("click"); set => SetHandler("click", value); }
-            public Action<MouseEvent> ondblclick { get => GetHandler<Action<MouseEvent>>("dblclick"); set => SetHandler("dblclick", value); }
-            public Action<MouseEvent> oncontextmenu { get => GetHandler<Action<MouseEvent>>("contextmenu"); set => SetHandler("contextmenu", value); }
-            public Action<MouseEvent> onmousedown { get => GetHandler<Action<MouseEvent>>("mousedown"); set => SetHandler("mousedown", value); }
-            public Action<MouseEvent> onmouseup { get => GetHandler<Action<MouseEvent>>("mouseup"); set => SetHandler("mouseup", value); }
-            public Action<MouseEvent> onmousemove { get => GetHandler<Action<MouseEvent>>("mousemove"); set => SetHandler("mousemove", value); }
             public Action<MouseEvent> onmouseenter { get => GetHandler<Action<MouseEvent>>("mouseenter"); set => SetHandler("mouseenter", value); }
             public Action<MouseEvent> onmouseleave { get => GetHandler<Action<MouseEvent>>("mouseleave"); set => SetHandler("mouseleave", value); }
-            public Action<MouseEvent> onmouseover { get => GetHandler<Action<MouseEvent>>("mouseover"); set => SetHandler("mouseover", value); }
-            public Action<MouseEvent> onmouseout { get => GetHandler<Action<MouseEvent>>("mouseout"); set => SetHandler("mouseout", value); }
             public Action<Event> oninput { get => GetHandler<Action<Event>>("input"); set => SetHandler("input", value); }
-            public Action<Event> onchange { get => GetHandler<Action<Event>>("change"); set => SetHandler("change", value); }
             public Action<KeyboardEvent> onkeydown { get => GetHandler<Action<KeyboardEvent>>("keydown"); set => SetHandler("keydown", value); }
-            public Action<KeyboardEvent> onkeyup { get => GetHandler<Action<KeyboardEvent>>("keyup"); set => SetHandler("keyup", value); }
-            public Action<KeyboardEvent> onkeypress { get => GetHandler<Action<KeyboardEvent>>("keypress"); set => SetHandler("keypress", value); }
             public Action<Event> onfocus { get => GetHandler<Action<Event>>("focus"); set => SetHandler("focus", value); }
-            public Action<Event> onblur { get => GetHandler<Action<Event>>("blur"); set => SetHandler("blur", value); }
             public Action<Event> onload { get => GetHandler<Action<Event>>("load"); set => SetHandler("load", value); }
             public Action<Event> onerror { get => GetHandler<Action<Event>>("error"); set => SetHandler("error", value); }
-            public Action<Event> onscroll { get => GetHandler<Action<Event>>("scroll"); set => SetHandler("scroll", value); }
-            public Action<Event> onresize { get => GetHandler<Action<Event>>("resize"); set => SetHandler("resize", value); }
-            public Action<Event> onsubmit { get => GetHandler<Action<Event>>("submit"); set => SetHandler("submit", value); }
-            public Action<Event> onabort { get => GetHandler<Action<Event>>("abort"); set => SetHandler("abort", value); }
-            public Action<Event> onloadend { get => GetHandler<Action<Event>>("loadend"); set => SetHandler("loadend", value); }
-            public Action<Event> ontimeout { get => GetHandler<Action<Event>>("timeout"); set => SetHandler("timeout", value); }
-            public Action<ProgressEvent> onprogress { get => GetHandler<Action<ProgressEvent>>("progress"); set => SetHandler("progress", value); }
-            public Action<Event> onreadystatechange { get => GetHandler<Action<Event>>("readystatechange"); set => SetHandler("readystatechange", value); }
-            public Action<HashChangeEvent> onhashchange { get => GetHandler<Action<HashChangeEvent>>("hashchange"); set => SetHandler("hashchange", value); }
-            public Action<Event> onpopstate { get => GetHandler<Action<Event>>("popstate"); set => SetHandler("popstate", value); }
         }
 
         public class NodeList : IEnumerable<Node>
@@ -300,7 +273,6 @@ namespace H5.Core
             public Node firstChild => _children.Count > 0 ? _children[0] : null;
             public Node lastChild => _children.Count > 0 ? _children[_children.Count - 1] : null;
             public Node nextSibling => Sibling(1);
-            public Node previousSibling => Sibling(-1);
             public Document ownerDocument { get; internal set; }
 
             protected internal override EventTarget ParentTarget => parentNode is Document d ? (EventTarget)d : parentNode;
@@ -323,7 +295,6 @@ namespace H5.Core
                 }
             }
 
-            public bool hasChildNodes() => _children.Count > 0;
 
             public bool contains(Node other)
             {
@@ -449,7 +420,6 @@ namespace H5.Core
             public override string nodeName => "#text";
             protected override Node CloneSelf() => new Text(data);
             internal override void AppendHtml(StringBuilder sb) => sb.Append(WebUtility.HtmlEncode(data));
-            public string wholeText => data;
         }
 
         public class Comment : CharacterData
@@ -610,8 +580,6 @@ namespace H5.Core
             }
 
             public bool hasAttribute(string name) => getAttribute(name) != null;
-            public bool hasAttributes() => _attributes.Count > 0;
-            public string[] getAttributeNames() => _attributes.Select(a => a.Key).ToArray();
 
             public bool toggleAttribute(string name)
             {
@@ -636,8 +604,6 @@ namespace H5.Core
             }
 
             public HTMLCollection children => new HTMLCollection(() => _children.OfType<Element>().ToList());
-            public int childElementCount => _children.OfType<Element>().Count();
-            public Element firstElementChild => _children.OfType<Element>().FirstOrDefault();
             public Element lastElementChild => _children.OfType<Element>().LastOrDefault();
             public Element nextElementSibling
             {
@@ -751,13 +717,9 @@ namespace H5.Core
                 return e;
             }
 
-            public double scrollTop { get; set; }
-            public double scrollLeft { get; set; }
             public virtual double scrollHeight => 0;
-            public double scrollWidth => 0;
             public double clientWidth => 0;
             public double clientHeight => 0;
-            public DOMRect getBoundingClientRect() => new DOMRect();
         }
     }
 }

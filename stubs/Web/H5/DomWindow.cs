@@ -40,7 +40,6 @@ namespace H5.Core
         public static void alert(string message) => window.alert(message);
         public static bool confirm(string message) => window.confirm(message);
         public static string encodeURIComponent(string s) => Script.EncodeURIComponent(s);
-        public static string decodeURIComponent(string s) => Script.DecodeURIComponent(s);
 
         public class BrowserConsole
         {
@@ -132,11 +131,8 @@ namespace H5.Core
             }
 
             public string origin => _uri.Scheme + "://" + _uri.Authority;
-            public string protocol => _uri.Scheme + ":";
             public string host => _uri.Authority;
-            public string hostname => _uri.Host;
             public string port => _uri.IsDefaultPort ? "" : _uri.Port.ToString();
-            public string pathname => _uri.AbsolutePath;
             public string search => _uri.Query.Length > 1 ? _uri.Query : "";
 
             public void assign(string url) => Navigate(url, false);
@@ -221,11 +217,9 @@ namespace H5.Core
 
         public class Navigator
         {
-            public string userAgent => "Mozilla/5.0 (stand-in browser)";
             public string language => "en-US";
             public string[] languages => new[] { "en-US", "en" };
             public string platform => "Linux";
-            public bool onLine => true;
             public Clipboard clipboard { get; } = new Clipboard();
         }
 
@@ -240,7 +234,6 @@ namespace H5.Core
                 return System.Threading.Tasks.Task.CompletedTask;
             }
 
-            public System.Threading.Tasks.Task<string> readText() => System.Threading.Tasks.Task.FromResult(Text);
         }
 
         public class MediaQueryList : EventTarget
@@ -248,8 +241,6 @@ namespace H5.Core
             public MediaQueryList(string media) { this.media = media; }
             public string media { get; }
             public bool matches => false;
-            public void addListener(Action<MediaQueryList> listener) { }
-            public void removeListener(Action<MediaQueryList> listener) { }
         }
 
         public class Performance
@@ -261,8 +252,6 @@ namespace H5.Core
         {
             public double width => 1920;
             public double height => 1080;
-            public double availWidth => 1920;
-            public double availHeight => 1040;
         }
 
         public class Window : EventTarget
@@ -286,8 +275,6 @@ namespace H5.Core
             public Document document { get; }
             public Storage localStorage { get; internal set; } = new Storage();
             public Storage sessionStorage { get; internal set; } = new Storage();
-            public Navigator navigator { get; } = new Navigator();
-            public Performance performance { get; } = new Performance();
             public Screen screen { get; } = new Screen();
             public BrowserConsole console => dom.console;
             public Window self => this;
@@ -296,13 +283,8 @@ namespace H5.Core
             public string name { get; set; } = "";
             public double innerWidth { get; set; } = 1280;
             public double innerHeight { get; set; } = 800;
-            public double outerWidth => innerWidth;
-            public double outerHeight => innerHeight;
-            public double devicePixelRatio => 1;
             public double scrollX { get; private set; }
             public double scrollY { get; private set; }
-            public double pageXOffset => scrollX;
-            public double pageYOffset => scrollY;
             public bool closed { get; private set; }
 
             /// <summary>Addresses given to window.open, oldest first.</summary>
@@ -389,8 +371,6 @@ namespace H5.Core
             }
 
             public string prompt(string message, string defaultValue = null) => defaultValue;
-            public MediaQueryList matchMedia(string query) => new MediaQueryList(query);
-            public CSSStyleDeclaration getComputedStyle(Element element) => (element as HTMLElement)?.style ?? new CSSStyleDeclaration();
         }
 
         public class Document : Node
@@ -418,7 +398,6 @@ namespace H5.Core
             public string title { get; set; } = "";
             public string readyState => "complete";
             public bool hidden => false;
-            public string visibilityState => "visible";
             public Location location => defaultView.location;
             public string URL => defaultView.location.href;
             public string cookie { get; set; } = "";
@@ -438,20 +417,12 @@ namespace H5.Core
                 return e;
             }
 
-            public Text createTextNode(string data) => new Text(data) { ownerDocument = this };
-            public Comment createComment(string data) => new Comment(data) { ownerDocument = this };
-            public DocumentFragment createDocumentFragment() => new DocumentFragment { ownerDocument = this };
-            public Event createEvent(string type) => new Event(type);
 
-            public HTMLElement getElementById(string id) => Descendants().OfType<HTMLElement>().FirstOrDefault(e => e.getAttribute("id") == id);
-            public bool hasFocus() => true;
 
             /// <summary>document.write: the written HTML becomes the body's text (tags stripped).</summary>
             public void write(params string[] text) => body.appendChild(new Text(Element.HtmlToText(string.Concat(text))));
-            public void writeln(params string[] text) => write(string.Concat(text) + "\n");
             public void open() => body.RemoveAllChildren();
             public void close() { }
-            public bool execCommand(string commandId, bool showUI = false, string value = null) => false;
         }
     }
 }
