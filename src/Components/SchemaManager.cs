@@ -82,12 +82,6 @@ namespace Mosaik
             return nodeType != null && Nodes.TryGetValue(nodeType, out schema);
         }
 
-        public static bool TryGetEdgeSchema(string edgeType, out SchemaDefinition schema)
-        {
-            schema = null;
-            return edgeType != null && Edges.TryGetValue(edgeType, out schema);
-        }
-
         /// <summary>
         /// Every (node type, field) pair whose field holds text. The key field is included unless
         /// onlyNonKey is set; internal types (names starting with "_") only when includeInternal is set.

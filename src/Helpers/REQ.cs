@@ -53,8 +53,6 @@ namespace Mosaik.Helpers
             return new REQ(url ?? "");
         }
 
-        public static JsonSerializerSettings JsonSettings => _jsonSettings;
-
         public REQ WithParameter(string name, string value)
         {
             _parameters.Add(new KeyValuePair<string, string>(name, value ?? ""));

@@ -18,8 +18,6 @@ namespace Mosaik.Helpers
 
         public object Value => _value;
 
-        public bool IsResolved => _isResolved;
-
         public void Resolve(object value)
         {
             _value = value;
