@@ -24,14 +24,6 @@ namespace FrontEnd.Admin.Tests
         private static string PersonUid(Browser b) => b.Server.State.Store("nodes").All.First(n => (string)n["Fields"]["Name"] == "Ada Lovelace")["UID"].ToString();
 
         /// <summary>The number of the first numbered line containing <paramref name="what"/> after the line containing <paramref name="text"/>.</summary>
-        private static int After(Browser b, string text, string what)
-        {
-            var lines = b.Text.Split('\n');
-            var start = Array.FindIndex(lines, l => l.Contains(text));
-            var line = lines.Skip(start).First(l => l.StartsWith("[") && l.Contains(what));
-            return int.Parse(line.Substring(1, line.IndexOf(']') - 1));
-        }
-
         /// <summary>Opens the admin hub afresh (going to the route it is already on would not rebuild it).</summary>
         private static string Reopen(Browser b)
         {
@@ -173,10 +165,10 @@ namespace FrontEnd.Admin.Tests
         {
             using var b = Browser.Start("#/admin/data");
             b.ClickOn("button: (New virtual edge rule)");
-            b.Click(After(b, "Node Type", "option: Person"));
-            b.Click(After(b, "First Edge", "option: WorksAt"));
-            b.Click(After(b, "Second Edge", "option: HasEmployee"));
-            b.Click(After(b, "Resulting Edge", "option: WorksAt"));
+            b.Click(b.After("Node Type", "option: Person"));
+            b.Click(b.After("First Edge", "option: WorksAt"));
+            b.Click(b.After("Second Edge", "option: HasEmployee"));
+            b.Click(b.After("Resulting Edge", "option: WorksAt"));
             b.ClickOn("button: Add");
             Assert.Contains("Created new inferencing rule", b.Text);
             Assert.Contains("Virtual", b.Text);
@@ -191,9 +183,9 @@ namespace FrontEnd.Admin.Tests
         {
             using var b = Browser.Start("#/admin/data");
             b.ClickOn("button: (New virtual edge rule)");
-            b.Click(After(b, "Node Type", "option: Person"));
-            b.Click(After(b, "First Edge", "option: WorksAt"));
-            b.Click(After(b, "Second Edge", "option: HasEmployee"));
+            b.Click(b.After("Node Type", "option: Person"));
+            b.Click(b.After("First Edge", "option: WorksAt"));
+            b.Click(b.After("Second Edge", "option: HasEmployee"));
             b.ClickOn("button: Add");
             Assert.Single(b.Text.Split('\n'), l => l == "must have a value");
             Assert.DoesNotContain("Created new inferencing rule", b.Text);
@@ -234,7 +226,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Upload files");
             Assert.Contains("button: Upload (disabled)", b.Text);
             b.Upload(b.Find("file:"), TempFile("notes.txt", "Ada wrote notes."));
-            b.Click(After(b, "Files uploaded here", "button: Upload"));
+            b.Click(b.After("Files uploaded here", "button: Upload"));
             Assert.Contains("File notes.txt uploaded", b.Text);
             Assert.Empty(b.NewErrors);
         }
@@ -261,7 +253,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Create Index");
             b.ClickOn("button: Save");
             Assert.Contains("Index created", b.Text);
-            b.Click(After(b, "2. TRAIN MODEL", "button: Train"));
+            b.Click(b.After("2. TRAIN MODEL", "button: Train"));
             Assert.Contains("Index Recreated", b.Text);
         }
 
@@ -363,7 +355,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Import");
             Assert.Contains("No columns selected", b.Text);
             b.ClickOn("option: Create new");
-            b.Type(After(b, "Node Type", "textbox:"), "Visitor");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
             b.TypeInto("textbox: City", "Name");
             b.ClickOn("button: Import");
             Assert.Contains("Duplicated field Name", b.Text);
@@ -376,7 +368,7 @@ namespace FrontEnd.Admin.Tests
         {
             using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
             b.TypeInto("textbox: (", "Name,City\nZoe,Paris");
-            b.Type(After(b, "Node Type", "textbox:"), "Person");
+            b.Type(b.After("Node Type", "textbox:"), "Person");
             b.ClickOn("button: Import");
             Assert.Contains("Schema already exists, replace it?", b.Text);
             b.ClickOn("button: Update");
@@ -391,8 +383,8 @@ namespace FrontEnd.Admin.Tests
         {
             using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
             b.TypeInto("textbox: (", "Name,City\nZoe,Paris");
-            b.Type(After(b, "Node Type", "textbox:"), "Visitor");
-            b.Type(After(b, "Node Type", "[x] Keep"), "no");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
+            b.Type(b.After("Node Type", "[x] Keep"), "no");
             b.ClickOn("button: Import");
             Assert.Contains("The 'Key' column is marked to be ignored", b.Text);
             Assert.DoesNotContain("Imported", b.Text);
@@ -405,9 +397,9 @@ namespace FrontEnd.Admin.Tests
             using var b = Browser.Start("#/data/import/csv/edges");
             Assert.Contains("button: Import (disabled)", b.Text);
             b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nNobody,Acme Corporation\n"));
-            b.Click(After(b, "From node type:", "option: Person"));
-            b.Click(After(b, "Edge type:", "option: WorksAt"));
-            b.Click(After(b, "To node type:", "option: Company"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
             Assert.Contains("Invalid key: Nobody", b.Text);
             b.ClickOn("button: Import");
             Assert.Contains("Imported 1 connections", b.Text);
@@ -453,8 +445,8 @@ namespace FrontEnd.Admin.Tests
             Hook(b, () => AdminBridge.ShowAbbreviationTeachModal(() => refreshed = true));
             b.ClickOn("button: Save");
             Assert.Contains("You haven't specified any abbreviations", b.Text);
-            b.Type(After(b, "Teach new abbreviations", "textbox:"), "CM");
-            b.Type(After(b, "Teach new abbreviations", "textbox:") + 1, "Customer Management");
+            b.Type(b.After("Teach new abbreviations", "textbox:"), "CM");
+            b.Type(b.After("Teach new abbreviations", "textbox:") + 1, "Customer Management");
             b.ClickOn("button: (plus");
             b.ClickOn("button: Save");
             Assert.Contains("New abbreviations stored successfully", b.Text);
@@ -483,8 +475,8 @@ namespace FrontEnd.Admin.Tests
             Hook(b, () => AdminBridge.ShowNotifyGroupModal(group));
             b.ClickOn("button: Send");
             Assert.Contains("Notify Members", b.Text);
-            b.Type(After(b, "Notify Members", "textbox:"), "Maintenance");
-            b.Type(After(b, "Notify Members", "textbox:") + 1, "<b>Tonight</b>");
+            b.Type(b.After("Notify Members", "textbox:"), "Maintenance");
+            b.Type(b.After("Notify Members", "textbox:") + 1, "<b>Tonight</b>");
             b.ClickOn("button: Send");
             Assert.Contains("New Notification successfully send out", b.Text);
         }

@@ -20,26 +20,7 @@ namespace FrontEnd.Admin.Tests
         }
 
         /// <summary>Clicks the first numbered line holding the text that comes after the line holding the anchor.</summary>
-        private static string ClickAfter(Browser b, string anchor, string text) => b.Click(After(b, anchor, text));
-
-        private static int After(Browser b, string anchor, string text)
-        {
-            var lines = b.Text.Split('\n');
-            var from = Array.FindIndex(lines, l => l.Contains(anchor));
-            var line = lines.Skip(from + 1).First(l => l.StartsWith("[") && l.Contains(text));
-            return int.Parse(line.Substring(1, line.IndexOf(']') - 1));
-        }
-
-        /// <summary>Work that pages on in the background (the overview) shows after a while: look again until it does.</summary>
-        private static void WaitFor(Browser b, string text)
-        {
-            for (var i = 0; i < 50 && !b.Text.Contains(text); i++)
-            {
-                Thread.Sleep(100);
-                b.Show();
-            }
-            Assert.Contains(text, b.Text);
-        }
+        private static string ClickAfter(Browser b, string anchor, string text) => b.Click(b.After(anchor, text));
 
         /// <summary>A data pipeline made on the NLP page, as a person does before choosing it for a field.</summary>
         private static void CreatePipeline(Browser b)
@@ -225,7 +206,7 @@ namespace FrontEnd.Admin.Tests
         {
             using var b = Browser.Start(Route("overview"));
             Assert.Contains("There are 3 nodes of type Person", b.Text);
-            WaitFor(b, "Works At");
+            Assert.Contains("Works At", b.Until("Works At"));
             Assert.Contains("(3)", b.Text);
             Assert.Contains("link: Company", b.Text);
             Assert.Empty(b.NewErrors);
@@ -238,7 +219,7 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("click: Ada Lovelace Person", b.Text);
             Assert.Contains("ada@acme.local", b.Text);
             b.ClickOn("button: Create");
-            var name = After(b, "New Person node", "textbox:");
+            var name = b.After("New Person node", "textbox:");
             b.Type(name, "Katherine Johnson");
             b.Type(name + 2, "Hampton");
             b.ClickOn("button: Save");

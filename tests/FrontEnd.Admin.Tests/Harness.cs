@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading;
 using BrowserStub;
 
 namespace FrontEnd.Admin.Tests
@@ -10,5 +13,30 @@ namespace FrontEnd.Admin.Tests
 
         /// <summary>Types into the first numbered element whose line contains the text, e.g. "textbox: (Name)".</summary>
         public static string TypeInto(this Browser browser, string text, string value) => browser.Type(browser.Find(text), value);
+
+        /// <summary>The number of the first numbered line holding the text below the line that holds the anchor.</summary>
+        public static int After(this Browser browser, string anchor, string text)
+        {
+            var lines = browser.Text.Split('\n');
+            var from = Array.FindIndex(lines, l => l.Contains(anchor));
+            var line = lines.Skip(from + 1).First(l => l.StartsWith("[") && l.Contains(text));
+            return int.Parse(line.Substring(1, line.IndexOf(']') - 1));
+        }
+
+        /// <summary>
+        /// Looks at the page again until it shows what is awaited (at most tries times 100 ms): work the page hands to
+        /// Task.Run or to a poll shows after a while.
+        /// </summary>
+        public static string Until(this Browser browser, Func<string, bool> done, int tries = 50)
+        {
+            for (var i = 0; i < tries && !done(browser.Text); i++)
+            {
+                Thread.Sleep(100);
+                browser.Show();
+            }
+            return browser.Text;
+        }
+
+        public static string Until(this Browser browser, string text, int tries = 50) => browser.Until(t => t.Contains(text), tries);
     }
 }

@@ -50,20 +50,6 @@ namespace FrontEnd.Admin.Tests
             return int.Parse(line.Substring(1, line.IndexOf(']') - 1));
         }
 
-        /// <summary>
-        /// Looks at the page again until the text shows (at most 5 s): the page hands some work to Task.Run,
-        /// which runs beside the stand-in's event loop, so one settle may end before that work does.
-        /// </summary>
-        private static string Until(Browser b, string text)
-        {
-            for (var i = 0; i < 50 && !b.Text.Contains(text); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-                b.Show();
-            }
-            return b.Text;
-        }
-
         // ---- jobs -----------------------------------------------------------------------------------------------
 
         [Fact]
@@ -90,13 +76,13 @@ namespace FrontEnd.Admin.Tests
             b.Upload(b.Find("button: Download") + 1, Zip("site.zip", "hello.html", "<p>hello</p>"));
             b.ClickOn("button: Update");
             b.ClickOn("button: Upload");
-            Assert.Contains("Upload website\nCompleted!", Until(b, "Completed!"));
+            Assert.Contains("Upload website\nCompleted!", b.Until("Completed!"));
             b.ClickOn("button: Ok");
             b.ClickOn("button: Download");
             Assert.Contains("<p>hello</p>", ZipText(b.NewDownloads.Single(), "hello.html"));
             b.ClickOn("button: Factory Reset");
             b.ClickOn("button: Reset");
-            Assert.Contains("Factory Reset\nCompleted!", Until(b, "Completed!"));
+            Assert.Contains("Factory Reset\nCompleted!", b.Until("Completed!"));
             b.ClickOn("button: Download");
             using (var zip = ZipFile.OpenRead(b.NewDownloads.Single())) Assert.Null(zip.GetEntry("hello.html"));
         }
@@ -110,7 +96,7 @@ namespace FrontEnd.Admin.Tests
             b.Upload(b.Find("button: Cancel") - 1, TempFile("files.svg", Encoding.UTF8.GetBytes("<svg/>")));
             b.Click(b.Find("button: Cancel") + 1);
             Assert.Contains("Image uploaded", b.Text);
-            Assert.Contains("(Reset Image)", Until(b, "(Reset Image)"));
+            Assert.Contains("(Reset Image)", b.Until("(Reset Image)"));
             b.Go("#/admin/settings/network");
             b.Go("#/admin/settings/interface");
             Assert.Contains("textbox: My Files", b.Text);
@@ -409,7 +395,7 @@ namespace FrontEnd.Admin.Tests
             b.Upload(input, Zip("one.zip", "one.html", "1"));
             b.ClickOn("button: Update");
             b.Click(b.Find("button: Cancel") - 1);
-            Until(b, "Completed!");
+            b.Until("Completed!");
             b.ClickOn("button: Ok");
             b.Upload(input, Zip("two.zip", "two.html", "2"));
             b.ClickOn("button: Patch");
@@ -424,7 +410,7 @@ namespace FrontEnd.Admin.Tests
             }
             b.ClickOn("button: Patch");
             b.Click(b.Find("button: Cancel") - 1);
-            Assert.Contains("Patch website\nCompleted!", Until(b, "Completed!"));
+            Assert.Contains("Patch website\nCompleted!", b.Until("Completed!"));
             b.ClickOn("button: Download");
             using (var zip = ZipFile.OpenRead(b.NewDownloads.Single()))
             {

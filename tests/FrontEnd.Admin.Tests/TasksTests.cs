@@ -22,18 +22,6 @@ namespace FrontEnd.Admin.Tests
         }
 
         /// <summary>Looks at the page again (up to 7 s) until it shows the text; timers such as the 500 ms status poll run meanwhile.</summary>
-        private static string Until(Browser b, string text) => Until(b, t => t.Contains(text));
-
-        private static string Until(Browser b, Func<string, bool> done)
-        {
-            for (int i = 0; i < 70 && !done(b.Text); i++)
-            {
-                Thread.Sleep(100);
-                b.Show();
-            }
-            return b.Text;
-        }
-
         /// <summary>The number of the first text box printed after the line that holds the label.</summary>
         private static int BoxAfter(Browser b, string label)
         {
@@ -123,7 +111,7 @@ namespace FrontEnd.Admin.Tests
             NewCodeTask(b, "Nightly report");
             b.ClickOn("button: Run");
             Assert.Contains("Task was scheduled to run", b.Text);
-            Assert.Contains("Idle", Until(b, "Idle"));
+            Assert.Contains("Idle", b.Until("Idle", 70));
             b.ClickOn("button: (See logs from the last run)");
             Assert.Contains("Messages from Nightly report", b.Text);
             Assert.Contains("Started Nightly report (CustomCodeScheduledTask)", b.Text);
@@ -225,7 +213,7 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("Queue: 7", b.Text);
             // The server picks up work for the index meanwhile.
             server.State.Change(s => s.Store("index-status").All.First()["QueueSize"] = 7);
-            Assert.Contains("Queue: 7", Until(b, "Queue: 7"));
+            Assert.Contains("Queue: 7", b.Until("Queue: 7", 70));
         }
 
         [Fact]
@@ -331,7 +319,7 @@ namespace FrontEnd.Admin.Tests
             Thread.Sleep(5200);
             b.Show();
             b.ClickOn("button: Run");
-            Assert.Equal(4, Until(b, t => t.Split("Backup from").Length > 4).Split("Backup from").Length - 1);
+            Assert.Equal(4, b.Until(t => t.Split("Backup from").Length > 4, 70).Split("Backup from").Length - 1);
             b.ClickOn("button: Restore");
             Assert.Contains("You are requesting a restore the backup 'Weekly backup'", b.Text);
         }
