@@ -90,14 +90,16 @@ namespace Tesserae
         }
     }
 
-    public class TextBox : TextInput
+    /// <summary>A text input element (type=text) holding the field's value.</summary>
+    public abstract class InputBox : TextInput
     {
         private readonly HTMLInputElement _input;
 
-        public TextBox(string text = "")
+        protected InputBox(string className, string text, string placeholder = null)
         {
-            _input = Html.El<HTMLInputElement>("input", "tss-textbox");
+            _input = Html.El<HTMLInputElement>("input", className);
             _input.setAttribute("type", "text");
+            if (!string.IsNullOrEmpty(placeholder)) _input.setAttribute("placeholder", placeholder);
             Build(_input, text);
         }
 
@@ -106,6 +108,11 @@ namespace Tesserae
             get => _input.value ?? "";
             set => _input.value = value;
         }
+    }
+
+    public class TextBox : InputBox
+    {
+        public TextBox(string text = "") : base("tss-textbox", text) { }
     }
 
     public class TextArea : TextInput
@@ -125,59 +132,19 @@ namespace Tesserae
         }
     }
 
-    public class SearchBox : TextInput
+    public class SearchBox : InputBox
     {
-        private readonly HTMLInputElement _input;
-
-        public SearchBox(string placeholder = "")
-        {
-            _input = Html.El<HTMLInputElement>("input", "tss-searchbox");
-            _input.setAttribute("type", "text");
-            if (!string.IsNullOrEmpty(placeholder)) _input.setAttribute("placeholder", placeholder);
-            Build(_input, "");
-        }
-
-        protected override string FieldValue
-        {
-            get => _input.value ?? "";
-            set => _input.value = value;
-        }
+        public SearchBox(string placeholder = "") : base("tss-searchbox", "", placeholder) { }
     }
 
-    public class ColorPicker : TextInput
+    public class ColorPicker : InputBox
     {
-        private readonly HTMLInputElement _input;
-
-        public ColorPicker(string color = "#000000")
-        {
-            _input = Html.El<HTMLInputElement>("input", "tss-colorpicker");
-            _input.setAttribute("type", "text");
-            Build(_input, color);
-        }
-
-        protected override string FieldValue
-        {
-            get => _input.value ?? "";
-            set => _input.value = value;
-        }
+        public ColorPicker(string color = "#000000") : base("tss-colorpicker", color) { }
     }
 
-    public class DateTimePicker : TextInput
+    public class DateTimePicker : InputBox
     {
-        private readonly HTMLInputElement _input;
-
-        public DateTimePicker(DateTime? dateTime = null)
-        {
-            _input = Html.El<HTMLInputElement>("input", "tss-datetimepicker");
-            _input.setAttribute("type", "text");
-            Build(_input, dateTime?.ToString("yyyy-MM-ddTHH:mm") ?? "");
-        }
-
-        protected override string FieldValue
-        {
-            get => _input.value ?? "";
-            set => _input.value = value;
-        }
+        public DateTimePicker(DateTime? dateTime = null) : base("tss-datetimepicker", dateTime?.ToString("yyyy-MM-ddTHH:mm") ?? "") { }
     }
 
     /// <summary>A check box or toggle: an input type=checkbox beside its label text.</summary>
