@@ -18,23 +18,11 @@ namespace Mosaik
         /// </summary>
         public static void ShowDataSourcesLimitReached()
         {
-            Modal modal = null;
             var limitText = TextBlock(T.t("Your license does not allow more data sources.")).PB(16);
 
-            modal = Modal(TextBlock(T.t("Data sources limit reached")).SemiBold())
-                .Content(VStack().Children(
-                    limitText,
-                    TextBlock(T.t("Remove a data source you no longer need, or contact your administrator or your account manager to upgrade your license.")).PB(16),
-                    Button(T.t("View Subscription")).SetIcon(UIcons.Key)
-                        .OnClick(() =>
-                        {
-                            modal.Hide();
-                            Router.Navigate("#/admin/settings/subscriptions");
-                        })))
-                .ShowCloseButton()
-                .LightDismiss()
-                .MinWidth(400.px());
-            modal.Show();
+            FrontEnd.Helpers.LicenseFeatureFlagCheckModal.ShowNotice(T.t("Data sources limit reached"),
+                limitText,
+                TextBlock(T.t("Remove a data source you no longer need, or contact your administrator or your account manager to upgrade your license.")).PB(16));
 
             ShowLimitAsync(limitText).FireAndForget();
         }

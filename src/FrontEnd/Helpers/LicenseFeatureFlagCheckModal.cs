@@ -60,17 +60,23 @@ namespace Mosaik.FrontEnd.Helpers
         public static void ShowLicenseCheck(string featureFlagName)
         {
             var name = DisplayFeatureFlagName(featureFlagName);
+            ShowNotice(T.t("License required"),
+                TextBlock(T.t($"{name} is not included in your license")).SemiBold().PB(8),
+                TextBlock(T.t($"Your current license does not allow the use of {name}. Contact your administrator or your account manager to upgrade your license.")).PB(16));
+        }
+
+        /// <summary>A modal with the notice's lines and a way to the subscription page.</summary>
+        internal static void ShowNotice(string title, params IComponent[] lines)
+        {
             Modal modal = null;
-            modal = Modal(TextBlock(T.t("License required")).SemiBold())
-                .Content(VStack().Children(
-                    TextBlock(T.t($"{name} is not included in your license")).SemiBold().PB(8),
-                    TextBlock(T.t($"Your current license does not allow the use of {name}. Contact your administrator or your account manager to upgrade your license.")).PB(16),
+            modal = Modal(TextBlock(title).SemiBold())
+                .Content(VStack().Children(lines.Append(
                     Button(T.t("View Subscription")).SetIcon(UIcons.Key)
                         .OnClick(() =>
                         {
                             modal.Hide();
                             Router.Navigate("#/admin/settings/subscriptions");
-                        })))
+                        }))))
                 .ShowCloseButton()
                 .LightDismiss()
                 .MinWidth(400.px());
