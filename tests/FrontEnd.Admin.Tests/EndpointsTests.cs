@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FrontEnd.Admin.Tests
 {
-    /// <summary>Endpoints (licence CustomAPI), the subscription page and the code shell.</summary>
+    /// <summary>Endpoints (licence CustomAPI) and the code shell.</summary>
     public class EndpointsTests
     {
         // ---- helpers ------------------------------------------------------------------------------------------------
@@ -241,82 +241,6 @@ namespace FrontEnd.Admin.Tests
             var page = b.ClickOn("button: Import Selected File");
             Assert.Matches(@"Unrestricted\n\[\d+\] button: open/data", page);
             Assert.Matches(@"Restricted to admin users Compilation Error 🐞\n\[\d+\] button: bad", page);
-        }
-
-        // ---- R4 subscription ------------------------------------------------------------------------------------------
-
-        [Fact]
-        public void Job18_SubscriptionShowsTheLicenceUsageAndFeatures()
-        {
-            using var b = Browser.Start("#/admin/settings/subscriptions");
-            Assert.Contains("Unlicensed\nActive\nUsers\n1/5\nDocuments\n", b.Text);
-            Assert.Contains("Data Sources\n0/3", b.Text);
-            Assert.Contains("Single Sign-On: None", b.Text);
-            Assert.Contains("[ ] Custom API", b.Text);
-            Assert.DoesNotContain("Remove License", b.Text);
-
-            b.Server.State.Change(s => s.License.Features["CustomAPI"] = true);
-            b.Go("#/admin/tasks");
-            Assert.Contains("[x] Custom API", b.Go("#/admin/settings/subscriptions"));
-        }
-
-        [Fact]
-        public void AnOnlineLicenceOffersManageSubscriptionInsteadOfImport()
-        {
-            using var server = ServerStub.Server.Start();
-            server.State.Change(s =>
-            {
-                s.License.OnlineLicenseProvider = "online";
-                s.License.OnlineLicenseManageUrl = "https://licences.example/manage";
-            });
-            using var b = Browser.Start("#/admin/settings/subscriptions", server);
-            Assert.DoesNotContain("Import License", b.Text);
-
-            b.ClickOn("button: Manage Subscription");
-            Assert.Contains("https://licences.example/manage", b.NewWindows);
-        }
-
-        [Fact]
-        public void Job19_AnImportedLicenceIsCheckedAndRefused()
-        {
-            using var b = Browser.Start("#/admin/settings/subscriptions");
-            b.ClickOn("button: Import License");
-            Assert.Contains("Import Existing License", b.Text);
-
-            b.TypeInto("textbox: (Enter the [Licensed To]", "Example Ltd");
-            var page = b.TypeInto("textbox: (Enter the [License Token]", "TOKEN-123");
-            Assert.Contains("button: Save (disabled)", page);
-            Assert.Contains("If the license is valid, the license information will show here", page);
-
-            page = b.ClickOn("button: Save");
-            Assert.DoesNotContain("License information applied successfully", page);
-            b.Go("#/admin/tasks");
-            Assert.Contains("Unlicensed", b.Go("#/admin/settings/subscriptions"));
-        }
-
-        [Fact]
-        public void Job20_RemovingTheLicenceAsksFirstAndGoesBackToTheTrial()
-        {
-            using var server = ServerStub.Server.Start();
-            server.State.Change(s =>
-            {
-                s.License.Trial = false;
-                s.License.LicensedTo = "Example Ltd";
-                s.License.Features["Auditing"] = true;
-            });
-            using var b = Browser.Start("#/admin/settings/subscriptions", server);
-            Assert.Contains("Licensed to Example Ltd", b.Text);
-
-            b.ClickOn("button: Remove License");
-            var page = b.ClickOn("button: Cancel");
-            Assert.Contains("Licensed to Example Ltd", page);
-
-            b.ClickOn("button: Remove License");
-            page = b.ClickOn("button: DELETE LICENSE");
-            Assert.Contains("License removed successfully", page);
-            Assert.Contains("Unlicensed", page);
-            Assert.Contains("[ ] Auditing", page);
-            Assert.DoesNotContain("Remove License", page);
         }
 
         // ---- R22 shell ------------------------------------------------------------------------------------------------

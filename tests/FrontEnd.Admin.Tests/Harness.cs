@@ -38,5 +38,18 @@ namespace FrontEnd.Admin.Tests
         }
 
         public static string Until(this Browser browser, string text, int tries = 50) => browser.Until(t => t.Contains(text), tries);
+
+        /// <summary>The page text from the last line that contains <paramref name="start"/> on.</summary>
+        public static string From(this Browser browser, string start) => browser.Text.Substring(browser.Text.LastIndexOf(start));
+
+        /// <summary>The line after the line that reads exactly <paramref name="label"/>.</summary>
+        public static string LineAfter(this Browser browser, string label)
+        {
+            var lines = browser.Text.Split('\n').ToList();
+            return lines[lines.IndexOf(label) + 1];
+        }
+
+        /// <summary>Clicks the numbered line right after the line that reads exactly <paramref name="label"/>.</summary>
+        public static string ClickAfter(this Browser browser, string label) => browser.Click(int.Parse(browser.LineAfter(label).Split(']')[0].TrimStart('[')));
     }
 }

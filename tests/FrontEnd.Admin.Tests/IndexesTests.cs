@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FrontEnd.Admin.Tests
 {
-    /// <summary>Indexes (jobs 26–33), monitoring (65), logs (117), access control (88) and single sign-on (78–81).</summary>
+    /// <summary>Indexes (jobs 26–33), custom indexes (14–17, licence CustomAPI), monitoring (65), logs (117) and access control (88).</summary>
     public class IndexesTests
     {
         private const string Route = "#/admin/settings/indexes";
@@ -225,6 +225,93 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Failed to save settings", b.Text);
         }
 
+        // ---- R3 custom indexes (licence CustomAPI) ----------------------------------------------------------------------
+
+        [Fact]
+        public void CustomIndexes_ShowTheLicenceNoticeWhileCustomApiIsOff()
+        {
+            using var b = Browser.Start("#/admin/custom-indexes");
+            Assert.Contains("Custom API is not included in your license", b.Text);
+            Assert.DoesNotContain("Create a custom index", b.Text);
+        }
+
+        /// <summary>Creates a custom C# index on Person through the onboarding button.</summary>
+        private static string NewCustomIndex(Browser b)
+        {
+            b.ClickOn("button: Create a custom index");
+            Assert.Contains("New index: C#", b.Text);
+            b.ClickOn("option: Person");
+            return b.ClickOn("button: Save");
+        }
+
+        [Fact]
+        public void Job14_CustomIndexListShowsLiveStatus()
+        {
+            using var server = ServerWith("CustomAPI");
+            using var b = Browser.Start("#/admin/custom-indexes", server);
+            NewCustomIndex(b);
+            Assert.Contains("button: Person", b.Text);
+            Assert.DoesNotContain("Queue: 7", b.Text);
+            // The server picks up work for the index meanwhile.
+            server.State.Change(s => s.Store("index-status").All.First()["QueueSize"] = 7);
+            Assert.Contains("Queue: 7", b.Until("Queue: 7", 70));
+        }
+
+        [Fact]
+        public void Job15_CreateCustomIndex()
+        {
+            using var server = ServerWith("CustomAPI");
+            using var b = Browser.Start("#/admin/custom-indexes", server);
+            NewCustomIndex(b);
+            Assert.Contains("Index created", b.Text);
+            Assert.DoesNotContain("New index: C#", b.Text);
+            b.Go("#/admin/tasks");
+            Assert.Contains("button: Person", b.Go("#/admin/custom-indexes"));
+            Assert.Contains("button: Recreate", b.Text);
+            Assert.Empty(b.NewErrors);
+        }
+
+        [Fact]
+        public void Job16_EditCustomIndexCodeAndUpdate()
+        {
+            using var server = ServerWith("CustomAPI");
+            using var b = Browser.Start("#/admin/custom-indexes", server);
+            NewCustomIndex(b);
+            b.ClickOn("button: Person");
+            Assert.Contains("Custom Index: Person", b.Text);
+            b.ClickOn("button: Update");
+            Assert.Contains("Custom index updated", b.Text);
+            Assert.Empty(b.NewErrors);
+        }
+
+        [Fact]
+        public void Job17_RecreateThenDeleteCustomIndex()
+        {
+            using var server = ServerWith("CustomAPI");
+            using var b = Browser.Start("#/admin/custom-indexes", server);
+            NewCustomIndex(b);
+            b.ClickOn("button: Recreate");
+            Assert.Contains("Index recreated", b.Text);
+            b.ClickOn("button: (trash)");
+            Assert.Contains("Confirm deleting custom index for Person?", b.Text);
+            b.ClickOn("button: Delete");
+            Assert.Contains("Custom Index deleted", b.Text);
+            Assert.Contains("button: Create a custom index", b.Text);
+            Assert.DoesNotContain("button: Person", b.Go("#/admin/tasks") + b.Go("#/admin/custom-indexes"));
+        }
+
+        [Fact]
+        public void CustomIndexes_AnsweringNoKeepsTheIndex()
+        {
+            using var server = ServerWith("CustomAPI");
+            using var b = Browser.Start("#/admin/custom-indexes", server);
+            NewCustomIndex(b);
+            b.ClickOn("button: (trash)");
+            b.ClickOn("button: No");
+            Assert.DoesNotContain("Custom Index deleted", b.Text);
+            Assert.Contains("button: Person", b.Go("#/admin/tasks") + b.Go("#/admin/custom-indexes"));
+        }
+
         // ---- R13 monitoring -----------------------------------------------------------------------------------------
 
         [Fact] // job 65
@@ -270,108 +357,6 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Control Access");
             Assert.Contains("button: Public", b.Text);
             Assert.DoesNotContain("Company", Reload(b, "#/admin/access-control"));
-        }
-
-        // ---- R23 single sign-on ------------------------------------------------------------------------------------
-
-        [Fact]
-        public void SingleSignOnShowsTheLicenceNoticeWhileTheFeatureIsOff()
-        {
-            using var b = Browser.Start("#/admin/sso");
-            b.ClickOn("button: Okta");
-            Assert.Contains("Single Sign-On is not included in your license", b.Text);
-            Assert.DoesNotContain("Okta Single Sign On Settings", b.Text);
-        }
-
-        [Fact] // job 78
-        public void ConfiguresSaml2AndItsCertificate()
-        {
-            using var server = ServerWith("SSO");
-            using var b = Browser.Start("#/admin/sso", server);
-            b.ClickOn("button: SAML2");
-            b.TypeInto("textbox:", "idp-1");
-            b.Type(b.Find("textbox:") + 1, "app-1");
-            b.Type(b.Find("textbox:") + 2, "https://idp.example/sso");
-            b.ClickOn("button: Save");
-            Assert.Contains("SAML configuration saved", b.Text);
-            Assert.Contains("button: SAML2 Enabled", b.Text);
-            b.ClickOn("button: SAML2");
-            Assert.Contains("textbox: https://idp.example/sso", b.Text);
-            var cert = Path.Combine(Path.GetTempPath(), "saml-" + Path.GetRandomFileName() + ".cer");
-            File.WriteAllText(cert, "-----BEGIN CERTIFICATE-----\nMIIB\n-----END CERTIFICATE-----\n");
-            b.Upload(b.Find("file:"), cert);
-            Assert.Contains("SSO certificate updated on the server", b.Text);
-            b.ClickOn("button: (trash)");
-            b.ClickOn("button: Remove");
-            Assert.Contains("Certificate removed", b.Text);
-        }
-
-        [Fact] // job 79
-        public void ConfiguresAndDisablesGoogleLogin()
-        {
-            using var server = ServerWith("SSO");
-            using var b = Browser.Start("#/admin/sso", server);
-            b.ClickOn("button: Google");
-            b.TypeInto("textbox:", "client-1");
-            b.Type(b.Find("textbox:") + 1, "secret-1");
-            b.ClickOn("button: Save");
-            Assert.Contains("Google Login configuration saved", b.Text);
-            Assert.Contains("button: Google Enabled", b.Text);
-            b.ClickOn("button: Google");
-            b.TypeInto("textbox: client-1", "");
-            b.ClickOn("button: Save");
-            Assert.Contains("button: Google Configure", b.Text);
-        }
-
-        [Fact] // job 80
-        public void ConfiguresMicrosoftLogin()
-        {
-            using var server = ServerWith("SSO");
-            using var b = Browser.Start("#/admin/sso", server);
-            b.ClickOn("button: Microsoft");
-            b.TypeInto("textbox:", "tenant-1");
-            b.Type(b.Find("textbox:") + 1, "client-1");
-            b.Type(b.Find("textbox:") + 2, "secret-1");
-            b.ClickOn("button: Save");
-            Assert.Contains("Microsoft Login configuration saved", b.Text);
-            Assert.Contains("button: Microsoft Enabled", b.Text);
-        }
-
-        [Fact] // job 81
-        public void ConfiguresOktaAndAuth0Login()
-        {
-            using var server = ServerWith("SSO");
-            using var b = Browser.Start("#/admin/sso", server);
-            foreach (var provider in new[] { "Okta", "Auth0" })
-            {
-                b.ClickOn("button: " + provider);
-                b.TypeInto("textbox:", provider.ToLower() + ".example.com");
-                b.Type(b.Find("textbox:") + 1, "default");
-                b.Type(b.Find("textbox:") + 2, "client-1");
-                b.Type(b.Find("textbox:") + 3, "secret-1");
-                b.ClickOn("button: Save");
-                Assert.Contains(provider + " Login configuration saved", b.Text);
-                Assert.Contains("button: " + provider + " Enabled", b.Text);
-            }
-        }
-
-        [Fact]
-        public void LoginProvidersNeedTheirDependentFieldsBeforeSaving()
-        {
-            using var server = ServerWith("SSO");
-            using var b = Browser.Start("#/admin/sso", server);
-            b.ClickOn("button: Okta");
-            b.TypeInto("textbox:", "okta.example.com");
-            b.ClickOn("button: Save");
-            Assert.Contains("This must be specified if there is a Domain specified", b.Text);
-            Assert.Contains("If a Domain is specified then a Client Secret must be provided as well", b.Text);
-            Assert.DoesNotContain("configuration saved", b.Text);
-            b.ClickOn("button: ×");
-            b.ClickOn("button: Google");
-            b.TypeInto("textbox:", "client-1");
-            b.ClickOn("button: Save");
-            Assert.Contains("If a Client ID is specified then a Client Secret must be provided as well", b.Text);
-            Assert.Contains("button: Google Configure", b.Text);
         }
     }
 }

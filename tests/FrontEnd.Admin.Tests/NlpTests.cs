@@ -5,28 +5,15 @@ using Xunit;
 
 namespace FrontEnd.Admin.Tests
 {
-    /// <summary>Jobs 45–54 and 64 (NLP pipelines, models, entities, reparse), 87 (languages) and 82–86 (audit).</summary>
+    /// <summary>Jobs 45–54 and 64 (NLP pipelines, models, entities, reparse) and 87 (languages).</summary>
     public class NlpTests
     {
         private const string Pipelines = "#/admin/settings/nlp?show=pipelines";
         private const string Models = "#/admin/settings/nlp?show=models";
 
-        /// <summary>The page text from the last line that contains <paramref name="start"/> on.</summary>
-        private static string From(Browser b, string start) => b.Text.Substring(b.Text.LastIndexOf(start));
-
         /// <summary>The number of the numbered line that reads exactly <paramref name="text"/> (e.g. "option: Person").</summary>
         private static int Exact(Browser b, string text) =>
             int.Parse(b.Text.Split('\n').First(l => l.StartsWith("[") && l.Substring(l.IndexOf(']') + 2) == text).Split(']')[0].TrimStart('['));
-
-        /// <summary>The line after the line that reads exactly <paramref name="label"/>.</summary>
-        private static string After(Browser b, string label)
-        {
-            var lines = b.Text.Split('\n').ToList();
-            return lines[lines.IndexOf(label) + 1];
-        }
-
-        /// <summary>Clicks the numbered line right after the line that reads exactly <paramref name="label"/>.</summary>
-        private static void ClickAfter(Browser b, string label) => b.Click(int.Parse(After(b, label).Split(']')[0].TrimStart('[')));
 
         /// <summary>Creates a pipeline in the modal of the pipelines page (language Danish, the default) and opens it.</summary>
         private static void NewPipeline(Browser b, bool forSearch = false, bool open = true)
@@ -83,11 +70,11 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Add");
             b.ClickOn("button: (plus)");
             Assert.Contains("Added model", b.Text);
-            var tab = From(b, "Pipeline settings").Split("Add model to pipeline")[0];
+            var tab = b.From("Pipeline settings").Split("Add model to pipeline")[0];
             Assert.Contains("Countries", tab);
             b.ClickOn("button: (times)");
             Assert.Contains("Removed model", b.Text);
-            tab = From(b, "Pipeline settings").Split("Add model to pipeline")[0];
+            tab = b.From("Pipeline settings").Split("Add model to pipeline")[0];
             Assert.DoesNotContain("Document parsing", tab);
             Assert.Contains("Countries", tab);
             Assert.Empty(b.NewErrors);
@@ -135,7 +122,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Da Data Pipeline");
             b.ClickOn("click: Test Pipeline");
             b.Type(b.Text.Split('\n').Where(l => l.Contains("] textbox:")).Select(l => int.Parse(l.Split(']')[0].TrimStart('['))).Last(), "Yesterday Alan Turing met the board.");
-            Assert.Contains("button: Person: Alan Turing", From(b, "Parsed Document"));
+            Assert.Contains("button: Person: Alan Turing", b.From("Parsed Document"));
             Assert.Empty(b.NewErrors);
         }
 
@@ -165,7 +152,7 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("Email addresses", b.Text);
             b.ClickOn("button: Countries");
             Assert.Contains("Model: Countries", b.Text);
-            Assert.Contains("_Country", From(b, "Model: Countries"));
+            Assert.Contains("_Country", b.From("Model: Countries"));
         }
 
         // 51
@@ -179,7 +166,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Create");
             Assert.Contains("Model created", b.Text);
             Assert.Contains("Model: Person spotter (Name)", b.Text);
-            Assert.Contains("Person", From(b, "Captures"));
+            Assert.Contains("Person", b.From("Captures"));
         }
 
         // 52
@@ -192,7 +179,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Create");
             Assert.Contains("Model created", b.Text);
             Assert.Contains("Model: Invoice patterns", b.Text);
-            Assert.Contains("Patterns", From(b, "Model: Invoice patterns"));
+            Assert.Contains("Patterns", b.From("Model: Invoice patterns"));
             Assert.Empty(b.NewErrors);
         }
 
@@ -204,7 +191,7 @@ namespace FrontEnd.Admin.Tests
             b.TypeInto("textbox: (Entity Name)", "Invoice");
             b.ClickOn("button: Create");
             b.TypeInto("textbox: (Type any text to try the model's patterns here.)", "Invoice 42 is due");
-            Assert.Contains("Invoice 42 is due", From(b, "Parsed text"));
+            Assert.Contains("Invoice 42 is due", b.From("Parsed text"));
             Assert.Empty(b.NewErrors);
         }
 
@@ -227,7 +214,7 @@ namespace FrontEnd.Admin.Tests
             b.Go("#/admin/settings/nlp?show=entities");
             Assert.Contains("button: Person [Person]", b.Text);
             b.ClickOn("button: Person [Person]");
-            Assert.Contains("No data linking configured", From(b, "How Person is linked"));
+            Assert.Contains("No data linking configured", b.From("How Person is linked"));
             b.ClickOn("option: Company > Name");
             b.Click(Exact(b, "option: Person"));
             b.ClickOn("button: Add Linking");
@@ -244,7 +231,7 @@ namespace FrontEnd.Admin.Tests
             b.Go("#/admin/search?show=entities");
             b.ClickOn("button: Person [Person]");
             Assert.DoesNotContain("click: Data Linking", b.Text);
-            Assert.Contains("No search linking configured", From(b, "Person [Person]"));
+            Assert.Contains("No search linking configured", b.From("Person [Person]"));
             b.Click(Exact(b, "option: Person"));
             b.ClickOn("button: Save");
             Assert.Contains("Search linking updated", b.Text);
@@ -264,7 +251,7 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Removed Countries from Da Data Pipeline", b.Text);
             b.Go(Pipelines);
             b.ClickOn("button: Da Data Pipeline");
-            Assert.DoesNotContain("Countries", From(b, "Pipeline settings"));
+            Assert.DoesNotContain("Countries", b.From("Pipeline settings"));
         }
 
         // 64
@@ -293,84 +280,6 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("French data", b.Text);
             Assert.Contains("button: FR French Enabled", b.Go("#/admin/languages"));
             Assert.Contains("button: DE German Configure", b.Text);
-        }
-
-        // 82
-        [Fact]
-        public void EnableAuditingWithDefaults()
-        {
-            using var b = Browser.Start("#/admin/audit");
-            b.ClickOn("button: Configure Auditing");
-            Assert.Contains("[x] Data Downloaded", b.Text);
-            Assert.Contains("File Entry", From(b, "Audit node types"));
-            Assert.DoesNotContain("button: Configure Auditing", b.Text);
-        }
-
-        // 83
-        [Fact]
-        public void SetRetentionPeriodAndAuditTypes()
-        {
-            using var b = Browser.Start("#/admin/audit");
-            b.ClickOn("button: Configure Auditing");
-            b.ClickOn("option: Three Months");
-            b.ClickOn("[x] Searched And Found");
-            b.Go("#/admin/languages");
-            b.Go("#/admin/audit");
-            Assert.Contains("option*: Three Months", b.Text);
-            Assert.Contains("[ ] Searched And Found", b.Text);
-            Assert.Contains("[x] File Opened", b.Text);
-        }
-
-        // 84
-        [Fact]
-        public void AddAndToggleAuditedNodeTypes()
-        {
-            using var b = Browser.Start("#/admin/audit");
-            b.ClickOn("button: Configure Auditing");
-            b.ClickOn("button: Add");
-            b.ClickOn("[ ] Not Audited");
-            b.ClickOn("button: Save");
-            Assert.Contains("Company", From(b, "Audit node types"));
-            ClickAfter(b, "File Entry");
-            b.Go("#/admin/languages");
-            b.Go("#/admin/audit");
-            Assert.EndsWith("button: Access logged", After(b, "Company"));
-            Assert.DoesNotContain("File Entry", From(b, "Audit node types"));
-        }
-
-        /// <summary>Audits Person and opens one person, so the log holds one entry.</summary>
-        private static void AuditOnePersonView(Browser b)
-        {
-            b.ClickOn("button: Configure Auditing");
-            b.ClickOn("button: Add");
-            ClickAfter(b, "Person");
-            b.ClickOn("button: Save");
-            var ada = b.Server.State.Store("nodes").All.First(n => (string)n["Fields"]["Name"] == "Ada Lovelace")["UID"].ToString();
-            b.Go("#/edit/" + ada);
-            b.Go("#/admin/audit");
-            b.ClickOn("button: Open");
-        }
-
-        // 85
-        [Fact]
-        public void BrowseAuditLogWithFilters()
-        {
-            using var b = Browser.Start("#/admin/audit");
-            AuditOnePersonView(b);
-            Assert.Contains("Ada Lovelace", From(b, "Audit logs"));
-            b.ClickOn("option: File Opened");
-            Assert.Contains("No audit logs found!", From(b, "Audit logs"));
-        }
-
-        // 86
-        [Fact]
-        public void DownloadAuditLog()
-        {
-            using var b = Browser.Start("#/admin/audit");
-            AuditOnePersonView(b);
-            b.ClickOn("button: Download All");
-            var file = Assert.Single(b.NewDownloads);
-            Assert.Contains("DirectlyAccessed Person Ada Lovelace", File.ReadAllText(file));
         }
     }
 }

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace FrontEnd.Admin.Tests
 {
+    /// <summary>Settings pages (jobs 21–25, 34–36, 39, 68–74), the subscription (18–20), single sign-on (78–81) and audit (82–86).</summary>
     public class SettingsTests
     {
         private static string TempFile(string name, byte[] bytes)
@@ -439,6 +440,258 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Running since:", b.Text);
             Assert.Contains("Last run:", b.Text);
             Assert.True(lines.IndexOf("Busy") < lines.IndexOf("Website crawler") && lines.IndexOf("Stuck") < lines.IndexOf("Never ran"));
+        }
+
+        // ---- R4 subscription ------------------------------------------------------------------------------------------
+
+        [Fact]
+        public void Job18_SubscriptionShowsTheLicenceUsageAndFeatures()
+        {
+            using var b = Browser.Start("#/admin/settings/subscriptions");
+            Assert.Contains("Unlicensed\nActive\nUsers\n1/5\nDocuments\n", b.Text);
+            Assert.Contains("Data Sources\n0/3", b.Text);
+            Assert.Contains("Single Sign-On: None", b.Text);
+            Assert.Contains("[ ] Custom API", b.Text);
+            Assert.DoesNotContain("Remove License", b.Text);
+
+            b.Server.State.Change(s => s.License.Features["CustomAPI"] = true);
+            b.Go("#/admin/tasks");
+            Assert.Contains("[x] Custom API", b.Go("#/admin/settings/subscriptions"));
+        }
+
+        [Fact]
+        public void AnOnlineLicenceOffersManageSubscriptionInsteadOfImport()
+        {
+            using var server = ServerStub.Server.Start();
+            server.State.Change(s =>
+            {
+                s.License.OnlineLicenseProvider = "online";
+                s.License.OnlineLicenseManageUrl = "https://licences.example/manage";
+            });
+            using var b = Browser.Start("#/admin/settings/subscriptions", server);
+            Assert.DoesNotContain("Import License", b.Text);
+
+            b.ClickOn("button: Manage Subscription");
+            Assert.Contains("https://licences.example/manage", b.NewWindows);
+        }
+
+        [Fact]
+        public void Job19_AnImportedLicenceIsCheckedAndRefused()
+        {
+            using var b = Browser.Start("#/admin/settings/subscriptions");
+            b.ClickOn("button: Import License");
+            Assert.Contains("Import Existing License", b.Text);
+
+            b.TypeInto("textbox: (Enter the [Licensed To]", "Example Ltd");
+            var page = b.TypeInto("textbox: (Enter the [License Token]", "TOKEN-123");
+            Assert.Contains("button: Save (disabled)", page);
+            Assert.Contains("If the license is valid, the license information will show here", page);
+
+            page = b.ClickOn("button: Save");
+            Assert.DoesNotContain("License information applied successfully", page);
+            b.Go("#/admin/tasks");
+            Assert.Contains("Unlicensed", b.Go("#/admin/settings/subscriptions"));
+        }
+
+        [Fact]
+        public void Job20_RemovingTheLicenceAsksFirstAndGoesBackToTheTrial()
+        {
+            using var server = ServerStub.Server.Start();
+            server.State.Change(s =>
+            {
+                s.License.Trial = false;
+                s.License.LicensedTo = "Example Ltd";
+                s.License.Features["Auditing"] = true;
+            });
+            using var b = Browser.Start("#/admin/settings/subscriptions", server);
+            Assert.Contains("Licensed to Example Ltd", b.Text);
+
+            b.ClickOn("button: Remove License");
+            var page = b.ClickOn("button: Cancel");
+            Assert.Contains("Licensed to Example Ltd", page);
+
+            b.ClickOn("button: Remove License");
+            page = b.ClickOn("button: DELETE LICENSE");
+            Assert.Contains("License removed successfully", page);
+            Assert.Contains("Unlicensed", page);
+            Assert.Contains("[ ] Auditing", page);
+            Assert.DoesNotContain("Remove License", page);
+        }
+
+        // ---- R23 single sign-on ------------------------------------------------------------------------------------
+
+        [Fact]
+        public void SingleSignOnShowsTheLicenceNoticeWhileTheFeatureIsOff()
+        {
+            using var b = Browser.Start("#/admin/sso");
+            b.ClickOn("button: Okta");
+            Assert.Contains("Single Sign-On is not included in your license", b.Text);
+            Assert.DoesNotContain("Okta Single Sign On Settings", b.Text);
+        }
+
+        [Fact] // job 78
+        public void ConfiguresSaml2AndItsCertificate()
+        {
+            using var b = WithFeature("SSO", "#/admin/sso");
+            b.ClickOn("button: SAML2");
+            b.TypeInto("textbox:", "idp-1");
+            b.Type(b.Find("textbox:") + 1, "app-1");
+            b.Type(b.Find("textbox:") + 2, "https://idp.example/sso");
+            b.ClickOn("button: Save");
+            Assert.Contains("SAML configuration saved", b.Text);
+            Assert.Contains("button: SAML2 Enabled", b.Text);
+            b.ClickOn("button: SAML2");
+            Assert.Contains("textbox: https://idp.example/sso", b.Text);
+            var cert = Path.Combine(Path.GetTempPath(), "saml-" + Path.GetRandomFileName() + ".cer");
+            File.WriteAllText(cert, "-----BEGIN CERTIFICATE-----\nMIIB\n-----END CERTIFICATE-----\n");
+            b.Upload(b.Find("file:"), cert);
+            Assert.Contains("SSO certificate updated on the server", b.Text);
+            b.ClickOn("button: (trash)");
+            b.ClickOn("button: Remove");
+            Assert.Contains("Certificate removed", b.Text);
+        }
+
+        [Fact] // job 79
+        public void ConfiguresAndDisablesGoogleLogin()
+        {
+            using var b = WithFeature("SSO", "#/admin/sso");
+            b.ClickOn("button: Google");
+            b.TypeInto("textbox:", "client-1");
+            b.Type(b.Find("textbox:") + 1, "secret-1");
+            b.ClickOn("button: Save");
+            Assert.Contains("Google Login configuration saved", b.Text);
+            Assert.Contains("button: Google Enabled", b.Text);
+            b.ClickOn("button: Google");
+            b.TypeInto("textbox: client-1", "");
+            b.ClickOn("button: Save");
+            Assert.Contains("button: Google Configure", b.Text);
+        }
+
+        [Fact] // job 80
+        public void ConfiguresMicrosoftLogin()
+        {
+            using var b = WithFeature("SSO", "#/admin/sso");
+            b.ClickOn("button: Microsoft");
+            b.TypeInto("textbox:", "tenant-1");
+            b.Type(b.Find("textbox:") + 1, "client-1");
+            b.Type(b.Find("textbox:") + 2, "secret-1");
+            b.ClickOn("button: Save");
+            Assert.Contains("Microsoft Login configuration saved", b.Text);
+            Assert.Contains("button: Microsoft Enabled", b.Text);
+        }
+
+        [Fact] // job 81
+        public void ConfiguresOktaAndAuth0Login()
+        {
+            using var b = WithFeature("SSO", "#/admin/sso");
+            foreach (var provider in new[] { "Okta", "Auth0" })
+            {
+                b.ClickOn("button: " + provider);
+                b.TypeInto("textbox:", provider.ToLower() + ".example.com");
+                b.Type(b.Find("textbox:") + 1, "default");
+                b.Type(b.Find("textbox:") + 2, "client-1");
+                b.Type(b.Find("textbox:") + 3, "secret-1");
+                b.ClickOn("button: Save");
+                Assert.Contains(provider + " Login configuration saved", b.Text);
+                Assert.Contains("button: " + provider + " Enabled", b.Text);
+            }
+        }
+
+        [Fact]
+        public void LoginProvidersNeedTheirDependentFieldsBeforeSaving()
+        {
+            using var b = WithFeature("SSO", "#/admin/sso");
+            b.ClickOn("button: Okta");
+            b.TypeInto("textbox:", "okta.example.com");
+            b.ClickOn("button: Save");
+            Assert.Contains("This must be specified if there is a Domain specified", b.Text);
+            Assert.Contains("If a Domain is specified then a Client Secret must be provided as well", b.Text);
+            Assert.DoesNotContain("configuration saved", b.Text);
+            b.ClickOn("button: ×");
+            b.ClickOn("button: Google");
+            b.TypeInto("textbox:", "client-1");
+            b.ClickOn("button: Save");
+            Assert.Contains("If a Client ID is specified then a Client Secret must be provided as well", b.Text);
+            Assert.Contains("button: Google Configure", b.Text);
+        }
+        // ---- R24 audit ----------------------------------------------------------------------------------------------
+
+        // 82
+        [Fact]
+        public void EnableAuditingWithDefaults()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            Assert.Contains("[x] Data Downloaded", b.Text);
+            Assert.Contains("File Entry", b.From("Audit node types"));
+            Assert.DoesNotContain("button: Configure Auditing", b.Text);
+        }
+
+        // 83
+        [Fact]
+        public void SetRetentionPeriodAndAuditTypes()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("option: Three Months");
+            b.ClickOn("[x] Searched And Found");
+            b.Go("#/admin/languages");
+            b.Go("#/admin/audit");
+            Assert.Contains("option*: Three Months", b.Text);
+            Assert.Contains("[ ] Searched And Found", b.Text);
+            Assert.Contains("[x] File Opened", b.Text);
+        }
+
+        // 84
+        [Fact]
+        public void AddAndToggleAuditedNodeTypes()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("button: Add");
+            b.ClickOn("[ ] Not Audited");
+            b.ClickOn("button: Save");
+            Assert.Contains("Company", b.From("Audit node types"));
+            b.ClickAfter("File Entry");
+            b.Go("#/admin/languages");
+            b.Go("#/admin/audit");
+            Assert.EndsWith("button: Access logged", b.LineAfter("Company"));
+            Assert.DoesNotContain("File Entry", b.From("Audit node types"));
+        }
+
+        /// <summary>Audits Person and opens one person, so the log holds one entry.</summary>
+        private static void AuditOnePersonView(Browser b)
+        {
+            b.ClickOn("button: Configure Auditing");
+            b.ClickOn("button: Add");
+            b.ClickAfter("Person");
+            b.ClickOn("button: Save");
+            var ada = b.Server.State.Store("nodes").All.First(n => (string)n["Fields"]["Name"] == "Ada Lovelace")["UID"].ToString();
+            b.Go("#/edit/" + ada);
+            b.Go("#/admin/audit");
+            b.ClickOn("button: Open");
+        }
+
+        // 85
+        [Fact]
+        public void BrowseAuditLogWithFilters()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            AuditOnePersonView(b);
+            Assert.Contains("Ada Lovelace", b.From("Audit logs"));
+            b.ClickOn("option: File Opened");
+            Assert.Contains("No audit logs found!", b.From("Audit logs"));
+        }
+
+        // 86
+        [Fact]
+        public void DownloadAuditLog()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            AuditOnePersonView(b);
+            b.ClickOn("button: Download All");
+            var file = Assert.Single(b.NewDownloads);
+            Assert.Contains("DirectlyAccessed Person Ada Lovelace", File.ReadAllText(file));
         }
     }
 }

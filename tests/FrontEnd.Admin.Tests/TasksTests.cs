@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FrontEnd.Admin.Tests
 {
-    /// <summary>Tasks, backup, custom indexes (licence CustomAPI) and workspace integrations, with the task editor and task list hooks.</summary>
+    /// <summary>Tasks, backup and workspace integrations, with the task editor and task list hooks.</summary>
     public class TasksTests
     {
         // ---- helpers ------------------------------------------------------------------------------------------------
@@ -35,13 +35,6 @@ namespace FrontEnd.Admin.Tests
         {
             var line = b.Text.Split('\n').Last(l => l.StartsWith("[") && l.Contains(text));
             return int.Parse(line.Substring(1, line.IndexOf(']') - 1));
-        }
-
-        private static ServerStub.Server CustomApiServer()
-        {
-            var server = ServerStub.Server.Start();
-            server.State.Change(s => s.License.Features["CustomAPI"] = true);
-            return server;
         }
 
         // ---- R1 tasks ---------------------------------------------------------------------------------------------------
@@ -182,93 +175,6 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("The update failed - are you sure that every mandatory field was correctly populated?", b.Text);
             Assert.Contains("Nightly report [Custom Code Scheduled Task]", b.Text);
             Assert.DoesNotContain("Task updated", b.Text);
-        }
-
-        // ---- R3 custom indexes (licence CustomAPI) ----------------------------------------------------------------------
-
-        [Fact]
-        public void CustomIndexes_ShowTheLicenceNoticeWhileCustomApiIsOff()
-        {
-            using var b = Browser.Start("#/admin/custom-indexes");
-            Assert.Contains("Custom API is not included in your license", b.Text);
-            Assert.DoesNotContain("Create a custom index", b.Text);
-        }
-
-        /// <summary>Creates a custom C# index on Person through the onboarding button.</summary>
-        private static string NewCustomIndex(Browser b)
-        {
-            b.ClickOn("button: Create a custom index");
-            Assert.Contains("New index: C#", b.Text);
-            b.ClickOn("option: Person");
-            return b.ClickOn("button: Save");
-        }
-
-        [Fact]
-        public void Job14_CustomIndexListShowsLiveStatus()
-        {
-            using var server = CustomApiServer();
-            using var b = Browser.Start("#/admin/custom-indexes", server);
-            NewCustomIndex(b);
-            Assert.Contains("button: Person", b.Text);
-            Assert.DoesNotContain("Queue: 7", b.Text);
-            // The server picks up work for the index meanwhile.
-            server.State.Change(s => s.Store("index-status").All.First()["QueueSize"] = 7);
-            Assert.Contains("Queue: 7", b.Until("Queue: 7", 70));
-        }
-
-        [Fact]
-        public void Job15_CreateCustomIndex()
-        {
-            using var server = CustomApiServer();
-            using var b = Browser.Start("#/admin/custom-indexes", server);
-            NewCustomIndex(b);
-            Assert.Contains("Index created", b.Text);
-            Assert.DoesNotContain("New index: C#", b.Text);
-            b.Go("#/admin/tasks");
-            Assert.Contains("button: Person", b.Go("#/admin/custom-indexes"));
-            Assert.Contains("button: Recreate", b.Text);
-            Assert.Empty(b.NewErrors);
-        }
-
-        [Fact]
-        public void Job16_EditCustomIndexCodeAndUpdate()
-        {
-            using var server = CustomApiServer();
-            using var b = Browser.Start("#/admin/custom-indexes", server);
-            NewCustomIndex(b);
-            b.ClickOn("button: Person");
-            Assert.Contains("Custom Index: Person", b.Text);
-            b.ClickOn("button: Update");
-            Assert.Contains("Custom index updated", b.Text);
-            Assert.Empty(b.NewErrors);
-        }
-
-        [Fact]
-        public void Job17_RecreateThenDeleteCustomIndex()
-        {
-            using var server = CustomApiServer();
-            using var b = Browser.Start("#/admin/custom-indexes", server);
-            NewCustomIndex(b);
-            b.ClickOn("button: Recreate");
-            Assert.Contains("Index recreated", b.Text);
-            b.ClickOn("button: (trash)");
-            Assert.Contains("Confirm deleting custom index for Person?", b.Text);
-            b.ClickOn("button: Delete");
-            Assert.Contains("Custom Index deleted", b.Text);
-            Assert.Contains("button: Create a custom index", b.Text);
-            Assert.DoesNotContain("button: Person", b.Go("#/admin/tasks") + b.Go("#/admin/custom-indexes"));
-        }
-
-        [Fact]
-        public void CustomIndexes_AnsweringNoKeepsTheIndex()
-        {
-            using var server = CustomApiServer();
-            using var b = Browser.Start("#/admin/custom-indexes", server);
-            NewCustomIndex(b);
-            b.ClickOn("button: (trash)");
-            b.ClickOn("button: No");
-            Assert.DoesNotContain("Custom Index deleted", b.Text);
-            Assert.Contains("button: Person", b.Go("#/admin/tasks") + b.Go("#/admin/custom-indexes"));
         }
 
         // ---- R9 backup ---------------------------------------------------------------------------------------------------
