@@ -497,7 +497,7 @@ namespace Mosaik.Components {
 										return "entered value is not a proper json value";
 									}
 
-								})
+								}, validator)
 								.OnInput((tb, a) => {
 									// Text is stored even while it fails validation, so the
 									// validator is what blocks saving.

@@ -193,7 +193,7 @@ namespace Mosaik
         {
             var queryStart = hash.IndexOf('?');
             var path = queryStart >= 0 ? hash.Substring(0, queryStart) : hash;
-            var parameters = new Parameters(RouteQueryString.Parse(queryStart >= 0 ? hash.Substring(queryStart + 1) : ""));
+            var parameters = new Parameters(RouteQueryString.OpenedWith = RouteQueryString.Parse(queryStart >= 0 ? hash.Substring(queryStart + 1) : ""));
 
             if (path == "#" || path == "#/" || path == "#/admin" || path == "#/admin/" || path == "#/admin/home")
             {

@@ -7,18 +7,24 @@ namespace Mosaik
     /// <summary>The query string of the current hash (<c>#/admin/search?show=x</c>).</summary>
     public static class RouteQueryString
     {
-        /// <summary>The value of the key in the current hash's query string, or null.</summary>
+        /// <summary>The query of the address the page on screen was opened with; Router.Push and Replace leave it.</summary>
+        internal static Dictionary<string, string> OpenedWith = new Dictionary<string, string>(StringComparer.Ordinal);
+
+        /// <summary>
+        /// The value of the key in the current hash's query string; else the value the page was opened with, handed out
+        /// once (a page that replaced its address still sees it, a tab shown again does not); else null.
+        /// </summary>
         public static string TryToGet(string key)
         {
             var hash = window.location.hash ?? "";
             var queryStart = hash.IndexOf('?');
 
-            if (queryStart < 0)
+            if (queryStart >= 0 && Parse(hash.Substring(queryStart + 1)).TryGetValue(key, out var value))
             {
-                return null;
+                return value;
             }
 
-            return Parse(hash.Substring(queryStart + 1)).TryGetValue(key, out var value) ? value : null;
+            return OpenedWith.Remove(key, out var opened) ? opened : null;
         }
 
         internal static Dictionary<string, string> Parse(string query)

@@ -113,7 +113,8 @@ namespace Mosaik
 
         /// <summary>
         /// One language: the languages given (all supported ones by default) plus the selected one.
-        /// The selection may be given as <paramref name="selectedItem"/>, <paramref name="selected"/> or <paramref name="currentlySelectedLanguage"/>.
+        /// The selection may be given as <paramref name="selectedItem"/>, <paramref name="selected"/> or <paramref name="currentlySelectedLanguage"/>;
+        /// without one, the first language is selected, as a select does.
         /// </summary>
         public static SingleSelectTypedDropdown<Language> LanguagesSingleSelectDropdown(HashSet<Language> languages = null, Language? selectedItem = null, Language? selected = null, Language? currentlySelectedLanguage = null)
         {
@@ -126,7 +127,7 @@ namespace Mosaik
             }
 
             return new SingleSelectTypedDropdown<Language>(options, l => DropdownItem(Languages.GetDisplayName(l)),
-                current.HasValue ? Optional<Language>.Some(current.Value) : Optional<Language>.None());
+                Optional<Language>.Some(current ?? options[0]));
         }
 
         /// <summary>Several languages: <paramref name="available"/> are offered, <paramref name="selected"/> start selected.</summary>

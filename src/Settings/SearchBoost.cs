@@ -202,9 +202,9 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
 
     async Task EnableIndex(Schema.SettingsHolder settings)
     {
-        // This changes the settings object that was captured when the button was built, not a
-        // fresh copy from the server. Any property changed elsewhere since that load is written
-        // back with its older value.
+        // A fresh copy from the server is changed, so a property changed elsewhere since the
+        // button was built keeps its new value.
+        settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
         settings.AddProperty(
             _searchableProp,
             "true",
@@ -222,6 +222,7 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
 
     async Task DisableIndex(Schema.SettingsHolder settings)
     {
+        settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
         settings.AddProperty(
             _searchableProp,
             "false",

@@ -68,9 +68,6 @@ namespace Mosaik.Settings
                 if (settings.TryGet(_enabledProp, out var enabled)
                     && bool.TryParse(enabled.Value ?? "", out var b))
                 {
-                    // The loaded settings object is passed into the click handler and written back
-                    // whole, so a toggle resends every property as it was when the status last
-                    // loaded.
                     return b
                         ? Button(t("Enabled")).NoMargin().TextLeft().MinWidth(160.px()).SetIcon(Icons.Power, color: "var(--tss-primary-background-color)").Tooltip(t("Click to disable"))
                             .OnClick(() => DisableIndex(settings).FireAndForget())
@@ -178,6 +175,7 @@ namespace Mosaik.Settings
 
         private async Task EnableIndex(SettingsHolder settings)
         {
+            settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
             settings.AddProperty(_enabledProp, "true", "bool");
             await Indexes.SetSettings(IndexInfo.NodeType, IndexInfo.IndexUID, settings);
             // Refreshing the status fetches settings again, so the button reflects the stored
@@ -187,6 +185,7 @@ namespace Mosaik.Settings
 
         private async Task DisableIndex(SettingsHolder settings)
         {
+            settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
             settings.AddProperty(_enabledProp, "false", "bool");
             await Indexes.SetSettings(IndexInfo.NodeType, IndexInfo.IndexUID, settings);
             _status.Refresh();

@@ -226,7 +226,7 @@ namespace Mosaik.Settings
                 // CRLF and lone CR are both turned into LF before splitting. For example,
                 // "a\r\nb\rc" becomes three lines.
                 var lines = content.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-                lines.Reverse();
+                Array.Reverse(lines);
                 return String.Join("\n", lines);
             }
 

@@ -64,6 +64,17 @@ namespace FrontEnd.Admin.Tests
             Assert.Equal("#/data/nodes?schema=Company", Hash());
         }
 
+        // 57 (data hub): the last step of Train Synonyms closes the wizard and opens the synonyms page.
+        [Fact]
+        public void TrainSynonymsEndsOnTheSynonymsPage()
+        {
+            using var b = Browser.Start("#/admin/data");
+            b.ClickOn("button: Train Synonyms");
+            b.ClickOn("button: Go To Settings");
+            Assert.Equal("#/admin/search?show=synonyms", Hash());
+            Assert.Contains("button: Add Synonym", b.Text);
+        }
+
         // 90 + H5: a new node type with a field is created, then its import tab opens.
         [Fact]
         public void CreateNodeTypeGoesToItsImportTab()

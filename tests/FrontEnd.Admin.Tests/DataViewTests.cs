@@ -127,7 +127,6 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("click: Free Text");
             b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess\\nAlan Turing,Prof");
             Assert.Contains("Countess", b.Text);
-            b.ClickOn("option: English");
             b.ClickOn("button: Import");
             Assert.Contains("Imported 2 aliases", b.Text);
             Assert.Equal(2, b.Text.Split('\n').Count(l => l == "Alias"));
@@ -148,7 +147,6 @@ namespace FrontEnd.Admin.Tests
             b.TypeInto("textbox: (Type one entry", "Name,Alias\\nNobody,Ghost");
             Assert.Contains("Invalid key: Nobody", b.Text);
             b.TypeInto("[x] Ignore all errors", "no");
-            b.ClickOn("option: English");
             b.ClickOn("button: Import");
             Assert.Contains("Error importing aliases", b.Text);
             Assert.Contains("Nobody", b.Text.Substring(b.Text.IndexOf("Error importing aliases")));
@@ -308,6 +306,19 @@ namespace FrontEnd.Admin.Tests
             }
         }
 
+        [Fact] // job 111
+        public void EachGearOpensTheSettingsPageForAllTypes()
+        {
+            using var b = Browser.Start(Route("search/other"));
+            var gears = b.Text.Split('\n').Where(l => l.Contains("(View settings for all types)")).ToList();
+            foreach (var gear in gears)
+            {
+                b.Click(int.Parse(gear.Substring(1, gear.IndexOf(']') - 1)));
+                Assert.DoesNotContain("Page not found", b.Text);
+                b.Go(Route("search/other"));
+            }
+        }
+
         // ---- content parsing --------------------------------------------------------------------------------------
 
         [Fact] // job 112
@@ -322,6 +333,14 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("click: Do not parse field");
             Assert.Contains("Pipeline removed for parsing Person > Name", b.Text);
             Assert.Contains("button: Click to configure", Reload(b, Route("parsing")));
+        }
+
+        [Fact] // job 112
+        public void EveryTextFieldOfTheTypeCanBeParsed()
+        {
+            using var b = Browser.Start(Route("parsing"));
+            Assert.Contains("Person\nEmail\n", b.Text);
+            Assert.Contains("Person\nCity\n", b.Text);
         }
 
         [Fact] // job 113

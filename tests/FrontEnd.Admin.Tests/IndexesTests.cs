@@ -98,6 +98,19 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("button: Name", page);
         }
 
+        [Fact] // job 28, hook H6: a JSON setting is checked before saving
+        public void InvalidJsonKeepsSaveDisabled()
+        {
+            using var b = Browser.Start("#/admin/tasks");
+            SeedIndex(b, "FullText", "Person", ("Weights", "{}"));
+            b.Server.State.Change(s => s.Store("index-settings").All.First()["Settings"][0]["Type"] = "json");
+            b.Go(Route);
+            b.ClickOn("button: (Edit index settings)");
+            b.TypeInto("textbox: {}", "{not json");
+            Assert.Contains("entered value is not a proper json value", b.Text);
+            Assert.Contains("button: Save (disabled)", b.Text);
+        }
+
         [Fact] // job 28, classifier indexes
         public void AClassifierIndexShowsItsTrainingHistory()
         {

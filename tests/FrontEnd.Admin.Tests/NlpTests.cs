@@ -223,6 +223,19 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Links to Person for sources:", b.Text);
         }
 
+        [Fact] // 54, ?model=
+        public void TheEntityOfTheModelInTheAddressOpensOnce()
+        {
+            using var b = Browser.Start(Models);
+            var country = (string)b.Server.State.Store("models").All.First(m => (string)m["EntityType"] == "_Country")["ModelUID"];
+            b.Go("#/admin/settings/nlp?show=entities&model=" + country);
+            Assert.Contains("How Country is linked to your data", b.Text);
+            b.ClickOn("button: ×");
+            b.ClickOn("link: Models");
+            b.ClickOn("link: Entity Linking");
+            Assert.DoesNotContain("How Country is linked to your data", b.Text);
+        }
+
         [Fact]
         public void EntityEditorSetsSearchLinkingInSearchMode()
         {

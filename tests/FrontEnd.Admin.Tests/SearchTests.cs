@@ -76,8 +76,8 @@ namespace FrontEnd.Admin.Tests
             using var b = Browser.Start(Hub + "config");
             Pick(b, "Not Searchable", "Company", "Name");
             Assert.Contains("button: Searchable", b.Text);
-            b.ClickOn("button: Searchable");
             b.ClickOn("button: (Increment boost factor)");
+            b.ClickOn("button: Searchable");
             Reopen(b, "config");
             Assert.Contains("button: Not Searchable", b.Text);
             Assert.Contains("boost 1.5x", b.Text);
@@ -100,8 +100,8 @@ namespace FrontEnd.Admin.Tests
             using var b = Browser.Start(Hub + "ai-search");
             Pick(b, "Not Searchable", "Person", "Name");
             Assert.Contains("rerank > 0.50, added > 0.30", b.Text);
-            b.ClickOn("button: Enabled");
             b.ClickOn("button: (More strict matching)");
+            b.ClickOn("button: Enabled");
             Reopen(b, "ai-search");
             Assert.Contains("button: Disabled", b.Text);
             Assert.Contains("rerank > 0.51, added > 0.31", b.Text);
@@ -170,7 +170,6 @@ namespace FrontEnd.Admin.Tests
         public void Job56_PredefinedSynonymIsAddedAndOpenedAgain()
         {
             using var b = Browser.Start(Hub + "synonyms");
-            b.ClickOn("option: English");
             b.TypeInto("textbox: (Type to search existing", "car");
             b.ClickOn("button: Add Synonym");
             Assert.Contains("Synonyms for: 'car'", b.Text);
@@ -179,7 +178,6 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Save");
             Assert.Contains("Saved", b.Text);
             Reopen(b, "synonyms");
-            b.ClickOn("option: English");
             Assert.Contains("automobile", b.Text);
             b.ClickOn("button: (eye)");
             Assert.Contains("Synonyms for: 'car'", b.Text);
@@ -349,7 +347,6 @@ namespace FrontEnd.Admin.Tests
         public void AddSynonymNeedsATermInTheSearchBox()
         {
             using var b = Browser.Start(Hub + "synonyms");
-            b.ClickOn("option: English");
             b.ClickOn("button: Add Synonym");
             Assert.Contains("Please add a term in the search box first.", b.Text);
             Assert.DoesNotContain("Synonyms for:", b.Text);
@@ -359,7 +356,6 @@ namespace FrontEnd.Admin.Tests
         public void LinkedSynonymIsWrittenFromBothSides()
         {
             using var b = Browser.Start(Hub + "synonyms");
-            b.ClickOn("option: English");
             b.TypeInto("textbox: (Type to search existing", "car");
             b.ClickOn("button: Add Synonym");
             b.TypeInto("textbox: (Search or add synonyms)", "automobile");

@@ -108,6 +108,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: (See logs from the last run)");
             Assert.Contains("Messages from Nightly report", b.Text);
             Assert.Contains("Started Nightly report (CustomCodeScheduledTask)", b.Text);
+            Assert.True(b.Text.IndexOf("Finished") < b.Text.IndexOf("Started Nightly report"), "the newest line comes first");
         }
 
         [Fact]

@@ -535,7 +535,7 @@ namespace Mosaik.Components.Data
                     // The callback runs before navigation, so a host dialog can be closed before
                     // the route changes.
                     onDone?.Invoke();
-                    Router.Navigate("#/admin/settings/search/synonyms");
+                    Router.Navigate("#/admin/search?show=synonyms");
                 }
                 )
             );

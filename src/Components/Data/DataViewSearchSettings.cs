@@ -98,7 +98,7 @@ namespace Mosaik.Components.Data
 									Tesserae.UI.Button( "" )
 									.SetIcon( Icons.Gears )
 									.Tooltip( t( "View settings for all types" ) )
-									.OnClick( () => Router.Navigate( "#/admin/settings/search/related-facets" ) )
+									.OnClick( () => Router.Navigate( "#/admin/search?show=related-facets" ) )
 								) ),
 
 							SettingArea( t( "Visible to all (disable Access Control)" ),
@@ -134,7 +134,7 @@ namespace Mosaik.Components.Data
 									Tesserae.UI.Button( "" )
 									.SetIcon( Icons.Gears )
 									.Tooltip( t( "View settings for all types" ) )
-									.OnClick( () => Router.Navigate( "#/admin/settings/search/hidden" ) )
+									.OnClick( () => Router.Navigate( "#/admin/search?show=hidden" ) )
 								) ),
 
 							SettingArea( t( "Search History" ),
@@ -146,7 +146,7 @@ namespace Mosaik.Components.Data
 									Tesserae.UI.Button( "" )
 									.SetIcon( Icons.Gears )
 									.Tooltip( t( "View settings for all types" ) )
-									.OnClick( () => Router.Navigate( "#/admin/settings/search/search-history" ) )
+									.OnClick( () => Router.Navigate( "#/admin/search?show=search-history" ) )
 								) ),
 
 							SettingArea( t( "Time Facet" ),
@@ -158,7 +158,7 @@ namespace Mosaik.Components.Data
 									Tesserae.UI.Button( "" )
 									.SetIcon( Icons.Gears )
 									.Tooltip( t( "View settings for all types" ) )
-									.OnClick( () => Router.Navigate( "#/admin/settings/search/search-timestamp" ) )
+									.OnClick( () => Router.Navigate( "#/admin/search?show=search-timestamp" ) )
 								) ),
 
 							SettingArea( t( "Enable inferencing during facet computation" ),
@@ -170,7 +170,7 @@ namespace Mosaik.Components.Data
 									Tesserae.UI.Button( "" )
 									.SetIcon( Icons.Gears )
 									.Tooltip( t( "View settings for all types" ) )
-									.OnClick( () => Router.Navigate( "#/admin/settings/search/inferencing-for-facets" ) )
+									.OnClick( () => Router.Navigate( "#/admin/search?show=inferencing-for-facets" ) )
 								) ) ).S();
 					} ).S();
 		}
