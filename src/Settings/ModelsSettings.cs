@@ -145,7 +145,7 @@ namespace Mosaik.Settings
 
             Validator validator = UI.Validator();
 
-            var name = UI.TextBox().SetPlaceholder(t("Entity Name")).Required();
+            var name = UI.TextBox().SetPlaceholder(t("Entity Name")).Required().Validation(Validation.NotEmpty, isRestricted ? null : validator);
             var lang = UI.LanguagesSingleSelectDropdown(null, Language.Unknown);
 
             var md = UI.Modal(UI.TextBlock(isRestricted ? t($"New Pattern Spotter model for {NodeRenderer.GetDisplayName(restrictToNodeType!)}") : t("New Pattern Spotter Model")).Primary()).MinWidth(500.px());
@@ -255,11 +255,6 @@ namespace Mosaik.Settings
                     return btn.Disabled().AsTask();
                 }
 
-                // The language is read once, when the footer is built for the current data-source
-                // selection; changing only the language dropdown afterwards does not rebuild this
-                // button, so the earlier value is sent.
-                var selectedLanguage = lang.SelectedItem.GetValueOrDefault(Language.Any);
-
                 return btn.OnClick(() =>
                 {
                     CreateSpotterModelAsync(
@@ -267,7 +262,7 @@ namespace Mosaik.Settings
                         {
                             NodeType = selectedNodeTypeAndFieldName.nodeType,
                             FieldName = selectedNodeTypeAndFieldName.propertyName,
-                            Language = (LanguageDTO)selectedLanguage,
+                            Language = (LanguageDTO)lang.SelectedItem.GetValueOrDefault(Language.Any),
                             IncludeAlias = toggleIncludeAliases.IsChecked,
                             IgnoreCase = toggleIgnoreCase.IsChecked,
                         },

@@ -329,6 +329,25 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("button: Product Code", Reopen(b));
         }
 
+        // 96: every kind the add-rule menu offers gets its row in the pattern editor, with its remove button.
+        [Fact]
+        public void EveryPickedPatternRuleShowsItsRow()
+        {
+            using var b = Browser.Start("#/admin/data");
+            b.ClickOn("button: Experiment & Capture");
+            b.ClickOn("click: Capture using patterns");
+            b.ClickOn("button: (plus)");
+            foreach (var kind in new[] { "Token", "Shape", "Valid Characters", "Part of Speech", "Suffix", "Prefix", "Set", "Entity Type", "Length", "Is Digit", "Is Numeric", "Has Numeric",
+                "Alpha", "Letter / Digit", "Emoji", "Punctuation", "Lower Case", "Upper Case", "Title Case", "Like URL", "Like Email", "Opening Parenthesis", "Closing Parenthesis" })
+            {
+                b.ClickOn("button: (Add another rule)");
+                b.ClickOn("click: " + kind);
+            }
+            Assert.Equal(23, b.Text.Split('\n').Count(l => l.EndsWith("button: (remove)")));
+            b.ClickOn("button: (remove)");
+            Assert.Equal(22, b.Text.Split('\n').Count(l => l.EndsWith("button: (remove)")));
+        }
+
         // 118: a CSV file becomes a new node type with its rows.
         [Fact]
         public void ImportNodesFromCsvIntoANewType()

@@ -169,6 +169,17 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Person", b.From("Captures"));
         }
 
+        [Fact]
+        public void SpotterTakesLanguagePickedAfterDataSource()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Spotter");
+            b.ClickOn("option: Person / Name");
+            b.ClickOn("option: German");
+            b.ClickOn("button: Create");
+            Assert.Equal("German", (string)b.Server.State.Store("models").All.Single(m => (string)m["Name"] == "Person spotter (Name)")["Language"]);
+        }
+
         // 52
         [Fact]
         public void CreatePatternSpotterModel()
@@ -181,6 +192,21 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Model: Invoice patterns", b.Text);
             Assert.Contains("Patterns", b.From("Model: Invoice patterns"));
             Assert.Empty(b.NewErrors);
+        }
+
+        [Fact]
+        public void PatternModelWithoutNameIsNotCreatedButForNodeTypeIs()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Pattern");
+            b.ClickOn("button: Create");
+            Assert.Contains("New Pattern Spotter Model", b.Text);
+            Assert.Empty(b.NewErrors);
+            b.Go("#/admin/data/nodes?schema=Person&show=recognize");
+            b.ClickOn("click: Capture using Patterns");
+            b.ClickOn("button: New Pattern Spotter");
+            b.Click(b.After("New Pattern Spotter model for Person", "button: Create"));
+            Assert.Contains("Model: Person patterns", b.Text);
         }
 
         [Fact]

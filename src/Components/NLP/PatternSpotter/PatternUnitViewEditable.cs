@@ -405,6 +405,13 @@ namespace Mosaik.Components.NLP.PatternSpotter
             if (patternUnit.Type.HasFlag(PatternUnitType.Aspect))
                 T1.Add(PatternSelectorComponent.Render(PatternUnitType.Aspect, patternUnit, onEdit));
 
+            // The other kinds of the add-rule menu, in its order.
+            foreach (var type in new[] { PatternUnitType.ContainsChars, PatternUnitType.HasPartOfSpeech, PatternUnitType.Set, PatternUnitType.HasEntity, PatternUnitType.IsNotEntity, PatternUnitType.HasLength,
+                PatternUnitType.IsDigit, PatternUnitType.IsNumeric, PatternUnitType.HasNumeric, PatternUnitType.IsAlpha, PatternUnitType.IsLetterOrDigit, PatternUnitType.IsEmoji, PatternUnitType.IsPunctuation,
+                PatternUnitType.IsLowerCase, PatternUnitType.IsUpperCase, PatternUnitType.IsTitleCase, PatternUnitType.LikeURL, PatternUnitType.LikeEmail, PatternUnitType.IsOpeningParenthesis, PatternUnitType.IsClosingParenthesis })
+                if (patternUnit.Type.HasFlag(type))
+                    T1.Add(PatternSelectorComponent.Render(type, patternUnit, onEdit));
+
             // Any is checked like every other flag. If its value includes other bits, HasFlag is
             // true for it whenever those bits are set.
             if(patternUnit.Type.HasFlag(PatternUnitType.Any))
