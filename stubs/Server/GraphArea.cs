@@ -207,15 +207,16 @@ namespace ServerStub
             {
                 var req = c.Dto("request", "req") ?? new JObject();
                 var type = req.Str("NodeType") ?? c.Arg("nodeType");
-                var sb = new StringBuilder(req.Bool("IncludeAliasesAsWellAsKeys") ? "Key,Alias\n" : "Alias\n");
+                var withAliases = req.Bool("IncludeAliasesAsWellAsKeys");
+                var lang = req.Str("LanguageForAliases") ?? "Any";
+                // one row per key of the type, followed (with aliases) by the key's aliases in the language asked for
+                var sb = new StringBuilder(withAliases ? "Key,Alias\n" : "Key\n");
                 foreach (var n in Graph.OfType(c.State, type))
                 {
-                    var label = Graph.Label(c.State, n);
-                    foreach (var a in Aliases(c.State).All.Where(a => (string)a["NodeUID"] == (string)n["UID"]))
-                    {
-                        if (req.Bool("IncludeAliasesAsWellAsKeys")) sb.Append(Csv(label)).Append(',');
-                        sb.Append(Csv((string)a["Value"])).Append('\n');
-                    }
+                    sb.Append(Csv(Graph.Label(c.State, n)));
+                    var aliases = Aliases(c.State).All.Where(a => withAliases && (string)a["NodeUID"] == (string)n["UID"] && string.Equals((string)a["Language"], lang, StringComparison.OrdinalIgnoreCase));
+                    foreach (var a in aliases) sb.Append(',').Append(Csv((string)a["Value"]));
+                    sb.Append('\n');
                 }
                 return new FileAnswer((type ?? "aliases") + "-aliases.csv", "text/csv", sb.ToString());
             });
@@ -309,7 +310,7 @@ namespace ServerStub
                 var type = c.Arg("nodeType", "type") ?? q.Str("NodeType");
                 var keys = (c.ArgToken("keys") ?? q.Prop("Keys")).Strs();
                 var all = Graph.OfType(c.State, type).ToList();
-                if (keys.Length > 0) all = keys.Select(k => Graph.FindByKey(c.State, type, k)).Where(n => n != null).ToList();
+                if (keys.Length > 0) all = keys.Select(k => Graph.FindByKey(c.State, type, k)).Where(n => n != null).Distinct().ToList();
                 var skip = c.Int("skip", 0);
                 var take = c.Int("take", int.MaxValue);
                 return (all, Math.Max(0, skip), take < 0 ? int.MaxValue : take);

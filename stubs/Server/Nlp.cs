@@ -36,7 +36,7 @@ namespace ServerStub
                 ["ModelUID"]      = uid,
                 ["Name"]          = name,
                 ["ModelType"]     = ModelTypes.TryGetValue(category, out var t) ? t : "Mosaik.NLP.Models." + category,
-                ["EntityType"]    = entityType,
+                ["EntityType"]    = entityType ?? "",
                 ["ModelCategory"] = category,
                 ["Language"]      = language ?? "Any",
             };
@@ -192,6 +192,13 @@ namespace ServerStub
                 var data = NewPipeline(c.State, lang, lang + " data", false, parser);
                 data["UsedForFiles"] = true;
                 NewPipeline(c.State, lang, lang + " search", true);
+                // the abbreviation, word-sense and embeddings indexes trained on the language's file text, and the models pipelines use them through
+                foreach (var type in new[] { "AbbreviationModel", "Word2Sense", "Embeddings" })
+                {
+                    IndexesArea.CreateIndex(c.State, type, "_FileEntry", Holder.New(("NodeType", "string", "_FileEntry"), ("FieldName", "string", "Content"), ("Language", "string", lang)));
+                }
+                NewModel(c.State, "SpotterStandaloneCS", "_Abbreviation", lang, "Abbreviations (" + lang + ")");
+                NewModel(c.State, "SpotterStandaloneCS", "_Token.Sense", lang, "Word senses (" + lang + ")");
                 return null;
             });
             r.Api("NLP.GetModels", "GET", "nlp/models", c => Models(c.State).All.ToList());
@@ -250,7 +257,7 @@ namespace ServerStub
                 var values = spotter.Prop("Values").Strs();
                 var ignoreCase = spotter.Bool("IgnoreCase", true);
                 var entity = req.Str("EntityType") ?? model.Str("EntityType") ?? "Entity";
-                return Annotate(text, req.Str("Language"), values.Select(v => (v, entity, (string)null)).ToList(), ignoreCase);
+                return Annotate(text, req.Str("Language"), values.Select(v => (v, entity, (string)null)).ToList(), ignoreCase, FindPatterns(text, model.Prop("PatternSpotterPatterns"), entity));
             });
             r.Api("NLP.CreateTrainingForTemporaryModel", "POST", "nlp/training-for-temporary-model", c =>
             {
@@ -283,13 +290,19 @@ namespace ServerStub
                 var p = Pipeline(c.State, c.Need("pipelineUID", "uid"));
                 var text = c.Arg("text") ?? c.Text ?? "";
                 var candidates = new List<(string Value, string Entity, string UID)>();
-                foreach (var m in ((JArray)p["Models"]).Select(u => Models(c.State).Get((string)u)).Where(m => m?.Str("EntityType") != null))
+                var found = new List<(int Begin, int End, string Entity)>();
+                foreach (var m in ((JArray)p["Models"]).Select(u => Models(c.State).Get((string)u)).Where(m => !string.IsNullOrEmpty(m?.Str("EntityType"))))
                 {
                     var et = m.Str("EntityType");
+                    if (m.Str("ModelCategory") is "PatternSpotter" or "PatternCS")
+                    {
+                        found.AddRange(FindPatterns(text, Patterns(c.State).Get((string)m["ModelUID"])?["Patterns"], et));
+                        continue;
+                    }
                     var field = m.Prop("Definition")?.Str("FieldName");
                     foreach (var n in Graph.OfType(c.State, et)) candidates.Add((Graph.Label(c.State, n, field), et, (string)n["UID"]));
                 }
-                return Annotate(text, (string)p["Language"], candidates, true);
+                return Annotate(text, (string)p["Language"], candidates, true, found);
             });
             r.Api("NLP.SetLinking", "POST", "nlp/linking", c =>
             {
@@ -341,7 +354,7 @@ namespace ServerStub
                 foreach (var m in Models(c.State).All)
                 {
                     sb.Append("  - name: ").Append(m["Name"]).Append('\n').Append("    category: ").Append(m["ModelCategory"]).Append('\n');
-                    if (m.Str("EntityType") is string et) sb.Append("    entityType: ").Append(et).Append('\n');
+                    if (m.Str("EntityType") is { Length: > 0 } et) sb.Append("    entityType: ").Append(et).Append('\n');
                 }
                 return new FileAnswer("models.yaml", "application/x-yaml", sb.ToString());
             });
@@ -389,26 +402,20 @@ namespace ServerStub
             var spotter = model.Prop("SpotterModel");
             var ignoreCase = spotter.Bool("IgnoreCase", true);
             var values = spotter.Prop("Values").Strs().ToList();
-            // literal token values found anywhere in the patterns
-            foreach (var v in (model.Prop("PatternSpotterPatterns") ?? new JArray()).SelectTokens("$..Value").Concat((model.Prop("PatternSpotterPatterns") ?? new JArray()).SelectTokens("$..Values[*]")))
-            {
-                if (v.Type == JTokenType.String && !string.IsNullOrWhiteSpace((string)v)) values.Add((string)v);
-            }
             var entity = model.Str("EntityType") ?? req.Str("EntityType") ?? "Entity";
             var found = new Dictionary<string, (int Count, HashSet<string> In)>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
             foreach (var n in Graph.Nodes(s).All)
             {
                 foreach (var text in Graph.Fields(n).Properties().Where(p => p.Value.Type == JTokenType.String).Select(p => (string)p.Value))
                 {
-                    foreach (var v in values.Distinct())
+                    var matched = values.Distinct()
+                        .SelectMany(v => new Regex(@"(?<![\p{L}\p{N}])" + Regex.Escape(v) + @"(?![\p{L}\p{N}])", ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None).Matches(text).Select(m => m.Value))
+                        .Concat(FindPatterns(text, model.Prop("PatternSpotterPatterns"), entity).Select(f => text.Substring(f.Begin, f.End - f.Begin)));
+                    foreach (var value in matched)
                     {
-                        var rx = new Regex(@"(?<![\p{L}\p{N}])" + Regex.Escape(v) + @"(?![\p{L}\p{N}])", ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-                        foreach (Match m in rx.Matches(text))
-                        {
-                            if (!found.TryGetValue(m.Value, out var e)) e = (0, new HashSet<string>());
-                            e.In.Add((string)n["UID"]);
-                            found[m.Value] = (e.Count + 1, e.In);
-                        }
+                        if (!found.TryGetValue(value, out var e)) e = (0, new HashSet<string>());
+                        e.In.Add((string)n["UID"]);
+                        found[value] = (e.Count + 1, e.In);
                     }
                 }
             }
@@ -429,16 +436,104 @@ namespace ServerStub
 
         private static string WordShape(string word) => new string(word.Select(ch => char.IsUpper(ch) ? 'X' : char.IsLower(ch) ? 'x' : char.IsDigit(ch) ? 'd' : ch).ToArray());
 
-        /// <summary>A whitespace-tokenised document of the text, with the candidates found in it marked as entities.</summary>
-        internal static JObject Annotate(string text, string language, List<(string Value, string Entity, string UID)> candidates, bool ignoreCase)
+        /// <summary>The text's tokens: a run that starts and ends with a letter or digit (so "AB-1234" and "ada@acme.local" stay whole), or any other character alone.</summary>
+        private static MatchCollection Tokenize(string text) => Regex.Matches(text ?? "", @"\w(?:\S*\w)?|\S[\uDC00-\uDFFF]?");
+
+        /// <summary>
+        /// Where pattern-spotter patterns match the text's tokens. Each pattern holds sequences of units; at each token the
+        /// longest match of any sequence is taken, and the search goes on after it.
+        /// </summary>
+        internal static List<(int Begin, int End, string Entity)> FindPatterns(string text, JToken patterns, string entity)
+        {
+            var tokens = Tokenize(text).ToList();
+            var sequences = (patterns as JArray ?? new JArray()).SelectMany(p => p.Prop("Patterns") as JArray ?? new JArray()).OfType<JArray>().Select(a => a.ToList()).ToList();
+            var found = new List<(int, int, string)>();
+            for (int at = 0; at < tokens.Count;)
+            {
+                var end = sequences.SelectMany(seq => Ends(seq, 0, tokens, at)).DefaultIfEmpty(at).Max();
+                if (end > at) found.Add((tokens[at].Index, tokens[end - 1].Index + tokens[end - 1].Length, entity));
+                at = Math.Max(end, at + 1);
+            }
+            return found;
+        }
+
+        /// <summary>The token positions where the units from <paramref name="u"/> on can end when they start at token <paramref name="at"/>.</summary>
+        private static IEnumerable<int> Ends(List<JToken> units, int u, List<Match> tokens, int at)
+        {
+            if (u == units.Count)
+            {
+                yield return at;
+                yield break;
+            }
+            var unit = units[u];
+            var max = (int?)unit.Prop("MaxMatches") ?? 0;
+            var most = unit.Str("Mode") != "Multiple" ? 1 : max > 0 ? max : tokens.Count;
+            var n = 0;
+            while (n < most && at + n < tokens.Count && Holds(unit, tokens[at + n].Value)) n++;
+            for (; n >= (unit.Bool("Optional") ? 0 : 1); n--)
+            {
+                foreach (var end in Ends(units, u + 1, tokens, at + n)) yield return end;
+            }
+        }
+
+        /// <summary>Whether a unit holds on a token: And and Or combine its two sides, Not negates it, and otherwise every kind set on it holds (a unit with none set holds on nothing).</summary>
+        private static bool Holds(JToken unit, string token)
+        {
+            switch (unit.Str("Mode"))
+            {
+                case "And": return Holds(unit.Prop("LeftSide"), token) && Holds(unit.Prop("RightSide"), token);
+                case "Or":  return Holds(unit.Prop("LeftSide"), token) || Holds(unit.Prop("RightSide"), token);
+            }
+            var kinds = (unit.Str("Type") ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Where(k => k != "None").ToList();
+            var holds = kinds.Count > 0 && kinds.All(k => Holds(k, unit, token));
+            return unit.Str("Mode") == "Not" ? !holds : holds;
+        }
+
+        /// <summary>One kind of a unit on a token, computed from the token itself. Kinds that need a language model (part of speech, entity, lemma, morphology...) count as met.</summary>
+        private static bool Holds(string kind, JToken u, string t)
+        {
+            var cmp = u.Bool("CaseSensitive") ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            switch (kind)
+            {
+                case "Token": case "Word": return string.Equals(t, u.Str("Token"), cmp);
+                case "Shape": case "Regex": case "RegexSingleToken": return u.Str("Shape") is string shape && (shape == WordShape(t) || shape == Regex.Replace(WordShape(t), @"(.)\1+", "$1"));
+                case "Prefix": return t.StartsWith(u.Str("Prefix") ?? "", cmp);
+                case "Suffix": return t.EndsWith(u.Str("Suffix") ?? "", cmp);
+                case "Set": return u.Prop("Set").Strs().Any(x => string.Equals(x.Trim(), t, cmp));
+                case "HasLength":
+                    var (min, max) = ((int?)u.Prop("MinLength") ?? 0, (int?)u.Prop("MaxLength") ?? 0);
+                    return t.Length >= min && (max <= 0 || t.Length <= max);
+                case "ContainsChars":
+                    var valid = string.Concat(u.Prop("ValidChars").Strs());
+                    return t.All(ch => valid.Contains(ch.ToString(), cmp));
+                case "IsDigit": return t.All(char.IsDigit);
+                case "IsNumeric": return double.TryParse(t, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out _);
+                case "HasNumeric": return t.Any(char.IsDigit);
+                case "IsAlpha": return t.All(char.IsLetter);
+                case "IsLetterOrDigit": return t.All(char.IsLetterOrDigit);
+                case "IsEmoji": return t.Any(ch => char.IsSurrogate(ch) || char.GetUnicodeCategory(ch) == System.Globalization.UnicodeCategory.OtherSymbol);
+                case "IsPunctuation": return t.All(char.IsPunctuation);
+                case "IsLowerCase": return t.Any(char.IsLetter) && !t.Any(char.IsUpper);
+                case "IsUpperCase": return t.Any(char.IsLetter) && !t.Any(char.IsLower);
+                case "IsTitleCase": return char.IsUpper(t[0]) && !t.Skip(1).Any(char.IsUpper);
+                case "LikeURL": return Regex.IsMatch(t, @"^(https?://|www\.)\S+$|^[\w-]+(\.[\w-]+)*\.[a-z]{2,}(/\S*)?$", RegexOptions.IgnoreCase);
+                case "LikeEmail": return Regex.IsMatch(t, @"^[\w.+-]+@[\w-]+(\.[\w-]+)+$");
+                case "IsOpeningParenthesis": return t is "(" or "[" or "{";
+                case "IsClosingParenthesis": return t is ")" or "]" or "}";
+                default: return true;
+            }
+        }
+
+        /// <summary>A tokenised document of the text, with the spans found by patterns and the candidates found in it marked as entities.</summary>
+        internal static JObject Annotate(string text, string language, List<(string Value, string Entity, string UID)> candidates, bool ignoreCase, List<(int Begin, int End, string Entity)> found)
         {
             text ??= "";
             var tokens = new JArray();
-            foreach (Match m in Regex.Matches(text, @"\S+"))
+            foreach (Match m in Tokenize(text))
             {
                 tokens.Add(new JObject { ["Value"] = m.Value, ["Begin"] = m.Index, ["End"] = m.Index + m.Length, ["Length"] = m.Length });
             }
-            var entities = new JArray();
+            var spans = found.Select(f => (f.Begin, f.End, f.Entity, UID: (string)null)).ToList();
             var cmp = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             foreach (var (value, entity, uid) in candidates.Where(x => !string.IsNullOrWhiteSpace(x.Value)).OrderByDescending(x => x.Value.Length))
             {
@@ -448,29 +543,27 @@ namespace ServerStub
                     var end = at + value.Length;
                     bool wordStart = at == 0 || !char.IsLetterOrDigit(text[at - 1]);
                     bool wordEnd = end >= text.Length || !char.IsLetterOrDigit(text[end]);
-                    bool overlaps = entities.Any(e => (int)e["Begin"] < end && at < (int)e["End"]);
-                    if (wordStart && wordEnd && !overlaps)
-                    {
-                        entities.Add(new JObject
-                        {
-                            ["EntityType"]  = entity,
-                            ["Value"]       = text.Substring(at, value.Length),
-                            ["Begin"]       = at,
-                            ["End"]         = end,
-                            ["UID"]         = uid,
-                            ["IsNewEntity"] = uid == null,
-                        });
-                    }
+                    bool overlaps = spans.Any(e => e.Begin < end && at < e.End);
+                    if (wordStart && wordEnd && !overlaps) spans.Add((at, end, entity, uid));
                     at = end;
                 }
             }
+            var entities = spans.OrderBy(e => e.Begin).Select(e => new JObject
+            {
+                ["EntityType"]  = e.Entity,
+                ["Value"]       = text.Substring(e.Begin, e.End - e.Begin),
+                ["Begin"]       = e.Begin,
+                ["End"]         = e.End,
+                ["UID"]         = e.UID,
+                ["IsNewEntity"] = e.UID == null,
+            });
             return new JObject
             {
                 ["Language"] = language ?? "Any",
                 ["Text"]     = text,
                 ["Spans"]    = new JArray(new JObject { ["Begin"] = 0, ["End"] = text.Length, ["Value"] = text, ["Tokens"] = tokens }),
                 ["Tokens"]   = tokens,
-                ["Entities"] = new JArray(entities.OrderBy(e => (int)e["Begin"])),
+                ["Entities"] = new JArray(entities),
             };
         }
 

@@ -257,21 +257,33 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Index Recreated", b.Text);
         }
 
-        // 97: the abbreviation wizard retrains the language's abbreviation model and opens the reparse list.
+        // 97 and 57: a language set up on the languages page has the abbreviation model to retrain and the embeddings to train.
         [Fact]
         public void TrainAbbreviationsRetrainsAndOpensReparse()
         {
-            // No page creates abbreviation models (the server keeps one per language), so the test gives the server one.
-            var state = new ServerStub.ServerState();
-            state.Store("indexes").Put("AbbrEnglish", new Newtonsoft.Json.Linq.JObject { ["IndexUID"] = "AbbrEnglish", ["Type"] = "AbbreviationModel", ["NodeType"] = "_Abbreviation", ["Language"] = "English" });
-            using var server = ServerStub.Server.Start(state);
-            using var b = Browser.Start("#/admin/data", server);
+            using var b = Browser.Start("#/admin/languages");
+            b.ClickOn("button: EN English Configure");
+            b.Go("#/admin/data");
             b.ClickOn("button: Train Abbreviations");
             Assert.Contains("English Model", b.Text);
             b.ClickOn("button: Retrain");
             Assert.Contains("Index Recreated", b.Text);
             b.ClickOn("button: Open Reparse");
             Assert.Contains("Trigger Reparse", b.Text);
+            Assert.Contains("button: Train", b.Go("#/admin/search?show=auto-synonyms"));
+        }
+
+        // 97: step 4 lists the set-up language's abbreviation model (beside its parsing model, which captures nothing).
+        [Fact]
+        public void TrainAbbreviationsOffersTheLanguagesModelForItsPipelines()
+        {
+            using var b = Browser.Start("#/admin/languages");
+            b.ClickOn("button: EN English Configure");
+            b.Go("#/admin/data");
+            b.ClickOn("button: Train Abbreviations");
+            b.ClickOn("button: Abbreviations (English)");
+            Assert.Contains("[ ] Not used", b.From("Model: Abbreviations (English)"));
+            Assert.Empty(b.NewErrors);
         }
 
         // 95: capture a list of terms (tried on a sentence first) into a new type through the five steps.
@@ -404,6 +416,19 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Import");
             Assert.Contains("Imported 1 connections", b.Text);
             Assert.Contains("No Person with the key 'Nobody'", b.Text);
+        }
+
+        // 119: two edges to one company are previewed and imported.
+        [Fact]
+        public void ImportTwoEdgesToOneNode()
+        {
+            using var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nAlan Turing,Globex\n"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            b.ClickOn("button: Import");
+            Assert.Contains("Imported 2 connections", b.Text);
         }
 
         // 120 (+ H4 form): a node is edited by UID and the change is read back.

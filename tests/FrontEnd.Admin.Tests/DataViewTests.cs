@@ -139,6 +139,25 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Alan Turing,Prof", csv);
         }
 
+        [Fact] // job 103
+        public void AliasTemplateHoldsEveryKeyAndTheAliasesOfTheLanguageAskedFor()
+        {
+            using var b = Browser.Start(Route("import"));
+            b.ClickOn("click: Import Aliases");
+            b.ClickOn("click: Free Text");
+            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess");
+            b.ClickOn("option: English");
+            b.ClickOn("button: Import");
+            b.ClickOn("button: ×");
+            b.ClickOn("option: French");
+            b.ClickOn("button: Download Template");
+            ClickAfter(b, "Download Keys and Aliases", "button: Download");
+            Assert.Equal("Key,Alias\nAda Lovelace\nAlan Turing\nGrace Hopper\n", File.ReadAllText(Assert.Single(b.NewDownloads)));
+            b.ClickOn("Include keys and any existing aliases");
+            ClickAfter(b, "Download Keys and Aliases", "button: Download");
+            Assert.Equal("Key\nAda Lovelace\nAlan Turing\nGrace Hopper\n", File.ReadAllText(Assert.Single(b.NewDownloads)));
+        }
+
         [Fact]
         public void AliasesForAnUnknownKeyArePreviewedAsInvalidAndReportedWhenErrorsStopTheImport()
         {

@@ -195,6 +195,22 @@ namespace FrontEnd.Admin.Tests
             Assert.Empty(b.NewErrors);
         }
 
+        // 52: a unit Token "Globex" finds the token in the test box.
+        [Fact]
+        public void PatternModelFindsWhatItsPatternsMatch()
+        {
+            using var b = Browser.Start(Models);
+            b.ClickOn("button: New Pattern");
+            b.TypeInto("textbox: (Entity Name)", "Company");
+            b.ClickOn("button: Create");
+            b.ClickOn("button: (plus)");
+            b.ClickOn("button: (Add another rule)");
+            b.ClickOn("click: Token");
+            b.Type(b.After("Token:", "textbox:"), "Globex");
+            b.TypeInto("textbox: (Type any text to try the model's patterns here.)", "Globex hired Ada");
+            Assert.Contains("button: Entity: Globex", b.From("Parsed text"));
+        }
+
         // 53
         [Fact]
         public void DownloadModelDefinitions()
