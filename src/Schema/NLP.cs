@@ -20,7 +20,7 @@ namespace Mosaik.Schema
 
     /// <summary>
     /// An NLP model. ModelType is a dotted type name (the last part is shown, the whole groups);
-    /// EntityType is "Type" or "Type.Sub" (null for models that find none; "_Token…"/"_Abbreviation…" are built in).
+    /// EntityType is "Type" or "Type.Sub" (empty for models that find none; "_Token…"/"_Abbreviation…" are built in).
     /// </summary>
     public class ModelInfo
     {
