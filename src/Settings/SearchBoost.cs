@@ -61,7 +61,7 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
                         .MinWidth(160.px())
                         .Tooltip(TNT.T.t("Click to disable"))
                         .SetIcon(UIcons.ThumbUp, "var(--tss-primary-background-color)")
-                        .OnClick(() => DisableIndex(setting).FireAndForget());
+                        .OnClick(() => DisableIndex().FireAndForget());
                 }
                 else
                 {
@@ -71,7 +71,7 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
                         .MinWidth(160.px())
                         .Tooltip(TNT.T.t("Click to enable"))
                         .SetIcon(UIcons.ThumbDown)
-                        .OnClick(() => EnableIndex(setting).FireAndForget());
+                        .OnClick(() => EnableIndex().FireAndForget());
                 }
             }
             else
@@ -200,11 +200,11 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
         }
     }
 
-    async Task EnableIndex(Schema.SettingsHolder settings)
+    async Task EnableIndex()
     {
         // A fresh copy from the server is changed, so a property changed elsewhere since the
         // button was built keeps its new value.
-        settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
+        var settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
         settings.AddProperty(
             _searchableProp,
             "true",
@@ -220,9 +220,9 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
         _status.Refresh();
     }
 
-    async Task DisableIndex(Schema.SettingsHolder settings)
+    async Task DisableIndex()
     {
-        settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
+        var settings = await API.Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
         settings.AddProperty(
             _searchableProp,
             "false",

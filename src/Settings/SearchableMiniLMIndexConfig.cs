@@ -70,9 +70,9 @@ namespace Mosaik.Settings
                 {
                     return b
                         ? Button(t("Enabled")).NoMargin().TextLeft().MinWidth(160.px()).SetIcon(Icons.Power, color: "var(--tss-primary-background-color)").Tooltip(t("Click to disable"))
-                            .OnClick(() => DisableIndex(settings).FireAndForget())
+                            .OnClick(() => DisableIndex().FireAndForget())
                         : Button(t("Disabled")).NoMargin().TextLeft().MinWidth(160.px()).SetIcon(Icons.Power).Tooltip(t("Click to enable"))
-                            .OnClick(() => EnableIndex(settings).FireAndForget());
+                            .OnClick(() => EnableIndex().FireAndForget());
                 }
 
                 return TextBlock(t("Error reading Searchable setting")).Danger();
@@ -173,9 +173,9 @@ namespace Mosaik.Settings
             }
         }
 
-        private async Task EnableIndex(SettingsHolder settings)
+        private async Task EnableIndex()
         {
-            settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
+            var settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
             settings.AddProperty(_enabledProp, "true", "bool");
             await Indexes.SetSettings(IndexInfo.NodeType, IndexInfo.IndexUID, settings);
             // Refreshing the status fetches settings again, so the button reflects the stored
@@ -183,9 +183,9 @@ namespace Mosaik.Settings
             _status.Refresh();
         }
 
-        private async Task DisableIndex(SettingsHolder settings)
+        private async Task DisableIndex()
         {
-            settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
+            var settings = await Indexes.GetSettings(IndexInfo.NodeType, IndexInfo.IndexUID);
             settings.AddProperty(_enabledProp, "false", "bool");
             await Indexes.SetSettings(IndexInfo.NodeType, IndexInfo.IndexUID, settings);
             _status.Refresh();
