@@ -13,14 +13,6 @@ namespace FrontEnd.Admin.Tests
     {
         // ---- helpers ------------------------------------------------------------------------------------------------
 
-        /// <summary>A server stand-in with the CustomAPI flag switched on in-process.</summary>
-        private static ServerStub.Server CustomApiServer()
-        {
-            var server = ServerStub.Server.Start();
-            server.State.Change(s => s.License.Features["CustomAPI"] = true);
-            return server;
-        }
-
         /// <summary>The numbers of the lines that read exactly "[n] text" (Find matches any part of a line).</summary>
         private static List<int> Numbers(Browser b, string text) => b.Text.Split('\n')
             .Where(l => l.StartsWith("[") && l.IndexOf("] ") > 0 && l.Substring(l.IndexOf("] ") + 2) == text)
@@ -77,7 +69,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job07_EndpointsAreGroupedByAccessAndFoundBySearch()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "alpha");
             CreateEndpoint(b, "beta", "Unrestricted");
@@ -92,7 +84,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job08_CreatingAnEndpointStoresIt()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             var page = CreateEndpoint(b, "hello/world", "Restricted to logged users");
             Assert.Contains("Endpoint created\nPOST to /api/endpoints/run/hello/world", page);
@@ -106,7 +98,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void NewEndpointChecksPathAndCacheBeforeCreating()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             b.ClickOn("Create an endpoint");
             ClickLine(b, "button: Create");
@@ -132,7 +124,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job09_EditingTheCacheSavesTheEndpoint()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "hello");
             b.ClickOn("button: hello");
@@ -151,7 +143,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job10_TestingAnEndpointRunsItDownloadsTheResultAndTellsHowToCallIt()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "greet");
             b.ClickOn("button: greet");
@@ -170,7 +162,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void AFailingEndpointReportsTheFailureAndListsItsExceptions()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "first");
             b.ClickOn("Import endpoints from JSON");
@@ -193,7 +185,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job11_DeletingAnEndpointAsksFirst()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "gone");
 
@@ -213,7 +205,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job12_DownloadAllEndpointsSavesThemAsJson()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "one");
             CreateEndpoint(b, "two", "Unrestricted");
@@ -229,7 +221,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job13_ImportingEndpointsFromAJsonFileListsThem()
         {
-            using var server = CustomApiServer();
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/endpoints", server);
             CreateEndpoint(b, "first");
             b.ClickOn("Import endpoints from JSON");

@@ -14,6 +14,14 @@ namespace FrontEnd.Admin.Tests
         /// <summary>Types into the first numbered element whose line contains the text, e.g. "textbox: (Name)".</summary>
         public static string TypeInto(this Browser browser, string text, string value) => browser.Type(browser.Find(text), value);
 
+        /// <summary>A server stand-in with one licence flag switched on in-process.</summary>
+        public static ServerStub.Server ServerWith(string feature)
+        {
+            var server = ServerStub.Server.Start();
+            server.State.Change(s => s.License.Features[feature] = true);
+            return server;
+        }
+
         /// <summary>The number of the first numbered line holding the text below the line that holds the anchor.</summary>
         public static int After(this Browser browser, string anchor, string text)
         {

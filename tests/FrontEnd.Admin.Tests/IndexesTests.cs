@@ -40,13 +40,6 @@ namespace FrontEnd.Admin.Tests
             });
         }
 
-        private static ServerStub.Server ServerWith(string feature)
-        {
-            var server = ServerStub.Server.Start();
-            server.State.Change(s => s.License.Features[feature] = true);
-            return server;
-        }
-
         // ---- R6 indexes -------------------------------------------------------------------------------------------
 
         [Fact] // job 26
@@ -260,7 +253,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job14_CustomIndexListShowsLiveStatus()
         {
-            using var server = ServerWith("CustomAPI");
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/custom-indexes", server);
             NewCustomIndex(b);
             Assert.Contains("button: Person", b.Text);
@@ -273,7 +266,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job15_CreateCustomIndex()
         {
-            using var server = ServerWith("CustomAPI");
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/custom-indexes", server);
             NewCustomIndex(b);
             Assert.Contains("Index created", b.Text);
@@ -287,7 +280,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job16_EditCustomIndexCodeAndUpdate()
         {
-            using var server = ServerWith("CustomAPI");
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/custom-indexes", server);
             NewCustomIndex(b);
             b.ClickOn("button: Person");
@@ -300,7 +293,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void Job17_RecreateThenDeleteCustomIndex()
         {
-            using var server = ServerWith("CustomAPI");
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/custom-indexes", server);
             NewCustomIndex(b);
             b.ClickOn("button: Recreate");
@@ -316,7 +309,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void CustomIndexes_AnsweringNoKeepsTheIndex()
         {
-            using var server = ServerWith("CustomAPI");
+            using var server = Harness.ServerWith("CustomAPI");
             using var b = Browser.Start("#/admin/custom-indexes", server);
             NewCustomIndex(b);
             b.ClickOn("button: (trash)");

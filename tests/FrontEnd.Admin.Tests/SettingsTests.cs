@@ -29,12 +29,7 @@ namespace FrontEnd.Admin.Tests
         }
 
         /// <summary>A page opened with one licence flag switched on in-process.</summary>
-        private static Browser WithFeature(string feature, string route)
-        {
-            var server = ServerStub.Server.Start();
-            server.State.License.Features[feature] = true;
-            return Browser.Start(route, server);
-        }
+        private static Browser WithFeature(string feature, string route) => Browser.Start(route, Harness.ServerWith(feature));
 
         private static string ZipText(string path, string entry)
         {
