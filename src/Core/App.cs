@@ -352,14 +352,14 @@ namespace Mosaik
         }
     }
 
-    /// <summary>The type of <see cref="App.NotificationChecker"/>: asks the server for new notifications of the signed-in user.</summary>
+    /// <summary>The type of <see cref="App.NotificationChecker"/>: records when new notifications of the signed-in user were asked for.</summary>
     public sealed class NotificationChecker
     {
         public DateTimeOffset LastCheck { get; private set; }
 
         public void CheckImmediately()
         {
-            // The stand-in shows notifications only on the settings pages, so a check just records the moment.
+            // These pages show no notification list of the signed-in user, so a check records when it was asked for.
             LastCheck = DateTimeOffset.UtcNow;
         }
     }

@@ -4,8 +4,8 @@ namespace Mosaik
     public static class Entities
     {
         /// <summary>
-        /// Reloads the entity styles. The stand-in pages show entity types by name only, so there is nothing to
-        /// update on screen; the call stays so the hubs open as they do in the product.
+        /// Reloads the entity styles. No page of this program draws entity styles (entity types show by name only),
+        /// so there is nothing to reload.
         /// </summary>
         public static void UpdateEntityStylesFromServer()
         {

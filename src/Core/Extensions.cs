@@ -21,7 +21,7 @@ namespace Mosaik
 
         public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
-        /// <summary>The text to show (the stand-in has one language, see TNT).</summary>
+        /// <summary>The text to show, translated by TNT.</summary>
         public static string T(this string text, params object[] args) => TNT.T.t(text, args);
 
         /// <summary>A pivot tab title.</summary>

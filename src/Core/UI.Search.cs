@@ -10,8 +10,9 @@ namespace Mosaik
     public partial class UI
     {
         /// <summary>
-        /// A search box with its results. <paramref name="showToggle"/> shows the view toggle of the results; the other
-        /// flags are layout choices of the product's search page that the stand-in lays out the same way.
+        /// A search box with its results. <paramref name="showToggle"/> shows the view toggle of the results and
+        /// <paramref name="allowFilters"/> adds the facets; <paramref name="embedded"/> and
+        /// <paramref name="belowTypeToScopeBy"/> leave the area as it is.
         /// </summary>
         public static SearchArea SearchArea(bool embedded = false, bool belowTypeToScopeBy = false, bool allowFilters = false, bool showToggle = false)
         {

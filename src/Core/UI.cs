@@ -150,7 +150,7 @@ namespace Mosaik
             return Raw(plot.Render());
         }
 
-        /// <summary>The current theme (the stand-in is always light).</summary>
+        /// <summary>The current theme.</summary>
         public static Theme Theme { get; } = new Theme();
 
         /// <summary>An observable of both values, firing when either changes.</summary>

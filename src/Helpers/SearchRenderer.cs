@@ -6,8 +6,8 @@ namespace Mosaik.Helpers
     public static class SearchRenderer
     {
         /// <summary>
-        /// Marks the words of a result that match the search. Highlighting changes only colours, so the stand-in
-        /// returns the component as it is.
+        /// The component of a search result, returned unmarked: its one caller is a notifications page that no hub
+        /// lists, so no word of it is highlighted.
         /// </summary>
         public static IComponent HighlightComponent(IComponent component, object searchRegex)
         {
