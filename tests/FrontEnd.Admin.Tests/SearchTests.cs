@@ -43,6 +43,18 @@ namespace FrontEnd.Admin.Tests
             b.Click(Below(b, "button: Save", anchors));
         }
 
+        /// <summary>Adds Person to the area's list, clicks <paramref name="on"/> (which then reads <paramref name="off"/>), and checks that the reopened list drops Person.</summary>
+        private static void AddPersonThenSwitchOff(string show, string no, string on, string off)
+        {
+            using var b = Browser.Start(Hub + show);
+            Pick(b, no, "Person");
+            Reopen(b, show);
+            b.ClickOn("button: " + on);
+            Assert.Contains("button: " + off, b.Text);
+            Reopen(b, show);
+            Assert.DoesNotContain("Person", b.Text);
+        }
+
         private static string Line(Browser b, string after) => b.Text.Split('\n').SkipWhile(l => l.Trim() != after).Skip(1).FirstOrDefault();
 
         /// <summary>A server that also knows a Product type with a text Name and a number Price.</summary>
@@ -206,52 +218,16 @@ namespace FrontEnd.Admin.Tests
         }
 
         [Fact]
-        public void Job58_HiddenTypeIsAddedThenMadeVisible()
-        {
-            using var b = Browser.Start(Hub + "hidden");
-            Pick(b, "Not hidden by default", "Person");
-            Reopen(b, "hidden");
-            b.ClickOn("button: Hidden from Search");
-            Assert.Contains("button: Visible on Search", b.Text);
-            Reopen(b, "hidden");
-            Assert.DoesNotContain("Person", b.Text);
-        }
+        public void Job58_HiddenTypeIsAddedThenMadeVisible() => AddPersonThenSwitchOff("hidden", "Not hidden by default", "Hidden from Search", "Visible on Search");
 
         [Fact]
-        public void Job59_SearchHistoryTypeIsAddedThenSwitchedOff()
-        {
-            using var b = Browser.Start(Hub + "search-history");
-            Pick(b, "Do not save views", "Person");
-            Reopen(b, "search-history");
-            b.ClickOn("button: Save views to History");
-            Assert.Contains("button: Do not save views", b.Text);
-            Reopen(b, "search-history");
-            Assert.DoesNotContain("Person", b.Text);
-        }
+        public void Job59_SearchHistoryTypeIsAddedThenSwitchedOff() => AddPersonThenSwitchOff("search-history", "Do not save views", "Save views to History", "Do not save views");
 
         [Fact]
-        public void Job60_TypeIsExcludedFromTimeFacetThenIncludedAgain()
-        {
-            using var b = Browser.Start(Hub + "search-timestamp");
-            Pick(b, "Include in Time Facet", "Person");
-            Reopen(b, "search-timestamp");
-            b.ClickOn("button: Do not include in Time Facet");
-            Assert.Contains("button: Include in Time Facet", b.Text);
-            Reopen(b, "search-timestamp");
-            Assert.DoesNotContain("Person", b.Text);
-        }
+        public void Job60_TypeIsExcludedFromTimeFacetThenIncludedAgain() => AddPersonThenSwitchOff("search-timestamp", "Include in Time Facet", "Do not include in Time Facet", "Include in Time Facet");
 
         [Fact]
-        public void Job61_InferencingForFacetsIsEnabledThenDisabled()
-        {
-            using var b = Browser.Start(Hub + "inferencing-for-facets");
-            Pick(b, "Do not compute for facets", "Person");
-            Reopen(b, "inferencing-for-facets");
-            b.ClickOn("button: Compute inferenced edges for facets");
-            Assert.Contains("button: Do not compute inferenced edges for facets", b.Text);
-            Reopen(b, "inferencing-for-facets");
-            Assert.DoesNotContain("Person", b.Text);
-        }
+        public void Job61_InferencingForFacetsIsEnabledThenDisabled() => AddPersonThenSwitchOff("inferencing-for-facets", "Do not compute for facets", "Compute inferenced edges for facets", "Do not compute inferenced edges for facets");
 
         [Fact]
         public void Job62_SearchParametersAreSaved()
