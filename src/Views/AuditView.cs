@@ -51,7 +51,7 @@ namespace Mosaik.Views
                 {
                     var retentionPeriodControl =
                         UI.EnumDropdown<AuditLogRetention>(retentionPeriod.AuditLogRetention,
-                            retention => Task.Run(async () => API.Audit.SetRetentionPeriod(retention))
+                            retention => Task.Run(async () => await API.Audit.SetRetentionPeriod(retention))
                                 .FireAndForget());
 
                     // The list is shared with the Add dialog's refresh callback. Clearing it
@@ -164,9 +164,9 @@ namespace Mosaik.Views
                     UI.DateTimePicker(d?.DateTime);
                 picker.AsObservable().ObserveFutureChanges((date) =>
                 {
-                    // The picker reports a string. Parsing it and writing it back re-renders this
-                    // Defer, which in turn starts a reload.
-                    fromDate.Value = DateTime.Parse(date);
+                    // The picker reports a string, empty once cleared, which removes the filter.
+                    // Writing the value back re-renders this Defer, which in turn starts a reload.
+                    fromDate.Value = string.IsNullOrEmpty(date) ? null : DateTime.Parse(date);
                 });
                 return picker.AsTask();
             });
@@ -179,7 +179,7 @@ namespace Mosaik.Views
                     UI.DateTimePicker(d?.DateTime);
                 picker.AsObservable().ObserveFutureChanges((date) =>
                 {
-                    toDate.Value = DateTime.Parse(date);
+                    toDate.Value = string.IsNullOrEmpty(date) ? null : DateTime.Parse(date);
                 });
                 return picker.AsTask();
             });

@@ -678,6 +678,21 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("No audit logs found!", b.From("Audit logs"));
         }
 
+        // 85
+        [Fact]
+        public void ClearTheAuditLogDateFilters()
+        {
+            using var b = Browser.Start("#/admin/audit");
+            AuditOnePersonView(b);
+            foreach (var (picker, date) in new[] { ("From:", "2999-01-01T00:00"), ("To:", "2000-01-01T00:00") })
+            {
+                b.Type(b.After(picker, "textbox"), date);
+                Assert.Contains("No audit logs found!", b.From("Audit logs"));
+                b.Type(b.After(picker, "textbox"), "");
+                Assert.Contains("Ada Lovelace", b.From("Audit logs"));
+            }
+        }
+
         // 86
         [Fact]
         public void DownloadAuditLog()
