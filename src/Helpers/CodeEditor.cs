@@ -147,7 +147,9 @@ namespace Mosaik.Helpers
 					.WithParameter("isQuery", isQuery.ToString())
 					.WithBody(req)
 					.WithObjectLiteralResponse()
-					.PostAsync<CompletionItem[]>();
+					.PostAsync<CompletionItem[]>()
+					// A failed request gives no suggestions, so the promise below still settles.
+					.ContinueWith(t => t.IsFaulted ? new CompletionItem[0] : t.Result);
 
 				// Monaco expects an object with a suggestions array, not a bare array.
 				p.Resolve(new { suggestions = completions });
@@ -299,12 +301,13 @@ namespace Mosaik.Helpers
 		void Init(Action<CodeEditor> onRendered, Action<object> options)
 		{
 			// We have to cache this value in a local, because this value might-or-might-not be set
-			// by the caller *after* this function is called; any changes would not be accounted for.
+			// by the caller *after* this function is called; such changes are applied once the
+			// editor exists.
 			var text = _text;
 			var language = _language;
 			// The options object is built from values captured now; a later SetLanguage or Text
-			// set before Monaco is created only updates the fields, which Init does not read
-			// again.
+			// set before Monaco is created only updates the fields, which the editor takes on once
+			// it is created.
 			dynamic model = new
 			{
 				value = text,
@@ -346,11 +349,16 @@ namespace Mosaik.Helpers
 			Action<dynamic> onInit = (e) =>
 			{
 				_monaco = e;
-				// Both themes use the background from the page's CSS variable, and they must be
-				// defined before the theme names chosen at creation can take effect.
+				// Text or language set while the editor script loaded only reached the fields, so
+				// they are applied to the editor now.
+				if (_text != text) Text = _text;
+				if (_language != language) SetLanguage(_language);
+				// Both themes use the background from the page's CSS variable. They are defined only
+				// now, after the editor was created with one of their names, so that theme is set again.
 				var bg = ToHex(Color.EvalVar("var(--tss-secondary-background-color)"));
 				H5.Script.Write("monaco.editor.defineTheme('ui-light', { base: 'vs',      inherit: true, rules: [], colors: { 'editor.background': {0} } })", bg);
 				H5.Script.Write("monaco.editor.defineTheme('ui-dark',  { base: 'vs-dark', inherit: true, rules: [], colors: { 'editor.background': {0} } })", bg);
+				H5.Script.Write("monaco.editor.setTheme({0}.theme)", model);
 
 				onRendered?.Invoke(this);
 
