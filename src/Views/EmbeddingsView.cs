@@ -113,10 +113,12 @@ namespace Mosaik.Views
                 .WithFacets()
                 .Renderer(r =>
                 {
-                    // Facet changes publish the request directly, skipping the restrictions added
-                    // in OnSearch.
+                    // Facet changes get the same restrictions and caller change as OnSearch before
+                    // the request is published.
                     r.OnFacetsChanged(sr =>
                     {
+                        sr.SetBeforeTypesFacet(nodeType).WithTargetUIDs(targetUIDs);
+                        if (searchRequestModifier != null) searchRequestModifier(sr);
                         latestRequest.Value = sr;
                     });
                 });
@@ -309,14 +311,21 @@ namespace Mosaik.Views
 
             // With no custom label field, the style's label field is used and the last argument is
             // true; a custom field sends false.
-            var query = await API.Aggregated.GetMultipleNodeLabelsAsync(
-                    uidsInProjection,
-                    string.IsNullOrEmpty(_labelField) ? nodeStyle.LabelField : _labelField,
-                    string.IsNullOrEmpty(_labelField));
+            // The toast is hidden even when the label lookup fails.
+            Dictionary<UID128, string> query;
+            try
+            {
+                query = await API.Aggregated.GetMultipleNodeLabelsAsync(
+                        uidsInProjection,
+                        string.IsNullOrEmpty(_labelField) ? nodeStyle.LabelField : _labelField,
+                        string.IsNullOrEmpty(_labelField));
+            }
+            finally
+            {
+                toast.Hide();
+            }
 
             var labels = query;
-
-            toast.Hide();
 
             Func<UID128, string> hoverLabelLookup = uid => labels.TryGetValue(uid, out var label) ? label : null;
 
