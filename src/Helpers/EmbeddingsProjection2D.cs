@@ -197,7 +197,7 @@ namespace Mosaik.Helpers
                         setAxisScales();
                         var circles = svg.selectAll('circle');
                         if (animate) {
-                            circles = circlesAndData.transition().duration(transitionDurationInMs);
+                            circles = circles.transition().duration(transitionDurationInMs);
                         }
                         circles
                             .attr('cx', function(d) { return xScale(d.x); })

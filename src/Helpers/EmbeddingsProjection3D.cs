@@ -125,9 +125,9 @@ namespace Mosaik.Helpers
 					else {
 						node.Color = color.ToHex();
 						// Alpha 0 is read as fully opaque rather than hidden, so colours without
-						// an alpha still show; otherwise alpha is scaled by 256, e.g. A = 0x80
-						// gives 0.5.
-						node.Opacity = color.A == 0 ? 1 : color.A / (float)0x100;
+						// an alpha still show; otherwise alpha is scaled by 255, so A = 0xFF
+						// gives 1 and an opaque material.
+						node.Opacity = color.A == 0 ? 1 : color.A / (float)0xFF;
 						// ReSharper disable once RedundantCheckBeforeAssignment
 						if (node.marker != null)
 							Script.Write("{0}.material = {1}", node.marker,
