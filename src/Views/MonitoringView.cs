@@ -72,8 +72,8 @@ namespace Mosaik.Views
             }
 
             // Each group ends with a divider, so this drops the trailing one after the last group.
-            // If keys is empty the list is empty and Last() throws.
-            dropdownItems.Remove(dropdownItems.Last());
+            // If keys is empty the list is empty and nothing is removed.
+            dropdownItems.Remove(dropdownItems.LastOrDefault());
 
             var dropdown = UI.Dropdown().Multi().Items(dropdownItems.ToArray());
             var sinceDropdown =

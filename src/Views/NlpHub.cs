@@ -108,6 +108,7 @@ namespace Mosaik.Views
 							string title = "Unknown";
 							if (settingsToPage.TryGetValue(openNav.Split('/')[0], out var page))
 							{
+								title = page.Name;
 								content = UI.Defer(async () => (await page.CreateView(string.Join("/", remaining), new List<ISettingsPage>()))
 								.S()).S();
 							}
