@@ -62,6 +62,17 @@ namespace FrontEnd.Admin.Tests
             Assert.Empty(b.NewErrors);
         }
 
+        [Fact] // job 100
+        public void DownloadsAsExcelATypeWhoseDisplayNameHoldsAQuote()
+        {
+            using var b = Browser.Start(Route("style/config"));
+            b.TypeInto("textbox: Person", "Person 12\"");
+            b.ClickOn("button: Save");
+            Reload(b, Route("overview"));
+            b.ClickOn("button: (Download all data as an Excel sheet)");
+            Assert.Contains("Ada Lovelace", File.ReadAllText(Assert.Single(b.NewDownloads)));
+        }
+
         [Fact] // job 101
         public void AddsAndRemovesSchemaFields()
         {
@@ -104,6 +115,21 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("link: Capture", abbreviations);
             Assert.DoesNotContain("link: Parsing", abbreviations);
             Assert.DoesNotContain("link: Disallowed", b.Go(Route("overview")));
+        }
+
+        [Fact]
+        public void ASectionWithoutALinkIsShownFromTheAddress()
+        {
+            using var b = Browser.Start(Route("modify"));
+            Assert.Contains("Not yet implemented", b.Text);
+            Assert.Contains("Unknown option: bogus", b.Go(Route("bogus")));
+        }
+
+        [Fact]
+        public void ARememberedSectionThatTheTypeLacksFallsBackToTheOverview()
+        {
+            using var b = Browser.Start(Route("disallowed-abbrevs", "_Abbreviation"));
+            Assert.Contains("There are 3 nodes of type Person", b.Go("#/admin/data/nodes?schema=Person"));
         }
 
         [Fact]
@@ -351,6 +377,24 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("click: Do not parse field");
             Assert.Contains("Pipeline removed for parsing Person > Name", b.Text);
             Assert.Contains("button: Click to configure", Reload(b, Route("parsing")));
+        }
+
+        [Fact] // job 112
+        public void AFailedRemovalOrRegistrationOfThePipelineIsReportedAndChangesNothing()
+        {
+            using var b = Browser.Start(Route("parsing"));
+            CreatePipeline(b);
+            RegisterPipelineForName(b);
+            Reload(b, Route("parsing"));
+            b.ClickOn("button: DA Da Data Pipeline");
+            b.Server.State.Change(s => s.Store("pipelines").Clear());
+            b.ClickOn("click: Do not parse field");
+            Assert.Contains("Failed to remove pipeline for parsing Person > Name", b.Text);
+            Assert.Contains("button: DA Da Data Pipeline", b.Text);
+            b.ClickOn("button: Click to configure");
+            b.ClickOn("click: DA Da Data Pipeline");
+            Assert.Contains("Failed to register pipeline for parsing Person > Email", b.Text);
+            Assert.Equal(2, b.Text.Split('\n').Count(l => l.EndsWith("button: Click to configure")));
         }
 
         [Fact] // job 112

@@ -121,11 +121,10 @@ namespace Mosaik.Components.Data
                         // Rows with only blank cells are skipped before any description is built.
                         if (!nonEmptyValues.Any())
                             continue;
-                        // The description is every cell after the first, joined with spaces. For
-                        // example, the row "ETA","estimated","time" gives "estimated time". Blank
-                        // middle cells leave extra spaces inside the text, and only the ends are
-                        // trimmed.
-                        var description = string.Join(" ", row.Skip(1)).Trim();
+                        // The description is every non-blank cell after the abbreviation, joined
+                        // with spaces. For example, the row "ETA","estimated","time" gives
+                        // "estimated time".
+                        var description = string.Join(" ", nonEmptyValues.Skip(1));
                         if (string.IsNullOrEmpty(description) || existing.Contains(description))
                             continue;
                         // The abbreviation is the first non-blank cell. If the first column is

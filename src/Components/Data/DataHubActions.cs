@@ -637,7 +637,7 @@ namespace Mosaik.Components.Data
                 }
             }
 
-            // Both threshold fields start disabled and are only enabled when the toggle is
+            // Both threshold fields start disabled and are enabled when the toggle starts or is
             // switched on.
             similarityToleranceLowLabel.Disabled();
             similarityToleranceHighLabel.Disabled();
@@ -652,6 +652,7 @@ Terms between 'Similarity Tolerance High' and 'Similarity Tolerance Low' are sug
                     return CenteredStack(UI.VStack().Children(
                         UI.Toggle(t("Enable word-embedding synonyms"), t("Disable word-embeddings synonyms"))
                         .Checked(!(settings.Value.TryGet("SimilarityToleranceLow", out var simTolLowSetting) && float.TryParse(simTolLowSetting.Value, out var simTolLow)) || !(simTolLow > 0.99))
+                        .Do(tg => similarityToleranceLowLabel.IsEnabled = similarityToleranceHighLabel.IsEnabled = tg.IsChecked)
                         .OnChange((t, e) =>
                         {
                             if (t.IsChecked)

@@ -130,7 +130,7 @@ namespace Mosaik.Components.Data
             // Edit and delete buttons are left out for internal schemas. The whole split view is
             // deferred on _openNav, so every tab change rebuilds the nav and the right pane.
             _container = UI.HubStack("Data", "#/admin/data", "#/admin/home", new[] { title }, new IComponent[] { excelBtn, If(!_schema.IsInternal, editMetaBtn, null), If(!_schema.IsInternal, deleteBtn, null) })
-                .Section(Defer(_openNav, openNav => SplitView().NoSplitter().LeftIsSmaller(200.px()).Left(CreateNav(openNav).S()).Right(ScrollBar.Scroll(_rightContainer)).S().AsTask()).S(), true);
+                .Section(Defer(_openNav, openNav => SplitView().NoSplitter().LeftIsSmaller(200.px()).Left(CreateNav(openNav, openLink == null).S()).Right(ScrollBar.Scroll(_rightContainer)).S().AsTask()).S(), true);
 
             async Task RefreshSchemaAndCreateNav()
             {
@@ -141,8 +141,9 @@ namespace Mosaik.Components.Data
             }
         }
 
-        private IComponent CreateNav(string openNav)
+        private IComponent CreateNav(string openNav, bool remembered)
         {
+            var anySelected = false;
             var testLinks = new List<NavLink>();
             testLinks.Add(NavLink(navId: "overview", TNT.T.t("Overview"), selectable: true, icon: UIcons.ChartPie));
             testLinks.Add(NavLink(navId: "existing", TNT.T.t("Explore"), selectable: true, icon: UIcons.Search));
@@ -213,7 +214,16 @@ namespace Mosaik.Components.Data
                         .S(),
                     false
                 )
-            );
+            ).Do(_ =>
+            {
+                // A section without a link ("modify", "delete" or an unknown value from the URL) is
+                // rendered directly; a remembered one that this schema does not offer falls back to
+                // the overview.
+                if (!anySelected)
+                {
+                    if (remembered) _openNav.Value = "overview"; else DoNav(openNav);
+                }
+            });
 
             NavLink NavLink(string navId, string text, bool selectable, UIcons? icon = null)
             {
@@ -244,6 +254,7 @@ namespace Mosaik.Components.Data
                 // "reparse-this" and "reparse-where-appears" share no prefix with each other but
                 // would collide with any link named "reparse".
                 link.SelectedOrExpandedIf(openNav.StartsWith(navId));
+                anySelected |= openNav.StartsWith(navId);
 
                 return link.WS();
             }
@@ -294,7 +305,7 @@ namespace Mosaik.Components.Data
                                 break;
                             }
                         // "modify" and "delete" have no nav links and are reachable only by typing
-                        // the route.
+                        // the route; they are rendered once the nav is built.
                         case "modify":
                             {
                                 content = DataViewModify.Show(out sectionName);
@@ -422,11 +433,10 @@ namespace Mosaik.Components.Data
 
         private async Task DownloadAsExcel()
         {
-            // Builds a server-side query as source text; the schema and display names are spliced
-            // straight into string literals, so a double quote in either would end the literal
-            // early.
+            // Builds a server-side query as source text; the schema and display names go in as
+            // quoted, escaped string literals, so quotes or backslashes in them stay text.
             await REQ.New(new string[] { "code", "resultsonly" })
-               .WithStringBody($"return await Q().StartAt(\"{_schema.Name}\").Emit(\"{_displayName}\").ToExcel(\"{window.location.origin}\");")
+               .WithStringBody($"return await Q().StartAt({H5.Core.es5.JSON.stringify(_schema.Name)}).Emit({H5.Core.es5.JSON.stringify(_displayName ?? "")}).ToExcel(\"{window.location.origin}\");")
                .TryToDownloadViaPostAsync("results.json");
         }
 

@@ -181,10 +181,10 @@ namespace Mosaik.Components.Data
                 data.Add(0);
                 colors.Add("#ccc");
             }
-            // Entries go from smallest to largest, so the largest ones are the ones folded into
+            // Entries go from largest to smallest, so the smallest ones are the ones folded into
             // "Others". For example, with a total of 1000 the threshold is 950: an entry gets its
             // own bar only if the sizes before it sum to less than 950.
-            foreach (var kv in histogram.Where(kv => kv.Value > 0).OrderBy(kv => kv.Value))
+            foreach (var kv in histogram.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value))
             {
                 if (h < treshold)
                 {

@@ -106,11 +106,16 @@ namespace Mosaik.Components.Data
 
 					ContextMenu.Item CreateItem(PipelineInfo pi) => UI.ContextMenuItem(CreateRender(pi)).OnClick((_, _) =>
 					{
-						API.NLP.RegisterForNodeAndField(pi.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
+						API.NLP.RegisterForNodeAndField(pi.PipelineUID, _nodeType, _field.Name).ContinueWith(task =>
 						{
+							if (task.IsFaulted)
+							{
+								UI.Toast().Error(t($"Failed to register pipeline for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
+								return;
+							}
 							UI.Toast().Success(t($"Pipeline registered for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
 							// The button label changes only after the registration call has
-							// continued, not when the item is clicked.
+							// succeeded, not when the item is clicked.
 							btn.ReplaceContent(CreateRender(pi));
 							inUse = pi;
 
@@ -136,8 +141,13 @@ namespace Mosaik.Components.Data
 					{
 						cm.Add(UI.ContextMenuItem(t("Do not parse field")).OnClick((_, _) =>
 						{
-                            API.NLP.UnregisterForNodeAndField(inUse.PipelineUID, _nodeType, _field.Name).ContinueWith(_ =>
+                            API.NLP.UnregisterForNodeAndField(inUse.PipelineUID, _nodeType, _field.Name).ContinueWith(task =>
                             {
+                                if (task.IsFaulted)
+                                {
+                                    UI.Toast().Error(t($"Failed to remove pipeline for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
+                                    return;
+                                }
                                 UI.Toast().Success(t($"Pipeline removed for parsing {_displayName} > {_field.Name.InsertSpaceBeforeUpperCase()}"));
                                 btn.ReplaceContent(UI.TextBlock("Not parsed").Primary());
                                 inUse = null;

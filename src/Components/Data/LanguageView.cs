@@ -141,10 +141,9 @@ namespace Mosaik.Components.Data
             }
 
             /// <summary>
-            /// The search term is compared unchanged against the lowercased name, so an uppercase
-            /// term never matches.
+            /// Both the name and the search term are lowercased, so the search ignores case.
             /// </summary>
-            public bool IsMatch(string searchTerm) => _name.ToLower().Contains(searchTerm);
+            public bool IsMatch(string searchTerm) => _name.ToLower().Contains(searchTerm.ToLower());
 
             public IComponent Render() => _content;
 
@@ -159,10 +158,17 @@ namespace Mosaik.Components.Data
                 _statusBtn.SpinWhile(async () =>
                 {
                     _enabling = true;
-                    await API.NLP.ConfigureDefaultsForLanguage(Language);
-                    // Waits a second after configuring before marking the card enabled.
-                    await Task.Delay(1000);
-                    Enabled = true;
+                    try
+                    {
+                        await API.NLP.ConfigureDefaultsForLanguage(Language);
+                        // Waits a second after configuring before marking the card enabled.
+                        await Task.Delay(1000);
+                        Enabled = true;
+                    }
+                    finally
+                    {
+                        _enabling = false;
+                    }
                 });
             }
         }
