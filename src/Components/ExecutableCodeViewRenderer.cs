@@ -137,12 +137,12 @@ namespace Mosaik.Components
 
                 QueryResults resultObj;
 
-                // A string result means the server already sent the query results in the raw
-                // response, so the whole response is parsed again as QueryResults. Otherwise the
-                // result object is reserialized and parsed into that shape.
+                // A string result holds the query results already serialized, so that string is
+                // parsed as QueryResults. Otherwise the result object is reserialized and parsed
+                // into that shape.
                 if(graphWrapper != null)
                 {
-                    resultObj = JsonConvert.DeserializeObject<QueryResults>(rawResult);
+                    resultObj = JsonConvert.DeserializeObject<QueryResults>(graphWrapper);
                 }
                 else
                 {

@@ -249,6 +249,15 @@ namespace FrontEnd.Admin.Tests
         }
 
         [Fact]
+        public void AQueryThatReturnsItsResultsAsTextIsShownOnTheGraph()
+        {
+            using var b = Browser.Start("#/admin/shell?tab=query&code=" + Esc("return \"{\\\"R\\\":{\\\"N\\\":[{\\\"U\\\":\\\"AdminUser0000000000001\\\"}]}}\";"));
+            b.ClickOn("button: View on Graph");
+            var opened = Soon(b, () => b.NewWindows.Count > 0);
+            Assert.EndsWith("/#/graph?uids=AdminUser0000000000001", Assert.Single(opened));
+        }
+
+        [Fact]
         public void AQueryThatDoesNotCompileIsReported()
         {
             using var b = Browser.Start("#/admin/shell?tab=query&code=" + Esc("return Run(q => q.StartAt(\"_User\").Emit(\"N\");"));
