@@ -215,6 +215,31 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("button: Save (disabled)", page);
         }
 
+        [Fact]
+        public void SettingASideOfASavedSplitViewCanBeSaved()
+        {
+            using var b = Browser.Start(Route("style/rendering"));
+            b.ClickOn("button: (Add new content)");
+            b.ClickOn("click: Split view");
+            b.ClickOn("button: Save");
+            Reload(b, Route("style/rendering"));
+            b.ClickOn("button: (Set left content)");
+            b.ClickOn("click: Text");
+            Assert.Contains("button: Save\n", b.Text);
+        }
+
+        [Fact]
+        public void AnEndpointBlockShowsItsSavedGraphInteraction()
+        {
+            using var b = Browser.Start(Route("style/rendering"));
+            b.ClickOn("button: (Add new content)");
+            b.ClickOn("click: Endpoint");
+            b.ClickOn("option: GraphView");
+            b.ClickOn("[ ] Disabled");
+            b.ClickOn("button: Save");
+            Assert.Contains("[x] Enabled", Reload(b, Route("style/rendering")));
+        }
+
         // ---- existing data ----------------------------------------------------------------------------------------
 
         [Fact] // job 106

@@ -79,7 +79,7 @@ namespace Mosaik.Components.NodeRendering
                     Defer<INodeRendererItem>(obsLeft, itemContent => Task.FromResult<IComponent>(
                         If(itemContent == null,
                             () => AddButtonFor<INodeRendererItem>("Set left content", Icons.Pen, newItem =>
-                            { This.Left = newItem; obsLeft.Value = newItem; }),
+                            { This.Left = newItem; obsLeft.Value = newItem; onChange(); }),
                             () => itemContent.RenderEditorForNestedItem(schema, renderingOn, onChange, onCustomise,
                                 This, replacedWith => { This.Left = replacedWith; onChange(); })
                         )
@@ -89,7 +89,7 @@ namespace Mosaik.Components.NodeRendering
                     Defer<INodeRendererItem>(obsRight, itemContent => Task.FromResult<IComponent>(
                         If(itemContent == null,
                             () => AddButtonFor<INodeRendererItem>("Set right content", Icons.Pen, newItem =>
-                            { This.Right = newItem; obsRight.Value = newItem; }),
+                            { This.Right = newItem; obsRight.Value = newItem; onChange(); }),
                             () => itemContent.RenderEditorForNestedItem(schema, renderingOn, onChange, onCustomise,
                                 This, replacedWith => { This.Right = replacedWith; onChange(); })
                         )
@@ -184,10 +184,15 @@ namespace Mosaik.Components.NodeRendering
                 .Compact()
                 .Width(42.px());
 
-            // With no icon stored, the preview shows a circle and the label shows "circle".
+            // With no icon stored, the preview shows a circle and the label shows "circle";
+            // a stored icon is shown the way a newly selected one is.
             if (string.IsNullOrWhiteSpace(This.Icon))
             {
                 iconPreview.SetIcon("fal fa-circle");
+            }
+            else
+            {
+                iconPreview.SetIcon("fal fa-" + This.Icon);
             }
 
             iconPreview.OnClick((a, __) => {
@@ -564,7 +569,8 @@ namespace Mosaik.Components.NodeRendering
                                    onChange();
                                }
 
-                           })).AsTask();
+                           })
+                           .Checked(This.EndpointTypeViewArguments != null && JsonConvert.DeserializeObject<GraphExplorerView.GraphExplorerViewArguments>(This.EndpointTypeViewArguments).EnableInteraction)).AsTask();
                     }
 
 
