@@ -155,18 +155,16 @@ namespace Mosaik.Components {
 
 										if (setting.Name == "NodeTypes" || setting.Name == "NodesToFollow") {
 
-											// setting.Value is split without a null check, so a
-											// null value throws here. The EntityTypesToIgnore
-											// branch guards against that; this one and
-											// EdgesToFollow do not.
-											var nodesTypesDropdown = Mosaik.UI.NodeTypesMultiSelectDropdown(null, setting.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), true);
+											// A null value, like in EdgesToFollow and
+											// EntityTypesToIgnore, preselects nothing.
+											var nodesTypesDropdown = Mosaik.UI.NodeTypesMultiSelectDropdown(null, setting.Value?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>(), true);
 											nodesTypesDropdown.AsObservable().Observe((v) => setting.Value = string.Join(";", v));
 											if (setting.IsReadOnly) nodesTypesDropdown.IsEnabled = false;
 											AddSetting(setting.Name, nodesTypesDropdown, setting.HelpMessage);
 
 										} else if (setting.Name == "EdgesToFollow") {
 
-											var edgesTypesDropdown = Mosaik.UI.EdgeTypesMultiSelectDropdown(null, setting.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+											var edgesTypesDropdown = Mosaik.UI.EdgeTypesMultiSelectDropdown(null, setting.Value?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>());
 											edgesTypesDropdown.AsObservable().Observe((v) => setting.Value = string.Join(";", v));
 											if (setting.IsReadOnly) edgesTypesDropdown.IsEnabled = false;
 											AddSetting(setting.Name, edgesTypesDropdown, setting.HelpMessage);
@@ -252,8 +250,8 @@ namespace Mosaik.Components {
 						case "enum[]":
 
 							// Stored as a ';'-separated list. Empty segments are dropped, so
-							// "A;;B" preselects A and B.
-							var values = setting.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+							// "A;;B" preselects A and B; a null value preselects nothing.
+							var values = setting.Value?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray() ?? Array.Empty<string>();
 
 							var enumDropdown = new MultiSelectTypedDropdown<string>(
 								ObservableListOfGroupedItems.ForFlatListOfItems(setting.ValidValues.AsReadOnlyArray()),
@@ -374,13 +372,12 @@ namespace Mosaik.Components {
 						case "float":
 						case "double":
 
-							// Both float and double are parsed as float. A double outside the
-							// float range is therefore rejected, and an accepted value is stored
-							// as typed.
+							// A float is parsed as float and a double as double, and an accepted
+							// value is stored as typed.
 							AddSetting(setting.Name, UI.TextBox(setting.Value ?? setting.Default ?? "")
 								.SetPlaceHolderFromSetting(setting)
-								.Validation(tb => String.IsNullOrWhiteSpace(tb.Text) || float.TryParse(tb.Text, out var result) ? null : "Invalid number", validator)
-								.OnInput((tb, a) => setting.Value = float.TryParse(tb.Text, out var o) ? tb.Text : "")
+								.Validation(tb => String.IsNullOrWhiteSpace(tb.Text) || (type == "float" ? float.TryParse(tb.Text, out _) : double.TryParse(tb.Text, out _)) ? null : "Invalid number", validator)
+								.OnInput((tb, a) => setting.Value = (type == "float" ? float.TryParse(tb.Text, out _) : double.TryParse(tb.Text, out _)) ? tb.Text : "")
 								.Disabled(setting.IsReadOnly)
 								, setting.HelpMessage);
 

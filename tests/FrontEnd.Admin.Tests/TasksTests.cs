@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BrowserStub;
+using Newtonsoft.Json.Linq;
+using ServerStub;
 using Xunit;
 
 namespace FrontEnd.Admin.Tests
@@ -95,6 +97,22 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("button: Morning report", b.Text);
             Assert.Contains("At 07:00, every day", b.Text);
             Assert.DoesNotContain("Nightly report", b.Text);
+        }
+
+        [Fact]
+        public void Job3_ListSettingsWithoutAValueAreEditable()
+        {
+            using var b = Browser.Start("#/admin/tasks");
+            NewCodeTask(b, "Nightly report");
+            b.Server.State.Change(s => s.Store("task-settings").Put((string)s.Store("tasks").All.First()["UID"], new JObject
+            {
+                ["Settings"] = new JArray(Holder.Setting("NodeTypes", "string[]", null), Holder.Setting("EdgesToFollow", "string[]", null),
+                    Holder.Setting("Colours", "enum[]", null, null, null, new[] { "Red", "Blue" })),
+            }));
+            b.ClickOn("button: Nightly report");
+            Assert.Contains("Colours", b.Text);
+            Assert.Contains("Edges To Follow", b.Text);
+            Assert.Contains("Node Types", b.Text);
         }
 
         [Fact]
