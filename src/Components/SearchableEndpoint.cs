@@ -219,10 +219,10 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                     }
                     // The validator only allows non-negative integers, so uint.Parse receives a
                     // value like "0" or "30"; 0 turns caching off.
-                    await UpdateEndpoint(endpoint, codeEditor, uint.Parse(cacheDurationTextBox.Text));
+                    var updated = await UpdateEndpoint(endpoint, codeEditor, uint.Parse(cacheDurationTextBox.Text));
                     // Save hides itself after a successful update; later edits to code or cache
                     // duration show it again.
-                    btnSave.FadeThenCollapse();
+                    if (updated) btnSave.FadeThenCollapse();
                 }
             }).Collapse();
 
@@ -359,10 +359,11 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                         {
                             // Beginnings of an inline IFrame implementation
                             var iframe = UI.IFrame(UI._("border-0 w-100"));
-                            // The sandbox allows scripts and same-origin access, which the onload
-                            // handler relies on to write into contentWindow.document and read the
-                            // body height.
-                            iframe.setAttribute("sandbox", "allow-same-origin allow-scripts");
+                            // The sandbox allows same-origin access, which the onload handler
+                            // relies on to write into contentWindow.document and read the body
+                            // height; scripts in the response do not run, so they cannot reach
+                            // the host page.
+                            iframe.setAttribute("sandbox", "allow-same-origin");
                             iframe.style.minHeight = "100px";
                             iframe.setAttribute("scrolling", "no");
 
@@ -444,7 +445,7 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
             }
         }
 
-        private async Task UpdateEndpoint(CodeEndpoint endpoint, CodeEditor codeEditor, uint cacheDurationInSeconds)
+        private async Task<bool> UpdateEndpoint(CodeEndpoint endpoint, CodeEditor codeEditor, uint cacheDurationInSeconds)
         {
             var code = codeEditor.Text;
 
@@ -482,15 +483,13 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                     endpoint.AllowUnauthenticatedAccess,
                     endpoint.RunSyncWithRequest);
 
-                // When creation fails, the first compile error is reported; errors was empty at
-                // this point, so First() throws and that exception's message is what the toast
-                // shows.
+                // When creation fails, the first compile error of the creation is reported.
                 if (!result.Success)
                 {
                     if (codeEditor.Text == code)
-                        codeEditor.SetModelMarkers(errors, "");
+                        codeEditor.SetModelMarkers(result.Errors, "");
 
-                    var error = errors.First();
+                    var error = result.Errors.First();
 
                     throw new Exception(t($"Failed to compile: {error.Message} on line {error.Location.Start.Line + 1}"));
                 }
@@ -500,13 +499,15 @@ string GetDownloadTokenForFile(Node fileNode, TimeSpan validity) => null;
                 UI.Toast().Success(t("Endpoint updated"), "POST to /api/cce/run/" + _path);
 
                 _onChange?.Invoke();
+
+                return true;
             }
             catch (Exception e)
             {
 
                 UI.Toast().Error(t("Error updating endpoint"), e.Message);
 
-                return;
+                return false;
             }
         }
 
