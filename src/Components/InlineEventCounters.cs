@@ -151,8 +151,8 @@ namespace Mosaik.Components
 
                 // Only positive samples count, so a zero reading in the last ten seconds is
                 // skipped in favour of the last nonzero one. If no sample in the window is
-                // positive, Last throws.
-                double actualValue = values.Where(v => v[1] > 0).Last()[1] * scale;
+                // positive, the value shown is 0.
+                double actualValue = (values.Where(v => v[1] > 0).LastOrDefault()?[1] ?? 0) * scale;
 
                 return UI.TextBlock($"{actualValue:n1}").MediumPlus().Primary().Height(80.px()).PT(25).TextCenter();
             });

@@ -189,8 +189,8 @@ namespace Mosaik.Components
 		}
 
 		/// <summary>
-		/// Reloads the settings and replaces only the existing "Code" entry. If the settings have
-		/// no "Code" entry, they are saved unchanged and still reported as updated.
+		/// Reloads the settings and replaces only the "Code" entry, adding it if the settings have
+		/// none, so the edited code is always saved.
 		/// </summary>
 		async Task UpdateIndex(Schema.IndexInfo indexInfo, Helpers.CodeEditor codeEditor)
 		{
@@ -200,6 +200,10 @@ namespace Mosaik.Components
 				if (indexSettings.TryGet("Code", out var codeSetting))
 				{
 					codeSetting.Value = code;
+				}
+				else
+				{
+					indexSettings.Add(new Schema.Setting("Code", code, "string"));
 				}
 
 				await API.Indexes.SetSettings(IndexInfo.NodeType, IndexInfo.IndexUID, indexSettings);

@@ -98,7 +98,7 @@ internal static class SettingsHolderRenderer
             UI.ItemsList(updatedValueFacets.Select(valueFacet => UI.Card(UI.HStack().Children(
                 UI.Button("").SetIcon(UIcons.Solid.Trash).Danger().Compact().OnClick((s, e) => valueFacets.Remove(valueFacet)),
                 UI.TextBlock($"{valueFacet.NodeType}.{valueFacet.Field}").PR(16),
-                UI.TextBlock(string.Join(",", valueFacet.Values)).Ellipsis().PR(8)))).ToArray()));
+                UI.TextBlock(string.Join(",", valueFacet.Values ?? [])).Ellipsis().PR(8)))).ToArray()));
 
         var addValueFacetBtn = UI.Button("Add Value Facet").Primary().SetIcon(UIcons.Light.Plus).OnClick((valueFacetsBtn, evnt) =>
         {
