@@ -470,9 +470,19 @@ namespace Mosaik.Settings
                  // The reset is posted while an indeterminate progress modal is shown.
                  // ForceMatchCurrent then re-renders the current route against the restored
                  // interface.
-                 await REQ.New("website", "reset").PostAsync();
-                 
-                 pm.Hide();
+                 try
+                 {
+                     await REQ.New("website", "reset").PostAsync();
+                 }
+                 catch (Exception E)
+                 {
+                     Alert.Error(t("Factory Reset"), E.Message);
+                     return;
+                 }
+                 finally
+                 {
+                     pm.Hide();
+                 }
                  
                  Alert.Success(t("Factory Reset"), t("Completed!"));
                  
@@ -594,10 +604,21 @@ namespace Mosaik.Settings
                          // Patch posts the bundle to "patch", which, as the dialog says, keeps
                          // files already present. Update posts to "upload", which replaces all
                          // interface files.
-                         await REQ.New("website", "patch")
-                             .WithBlob(file)
-                             .PostAsync();
-                         pm.Hide();
+                         try
+                         {
+                             await REQ.New("website", "patch")
+                                 .WithBlob(file)
+                                 .PostAsync();
+                         }
+                         catch (Exception E)
+                         {
+                             Alert.Error(t("Patch website"), E.Message);
+                             return;
+                         }
+                         finally
+                         {
+                             pm.Hide();
+                         }
                          
                          Alert.Success(t("Patch website"), t("Completed!"));
                          // The current route is re-matched so the page reflects the patched files
@@ -626,10 +647,21 @@ namespace Mosaik.Settings
                          pm.Show();
                          // The file is captured when the handler is created, so this posts the
                          // bundle that was selected at the moment the button was clicked.
-                         await REQ.New("website", "upload")
-                             .WithBlob(file)
-                             .PostAsync();
-                         pm.Hide();
+                         try
+                         {
+                             await REQ.New("website", "upload")
+                                 .WithBlob(file)
+                                 .PostAsync();
+                         }
+                         catch (Exception E)
+                         {
+                             Alert.Error(t("Upload website"), E.Message);
+                             return;
+                         }
+                         finally
+                         {
+                             pm.Hide();
+                         }
 
                          Alert.Success(t("Upload website"), t("Completed!"));
                          Router.ForceMatchCurrent();

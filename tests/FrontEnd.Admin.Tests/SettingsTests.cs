@@ -84,6 +84,21 @@ namespace FrontEnd.Admin.Tests
         }
 
         [Fact]
+        public void Job22_ABundleTheServerRefusesIsReportedAsAnError()
+        {
+            using var b = WithFeature("CustomFrontEnd", "#/admin/settings/interface");
+            b.Upload(b.Find("button: Download") + 1, TempFile("site.txt", Encoding.UTF8.GetBytes("hello")));
+            foreach (var (button, title) in new[] { ("Update", "Upload website"), ("Patch", "Patch website") })
+            {
+                b.ClickOn("button: " + button);
+                b.Click(b.Find("button: Cancel") - 1);
+                Assert.Contains(title + "\nThe file site.txt is not a zip archive", b.Until("not a zip"));
+                Assert.DoesNotContain("Completed!", b.Text);
+                b.ClickOn("button: Ok");
+            }
+        }
+
+        [Fact]
         public void Job23_SourceDisplayNameAndImageAreSavedAndReset()
         {
             using var b = Browser.Start("#/admin/settings/interface");
