@@ -143,11 +143,11 @@ namespace Mosaik.Settings
 						// Queue size is ignored here, so a card with queued work but nothing in
 						// progress is hidden.
 						case IndexesView.WhenToShowIndex.WhenBusy:
-							value = values.Item1.CurrentlyIndexing > 0;
+							value = values.Item1?.CurrentlyIndexing > 0;
 							break;
 
 						case IndexesView.WhenToShowIndex.WhenQueueNotEmpty:
-							value = values.Item1.QueueSize > 0;
+							value = values.Item1?.QueueSize > 0;
 							break;
 					}
 
@@ -197,7 +197,7 @@ namespace Mosaik.Settings
 		/// </summary>
 		private bool SameStatus(IndexStatus a, IndexStatus b)
 		{
-			return a.QueueSize == b.QueueSize
+			return a != null && a.QueueSize == b.QueueSize
 				&& a.IndexUID == b.IndexUID
 				&& a.Running == b.Running
 				&& a.CurrentlyIndexing == b.CurrentlyIndexing
