@@ -409,13 +409,13 @@ namespace Mosaik.Settings
                                                         if (toggle.IsChecked)
                                                         {
                                                             await NLP.RegisterForFiles(pipeInfo.PipelineUID)
-                                                                     .ContinueWith(__ => UI.Toast()
+                                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
                                                                                            .Success(T.t("Pipeline registered for files and web pages parsing")));
                                                         }
                                                         else
                                                         {
                                                             await NLP.UnregisterForFiles(pipeInfo.PipelineUID)
-                                                                     .ContinueWith(__ => UI.Toast()
+                                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
                                                                                            .Success(T.t("Pipeline removed from files and web pages parsing")));
                                                         }
 
@@ -455,20 +455,20 @@ namespace Mosaik.Settings
                                                       {
                                                           if (toggle.IsChecked)
                                                           {
-                                                              // The toast and the caller's refresh run right away,
-                                                              // without waiting for the request, so they can run
-                                                              // before the server has applied the change.
+                                                              // The caller's refresh runs right away, without
+                                                              // waiting for the request, so it can run before the
+                                                              // server has applied the change; the toast waits for it.
                                                               NLP.RegisterForNodeAndField(pipeInfo.PipelineUID, ntfLocal.NodeType, ntfLocal.FieldName)
+                                                                 .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
+                                                                .Success(T.t($"Pipeline registered for parsing {dn} > {ntfLocal.FieldName}")))
                                                                  .FireAndForget();
-                                                              UI.Toast()
-                                                                .Success(T.t($"Pipeline registered for parsing {dn} > {ntfLocal.FieldName}"));
                                                           }
                                                           else
                                                           {
                                                               NLP.UnregisterForNodeAndField(pipeInfo.PipelineUID, ntfLocal.NodeType, ntfLocal.FieldName)
+                                                                 .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
+                                                                .Success(T.t($"Pipeline removed from parsing {dn} > {ntfLocal.FieldName}")))
                                                                  .FireAndForget();
-                                                              UI.Toast()
-                                                                .Success(T.t($"Pipeline removed from parsing {dn} > {ntfLocal.FieldName}"));
                                                           }
 
                                                           _refresh?.Invoke();
@@ -542,14 +542,14 @@ namespace Mosaik.Settings
                                               if (toggle.IsChecked)
                                               {
                                                   NLP.RegisterForSearch(pipeInfo.PipelineUID)
-                                                     .ContinueWith(__ => UI.Toast()
+                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
                                                                            .Success(T.t("Pipeline registered for search query parsing")))
                                                      .FireAndForget();
                                               }
                                               else
                                               {
                                                   NLP.UnregisterForSearch(pipeInfo.PipelineUID)
-                                                     .ContinueWith(__ => UI.Toast()
+                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
                                                                            .Success(T.t("Pipeline removed from search query parsing")))
                                                      .FireAndForget();
                                               }

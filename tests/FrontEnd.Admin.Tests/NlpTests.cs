@@ -97,6 +97,33 @@ namespace FrontEnd.Admin.Tests
         }
 
         [Fact]
+        public void DataPipelineTogglesReportARefusedRequest()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("click: Used For");
+            b.ClickOn("button: Show all node types");
+            b.Server.State.Change(s => s.Store("pipelines").Clear()); // removed meanwhile elsewhere
+            b.Click(Exact(b, "[ ] Person > Name"));
+            Assert.Contains("Unknown pipeline", b.Text);
+            Assert.DoesNotContain("Pipeline registered for parsing Person > Name", b.Text);
+            b.ClickOn("Files and Web Pages parsing");
+            Assert.DoesNotContain("Pipeline registered for files and web pages parsing", b.Text);
+        }
+
+        [Fact]
+        public void SearchPipelineToggleReportsARefusedRequest()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b, forSearch: true);
+            b.ClickOn("click: Used For");
+            b.Server.State.Change(s => s.Store("pipelines").Clear());
+            b.ClickOn("[x] Search Query parsing");
+            Assert.Contains("Failed\nUnknown pipeline", b.Text);
+            Assert.DoesNotContain("Pipeline removed from search query parsing", b.Text);
+        }
+
+        [Fact]
         public void SearchPipelineOffersOnlySearchParsing()
         {
             using var b = Browser.Start(Pipelines);
