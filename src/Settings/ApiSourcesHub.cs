@@ -147,11 +147,11 @@ namespace Mosaik.Settings
             }
             else if (connector.Success)
             {
-                status = Button("").SetIcon(UIcons.CheckCircle, "var(--tss-success-background-color)", TextSize.Large).Tooltip(T.t($"Last sucessful run: {connector.Success}"));
+                status = Button("").SetIcon(UIcons.CheckCircle, "var(--tss-success-background-color)", TextSize.Large).Tooltip(T.t($"Last sucessful run: {connector.LastFinished:f}"));
             }
             else
             {
-                status = Button("").SetIcon(UIcons.CrossCircle, "var(--tss-danger-background-color)", TextSize.Large).Tooltip(T.t($"Last sucessful run: {connector.Success}"));
+                status = Button("").SetIcon(UIcons.CrossCircle, "var(--tss-danger-background-color)", TextSize.Large).Tooltip(T.t($"Last run failed: {connector.LastFinished:f}"));
             }
 
             return Card(

@@ -88,28 +88,32 @@ namespace Mosaik.Settings
                         .Show();
 
 
-                    // Creation runs sequentially; progress shows i of Length before each field, so
-                    // the last step reads Length minus one.
-                    for (int i = 0; i < results.Length; i++)
+                    try
                     {
-                        var (nt, field) = results[i];
+                        // Creation runs sequentially; progress shows i of Length before each field, so
+                        // the last step reads Length minus one.
+                        for (int i = 0; i < results.Length; i++)
+                        {
+                            var (nt, field) = results[i];
 
-                        progress.Message(t($"Configuring: {NodeRenderer.GetDisplayName(nt.Name)} > {field.Name}"))
-                            .Progress(i, results.Length);
+                            progress.Message(t($"Configuring: {NodeRenderer.GetDisplayName(nt.Name)} > {field.Name}"))
+                                .Progress(i, results.Length);
 
-                        // A fresh default settings object per field keeps FieldName from one field
-                        // out of the next.
-                        var settings = await Indexes.DefaultSettingsForType(IndexTypes.FullText);
-                        settings.AddProperty("FieldName", field.Name, "string");
+                            // A fresh default settings object per field keeps FieldName from one field
+                            // out of the next.
+                            var settings = await Indexes.DefaultSettingsForType(IndexTypes.FullText);
+                            settings.AddProperty("FieldName", field.Name, "string");
 
-                        await Indexes.CreateIndex(IndexTypes.FullText, nt.Name, settings);
+                            await Indexes.CreateIndex(IndexTypes.FullText, nt.Name, settings);
+                        }
                     }
-
-
-                    // If any CreateIndex throws, these lines are skipped and the modal remains
-                    // shown.
-                    progress.Hide();
-                    await refreshIndexList();
+                    finally
+                    {
+                        // Also when a CreateIndex throws, the modal is hidden and the list shows the
+                        // indexes created so far.
+                        progress.Hide();
+                        await refreshIndexList();
+                    }
                 }
             );
         }

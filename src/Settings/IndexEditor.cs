@@ -131,7 +131,7 @@ class IndexEditor
 
         if (_indexType == IndexTypes.CustomCode)
         {
-            modal.W(90.vw()).H(90.vw()); // gigantic
+            modal.W(90.vw()).H(90.vh()); // gigantic
         }
 
         if (_isNewIndex)

@@ -26,6 +26,7 @@ class PinnedResultsSettings : ISettingsPage
   public UIcons Icon => UIcons.ThumbTack;
 
   ObservableList<Node> _pinnedNodes;
+  bool _loaded;
 
   public async Task<IComponent> CreateView(string path, List<ISettingsPage> visibleSettings)
   {
@@ -36,11 +37,12 @@ class PinnedResultsSettings : ISettingsPage
   IComponent CreateDeferedArea()
   {
     // The list is created empty before loading starts, so the deferred view has a value to render
-    // from the start.
+    // from the start; it shows the loading message until the first load has filled it.
     _pinnedNodes = new ObservableList<Node>([]);
+    _loaded = false;
     LoadPinnedAsync().FireAndForget();
     return UI.Defer(_pinnedNodes, (IReadOnlyList<Node> pinnedNodes) => UI.If(
-      pinnedNodes == null,
+      !_loaded,
       () => Mosaik.UI.CenteredCardWithBackground(UI.TextBlock(T.t("Loading..."))),
       () => UI.SearchableList(pinnedNodes.Select(sr => new SearchablePinned(sr, () => DeletePinnedAsync(sr))).ToArray())
     ).AsTask());
@@ -51,6 +53,7 @@ class PinnedResultsSettings : ISettingsPage
     Results pinned = await Search.GetPinnedResults();
 
     // Clear and refill the same observable list so the deferred view re-renders in place.
+    _loaded = true;
     _pinnedNodes.Clear();
     // Sorted by search term ignoring case, so "apple" and "Banana" sort alphabetically together.
     _pinnedNodes.AddRange(pinned.Nodes.OrderBy(n => n.GetString("SearchTerm").ToLower()));

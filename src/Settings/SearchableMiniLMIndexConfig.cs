@@ -164,10 +164,22 @@ namespace Mosaik.Settings
             if (resp == Tesserae.Dialog.Response.Confirm)
             {
                 var pm = ProgressModal().Message(t("Removing index, please wait")).ProgressSpin().Show();
-                // The progress modal is hidden only when the delete succeeds; the row list is then
-                // rebuilt through the refresh callback, which drops this row.
-                await Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
-                pm.Hide();
+                // The progress modal is hidden also when the delete fails, which is shown as an
+                // error; after a delete the row list is rebuilt through the refresh callback,
+                // which drops this row.
+                try
+                {
+                    await Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
+                }
+                catch (Exception e)
+                {
+                    Toast().Error(t("Failed to remove index"), e.Message);
+                    return;
+                }
+                finally
+                {
+                    pm.Hide();
+                }
                 Toast().Success(t("Index removed"));
                 _refresh();
             }
