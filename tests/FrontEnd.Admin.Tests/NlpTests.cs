@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BrowserStub;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FrontEnd.Admin.Tests
@@ -235,6 +236,71 @@ namespace FrontEnd.Admin.Tests
             b.Type(b.After("Token:", "textbox:"), "Globex");
             b.TypeInto("textbox: (Type any text to try the model's patterns here.)", "Globex hired Ada");
             Assert.Contains("button: Entity: Globex", b.From("Parsed text"));
+        }
+
+        /// <summary>Creates a pattern model of Company on the models page and adds a group to it in the editor that opens.</summary>
+        private static void NewCompanyPatterns(Browser b)
+        {
+            b.Go(Models);
+            b.ClickOn("button: New Pattern");
+            b.TypeInto("textbox: (Entity Name)", "Company");
+            b.ClickOn("button: Create");
+            b.ClickOn("button: (plus)");
+        }
+
+        /// <summary>The saves of a model's patterns the server has answered so far.</summary>
+        private static int PatternSaves(Browser b) => b.Server.RequestLog.Count(l => l.StartsWith("POST /api/nlp/models/") && l.Contains("/patterns"));
+
+        // 52: a group added in the editor is saved without any further edit.
+        [Fact]
+        public void PatternModelSavesAnAddedGroup()
+        {
+            using var b = Browser.Start(Models);
+            NewCompanyPatterns(b);
+            var uid = (string)b.Server.State.Store("models").All.Single(m => (string)m["Name"] == "Company patterns")["ModelUID"];
+            Assert.Single(b.Server.State.Store("patterns").Get(uid)?["Patterns"] ?? new JArray());
+        }
+
+        // 52: changing a rule saves the patterns once.
+        [Fact]
+        public void PatternRuleChangeSavesOnce()
+        {
+            using var b = Browser.Start(Models);
+            NewCompanyPatterns(b);
+            var saves = PatternSaves(b);
+            b.ClickOn("button: (Add another rule)");
+            b.ClickOn("click: Token");
+            Assert.Equal(saves + 1, PatternSaves(b));
+        }
+
+        // 52: a group added while its save fails (the model was deleted meanwhile) adds no second save to later changes.
+        [Fact]
+        public void PatternGroupAddedWithoutReloadAddsNoSave()
+        {
+            using var b = Browser.Start(Models);
+            NewCompanyPatterns(b);
+            b.Server.State.Change(s => s.Store("models").Remove((string)s.Store("models").All.Single(m => (string)m["Name"] == "Company patterns")["ModelUID"]));
+            b.Click(b.Find("button: (plus)"));
+            var saves = PatternSaves(b);
+            b.ClickOn("button: (Add another rule)");
+            b.ClickOn("click: Token");
+            Assert.Equal(saves + 1, PatternSaves(b));
+        }
+
+        // 52: a length box cleared or holding a letter is left to its validation message.
+        [Fact]
+        public void PatternLengthBoxesTakeBlankAndLetters()
+        {
+            using var b = Browser.Start(Models);
+            NewCompanyPatterns(b);
+            b.ClickOn("button: (Add another rule)");
+            b.ClickOn("click: Length");
+            var min = b.After("Length:", "textbox:");
+            b.Type(min, "");
+            Assert.Empty(b.NewErrors);
+            b.Type(min + 1, "x");
+            Assert.Empty(b.NewErrors);
+            Assert.Contains("Invalid Number", b.Text);
         }
 
         // 53

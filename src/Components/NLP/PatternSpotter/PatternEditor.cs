@@ -99,20 +99,32 @@ namespace Mosaik.Components.NLP.PatternSpotter
 						UI.If(updatedPatternGroupClipboard == null,
 						UI.Button("").SetIcon(UIcons.Plus, "var(--tss-primary-background-color)").OnClick((s, e) => {
 							patterns.Add(new());
+							SaveListChange();
 						}),
 						UI.Button("").SetIcon(UIcons.Paste, "var(--tss-primary-background-color)").OnClick((s, e) => {
 							patterns.Add(ObservableMatchingPattern.FromResponse(updatedPatternGroupClipboard));
 							_patternGroupClipboard.Value = null;
+							SaveListChange();
 						})
 					).AsTask();
 				})
 			);
 
-			// Runs again after every reload, attaching change handlers to the freshly built group
-			// lists; ObserveFutureChanges keeps the attach itself from starting a save.
+			// Adding or pasting a group, like deleting one, changes only the list itself, so the
+			// observer below would not fire; the save is started by the buttons above instead.
+			void SaveListChange() => SaveAndReloadAsync(modelUID, patterns.Select(p => p.ToResponse()).ToArray(), updatedPatternsFromServer => {
+				patterns.Clear();
+				patterns.AddRange(updatedPatternsFromServer.Select(p => ObservableMatchingPattern.FromResponse(p)));
+			}, triggerTestModel).FireAndForget();
+
+			// Runs again after every change of the list, attaching change handlers to the group
+			// lists not yet hooked (those of a reload or of an added group); ObserveFutureChanges
+			// keeps the attach itself from starting a save.
+			var hookedGroups = new HashSet<ObservableList<PatternUnit>>();
 			patterns.Observe((updatedPatterns) => {//foreach pattern
 				foreach (var pattern in updatedPatterns) {
 					foreach (var patternGroup in pattern.Patterns) {// which has changed, save meaning send to backend and reload
+						if (!hookedGroups.Add(patternGroup)) continue;
 						patternGroup.ObserveFutureChanges((updatedPatternGroup) => {
 							SaveAndReloadAsync(modelUID, patterns.Select(p => p.ToResponse()).ToArray(), updatedPatternsFromServer => {
 								// Clear and AddRange change the list, so this observer runs again

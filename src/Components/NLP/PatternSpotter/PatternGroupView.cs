@@ -73,8 +73,8 @@ namespace Mosaik.Components.NLP.PatternSpotter
 						var patternUnitView = PatternUnitViewEditable.Render(patternUnit, pNew =>
 						{
 							_lastAdded = pNew;
-							patternGroup.RemoveAt(localIndex);
-							patternGroup.Insert(localIndex, pNew);
+							// Set in place, so the list changes once and one save starts.
+							patternGroup[localIndex] = pNew;
 						}, () =>
 						{
 							patternGroup.RemoveAt(localIndex);

@@ -756,15 +756,19 @@ namespace Mosaik.Components.NLP.PatternSpotter
                                 UI.HStack().AlignItemsCenter().Children(
                                     UI.TextBox("").Width(80.px()).SetText($"{patternUnit.MinLength}").AlignCenter().Validation(box => NonZeroPositiveIntegerLessThanMax(box, patternUnit.MaxLength)).OnChange((s, e) =>
                                     {
+                                        // A blank or non-digit entry is left to the validation message.
+                                        if (!int.TryParse(s.Text, out var minLength)) return;
                                         var newPattern = patternUnit.Clone();
-                                        newPattern.MinLength = int.Parse(s.Text);
+                                        newPattern.MinLength = minLength;
                                         updatePattern(newPattern);
                                     }),
                                     UI.TextBlock(" to ").AlignCenter().PL(8).PR(8),
                                     UI.TextBox("").Width(80.px()).SetText($"{patternUnit.MaxLength}").AlignCenter().Validation(box => NonZeroPositiveIntegerMoreThanMin(box, patternUnit.MinLength)).OnChange((s, e) =>
                                     {
+                                        // A blank or non-digit entry is left to the validation message.
+                                        if (!int.TryParse(s.Text, out var maxLength)) return;
                                         var newPattern = patternUnit.Clone();
-                                        newPattern.MaxLength = int.Parse(s.Text);
+                                        newPattern.MaxLength = maxLength;
                                         updatePattern(newPattern);
                                     })
                                 )
