@@ -5,6 +5,7 @@ using BrowserStub;
 using H5.Core;
 using Mosaik;
 using Mosaik.Schema;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FrontEnd.Admin.Tests
@@ -330,6 +331,42 @@ namespace FrontEnd.Admin.Tests
             b.TypeInto("textbox: (Schema Name)", "Person");
             Assert.Contains("Schema of this name already exists", b.Text);
             Assert.Contains("button: Next (disabled)", b.Text);
+        }
+
+        /// <summary>Walks capture from a list (the term Berlin, a new type City) up to its review step.</summary>
+        private static void CaptureCityUpToReview(Browser b)
+        {
+            b.ClickOn("button: Experiment & Capture");
+            b.ClickOn("click: Capture from a list");
+            b.TypeInto("textbox: (Add your list", "Berlin");
+            b.ClickOn("button: Next");
+            b.TypeInto("textbox: (Schema Name)", "City");
+            b.ClickOn("button: Next");
+            b.ClickOn("button: Next");
+            b.ClickOn("button: Next");
+        }
+
+        // 95: a pipeline used for files that has no models yet starts selected, and its toggle shows it checked.
+        [Fact]
+        public void CaptureShowsAPreselectedPipelineWithoutModelsChecked()
+        {
+            using var b = Browser.Start("#/admin/data");
+            b.Server.State.Change(s => s.Store("pipelines").Put("FilesPipeline000000001", JObject.Parse(
+                "{PipelineUID:'FilesPipeline000000001',Name:'Files',Language:'English',IsForSearch:false,Models:[],UsedForFiles:true,UsedForSearch:false,UsedForNodes:[]}")));
+            CaptureCityUpToReview(b);
+            Assert.Contains("[x] Files [", b.Text);
+        }
+
+        // 95: when the type is created elsewhere meanwhile, the refused schema hides the setup's progress.
+        [Fact]
+        public void CaptureHidesItsProgressWhenTheSchemaIsRefused()
+        {
+            using var b = Browser.Start("#/admin/data");
+            CaptureCityUpToReview(b);
+            b.Server.State.Change(s => s.Store("schemas").Put("Node:City", JObject.Parse("{Name:'City',Type:'Node',Key:'Value',DeletedFieldNames:[],Fields:[]}")));
+            b.ClickOn("button: Ingest & Next");
+            Assert.Contains("Error writing schema", b.Text);
+            Assert.DoesNotContain("Creating Schema...", b.Text);
         }
 
         // 96: capture using patterns: add a pattern group in the editor, then run the setup into a new type.

@@ -155,9 +155,11 @@ public static class CaptureComponents
 
         bool schemaCreated = await SchemaEditor.TryCreateSchema(dataObs.Value.Schema);
        
-        // If schema creation fails, no model, linking or index is created; onDone is still called.
+        // If schema creation fails, no model, linking or index is created; the modal is hidden and
+        // onDone is still called.
         if (!schemaCreated)
         {
+            modal.Hide();
             onDone();
             return;
         }
@@ -209,10 +211,9 @@ public static class CaptureComponents
 
         IDefer ToggleForPipeline(PipelineInfo p)
         {
-            // The toggle is rebuilt on every data change. It is checked only when the pipeline has
-            // at least one model and is in the selection, so a pipeline without models always
-            // shows unchecked.
-            return UI.Defer(dataObs, data => UI.Toggle($"{p.Name} [{Languages.EnumToCode(p.Language)}]").Checked(p.Models.Any(m => data.AddToPipelines.Contains(p)))
+            // The toggle is rebuilt on every data change. It is checked when the pipeline is in the
+            // selection, whether or not it has models yet.
+            return UI.Defer(dataObs, data => UI.Toggle($"{p.Name} [{Languages.EnumToCode(p.Language)}]").Checked(data.AddToPipelines.Contains(p))
                 .OnChange((t, __) =>
                 {
 

@@ -261,8 +261,8 @@ namespace Mosaik.Components.QuickActions
 				var obsFreq = new SettableObservable<(float from, float to)>((0.00001f, 0.0001f));
 
 				var lessOrEqual = Dropdown().Items(
-					DropdownItem("Very Rare", "").OnSelected((a) => { obsFreq.Value = (0, 0.00005f); }),
-					DropdownItem("Rare", "").OnSelected((a) => { obsFreq.Value = (0.00005f, 0.00001f); }),
+					DropdownItem("Very Rare", "").OnSelected((a) => { obsFreq.Value = (0, 0.000005f); }),
+					DropdownItem("Rare", "").OnSelected((a) => { obsFreq.Value = (0.000005f, 0.00001f); }),
 					DropdownItem("Normal", "").OnSelected((a) => { obsFreq.Value = (0.00001f, 0.0001f); }).Selected(),
 					DropdownItem("Common", "").OnSelected((a) => { obsFreq.Value = (0.0001f, 0.001f); }),
 					DropdownItem("Very Common", "").OnSelected((a) => { obsFreq.Value = (0.001f, 1); }));

@@ -304,10 +304,12 @@ public static class SpotterCapture {
                         // then create model
                         modal.Message(T.t("Creating Nodes from List...")).ProgressSpin();
 
-                        // The returned error text is not inspected, so model creation goes ahead
-                        // even when some terms were rejected. An exception from an import batch
-                        // aborts CreateModel before the model request is sent.
-                        await ImportDataAsync(modelDataObs.Value.SpotterValues, dataObs.Value.Schema);
+                        // Terms rejected by the import are reported, and the model is still created
+                        // from the accepted ones. An exception from an import batch aborts
+                        // CreateModel before the model request is sent.
+                        var importError = await ImportDataAsync(modelDataObs.Value.SpotterValues, dataObs.Value.Schema);
+                        if (importError != null)
+                            Alert.Error(T.t("Import"), importError);
 
                         modal.Message(T.t("Creating Model...")).ProgressSpin();
 
