@@ -22,6 +22,7 @@ namespace Mosaik.Components {
         private readonly SplitView _splitView;
         private CSV.Result _lastData;
         private ReadOnlyArray<(string Key, ReadOnlyArray<string> Aliases)> _lastPreviewed;
+        private int _loadCount;
 
         public NodeCsvImportAliasData(string nodeType) {
             // A node type is required because the preview, template download and import all target
@@ -361,6 +362,9 @@ namespace Mosaik.Components {
             );
 
         private async Task LoadContentAsync(Func<CSV.Config, Task<CSV.Result>> contentReader, bool hasHeaderRow, string delimiter, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking) {
+            // Only the newest load writes the preview and the data; an older one that finishes
+            // later stops at its next check. An emptied preview counts as not previewed.
+            var load = ++_loadCount;
             submitButtonToDisableWhileWorking.IsEnabled = false;
             // Clearing the cached parse before reading keeps the import button from sending stale
             // data while a new read is in flight; if the read throws, the button stays disabled
@@ -373,6 +377,7 @@ namespace Mosaik.Components {
                 var csv = await contentReader(new CSV.Config {
                     delimiter = delimiter
                 });
+                if (load != _loadCount) return;
 
                 var rows = ParseCsvData(csv, hasHeaderRow);
 
@@ -391,8 +396,10 @@ namespace Mosaik.Components {
                 
                 if (previewWillChangeWithNewData) {
                     _previewTable.Clear();
+                    _lastPreviewed = null;
 
-                    await RenderPreviewIntoAsync(_previewTable, firstFiveRowsWithKeys, _nodeType);
+                    await RenderPreviewIntoAsync(_previewTable, firstFiveRowsWithKeys, _nodeType, () => load == _loadCount);
+                    if (load != _loadCount) return;
 
                     _lastPreviewed = firstFiveRowsWithKeys;
                 }
@@ -409,7 +416,7 @@ namespace Mosaik.Components {
         
         
 
-        private static async Task RenderPreviewIntoAsync(Stack container, ReadOnlyArray<(string Key, ReadOnlyArray<string> Aliases)> rowsToPreview, string nodeType) {
+        private static async Task RenderPreviewIntoAsync(Stack container, ReadOnlyArray<(string Key, ReadOnlyArray<string> Aliases)> rowsToPreview, string nodeType, Func<bool> isCurrent) {
             if (!SchemaManager.Nodes.TryGetValue(nodeType, out var schema))
                 throw new Exception("Alias Preview: Couldn't retrieve schema for node type " + nodeType);
 
@@ -418,6 +425,7 @@ namespace Mosaik.Components {
             var firstFiveNodes = await Query
                 .StartAt(nodeType, rowsToPreview.Select(row => row.Key).ToArray())
                 .GetAsync();
+            if (!isCurrent()) return;
 
             var firstFiveNodesByKey = firstFiveNodes
                 .Nodes

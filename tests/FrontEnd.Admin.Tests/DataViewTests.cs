@@ -170,6 +170,20 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Nobody", b.Text.Substring(b.Text.IndexOf("Error importing aliases")));
         }
 
+        [Fact] // job 103
+        public void AliasesOfTheLastDelimiterChosenArePreviewedAndImported()
+        {
+            using var b = Browser.Start(Route("import"));
+            b.ClickOn("click: Import Aliases");
+            b.ClickOn("click: Free Text");
+            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess");
+            b.ClickBeforeAnswer("option: ;", "option*: ,");
+            Assert.Contains("Aliases:", b.Text);
+            Assert.DoesNotContain("Invalid key", b.Text);
+            b.ClickOn("button: Import");
+            Assert.Contains("Imported 1 aliases", b.Text);
+        }
+
         // ---- views ------------------------------------------------------------------------------------------------
 
         [Fact] // job 104

@@ -59,5 +59,31 @@ namespace FrontEnd.Admin.Tests
 
         /// <summary>Clicks the numbered line right after the line that reads exactly <paramref name="label"/>.</summary>
         public static string ClickAfter(this Browser browser, string label) => browser.Click(int.Parse(browser.LineAfter(label).Split(']')[0].TrimStart('[')));
+
+        /// <summary>
+        /// Clicks <paramref name="first"/>; while the server stand-in holds back the answers to what that click asked,
+        /// clicks <paramref name="second"/>, as a person does who acts again before the page has its answers.
+        /// </summary>
+        public static string ClickBeforeAnswer(this Browser browser, string first, string second)
+        {
+            var next = (H5.Core.dom.HTMLElement)browser.Actionables[browser.Find(second) - 1];
+            using var held = new ManualResetEventSlim();
+            var server = new Thread(() =>
+            {
+                lock (browser.Server.State.Sync)
+                {
+                    held.Set();
+                    SpinWait.SpinUntil(() => H5.Core.EventLoop.InFlight > 0, 10000);
+                    using var clicked = new ManualResetEventSlim();
+                    H5.Core.EventLoop.Post(() => { next.click(); clicked.Set(); });
+                    clicked.Wait();
+                }
+            });
+            server.Start();
+            held.Wait();
+            var text = browser.ClickOn(first);
+            server.Join();
+            return text;
+        }
     }
 }
