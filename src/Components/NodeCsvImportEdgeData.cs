@@ -30,6 +30,7 @@ namespace Mosaik.Components
 
         Result _lastData;
         CachedPreview _lastPreviewed;
+        int _loadCount;
 
         public NodeCsvImportEdgeData()
         {
@@ -133,8 +134,8 @@ namespace Mosaik.Components
             Notify(returnEdgeType, value => options.ReturnEdgeType = value);
 
             var errorDisplayToggle = UI.Toggle("Ignore all errors".t(), "Stop on first error".t()).Checked();
-            // Only updates the option and the preview; IgnoreErrors is not part of the upload
-            // request.
+            // Updates the option and the preview; with errors not ignored, the import sends no
+            // further batch after one that reported errors.
             errorDisplayToggle.AsObservable().Observe(newValue =>
                 {
                     options.IgnoreErrors = newValue;
@@ -250,6 +251,7 @@ namespace Mosaik.Components
                         // The list is cleared only after the awaited upload has read it, because
                         // the request builds its array from the list inside UploadBatch.
                         toImport.Clear();
+                        if (!options.IgnoreErrors && errors.Count > 0) break;
                     }
                 }
                 if (toImport.Any()) await UploadBatch(toImport);
@@ -326,6 +328,9 @@ namespace Mosaik.Components
         /// </summary>
         async Task LoadContentAsync(Func<Config, Task<Result>> contentReader, Options options, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking)
         {
+            // Only the newest load writes the preview and the data; an older one that finishes
+            // later stops at its next check. An emptied preview counts as not previewed.
+            var load = ++_loadCount;
             submitButtonToDisableWhileWorking.IsEnabled = false;
             // Cleared before parsing so an import started while a reload is in progress finds no
             // data, not rows parsed with older settings.
@@ -341,6 +346,7 @@ namespace Mosaik.Components
                         delimiter = options.Delimiter,
                     }
                 );
+                if (load != _loadCount) return;
 
                 var rows = ParseCsvData(csv);
 
@@ -364,9 +370,11 @@ namespace Mosaik.Components
                 if (previewWillChangeWithNewData)
                 {
                     _previewTable.Clear();
-                    await RenderPreviewIntoAsync(_previewTable, firstFiveRows, options);
+                    _lastPreviewed = null;
+                    await RenderPreviewIntoAsync(_previewTable, firstFiveRows, options, () => load == _loadCount);
+                    if (load != _loadCount) return;
                     // The cache is updated only after rendering succeeds, so a failed render
-                    // leaves the old cache and the next reload tries again.
+                    // leaves no cache and the next reload tries again.
                     _lastPreviewed = new CachedPreview {
                         FromNodeType = options.FromNodeType,
                         ToNodeType = options.ToNodeType,
@@ -397,7 +405,7 @@ namespace Mosaik.Components
         /// types are chosen. A selected type missing from the schema cache throws, which leaves the
         /// import button disabled.
         /// </summary>
-        static async Task RenderPreviewIntoAsync(Stack container, ReadOnlyArray<(string from, string to)> rowsToPreview, Options options)
+        static async Task RenderPreviewIntoAsync(Stack container, ReadOnlyArray<(string from, string to)> rowsToPreview, Options options, Func<bool> isCurrent)
         {
             // test the data type without attempting to do anything with it
 
@@ -422,6 +430,7 @@ namespace Mosaik.Components
 
             var firstFiveToNodes = (await API.Query.StartAt(options.ToNodeType, rowsToPreview.Select(row => row.to).ToArray()).GetAsync())
                 .Nodes.ToDictionary(n => ((Schema.NodeOrEdge)n).GetString(toNodeTypeSchema.Key));
+            if (!isCurrent()) return;
 
             foreach (var (fromKey, toKey) in rowsToPreview)
             {

@@ -448,6 +448,35 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("No Person with the key 'Nobody'", b.Text);
         }
 
+        // 119: with "Stop on first error", no batch is sent after one that reported errors.
+        [Fact]
+        public void ImportEdgesStopsAfterABatchWithErrors()
+        {
+            using var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", string.Concat(Enumerable.Repeat("Nobody,Globex\n", 100)) + "Ada Lovelace,Globex\n"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            b.TypeInto("[x] Ignore all errors", "no");
+            b.ClickOn("button: Import");
+            Assert.Contains("No Person with the key 'Nobody'", b.Text);
+            Assert.DoesNotContain("Imported", b.Text);
+        }
+
+        // 119: a delimiter chosen again while the preview of another is still loading: the last choice is previewed.
+        [Fact]
+        public void ImportEdgesPreviewsTheLastDelimiterChosen()
+        {
+            using var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nAlan Turing;Acme Corporation\n"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            b.ClickBeforeAnswer("option: ;", "option*: ,");
+            Assert.Contains("Ada Lovelace", b.Text);
+            Assert.DoesNotContain("Alan Turing", b.Text);
+        }
+
         // 119: two edges to one company are previewed and imported.
         [Fact]
         public void ImportTwoEdgesToOneNode()
