@@ -652,10 +652,9 @@ namespace Mosaik.Components
                         return false;
                     }
                 }
-                // A column becomes a field only if it has an entry in the keep map, whatever the
-                // stored value, and has a non-blank field name. Every such field is an indexed
-                // string.
-                if (_newSchemaKeepColumn.ContainsKey(col.OriginalName) && !string.IsNullOrWhiteSpace(col.FieldName))
+                // A column becomes a field only if it is kept and has a non-blank field name. Every
+                // such field is an indexed string.
+                if (!col.Ignore && !string.IsNullOrWhiteSpace(col.FieldName))
                 {
                     fields.Add(new FieldDefinition(FieldSchemaType.Indexed.ToString(),
                                                    FieldName: col.FieldName,
@@ -814,9 +813,9 @@ namespace Mosaik.Components
                             }
                         });
 
-                    // The key is the first column on first display, then whichever column has the
-                    // remembered name, and always the only column when there is just one.
-                    bool isKey = (_newSchemaColumnForKey is null && i == 0)
+                    // The key is whichever column has the remembered name, else the first column,
+                    // and always the only column when there is just one.
+                    bool isKey = (i == 0 && !columns.Any(k => k.OriginalName == _newSchemaColumnForKey?.OriginalName))
                                  || _newSchemaColumnForKey?.OriginalName == c.OriginalName
                                  || _columns.Length == 1;
 
@@ -856,11 +855,12 @@ namespace Mosaik.Components
                     toggle.Disabled(true);
                 }
 
-                // Columns remembered in the keep map are forced on here, whatever their stored
-                // value. The first kept column becomes the key if none is set yet.
+                // Columns remembered in the keep map take their remembered choice; on first display
+                // every column is kept. The first such column becomes the key if none is set yet.
                 if ((initialColumnHasBeenChecked || _newSchemaKeepColumn.ContainsKey(c.OriginalName)))
                 {
-                    toggle.Checked(true);
+                    c.Ignore = !initialColumnHasBeenChecked && !_newSchemaKeepColumn[c.OriginalName];
+                    toggle.Checked(!c.Ignore);
                     if (_newSchemaColumnForKey is null)
                     {
                         _newSchemaColumnForKey = c;
@@ -937,7 +937,7 @@ namespace Mosaik.Components
             // example "9 lives!" becomes "9_lives_", then "_9_lives_".
             string newName = RE_ReplaceValid.Replace(text, "_");
 
-            if (char.IsNumber(newName[0]))
+            if (newName.Length > 0 && char.IsNumber(newName[0]))
             {
                 newName = "_" + newName;
             }

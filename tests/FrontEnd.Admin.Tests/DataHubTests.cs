@@ -432,6 +432,45 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("Imported", b.Text);
         }
 
+        // 118: a column set to Ignore stays ignored when the text is read again, and becomes no field of the new type.
+        [Fact]
+        public void CsvImportKeepsAnIgnoredColumnOutOfTheNewType()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City,Age\\nZoe,Paris,3");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
+            b.Type(b.After("[x] Key", "[x] Keep"), "no");
+            b.TypeInto("[x] CSV has headers", "no");
+            b.TypeInto("[ ] No headers", "yes");
+            Assert.Contains("[ ] Ignore\nCity", b.Text);
+            b.ClickOn("button: Import");
+            var fields = b.Server.State.Store("schemas").Get("Node:Visitor")["Fields"].Select(f => (string)f["Name"]);
+            Assert.Equal(new[] { "Name", "Age" }, fields);
+        }
+
+        // 118: when the header setting changes the column names, the first column becomes the key of the new type.
+        [Fact]
+        public void CsvImportKeysTheNewTypeOnAColumnOfTheLastRead()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City\\nZoe,Paris");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
+            b.TypeInto("[x] CSV has headers", "no");
+            Assert.Contains("[x] Key", b.Text);
+            b.ClickOn("button: Import");
+            Assert.Equal("Column_1", (string)b.Server.State.Store("schemas").Get("Node:Visitor")["Key"]);
+        }
+
+        // 118: a header with an empty cell (a trailing delimiter) still gives the column mapping.
+        [Fact]
+        public void CsvImportMapsAHeaderWithAnEmptyCell()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City,\\nZoe,Paris,");
+            Assert.Contains("textbox: City", b.Text);
+            Assert.Empty(b.NewErrors);
+        }
+
         // 119: edges between existing nodes are imported; unknown keys are reported.
         [Fact]
         public void ImportEdgesFromCsv()
