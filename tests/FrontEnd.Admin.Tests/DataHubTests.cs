@@ -469,6 +469,45 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("Imported", b.Text);
         }
 
+        // 118: a column set to Ignore stays ignored when the text is read again, and becomes no field of the new type.
+        [Fact]
+        public void CsvImportKeepsAnIgnoredColumnOutOfTheNewType()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City,Age\\nZoe,Paris,3");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
+            b.Type(b.After("[x] Key", "[x] Keep"), "no");
+            b.TypeInto("[x] CSV has headers", "no");
+            b.TypeInto("[ ] No headers", "yes");
+            Assert.Contains("[ ] Ignore\nCity", b.Text);
+            b.ClickOn("button: Import");
+            var fields = b.Server.State.Store("schemas").Get("Node:Visitor")["Fields"].Select(f => (string)f["Name"]);
+            Assert.Equal(new[] { "Name", "Age" }, fields);
+        }
+
+        // 118: when the header setting changes the column names, the first column becomes the key of the new type.
+        [Fact]
+        public void CsvImportKeysTheNewTypeOnAColumnOfTheLastRead()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City\\nZoe,Paris");
+            b.Type(b.After("Node Type", "textbox:"), "Visitor");
+            b.TypeInto("[x] CSV has headers", "no");
+            Assert.Contains("[x] Key", b.Text);
+            b.ClickOn("button: Import");
+            Assert.Equal("Column_1", (string)b.Server.State.Store("schemas").Get("Node:Visitor")["Key"]);
+        }
+
+        // 118: a header with an empty cell (a trailing delimiter) still gives the column mapping.
+        [Fact]
+        public void CsvImportMapsAHeaderWithAnEmptyCell()
+        {
+            using var b = Browser.Start("#/data/import/csv/nodes?freetext=1");
+            b.TypeInto("textbox: (", "Name,City,\\nZoe,Paris,");
+            Assert.Contains("textbox: City", b.Text);
+            Assert.Empty(b.NewErrors);
+        }
+
         // 119: edges between existing nodes are imported; unknown keys are reported.
         [Fact]
         public void ImportEdgesFromCsv()
@@ -483,6 +522,35 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Import");
             Assert.Contains("Imported 1 connections", b.Text);
             Assert.Contains("No Person with the key 'Nobody'", b.Text);
+        }
+
+        // 119: with "Stop on first error", no batch is sent after one that reported errors.
+        [Fact]
+        public void ImportEdgesStopsAfterABatchWithErrors()
+        {
+            using var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", string.Concat(Enumerable.Repeat("Nobody,Globex\n", 100)) + "Ada Lovelace,Globex\n"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            b.TypeInto("[x] Ignore all errors", "no");
+            b.ClickOn("button: Import");
+            Assert.Contains("No Person with the key 'Nobody'", b.Text);
+            Assert.DoesNotContain("Imported", b.Text);
+        }
+
+        // 119: a delimiter chosen again while the preview of another is still loading: the last choice is previewed.
+        [Fact]
+        public void ImportEdgesPreviewsTheLastDelimiterChosen()
+        {
+            using var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nAlan Turing;Acme Corporation\n"));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            b.ClickBeforeAnswer("option: ;", "option*: ,");
+            Assert.Contains("Ada Lovelace", b.Text);
+            Assert.DoesNotContain("Alan Turing", b.Text);
         }
 
         // 119: two edges to one company are previewed and imported.
