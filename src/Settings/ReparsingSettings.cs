@@ -51,34 +51,44 @@ namespace Mosaik.Settings
 				var modal = UI.ProgressModal().Message(T.t("Triggering reparsing, please wait..."));
 				modal.Show();
 				
-				for (var index = 0; index < renderedToggles.Count; index++)
+				try
 				{
-					var (nodeAndField, toggle) = renderedToggles[index];
-					if (toggle.IsChecked)
+					for (var index = 0; index < renderedToggles.Count; index++)
 					{
-						// The "_FileEntry" node type reparses files through a separate call
-						// instead of by node and field.
-						if (nodeAndField.NodeType == "_FileEntry")
+						var (nodeAndField, toggle) = renderedToggles[index];
+						if (toggle.IsChecked)
 						{
-							await NLP.ReparseFiles();
-							UI.Toast().Success(T.t("Files reparsing triggered"));
+							// The "_FileEntry" node type reparses files through a separate call
+							// instead of by node and field.
+							if (nodeAndField.NodeType == "_FileEntry")
+							{
+								await NLP.ReparseFiles();
+								UI.Toast().Success(T.t("Files reparsing triggered"));
+							}
+							else
+							{
+								await NLP.ReparseNodeAndField(nodeAndField.NodeType, nodeAndField.FieldName);
+								UI.Toast().Success(T.t($"{NodeRenderer.GetStyle(nodeAndField.NodeType).DisplayName} > {nodeAndField.FieldName} reparsing triggered"));
+							}
+							// Unchecking after each success leaves failed or untouched entries
+							// checked, so a rerun only retries those.
+							toggle.IsChecked = false;
 						}
-						else
-						{
-							await NLP.ReparseNodeAndField(nodeAndField.NodeType, nodeAndField.FieldName);
-							UI.Toast().Success(T.t($"{NodeRenderer.GetStyle(nodeAndField.NodeType).DisplayName} > {nodeAndField.FieldName} reparsing triggered"));
-						}
-						// Unchecking after each success leaves failed or untouched entries
-						// checked, so a rerun only retries those.
-						toggle.IsChecked = false;
+						// Progress reports the zero-based index, so with 4 toggles it reaches 3 of 4
+						// before the modal hides.
+						modal.Progress(index, renderedToggles.Count);
 					}
-					// Progress reports the zero-based index, so with 4 toggles it reaches 3 of 4
-					// before the modal hides.
-					modal.Progress(index, renderedToggles.Count);
 				}
-				
-				modal.Hide();
-				UpdateBtnState();
+				catch (Exception e)
+				{
+					UI.Toast().Error(T.t("Failed to trigger reparsing"), e.Message);
+					return;
+				}
+				finally
+				{
+					modal.Hide();
+					UpdateBtnState();
+				}
 				onTrigger?.Invoke();
 			}
 			

@@ -325,6 +325,22 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("Reparsing 3 nodes of Person.Name", b.Go("#/admin/logs"));
         }
 
+        [Fact]
+        public void FailedReparseHidesTheProgressAndKeepsTheFieldChecked()
+        {
+            using var b = Browser.Start(Pipelines);
+            NewPipeline(b);
+            b.ClickOn("click: Used For");
+            b.ClickOn("Parsing Person > Name");
+            b.Go("#/admin/settings/nlp?show=reparse");
+            b.ClickOn("[ ] Skip");
+            b.Server.Stop();
+            b.ClickOn("button: Trigger Reparse");
+            Assert.Contains("Failed to trigger reparsing", b.Text);
+            Assert.DoesNotContain("Triggering reparsing, please wait", b.Text);
+            Assert.Contains("[x] Reparse all data", b.Text);
+        }
+
         // 87
         [Fact]
         public void EnableDefaultNlpForLanguage()
