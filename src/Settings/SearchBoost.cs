@@ -185,13 +185,21 @@ internal class SearchableFullTextIndexConfig : ISearchableItem
             var p = UI.ProgressModal()
                 .Message(TNT.T.t("Removing index, please wait")).ProgressSpin().Show();
 
-            await API.Indexes.DeleteIndex(
-                IndexInfo.NodeType,
-                IndexInfo.IndexUID);
-
-            // The progress modal is hidden only on success. If DeleteIndex throws, this line is
-            // never reached.
-            p.Hide();
+            try
+            {
+                await API.Indexes.DeleteIndex(
+                    IndexInfo.NodeType,
+                    IndexInfo.IndexUID);
+            }
+            catch (Exception e)
+            {
+                UI.Toast().Error(TNT.T.t("Failed to remove index"), e.Message);
+                return;
+            }
+            finally
+            {
+                p.Hide();
+            }
 
             UI.Toast().Success(TNT.T.t("Index removed"));
 
