@@ -215,9 +215,15 @@ namespace Mosaik.Settings
                                 UI.Label(t("Blocked")).SetContent(RenderBlocked(ss).S()).S()));
 
             // Saving happens on every hide, including the close button and a click outside (light
-            // dismiss), not only the Save button. The toast is shown in ContinueWith, so it
-            // appears even if save() faults.
-            modal.OnHide(m => save().ContinueWith(_ => UI.Toast().Success(t("Saved"))).FireAndForget());
+            // dismiss), not only the Save button. The toast is shown in ContinueWith: an error
+            // when save() faults, else "Saved".
+            modal.OnHide(m => save().ContinueWith(s =>
+            {
+                if (s.IsFaulted)
+                    UI.Toast().Error(t("Failed to save synonyms"), s.Exception.GetBaseException().Message);
+                else
+                    UI.Toast().Success(t("Saved"));
+            }).FireAndForget());
 
             // Save just hides the dialog; the OnHide handler does the actual saving.
             modal.SetFooterCommands(UI.Button("Save").OnClick((s, e) => modal.Hide()));
