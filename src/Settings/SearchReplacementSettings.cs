@@ -99,12 +99,22 @@ namespace Mosaik.Settings
                     if (validator.IsValid)
                     {
                         // An edit is saved as delete-then-add, so the old entry is removed first.
-                        // If the add then fails, the original entry is already gone. The delete
-                        // skips its own reload and toast, because the add reloads afterwards.
+                        // If the add then fails, the original entry is put back and the list
+                        // reloaded. The delete skips its own reload and toast, because the add
+                        // reloads afterwards.
                         if (existing != null)
                             await DeleteReplacementAsync(existing, false);
 
-                        await AddReplacementAsync(replacement);
+                        try
+                        {
+                            await AddReplacementAsync(replacement);
+                        }
+                        catch when (existing != null)
+                        {
+                            await Search.AddSearchReplacement(existing);
+                            await LoadReplacementsAsync();
+                            throw;
+                        }
                         modal.Hide();
                     }
 

@@ -371,6 +371,9 @@ namespace ServerStub
             r.Api("Search.AddSearchReplacement", "PUT", "search/replacements", c =>
             {
                 var rep = c.Dto("replacement") as JObject ?? throw new ApiError("Expected a ForcedSearchReplacement");
+                // a regex pattern must compile
+                try { if (rep.Bool("IsRegexPattern")) _ = new System.Text.RegularExpressions.Regex(rep.Str("Pattern") ?? ""); }
+                catch (ArgumentException e) { throw new ApiError("Invalid regular expression: " + e.Message); }
                 Replacements(c.State).Add(rep.DeepClone());
                 return null;
             });
