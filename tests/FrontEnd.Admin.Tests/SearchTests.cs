@@ -107,6 +107,18 @@ namespace FrontEnd.Admin.Tests
         }
 
         [Fact]
+        public void FailedIndexRemovalHidesTheProgressAndSaysSo()
+        {
+            using var b = Browser.Start(Hub + "config");
+            Pick(b, "Not Searchable", "Company", "Name");
+            b.ClickOn("button: (Remove full-text index of Company > Name)");
+            b.Server.Stop();
+            b.ClickOn("button: Remove Index");
+            Assert.Contains("Failed to remove index", b.Text);
+            Assert.DoesNotContain("Removing index, please wait", b.Text);
+        }
+
+        [Fact]
         public void Job42_AiSearchIndexIsAddedDisabledMadeStricterAndRemoved()
         {
             using var b = Browser.Start(Hub + "ai-search");
@@ -264,6 +276,23 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("colou?r", b.Text);
         }
 
+        [Fact]
+        public void ReplacementEditTheServerRefusesKeepsTheOriginal()
+        {
+            using var b = Browser.Start(Hub + "replacements");
+            b.ClickOn("button: Add Replacement");
+            b.Type(Below(b, "textbox:", "Pattern / Word:"), "colour");
+            b.Type(Below(b, "textbox:", "Replacement:"), "color");
+            b.ClickOn("button: Save");
+            b.ClickOn("button: (Edit)");
+            b.ClickOn("option: Regex");
+            b.TypeInto("textbox: colour", "colou(r");
+            b.ClickOn("button: Save");
+            Assert.Contains("Exact Match\ncolour\ncolor\nCase Sensitive", b.Text);
+            Reopen(b, "replacements");
+            Assert.Contains("Exact Match\ncolour\ncolor\nCase Sensitive", b.Text);
+        }
+
         // ---- rules, branches and error paths these jobs rest on ---------------------------------------------------
 
         [Fact]
@@ -340,6 +369,20 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("button: Save");
             Assert.Contains("car\nautomobile\n", b.Text);
             Assert.Contains("automobile\ncar\n", b.Text);
+        }
+
+        [Fact]
+        public void FailedSynonymSaveIsNotShownAsSaved()
+        {
+            using var b = Browser.Start(Hub + "synonyms");
+            b.TypeInto("textbox: (Type to search existing", "car");
+            b.ClickOn("button: Add Synonym");
+            b.TypeInto("textbox: (Search or add synonyms)", "automobile");
+            b.Click(Below(b, "button: Add", "Synonyms"));
+            b.Server.Stop();
+            b.ClickOn("button: Save");
+            Assert.Contains("Failed to save synonyms", b.Text);
+            Assert.DoesNotContain("Saved", b.Text);
         }
 
         [Fact]
