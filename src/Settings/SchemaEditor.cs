@@ -199,10 +199,9 @@ namespace Mosaik.Settings
 					// Only the name and key validator gates saving; the add-field validator is
 					// separate, so an empty new-field box does not block saving.
 					if (validatorSchema.IsValid) {
-						// Edge schemas get a null key. Only fields added in this session are
-						// passed, so for a new schema pre-filled fields that were never removed
-						// are not sent.
-						await onDone (new SchemaDefinition (schemaName.Text.Trim (), isNodeSchema ? "Node" : "Edge", isNodeSchema ? keyName.Text.Trim () : null, fieldsAddedThisSession.ToArray (), fieldNamesDeletedThisSession.ToArray ()));
+						// Edge schemas get a null key. Every listed field is passed, pre-filled
+						// ones that were kept as well as those added in this session.
+						await onDone (new SchemaDefinition (schemaName.Text.Trim (), isNodeSchema ? "Node" : "Edge", isNodeSchema ? keyName.Text.Trim () : null, fields.Value.Select (f => f.Field).ToArray (), fieldNamesDeletedThisSession.ToArray ()));
 					}
 				});
 

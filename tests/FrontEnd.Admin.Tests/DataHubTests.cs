@@ -318,6 +318,26 @@ namespace FrontEnd.Admin.Tests
             Assert.Contains("button: City", Reopen(b));
         }
 
+        // 95: the schema defined in the capture keeps the fields of an earlier definition when it is opened again.
+        [Fact]
+        public void CaptureSchemaKeepsTheFieldsDefinedBefore()
+        {
+            using var b = Browser.Start("#/admin/data");
+            b.ClickOn("button: Experiment & Capture");
+            b.ClickOn("click: Capture from a list");
+            b.TypeInto("textbox: (Add your list", "Berlin");
+            b.ClickOn("button: Next");
+            b.TypeInto("textbox: (Schema Name)", "City");
+            b.ClickOn("button: Define Complex Schema");
+            b.TypeInto("textbox: (Field Name)", "Country");
+            b.ClickOn("button: Add Field");
+            b.ClickOn("button: Create Schema");
+            b.ClickOn("button: Define Complex Schema");
+            b.ClickOn("button: Create Schema");
+            b.ClickOn("button: Define Complex Schema");
+            Assert.Contains("Country", b.Text);
+        }
+
         // 95: the data type step refuses a name that already exists.
         [Fact]
         public void CaptureRefusesAnExistingTypeName()
