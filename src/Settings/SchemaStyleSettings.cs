@@ -33,7 +33,7 @@ namespace Mosaik.Settings
                 .Required()
                 .Validation(NotEmpty, validator);
 
-            var icon = UI.TextBlock(currentStyle.Icon ?? "");
+            var icon = UI.TextBox(currentStyle.Icon ?? "");
             // Label fields are held as one string split on '|', so the value saved and compared is
             // the joined string, not a list.
             var labelsField = new StringArrayEditor(

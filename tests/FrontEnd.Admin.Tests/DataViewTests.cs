@@ -178,12 +178,14 @@ namespace FrontEnd.Admin.Tests
             using var b = Browser.Start(Route("style/config"));
             b.TypeInto("textbox: Person", "People");
             b.TypeInto("textbox: Name", "Email");
+            b.TypeInto("textbox: circle", "star");
             b.ClickOn("button: Save");
             Assert.Contains("Node Style Saved", b.Text);
             b.ClickOn("button: Ok");
             var page = Reload(b, Route("style/config"));
             Assert.Contains("textbox: People", page);
             Assert.Contains("textbox: Email", page);
+            Assert.Contains("textbox: star", page);
         }
 
         [Fact]
