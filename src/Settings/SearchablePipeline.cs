@@ -24,7 +24,7 @@ internal class SearchablePipeline : ISearchableItem
 		_defered = Defer(_pipelineInfo, (pipeInfo) =>
 		{
 			Button editButton =
-				Button(pipelineInfo.Name)
+				Button(pipeInfo.Name)
 					.Compact()
 					.TextLeft()
 					.SemiBold()
