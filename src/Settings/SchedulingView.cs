@@ -390,8 +390,7 @@ internal class SchedulingView : IComponent
                 () => RunTaskAsync(task)))
                 .ToArray();
 
-            // A task given by UID is opened on first render. Since no card-click handler is passed
-            // here, Click invokes nothing.
+            // A task given by UID is opened on first render, through its edit callback.
             if (!UID128.IsNull(taskToOpenInitially))
             {
                 var task = tasksToShow
@@ -423,13 +422,22 @@ internal class SchedulingView : IComponent
     {
         private readonly ScheduledTask _scheduledTask;
         private readonly Action<SearchableTask> _onCardClick;
+        private readonly Action _edit;
         private readonly IComponent _rendered;
 
         public UID128 UID => _scheduledTask.UID;
         
         public void Click()
         {
-            _onCardClick?.Invoke(this);
+            // Edit wins over the card-click callback, as on a click of the card itself.
+            if (_edit is not null)
+            {
+                _edit();
+            }
+            else
+            {
+                _onCardClick?.Invoke(this);
+            }
         }
 
         public SearchableTask(
@@ -504,6 +512,7 @@ internal class SchedulingView : IComponent
                         .OnClickSpinWhile(() => AskIfShouldDelete(delete))));
 
             _onCardClick = onCardClick;
+            _edit = edit;
             
             // Polling runs only while the row is mounted: it starts on mount every 500 ms, stops
             // when the row is removed, and stops for good after the first failed status read.
