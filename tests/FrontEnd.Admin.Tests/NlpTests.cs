@@ -262,6 +262,7 @@ namespace FrontEnd.Admin.Tests
             b.ClickOn("click: Token");
             b.Type(b.After("Token:", "textbox:"), "Globex");
             b.TypeInto("textbox: (Type any text to try the model's patterns here.)", "Globex hired Ada");
+            b.Until("button: Entity: Globex");
             Assert.Contains("button: Entity: Globex", b.From("Parsed text"));
         }
 
