@@ -24,6 +24,10 @@ namespace Mosaik
         /// <summary>The text to show, translated by TNT.</summary>
         public static string T(this string text, params object[] args) => TNT.T.t(text, args);
 
+        /// <summary>Once the task ends, shows the success text as a toast, or the error the task failed with.</summary>
+        public static Task ToastOutcome(this Task task, string success) =>
+            task.ContinueWith(t => t.IsFaulted ? Tesserae.UI.Toast().Error(TNT.T.t("Failed"), t.Exception.GetBaseException().Message) : Tesserae.UI.Toast().Success(success));
+
         /// <summary>A pivot tab title.</summary>
         public static IComponent PivotTitle(this string title) => Mosaik.UI.PivotTitle(title);
 

@@ -409,14 +409,12 @@ namespace Mosaik.Settings
                                                         if (toggle.IsChecked)
                                                         {
                                                             await NLP.RegisterForFiles(pipeInfo.PipelineUID)
-                                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                                           .Success(T.t("Pipeline registered for files and web pages parsing")));
+                                                                     .ToastOutcome(T.t("Pipeline registered for files and web pages parsing"));
                                                         }
                                                         else
                                                         {
                                                             await NLP.UnregisterForFiles(pipeInfo.PipelineUID)
-                                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                                           .Success(T.t("Pipeline removed from files and web pages parsing")));
+                                                                     .ToastOutcome(T.t("Pipeline removed from files and web pages parsing"));
                                                         }
 
                                                         // The caller's refresh runs after the register or
@@ -459,15 +457,13 @@ namespace Mosaik.Settings
                                                               // waiting for the request, so it can run before the
                                                               // server has applied the change; the toast waits for it.
                                                               NLP.RegisterForNodeAndField(pipeInfo.PipelineUID, ntfLocal.NodeType, ntfLocal.FieldName)
-                                                                 .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                .Success(T.t($"Pipeline registered for parsing {dn} > {ntfLocal.FieldName}")))
+                                                                 .ToastOutcome(T.t($"Pipeline registered for parsing {dn} > {ntfLocal.FieldName}"))
                                                                  .FireAndForget();
                                                           }
                                                           else
                                                           {
                                                               NLP.UnregisterForNodeAndField(pipeInfo.PipelineUID, ntfLocal.NodeType, ntfLocal.FieldName)
-                                                                 .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                .Success(T.t($"Pipeline removed from parsing {dn} > {ntfLocal.FieldName}")))
+                                                                 .ToastOutcome(T.t($"Pipeline removed from parsing {dn} > {ntfLocal.FieldName}"))
                                                                  .FireAndForget();
                                                           }
 
@@ -542,15 +538,13 @@ namespace Mosaik.Settings
                                               if (toggle.IsChecked)
                                               {
                                                   NLP.RegisterForSearch(pipeInfo.PipelineUID)
-                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                           .Success(T.t("Pipeline registered for search query parsing")))
+                                                     .ToastOutcome(T.t("Pipeline registered for search query parsing"))
                                                      .FireAndForget();
                                               }
                                               else
                                               {
                                                   NLP.UnregisterForSearch(pipeInfo.PipelineUID)
-                                                     .ContinueWith(t => t.IsFaulted ? UI.Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : UI.Toast()
-                                                                           .Success(T.t("Pipeline removed from search query parsing")))
+                                                     .ToastOutcome(T.t("Pipeline removed from search query parsing"))
                                                      .FireAndForget();
                                               }
 

@@ -34,13 +34,13 @@ internal class SearchableNodeTypeForPipelineSettings : ISearchableItem
 				if (toggle.IsChecked)
 				{
 					API.NLP.RegisterForNodeAndField(_pipelineInfo.PipelineUID, nodeType, fieldName)
-						.ContinueWith(t => t.IsFaulted ? Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : Toast().Success(T.t($"Pipeline registered for parsing {_displayName} > {fieldName}")))
+						.ToastOutcome(T.t($"Pipeline registered for parsing {_displayName} > {fieldName}"))
 						.FireAndForget();
 				}
 				else
 				{
 					API.NLP.UnregisterForNodeAndField(_pipelineInfo.PipelineUID, nodeType, fieldName)
-						.ContinueWith(t => t.IsFaulted ? Toast().Error(T.t("Failed"), t.Exception.GetBaseException().Message) : Toast().Success(T.t($"Pipeline removed from parsing {_displayName} > {fieldName}")))
+						.ToastOutcome(T.t($"Pipeline removed from parsing {_displayName} > {fieldName}"))
 						.FireAndForget();
 				}
 

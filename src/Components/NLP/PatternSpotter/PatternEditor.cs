@@ -84,10 +84,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
 							patterns.Add(new() { Name = "", Patterns = new(false, new ObservableList<PatternUnit>(false, new PatternUnit()))});
 						// Deletion only changes the list itself and not a group's units, so the
 						// observer below would not fire; the save is started here instead.
-						SaveAndReloadAsync(modelUID, patterns.Select(p2 => p2.ToResponse()).ToArray(), updatedPatternsFromServer => {
-							patterns.Clear();
-							patterns.AddRange(updatedPatternsFromServer.Select(p3 => ObservableMatchingPattern.FromResponse(p3)));
-						}, triggerTestModel).FireAndForget();
+						SaveListChange();
 					}, _patternUnitClipboard, _patternGroupClipboard)));
 					return stack.AsTask();
 				})
@@ -110,8 +107,9 @@ namespace Mosaik.Components.NLP.PatternSpotter
 				})
 			);
 
-			// Adding or pasting a group, like deleting one, changes only the list itself, so the
-			// observer below would not fire; the save is started by the buttons above instead.
+			// Saves the whole list and reloads it: adding, pasting or deleting a group starts it
+			// directly, and every change of a group's units through the observer below. Clear and
+			// AddRange change the list, so that observer runs again and hooks up the replaced groups.
 			void SaveListChange() => SaveAndReloadAsync(modelUID, patterns.Select(p => p.ToResponse()).ToArray(), updatedPatternsFromServer => {
 				patterns.Clear();
 				patterns.AddRange(updatedPatternsFromServer.Select(p => ObservableMatchingPattern.FromResponse(p)));
@@ -125,14 +123,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
 				foreach (var pattern in updatedPatterns) {
 					foreach (var patternGroup in pattern.Patterns) {// which has changed, save meaning send to backend and reload
 						if (!hookedGroups.Add(patternGroup)) continue;
-						patternGroup.ObserveFutureChanges((updatedPatternGroup) => {
-							SaveAndReloadAsync(modelUID, patterns.Select(p => p.ToResponse()).ToArray(), updatedPatternsFromServer => {
-								// Clear and AddRange change the list, so this observer runs again
-								// and hooks up the replaced groups.
-								patterns.Clear();
-								patterns.AddRange(updatedPatternsFromServer.Select(p => ObservableMatchingPattern.FromResponse(p)));
-							}, triggerTestModel).FireAndForget();
-						});
+						patternGroup.ObserveFutureChanges((updatedPatternGroup) => SaveListChange());
 					}
 				}
 			});
