@@ -13,6 +13,17 @@ namespace FrontEnd.Admin.Tests
     /// <summary>Jobs 89-99 and 118-122: the data hub, its schema editor and wizards, CSV imports, the node editor and the hooks.</summary>
     public class DataHubTests
     {
+        /// <summary>The edge import with the CSV uploaded and Person, WorksAt and Company chosen.</summary>
+        private static Browser PersonWorksAtCompany(string csv)
+        {
+            var b = Browser.Start("#/data/import/csv/edges");
+            b.Upload(b.Find("file:"), TempFile("links.csv", csv));
+            b.Click(b.After("From node type:", "option: Person"));
+            b.Click(b.After("Edge type:", "option: WorksAt"));
+            b.Click(b.After("To node type:", "option: Company"));
+            return b;
+        }
+
         private static string TempFile(string name, string text)
         {
             var dir = Path.Combine(Path.GetTempPath(), "datahub-tests-" + Guid.NewGuid().ToString("N"));
@@ -548,11 +559,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void ImportEdgesStopsAfterABatchWithErrors()
         {
-            using var b = Browser.Start("#/data/import/csv/edges");
-            b.Upload(b.Find("file:"), TempFile("links.csv", string.Concat(Enumerable.Repeat("Nobody,Globex\n", 100)) + "Ada Lovelace,Globex\n"));
-            b.Click(b.After("From node type:", "option: Person"));
-            b.Click(b.After("Edge type:", "option: WorksAt"));
-            b.Click(b.After("To node type:", "option: Company"));
+            using var b = PersonWorksAtCompany(string.Concat(Enumerable.Repeat("Nobody,Globex\n", 100)) + "Ada Lovelace,Globex\n");
             b.TypeInto("[x] Ignore all errors", "no");
             b.ClickOn("button: Import");
             Assert.Contains("No Person with the key 'Nobody'", b.Text);
@@ -563,11 +570,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void ImportEdgesPreviewsTheLastDelimiterChosen()
         {
-            using var b = Browser.Start("#/data/import/csv/edges");
-            b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nAlan Turing;Acme Corporation\n"));
-            b.Click(b.After("From node type:", "option: Person"));
-            b.Click(b.After("Edge type:", "option: WorksAt"));
-            b.Click(b.After("To node type:", "option: Company"));
+            using var b = PersonWorksAtCompany("Ada Lovelace,Globex\nAlan Turing;Acme Corporation\n");
             b.ClickBeforeAnswer("option: ;", "option*: ,");
             Assert.Contains("Ada Lovelace", b.Text);
             Assert.DoesNotContain("Alan Turing", b.Text);
@@ -577,11 +580,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void ImportTwoEdgesToOneNode()
         {
-            using var b = Browser.Start("#/data/import/csv/edges");
-            b.Upload(b.Find("file:"), TempFile("links.csv", "Ada Lovelace,Globex\nAlan Turing,Globex\n"));
-            b.Click(b.After("From node type:", "option: Person"));
-            b.Click(b.After("Edge type:", "option: WorksAt"));
-            b.Click(b.After("To node type:", "option: Company"));
+            using var b = PersonWorksAtCompany("Ada Lovelace,Globex\nAlan Turing,Globex\n");
             b.ClickOn("button: Import");
             Assert.Contains("Imported 2 connections", b.Text);
         }

@@ -22,6 +22,16 @@ namespace FrontEnd.Admin.Tests
         /// <summary>Clicks the first numbered line holding the text that comes after the line holding the anchor.</summary>
         private static string ClickAfter(Browser b, string anchor, string text) => b.Click(b.After(anchor, text));
 
+        /// <summary>The alias import of Person with the text typed into its free-text box.</summary>
+        private static Browser AliasesFromFreeText(string text)
+        {
+            var b = Browser.Start(Route("import"));
+            b.ClickOn("click: Import Aliases");
+            b.ClickOn("click: Free Text");
+            b.TypeInto("textbox: (Type one entry", text);
+            return b;
+        }
+
         /// <summary>A data pipeline made on the NLP page, as a person does before choosing it for a field.</summary>
         private static void CreatePipeline(Browser b)
         {
@@ -148,10 +158,7 @@ namespace FrontEnd.Admin.Tests
         [Fact] // job 103
         public void ImportsAliasesFromFreeTextAndDownloadsTheTemplate()
         {
-            using var b = Browser.Start(Route("import"));
-            b.ClickOn("click: Import Aliases");
-            b.ClickOn("click: Free Text");
-            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess\\nAlan Turing,Prof");
+            using var b = AliasesFromFreeText("Name,Alias\\nAda Lovelace,Countess\\nAlan Turing,Prof");
             Assert.Contains("Countess", b.Text);
             b.ClickOn("button: Import");
             Assert.Contains("Imported 2 aliases", b.Text);
@@ -167,10 +174,7 @@ namespace FrontEnd.Admin.Tests
         [Fact] // job 103
         public void AliasTemplateHoldsEveryKeyAndTheAliasesOfTheLanguageAskedFor()
         {
-            using var b = Browser.Start(Route("import"));
-            b.ClickOn("click: Import Aliases");
-            b.ClickOn("click: Free Text");
-            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess");
+            using var b = AliasesFromFreeText("Name,Alias\\nAda Lovelace,Countess");
             b.ClickOn("button: Import");
             b.ClickOn("button: ×");
             b.ClickOn("option: French");
@@ -185,10 +189,7 @@ namespace FrontEnd.Admin.Tests
         [Fact]
         public void AliasesForAnUnknownKeyArePreviewedAsInvalidAndReportedWhenErrorsStopTheImport()
         {
-            using var b = Browser.Start(Route("import"));
-            b.ClickOn("click: Import Aliases");
-            b.ClickOn("click: Free Text");
-            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nNobody,Ghost");
+            using var b = AliasesFromFreeText("Name,Alias\\nNobody,Ghost");
             Assert.Contains("Invalid key: Nobody", b.Text);
             b.TypeInto("[x] Ignore all errors", "no");
             b.ClickOn("button: Import");
@@ -199,10 +200,7 @@ namespace FrontEnd.Admin.Tests
         [Fact] // job 103
         public void AliasesOfTheLastDelimiterChosenArePreviewedAndImported()
         {
-            using var b = Browser.Start(Route("import"));
-            b.ClickOn("click: Import Aliases");
-            b.ClickOn("click: Free Text");
-            b.TypeInto("textbox: (Type one entry", "Name,Alias\\nAda Lovelace,Countess");
+            using var b = AliasesFromFreeText("Name,Alias\\nAda Lovelace,Countess");
             b.ClickBeforeAnswer("option: ;", "option*: ,");
             Assert.Contains("Aliases:", b.Text);
             Assert.DoesNotContain("Invalid key", b.Text);

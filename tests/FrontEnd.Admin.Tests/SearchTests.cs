@@ -55,6 +55,15 @@ namespace FrontEnd.Admin.Tests
             Assert.DoesNotContain("Person", b.Text);
         }
 
+        /// <summary>Adds the replacement of colour by color on the replacements page.</summary>
+        private static void AddColourReplacement(Browser b)
+        {
+            b.ClickOn("button: Add Replacement");
+            b.Type(Below(b, "textbox:", "Pattern / Word:"), "colour");
+            b.Type(Below(b, "textbox:", "Replacement:"), "color");
+            b.ClickOn("button: Save");
+        }
+
         private static string Line(Browser b, string after) => b.Text.Split('\n').SkipWhile(l => l.Trim() != after).Skip(1).FirstOrDefault();
 
         /// <summary>A server that also knows a Product type with a text Name and a number Price.</summary>
@@ -256,10 +265,7 @@ namespace FrontEnd.Admin.Tests
         public void Job63_ReplacementIsAddedEditedAndDeleted()
         {
             using var b = Browser.Start(Hub + "replacements");
-            b.ClickOn("button: Add Replacement");
-            b.Type(Below(b, "textbox:", "Pattern / Word:"), "colour");
-            b.Type(Below(b, "textbox:", "Replacement:"), "color");
-            b.ClickOn("button: Save");
+            AddColourReplacement(b);
             Assert.Contains("Replacement added ✔", b.Text);
             Assert.Contains("Exact Match\ncolour\ncolor\nCase Sensitive", b.Text);
             b.ClickOn("button: (Edit)");
@@ -280,10 +286,7 @@ namespace FrontEnd.Admin.Tests
         public void ReplacementEditTheServerRefusesKeepsTheOriginal()
         {
             using var b = Browser.Start(Hub + "replacements");
-            b.ClickOn("button: Add Replacement");
-            b.Type(Below(b, "textbox:", "Pattern / Word:"), "colour");
-            b.Type(Below(b, "textbox:", "Replacement:"), "color");
-            b.ClickOn("button: Save");
+            AddColourReplacement(b);
             b.ClickOn("button: (Edit)");
             b.ClickOn("option: Regex");
             b.TypeInto("textbox: colour", "colou(r");
