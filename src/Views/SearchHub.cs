@@ -340,13 +340,13 @@ namespace Mosaik.Views
         CardNumberTextBlock("Weekly Opened Node Types",
         UI.Plotly(
             Plot.traces(
-                openedResults.Item2
-                .Where(nt => openedResults.Item3.Any(kv => kv.Value.TryGetValue(nt, out var v) && v > 0))
+                openedResults.nodeTypes
+                .Where(nt => openedResults.data.Any(kv => kv.Value.TryGetValue(nt, out var v) && v > 0))
                 .Select(nt =>
                   Traces.bar(
                     Bar.Orientation.v(),
-                    Bar.y([ openedResults.Item1.Select(v => openedResults.Item3.TryGetValue(v, out var dic) ? dic.GetValueOrDefault(nt, 0) : 0).ToArray() ]),
-                    Bar.x([ openedResults.Item1 ]),
+                    Bar.y([ openedResults.x.Select(v => openedResults.data.TryGetValue(v, out var dic) ? dic.GetValueOrDefault(nt, 0) : 0).ToArray() ]),
+                    Bar.x([ openedResults.x ]),
                     Bar.name(NodeRenderer.GetDisplayName(nt)),
                     Bar.marker(Marker.color(NodeRenderer.GetStyle(nt).Color))))
                 .ToArray()),
