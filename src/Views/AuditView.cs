@@ -327,14 +327,13 @@ namespace Mosaik.Views
                                     // checked before showing the chip with its remove button.
                                     if (currentUserFilter is not null && !currentUserFilter.Equals((UID128)null))
                                     {
-                                        var userComponent = setUserBtn;
                                         return UI.VStack().Children(
                                             UI.HStack().Children(AuditView.UIDToTitleComponent(currentUserFilter),
                                                 UI.Button("")
                                                     .SetIcon(UIcons.Trash)
                                                     .OnClick((s, e) => userFilter.Value =
                                                         (UID128)null)),
-                                            userComponent
+                                            setUserBtn
                                         );
                                     }
 
@@ -391,7 +390,6 @@ namespace Mosaik.Views
 
                                     if (currentNodeFilter is not null && !currentNodeFilter.Equals((UID128)null))
                                     {
-                                        var nodeComponent = setNodeBtn;
                                         return UI.VStack().Children(
                                             UI.HStack().Children(AuditView.UIDToTitleComponent(currentNodeFilter),
                                                 UI.Button("")
@@ -402,7 +400,7 @@ namespace Mosaik.Views
                                                             (UID128)null;
                                                     })
                                             ),
-                                            nodeComponent
+                                            setNodeBtn
                                         );
                                     }
 

@@ -83,11 +83,9 @@ namespace Mosaik.Views
                                 // segment each.
                                 var anchor = $"#/embedding/{Script.EncodeURIComponent(option.NodeType)}/{Script.EncodeURIComponent((string)option.IndexUID)}";
 
-                                var box = Tesserae.UI.A(
+                                return Tesserae.UI.A(
                                     Tesserae.UI._(href: anchor, text: option.ToString(), styles: s => s.display = "block")
                                 );
-
-                                return box;
                             }
                         ).ToArray()
                         )

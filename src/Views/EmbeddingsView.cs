@@ -312,10 +312,10 @@ namespace Mosaik.Views
             // With no custom label field, the style's label field is used and the last argument is
             // true; a custom field sends false.
             // The toast is hidden even when the label lookup fails.
-            Dictionary<UID128, string> query;
+            Dictionary<UID128, string> labels;
             try
             {
-                query = await API.Aggregated.GetMultipleNodeLabelsAsync(
+                labels = await API.Aggregated.GetMultipleNodeLabelsAsync(
                         uidsInProjection,
                         string.IsNullOrEmpty(_labelField) ? nodeStyle.LabelField : _labelField,
                         string.IsNullOrEmpty(_labelField));
@@ -324,8 +324,6 @@ namespace Mosaik.Views
             {
                 toast.Hide();
             }
-
-            var labels = query;
 
             Func<UID128, string> hoverLabelLookup = uid => labels.TryGetValue(uid, out var label) ? label : null;
 
