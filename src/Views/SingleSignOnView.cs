@@ -41,29 +41,29 @@ namespace Mosaik.Views
                     .WS()
                     .Class("connect-apps-grid");
 
-                System.Action Saml2Config = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateSaml2Settings(refresh));
+                System.Action configureSaml2 = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateSaml2Settings(refresh));
                 // Configurations are awaited one after another, so the grid shows only after all
                 // five requests finish, and one failed request keeps every card from showing.
-                var Saml2Codeconfig = await API.SAML.GetConfiguration();
+                var saml2Config = await API.SAML.GetConfiguration();
                 // SAML2 counts as configured once it has an endpoint; the other providers count as
                 // configured once they have a client ID.
-                var Saml2BTN = new SearchableSSO("SAML2", "./assets/img/icons/shield.svg", Saml2Config, !string.IsNullOrEmpty(Saml2Codeconfig.Endpoint));
+                var Saml2BTN = new SearchableSSO("SAML2", "./assets/img/icons/shield.svg", configureSaml2, !string.IsNullOrEmpty(saml2Config.Endpoint));
 
-                System.Action GoogleConfig = performIfFeatureEnabled(cloudEnabled, () => SsoSettings.CreateGoogleSettings(refresh));
+                System.Action configureGoogle = performIfFeatureEnabled(cloudEnabled, () => SsoSettings.CreateGoogleSettings(refresh));
                 var googleconfig = await API.GoogleLogin.GetConfiguration();
-                var GoogleBTN = new SearchableSSO("Google", "./assets/img/icons/logos/google.svg", GoogleConfig, !String.IsNullOrEmpty(googleconfig.ClientID));
+                var GoogleBTN = new SearchableSSO("Google", "./assets/img/icons/logos/google.svg", configureGoogle, !String.IsNullOrEmpty(googleconfig.ClientID));
 
-                System.Action MicrosoftConfig = performIfFeatureEnabled(cloudEnabled, () => SsoSettings.CreateMicrosoftSettings(refresh));
+                System.Action configureMicrosoft = performIfFeatureEnabled(cloudEnabled, () => SsoSettings.CreateMicrosoftSettings(refresh));
                 var microsoftConfig = await API.MicrosoftLogin.GetConfiguration();
-                var MicrosoftBTN = new SearchableSSO("Microsoft", "./assets/img/icons/logos/microsoft.svg", MicrosoftConfig, !String.IsNullOrEmpty(microsoftConfig.ClientID));
+                var MicrosoftBTN = new SearchableSSO("Microsoft", "./assets/img/icons/logos/microsoft.svg", configureMicrosoft, !String.IsNullOrEmpty(microsoftConfig.ClientID));
 
-                System.Action OktaConfig = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateOktaSettings(refresh));
+                System.Action configureOkta = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateOktaSettings(refresh));
                 var oktaConfig = await API.OktaLogin.GetConfiguration();
-                var OktaBTN = new SearchableSSO("Okta", "./assets/img/icons/logos/okta.svg", OktaConfig, !String.IsNullOrEmpty(oktaConfig.ClientID));
+                var OktaBTN = new SearchableSSO("Okta", "./assets/img/icons/logos/okta.svg", configureOkta, !String.IsNullOrEmpty(oktaConfig.ClientID));
 
-                System.Action AuthConfig = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateAuth0Settings(refresh));
+                System.Action configureAuth0 = performIfFeatureEnabled(allEnabled, () => SsoSettings.CreateAuth0Settings(refresh));
                 var authConfig = await API.Auth0Login.GetConfiguration();
-                var AuthBTN = new SearchableSSO("Auth0", "./assets/img/icons/logos/auth0.svg", AuthConfig, !String.IsNullOrEmpty(authConfig.ClientID));
+                var AuthBTN = new SearchableSSO("Auth0", "./assets/img/icons/logos/auth0.svg", configureAuth0, !String.IsNullOrEmpty(authConfig.ClientID));
 
                 return connectAppsGrid
                     .Children(Saml2BTN,GoogleBTN, MicrosoftBTN, OktaBTN, AuthBTN);
