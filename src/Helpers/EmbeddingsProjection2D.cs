@@ -42,7 +42,7 @@ namespace Mosaik.Helpers
 
             // Exactly one distinct length lets Single below succeed. Data is non-empty here, so
             // there is at least one length.
-            var distinctDimensions = data.Select(entry => entry.Vector.Length).Distinct(); ;
+            var distinctDimensions = data.Select(entry => entry.Vector.Length).Distinct();
 
             if (distinctDimensions.Count() > 1)
             {
