@@ -70,14 +70,14 @@ namespace Mosaik.Settings
             var color = UI.ColorPicker(
                     Color.FromString(currentStyle.Color ?? "#424242")
                 )
-                .Width(42.px()) as ColorPicker;
+                .Width(42.px());
             var randomColorButton = UI.Button("").Compact()
                 .Tooltip(t("Click for a random color"))
                 .SetIcon(UIcons.Rank_3);
             var iconPreview = UI.Button("")
                 .Tooltip(t("Click to change"))
                 .Compact()
-                .Width(42.px()) as Button;
+                .Width(42.px());
 
             // The random colour is also pushed straight onto the preview's style, since setting
             // Text from code may not raise the picker's input event.
@@ -85,7 +85,7 @@ namespace Mosaik.Settings
                 _ =>
                 {
                     color.Text = HSLColor.Random().ToHex();
-                    iconPreview.Render().style.color = (string) color.Text;
+                    iconPreview.Render().style.color = color.Text;
                 }
             );
 
@@ -111,7 +111,7 @@ namespace Mosaik.Settings
                                     // already set when the selection callback runs.
                                     modal.Hide();
                                 },
-                                (string) color.Text
+                                color.Text
                             )
                         )
                         .Show();
@@ -124,7 +124,7 @@ namespace Mosaik.Settings
             {
                 iconPreview.SetIcon(
                     FontAwesome.AppendStyle(icon.Text),
-                    (string) color.Text
+                    color.Text
                 );
             }
 

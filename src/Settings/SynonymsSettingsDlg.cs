@@ -271,7 +271,7 @@ namespace Mosaik.Settings
                     else
                         button.SetIcon(UIcons.Logea, "var(--tss-secondary-foreground-color)", weight: UIconsWeight.Regular);
 
-                    return (IComponent)button;
+                    return button;
                 }),
                 UI.Button("").SetIcon(UIcons.TransferSolid, "var(--tss-primary-background-color)").Compact().Tooltip(t("Move to Alternates")).OnClick((s, e) => _moveToAlternates()));
         }

@@ -461,7 +461,7 @@ namespace Mosaik.Settings
                 IsEnabled = true,
                 Schedule = "0 1 * * *", // runs every day at 1am
                 Name = StringHelpers.InsertSpaceBeforeUpperCase(type.ToString())
-            } : (ScheduledTask)H5.Core.es5.JSON.parse(H5.Core.es5.JSON.stringify(existing)).As<ScheduledTask>();
+            } : H5.Core.es5.JSON.parse(H5.Core.es5.JSON.stringify(existing)).As<ScheduledTask>();
 
             var validator = UI.Validator();
 
