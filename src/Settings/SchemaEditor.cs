@@ -311,7 +311,7 @@ namespace Mosaik.Settings
 		/// </summary>
 		static Dropdown CreateDropdownForFieldTypes ()
 		{
-			var dropdown = UI.Dropdown ()
+			return UI.Dropdown ()
 				.Items (
 					UI.DropdownItem ("string").SetData ("string").Selected (),
 					UI.DropdownItem ("bool").SetData ("bool"),
@@ -330,8 +330,6 @@ namespace Mosaik.Settings
 					UI.DropdownItem ("Language").SetData ("Language"),
 					UI.DropdownItem ("UID128").SetData ("UID128")
 				);
-
-			return dropdown;
 		}
 
 		static string ValidFieldName (TextBox textBox, string keyName, IEnumerable<SearchableSchemaField> nonKeyFields, IEnumerable<string> deletedFieldNames)

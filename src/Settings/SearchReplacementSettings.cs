@@ -48,12 +48,12 @@ namespace Mosaik.Settings
 
             return UI.Defer(_replacements, (settings) =>
             {
-                var result = UI.If(settings == null,
+                return UI.If(settings == null,
                     () => UI.CenteredCardWithBackground(UI.TextBlock(T.t("Loading...")))
                 ,
                     () =>
                     {
-                        var searchable = UI.SearchableGroupedList((from sr in settings
+                        return UI.SearchableGroupedList((from sr in settings
                                                                     select new SearchableReplacement(sr, () => ReplacementEditor(sr), async () => await DeleteReplacementAsync(sr, true))).ToArray(), g => UI.HorizontalSeparator(UI.TextBlock(g).SemiBold().Tiny().Secondary()).Left()
                                                                     )
                                         .AfterSearchBox
@@ -62,10 +62,7 @@ namespace Mosaik.Settings
                                             UI.Button(T.t("Add Replacement")).SetIcon(UIcons.Plus, size: TextSize.Small).OnClick(() => ReplacementEditor())
 
                         );
-                        return searchable;
-                    });
-
-                return result.AsTask();
+                    }).AsTask();
             });
         }
 

@@ -135,9 +135,7 @@ internal class SearchableEntityInfo : ISearchableItem
 
 						// Left padding of 35 lines the linking rows up under the button text, past
 						// the 24 pixel icon column.
-						IComponent comp = Stack().Children(linking, searchLinking).WS().PL(35);
-
-						return comp;
+						return Stack().Children(linking, searchLinking).WS().PL(35);
 					}).WS()
 				)
 			).Compact();

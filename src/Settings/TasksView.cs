@@ -42,11 +42,9 @@ namespace Mosaik.Settings
         {
             LoadTasksAsync().FireAndForget();
 
-            var v = UI.Defer<IReadOnlyList<ScheduledTask>>(_tasks, tasks => UI.If(tasks == null,
+            return UI.Defer<IReadOnlyList<ScheduledTask>>(_tasks, tasks => UI.If(tasks == null,
                 () => Mosaik.UI.CenteredCardWithBackground(UI.TextBlock(T.t("Loading..."))),
                 () => RenderTasks(tasks)).AsTask()).S();
-
-            return v;
         }
 
 
@@ -425,13 +423,11 @@ namespace Mosaik.Settings
         {
             if (existing != null)
             {
-                var taskSettings = await API.Scheduling.GetSettings(existing.UID);
-                settings = taskSettings;
+                settings = await API.Scheduling.GetSettings(existing.UID);
             }
             else
             {
-                var taskSettings = await API.Scheduling.GetDefaultOptions(type);
-                settings = taskSettings;
+                settings = await API.Scheduling.GetDefaultOptions(type);
             }
 
             var modal = UI.Modal().ShowCloseButton();
