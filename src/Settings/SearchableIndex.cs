@@ -274,10 +274,10 @@ namespace Mosaik.Settings
 		/// </summary>
 		internal async Task DeleteIndexAsync(bool skipQuestion = false)
 		{
-			var response = skipQuestion ? Dialog.Response.OK : await UI.Dialog(TNT.T.t("Confirm deleting this index? This operation cannot be undone"), primaryButton: true)
+			var response = skipQuestion ? Dialog.Response.Ok : await UI.Dialog(TNT.T.t("Confirm deleting this index? This operation cannot be undone"), primaryButton: true)
 				.OkCancelAsync(b => b.SetText(TNT.T.t("Delete Index")).SetIcon(UIcons.TrashAlt).Danger());
 
-			if (response == Dialog.Response.OK)
+			if (response == Dialog.Response.Ok)
 			{
 				await API.Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
 				// The card is faded after the delete call returns, not removed; if the call
@@ -290,10 +290,10 @@ namespace Mosaik.Settings
 
 		internal async Task ClearIndexAsync(bool skipQuestion = false)
 		{
-			var response = skipQuestion ? Dialog.Response.OK : await UI.Dialog(TNT.T.t("Confirm clearing this index? No data will be deleted, and you can click on the [Recreate] button at any time to reindex the data. New data will automatically be indexed after the index is cleared."), primaryButton: true)
+			var response = skipQuestion ? Dialog.Response.Ok : await UI.Dialog(TNT.T.t("Confirm clearing this index? No data will be deleted, and you can click on the [Recreate] button at any time to reindex the data. New data will automatically be indexed after the index is cleared."), primaryButton: true)
 				.OkCancelAsync(b => b.SetText(TNT.T.t("Clear Index")).SetIcon(UIcons.EraserAlt).Danger());
 
-			if (response == Dialog.Response.OK)
+			if (response == Dialog.Response.Ok)
 			{
 				await API.Indexes.ClearIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
 				if (!skipQuestion)
@@ -303,10 +303,10 @@ namespace Mosaik.Settings
 
 		internal async Task TrimIndexAsync(bool skipQuestion = false)
 		{
-			var response = skipQuestion ? Dialog.Response.OK : await UI.Dialog(TNT.T.t("Confirm trimming this index? "), primaryButton: true)
+			var response = skipQuestion ? Dialog.Response.Ok : await UI.Dialog(TNT.T.t("Confirm trimming this index? "), primaryButton: true)
 				.OkCancelAsync(b => b.SetText(TNT.T.t("Trim Index")).SetIcon(UIcons.EraserAlt).Primary());
 
-			if (response == Dialog.Response.OK)
+			if (response == Dialog.Response.Ok)
 			{
 				await API.Indexes.TrimIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
 
@@ -320,10 +320,10 @@ namespace Mosaik.Settings
 			var questionText = IsTrainableIndex ? TNT.T.t("Confirm retraining this index? This operation will execute in the background, and you will be able to see the progress while you're on this page.") : TNT.T.t("Confirm recreating this index? This operation will execute in the background.");
 			var okText = IsTrainableIndex ? TNT.T.t("Retrain index") : TNT.T.t("Recreate Index");
 
-			var response = skipQuestion ? Dialog.Response.OK : await UI.Dialog(UI.TextBlock(questionText), null, primaryButton: true)
+			var response = skipQuestion ? Dialog.Response.Ok : await UI.Dialog(UI.TextBlock(questionText), null, primaryButton: true)
 				.OkCancelAsync(b => b.SetText(okText).SetIcon(UIcons.Restart).Primary());
 
-			if (response == Dialog.Response.OK)
+			if (response == Dialog.Response.Ok)
 			{
 				// Trainable types stream progress into a modal instead of calling RecreateIndex;
 				// the toolbar tooltip uses the same check.

@@ -161,7 +161,7 @@ namespace Mosaik.Settings
             var resp = await Dialog(TextBlock(t($"Are you sure you want to remove the index for {_displayName} > {IndexInfo.FieldName}?")))
                 .OkCancelAsync(b => b.Danger().SetText(t("Remove Index")).SetIcon(Icons.Trash));
 
-            if (resp == Tesserae.Dialog.Response.Confirm)
+            if (resp == Tesserae.Dialog.Response.Ok)
             {
                 var pm = ProgressModal().Message(t("Removing index, please wait")).ProgressSpin().Show();
                 // The progress modal is hidden also when the delete fails, which is shown as an

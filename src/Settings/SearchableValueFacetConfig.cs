@@ -102,7 +102,7 @@ class SearchableValueFacetConfig : ISearchableItem
         var resp = await UI.Dialog(UI.TextBlock(t($"Are you sure you want to remove the index for {_displayName} > {IndexInfo.FieldName}?")))
             .OkCancelAsync(b => b.Danger().SetText(t("Remove Index")).SetIcon(UIcons.Trash, size: TextSize.Small));
 
-        if (resp == Tesserae.Dialog.Response.OK)
+        if (resp == Tesserae.Dialog.Response.Ok)
         {
             await API.Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
             UI.Toast().Success(t("Index removed"));
