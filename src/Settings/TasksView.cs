@@ -262,7 +262,7 @@ namespace Mosaik.Settings
 
         public static Task<IComponent> RenderTasksList(string name, IReadOnlyList<ScheduledTask> tasks, UID128 taskToOpenInitially, ScheduledTaskType? responsibleForScheduledTaskType, Func<Task> onChange)
         {
-            Button bottom1 = null;
+            Button connectButton = null;
             Button authButton = null;
 
             // Types with an online sign-in get a "Connect Now" button plus a secondary manual
@@ -294,7 +294,7 @@ namespace Mosaik.Settings
                                         LicenseFeatureLimitCheckModal.ShowDataSourcesLimitReached();
                                 }).FireAndForget();
                             });
-                bottom1 = UI.Button("Connect Now").H(48).SetIcon(UIcons.FacebookMessenger)
+                connectButton = UI.Button("Connect Now").H(48).SetIcon(UIcons.FacebookMessenger)
                 .OnClickSpinWhile(async () =>
                 {
                     var url = await API.OAuth.GetCuriosityAuthUrl(responsibleForScheduledTaskType.Value.ToString());
@@ -330,14 +330,14 @@ namespace Mosaik.Settings
                 var list = UI.SearchableList(tasksToShow);
                 // When sign-in is available, its button comes first and is styled as primary, next
                 // to the manual button.
-                return list.AfterSearchBox(bottom1 == null ? (IComponent)authButton : UI.HStack().Children(bottom1.Primary(), authButton)).S().AsTask();
+                return list.AfterSearchBox(connectButton == null ? (IComponent)authButton : UI.HStack().Children(connectButton.Primary(), authButton)).S().AsTask();
             }
             else
             {
                 // With no tasks, the create buttons are shown centred on their own instead of a
                 // search list.
                 return Mosaik.UI.CenteredWithBackground(
-                    UI.VStack().AlignItemsCenter().Children(bottom1 == null ? (IComponent)authButton : UI.VStack().Children(bottom1.Primary(), authButton)
+                    UI.VStack().AlignItemsCenter().Children(connectButton == null ? (IComponent)authButton : UI.VStack().Children(connectButton.Primary(), authButton)
                     ).P(32)).S().Background("var(--tss-default-background-color)").AsTask();
             }
         }
