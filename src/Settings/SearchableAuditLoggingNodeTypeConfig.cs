@@ -28,9 +28,9 @@ namespace Mosaik.Settings
             NodeType = nodeType;
             // The display name is taken from the style once, so later style changes are not
             // reflected in this row or its search.
-            var schema = NodeRenderer.GetStyle(NodeType);
+            var style = NodeRenderer.GetStyle(NodeType);
 
-            _displayName = schema.DisplayName;
+            _displayName = style.DisplayName;
             _accessLogged = new SettableObservable<bool>(accessLogged);
 
             _container = UI.HStack()
@@ -45,12 +45,12 @@ namespace Mosaik.Settings
                         .NoWrap()
                         .Children(
                             UI.Icon(
-                                    FontAwesome.AppendStyle(schema.Icon),
-                                    schema.Color
+                                    FontAwesome.AppendStyle(style.Icon),
+                                    style.Color
                                 )
                                 .PR(8),
-                            UI.TextBlock(schema.DisplayName)
-                                .Title(schema.NodeType)
+                            UI.TextBlock(style.DisplayName)
+                                .Title(style.NodeType)
                                 .PR(8)
                         ),
                     UI.Defer(

@@ -28,7 +28,7 @@ class SearchableValueFacetConfig : ISearchableItem
         this.indexInfo = indexInfo;
         _refresh = refresh;
         _displayName = NodeRenderer.GetDisplayName(indexInfo.NodeType);
-        var nodeType = NodeRenderer.GetStyle(indexInfo.NodeType);
+        var style = NodeRenderer.GetStyle(indexInfo.NodeType);
 
         // Reads the index settings on each refresh so the button reflects the server value rather
         // than a cached one.
@@ -68,10 +68,10 @@ class SearchableValueFacetConfig : ISearchableItem
             .Children(
                 UI.HStack()
                     .Children(
-                        UI.Icon(FontAwesome.AppendStyle(nodeType.Icon), nodeType.Color)
+                        UI.Icon(FontAwesome.AppendStyle(style.Icon), style.Color)
                             .PR(8),
-                        UI.TextBlock(nodeType.DisplayName)
-                            .Title(nodeType.NodeType)
+                        UI.TextBlock(style.DisplayName)
+                            .Title(style.NodeType)
                             .PR(8),
                         UI.Icon(Tesserae.UIcons.AngleRight)
                             .PR(8)
