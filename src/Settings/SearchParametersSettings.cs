@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Tesserae;
 using TNT;
-using O = Mosaik.Schema.SettingsHolder;
+using Mosaik.Schema;
 
 namespace Mosaik.Settings;
 
@@ -17,7 +17,7 @@ class SearchParametersSettings : ISettingsPage
 
 	public UIcons Icon => UIcons.Search;
 
-	SettableObservable<O> _settingsHolder;
+	SettableObservable<SettingsHolder> _settingsHolder;
 
 	public async Task<IComponent> CreateView(string path, List<ISettingsPage> visibleSettings)
 	{
@@ -39,7 +39,7 @@ class SearchParametersSettings : ISettingsPage
 		return UI.Defer(_settingsHolder, settings => UI.If(settings == null, () => UI.CenteredCardWithBackground(UI.TextBlock("Loading...".t())), () => RenderSettings(settings)).AsTask()).S();
 	}
 
-	IComponent RenderSettings(O settings)
+	IComponent RenderSettings(SettingsHolder settings)
 	{
 		var validator = UI.Validator();
 
@@ -72,7 +72,7 @@ class SearchParametersSettings : ISettingsPage
 		_settingsHolder.Value = sh;
 	}
 
-	async Task SaveSettingsAsync(O settings)
+	async Task SaveSettingsAsync(SettingsHolder settings)
 	{
 		try
 		{
