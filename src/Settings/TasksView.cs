@@ -42,11 +42,9 @@ namespace Mosaik.Settings
         {
             LoadTasksAsync().FireAndForget();
 
-            var v = UI.Defer<IReadOnlyList<ScheduledTask>>(_tasks, tasks => UI.If(tasks == null,
+            return UI.Defer<IReadOnlyList<ScheduledTask>>(_tasks, tasks => UI.If(tasks == null,
                 () => Mosaik.UI.CenteredCardWithBackground(UI.TextBlock(T.t("Loading..."))),
                 () => RenderTasks(tasks)).AsTask()).S();
-
-            return v;
         }
 
 
@@ -264,7 +262,7 @@ namespace Mosaik.Settings
 
         public static Task<IComponent> RenderTasksList(string name, IReadOnlyList<ScheduledTask> tasks, UID128 taskToOpenInitially, ScheduledTaskType? responsibleForScheduledTaskType, Func<Task> onChange)
         {
-            Button bottom1 = null;
+            Button connectButton = null;
             Button authButton = null;
 
             // Types with an online sign-in get a "Connect Now" button plus a secondary manual
@@ -296,7 +294,7 @@ namespace Mosaik.Settings
                                         LicenseFeatureLimitCheckModal.ShowDataSourcesLimitReached();
                                 }).FireAndForget();
                             });
-                bottom1 = UI.Button("Connect Now").H(48).SetIcon(UIcons.FacebookMessenger)
+                connectButton = UI.Button("Connect Now").H(48).SetIcon(UIcons.FacebookMessenger)
                 .OnClickSpinWhile(async () =>
                 {
                     var url = await API.OAuth.GetCuriosityAuthUrl(responsibleForScheduledTaskType.Value.ToString());
@@ -332,14 +330,14 @@ namespace Mosaik.Settings
                 var list = UI.SearchableList(tasksToShow);
                 // When sign-in is available, its button comes first and is styled as primary, next
                 // to the manual button.
-                return list.AfterSearchBox(bottom1 == null ? (IComponent)authButton : UI.HStack().Children(bottom1.Primary(), authButton)).S().AsTask();
+                return list.AfterSearchBox(connectButton == null ? (IComponent)authButton : UI.HStack().Children(connectButton.Primary(), authButton)).S().AsTask();
             }
             else
             {
                 // With no tasks, the create buttons are shown centred on their own instead of a
                 // search list.
                 return Mosaik.UI.CenteredWithBackground(
-                    UI.VStack().AlignItemsCenter().Children(bottom1 == null ? (IComponent)authButton : UI.VStack().Children(bottom1.Primary(), authButton)
+                    UI.VStack().AlignItemsCenter().Children(connectButton == null ? (IComponent)authButton : UI.VStack().Children(connectButton.Primary(), authButton)
                     ).P(32)).S().Background("var(--tss-default-background-color)").AsTask();
             }
         }
@@ -425,13 +423,11 @@ namespace Mosaik.Settings
         {
             if (existing != null)
             {
-                var taskSettings = await API.Scheduling.GetSettings(existing.UID);
-                settings = taskSettings;
+                settings = await API.Scheduling.GetSettings(existing.UID);
             }
             else
             {
-                var taskSettings = await API.Scheduling.GetDefaultOptions(type);
-                settings = taskSettings;
+                settings = await API.Scheduling.GetDefaultOptions(type);
             }
 
             var modal = UI.Modal().ShowCloseButton();
@@ -461,7 +457,7 @@ namespace Mosaik.Settings
                 IsEnabled = true,
                 Schedule = "0 1 * * *", // runs every day at 1am
                 Name = StringHelpers.InsertSpaceBeforeUpperCase(type.ToString())
-            } : (ScheduledTask)H5.Core.es5.JSON.parse(H5.Core.es5.JSON.stringify(existing)).As<ScheduledTask>();
+            } : H5.Core.es5.JSON.parse(H5.Core.es5.JSON.stringify(existing)).As<ScheduledTask>();
 
             var validator = UI.Validator();
 

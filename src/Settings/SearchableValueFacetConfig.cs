@@ -28,7 +28,7 @@ class SearchableValueFacetConfig : ISearchableItem
         this.indexInfo = indexInfo;
         _refresh = refresh;
         _displayName = NodeRenderer.GetDisplayName(indexInfo.NodeType);
-        var nodeType = NodeRenderer.GetStyle(indexInfo.NodeType);
+        var style = NodeRenderer.GetStyle(indexInfo.NodeType);
 
         // Reads the index settings on each refresh so the button reflects the server value rather
         // than a cached one.
@@ -68,10 +68,10 @@ class SearchableValueFacetConfig : ISearchableItem
             .Children(
                 UI.HStack()
                     .Children(
-                        UI.Icon(FontAwesome.AppendStyle(nodeType.Icon), nodeType.Color)
+                        UI.Icon(FontAwesome.AppendStyle(style.Icon), style.Color)
                             .PR(8),
-                        UI.TextBlock(nodeType.DisplayName)
-                            .Title(nodeType.NodeType)
+                        UI.TextBlock(style.DisplayName)
+                            .Title(style.NodeType)
                             .PR(8),
                         UI.Icon(Tesserae.UIcons.AngleRight)
                             .PR(8)
@@ -102,7 +102,7 @@ class SearchableValueFacetConfig : ISearchableItem
         var resp = await UI.Dialog(UI.TextBlock(t($"Are you sure you want to remove the index for {_displayName} > {IndexInfo.FieldName}?")))
             .OkCancelAsync(b => b.Danger().SetText(t("Remove Index")).SetIcon(UIcons.Trash, size: TextSize.Small));
 
-        if (resp == Tesserae.Dialog.Response.OK)
+        if (resp == Tesserae.Dialog.Response.Ok)
         {
             await API.Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
             UI.Toast().Success(t("Index removed"));
