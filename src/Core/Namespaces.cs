@@ -1,4 +1,4 @@
-// Namespaces that files of the program import with `using` although nothing is read from them (own-gaps §0.1).
+// Namespaces that files of the program import with `using` although nothing is read from them.
 // A namespace exists once it holds a type, so each gets one empty marker class.
 
 namespace Mosaik.FrontEnd.Desktop { internal static class NamespaceMarker { } }

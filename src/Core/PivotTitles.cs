@@ -6,7 +6,7 @@ namespace Mosaik.FrontEnd.API
     /// Front-end helpers imported with <c>using static</c> by the interface settings page: the pivot titles there are
     /// written without a class name.
     /// </summary>
-    public static class API_1
+    public static class PivotTitles
     {
         public static IComponent PivotTitle(string title) => Mosaik.UI.PivotTitle(title);
     }

@@ -11,7 +11,7 @@ using Mosaik.Schema;
 using Newtonsoft.Json.Linq;
 using Tesserae;
 using static H5.Core.dom;
-using static Mosaik.FrontEnd.API.API_1;
+using static Mosaik.FrontEnd.API.PivotTitles;
 using static Tesserae.UI;
 using static TNT.T;
 using File = H5.Core.dom.File;
