@@ -18,6 +18,6 @@ namespace Mosaik
 
         public string SourceName { get; }
 
-        public IComponent IconOrImageCompoinent() => Tesserae.UI.Icon(UIcons.Link);
+        public IComponent IconOrImageComponent() => Tesserae.UI.Icon(UIcons.Link);
     }
 }

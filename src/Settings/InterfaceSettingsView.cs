@@ -160,7 +160,7 @@ namespace Mosaik.Settings
                                     .PL(16)
                                     .PR(16)
                                     .Children(
-                                        sourceDisplayData.IconOrImageCompoinent()
+                                        sourceDisplayData.IconOrImageComponent()
                                             .W(32)
                                             .H(32)
                                             .AlignCenter(),
