@@ -131,8 +131,7 @@ namespace ServerStub
             r.Api("Indexes.CreateIndex", "POST", "indexes/create/{type}", c =>
             {
                 var settings = c.Dto("settings");
-                var uid = CreateIndex(c.State, c.Need("type", "indexType"), c.Arg("nodeType"), settings);
-                return uid;
+                return CreateIndex(c.State, c.Need("type", "indexType"), c.Arg("nodeType"), settings);
             });
             r.Api("Indexes.GetSettings", "GET", "indexes/settings/{indexUID}", c =>
             {

@@ -361,8 +361,7 @@ namespace ServerStub
         {
             foreach (var (verb, template, handler) in Final())
             {
-                var h = handler;
-                app.MapMethods("/api/" + template, new[] { verb }, (RequestDelegate)(ctx => Run(ctx, h)));
+                app.MapMethods("/api/" + template, new[] { verb }, (RequestDelegate)(ctx => Run(ctx, handler)));
             }
             app.MapFallback((RequestDelegate)(async ctx =>
             {

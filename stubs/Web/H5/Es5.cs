@@ -77,8 +77,7 @@ namespace H5.Core
 
             public static string stringify(object value, stringifyFn replacer, string space)
             {
-                var s = stringify(value, replacer, string.IsNullOrEmpty(space) ? 0 : space.Length);
-                return s;
+                return stringify(value, replacer, string.IsNullOrEmpty(space) ? 0 : space.Length);
             }
 
             private static JToken Replace(string key, JToken token, stringifyFn replacer)
