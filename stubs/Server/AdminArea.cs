@@ -348,7 +348,7 @@ namespace ServerStub
             r.Get("endpoints/json/download/token", NewDownloadToken);
             r.Get("cce/json/download/token", NewDownloadToken);
             r.Get("dump/token", NewDownloadToken);
-            r.Get("dump/json/filescount", c => ((DumpFiles(c.State) + "")));
+            r.Get("dump/json/filescount", c => DumpFiles(c.State) + "");
             r.Get("dump/json/download/{fileCount}/{fileID}/{token}", c =>
             {
                 CheckToken(c);

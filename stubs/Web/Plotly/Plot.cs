@@ -61,7 +61,7 @@ namespace PlotlyH5
         {
             if (_element is null)
             {
-                _element = (HTMLElement)document.createElement("div");
+                _element = document.createElement("div");
                 _element.className = "plotly-chart";
                 Describe(_element);
             }
@@ -71,7 +71,7 @@ namespace PlotlyH5
         /// <summary>Traces, layout and config as Plotly.js would receive them.</summary>
         public string ToJson() => JsonConvert.SerializeObject(new
         {
-            data = Traces.Select(t => new Dictionary<string, object>(((Dictionary<string, object>)t.ToData())) { ["type"] = t.Key }).ToArray(),
+            data = Traces.Select(t => new Dictionary<string, object>((Dictionary<string, object>)t.ToData()) { ["type"] = t.Key }).ToArray(),
             layout = Layout?.ToData(),
             config = Config?.ToData(),
         });
