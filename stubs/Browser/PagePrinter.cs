@@ -286,8 +286,8 @@ namespace BrowserStub
                 chain.Add(top[0]);
                 current = top[0];
             }
-            var all = e.Descendants().OfType<Element>().Any(d => (Kind(d) == "textbox" || Kind(d) == "check" || Kind(d) == "file" || Kind(d) == "select") && !HiddenUpTo(d, e));
-            return all ? new List<Element> { e } : chain;
+            var hasInputs = e.Descendants().OfType<Element>().Any(d => (Kind(d) == "textbox" || Kind(d) == "check" || Kind(d) == "file" || Kind(d) == "select") && !HiddenUpTo(d, e));
+            return hasInputs ? new List<Element> { e } : chain;
         }
 
         /// <summary>The label of a check box: its label element, or the text of the smallest container around it.</summary>

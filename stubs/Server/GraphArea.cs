@@ -77,9 +77,9 @@ namespace ServerStub
                 var uid = s.NewUID128();
                 return edges.Put(uid, new JObject { ["UID"] = uid, ["From"] = a, ["To"] = b, ["EdgeType"] = t });
             }
-            var e1 = Add(from, to, edgeType);
+            var edge = Add(from, to, edgeType);
             if (!string.IsNullOrEmpty(returnEdgeType)) Add(to, from, returnEdgeType);
-            return e1;
+            return edge;
         }
 
         internal static JObject Node(ServerState s, string uid) => Graph.Nodes(s).Get(uid) ?? throw new ApiError("Unknown node " + uid, 404);

@@ -653,10 +653,10 @@ namespace ServerStub
                 var skip = c.Int("skip", 0);
                 var take = c.Int("take", 10000);
                 var pairs = Synonyms(c.State).All.Where(x => (string)x["Language"] == lang)
-                    .SelectMany(x => x["Synonyms"].Strs().Select(y => ((string)x["Word"], y)))
-                    .Where(p => string.IsNullOrEmpty(filter) || p.Item1.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 || p.y.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                    .SelectMany(x => x["Synonyms"].Strs().Select(y => (Word: (string)x["Word"], Synonym: y)))
+                    .Where(p => string.IsNullOrEmpty(filter) || p.Word.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 || p.Synonym.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
                     .Skip(skip).Take(take)
-                    .Select(p => new JObject { ["Item1"] = p.Item1, ["Item2"] = p.y });
+                    .Select(p => new JObject { ["Item1"] = p.Word, ["Item2"] = p.Synonym });
                 return new JObject { ["Results"] = new JArray(pairs) };
             });
         }
