@@ -97,5 +97,5 @@ namespace H5
 namespace H5.Core.Json
 {
     /// <summary>Only there so that `using H5.Core.Json;` binds.</summary>
-    public static class JsonNamespace { }
+    public static class NamespaceMarker { }
 }

@@ -183,5 +183,5 @@ namespace Tesserae
 namespace Tesserae.HTML
 {
     /// <summary>Keeps the namespace Tesserae.HTML, which the program imports, in existence.</summary>
-    internal static class HtmlNamespace { }
+    internal static class NamespaceMarker { }
 }
