@@ -313,11 +313,10 @@ namespace Mosaik
                 var link = document.createElement("a");
                 link.setAttribute("href", route);
                 link.textContent = route;
-                var target = route;
                 link.addEventListener("click", e =>
                 {
                     e.preventDefault();
-                    Router.Navigate(target);
+                    Router.Navigate(route);
                 });
                 item.appendChild(link);
                 root.appendChild(item);

@@ -170,9 +170,8 @@ namespace Mosaik
 
             foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
             {
-                var v = value;
-                var item = DropdownItem(StringHelpers.InsertSpaceBeforeUpperCase(value.ToString())).SetData(v).SelectedIf(value.Equals(current));
-                item.OnSelected(_ => onChange?.Invoke(v));
+                var item = DropdownItem(StringHelpers.InsertSpaceBeforeUpperCase(value.ToString())).SetData(value).SelectedIf(value.Equals(current));
+                item.OnSelected(_ => onChange?.Invoke(value));
                 items.Add(item);
             }
 

@@ -526,7 +526,6 @@ namespace Tesserae
             {
                 var el = Html.El("div", "tss-picker-item");
                 Html.Append(el, item.Render());
-                var current = item;
                 if (item.IsSelected)
                 {
                     _selected.appendChild(el);
@@ -538,9 +537,9 @@ namespace Tesserae
                     el.addEventListener("click", _ =>
                     {
                         if (SelectedPickerItems.Count() >= _maximumAllowedSelections) return;
-                        current.IsSelected = true;
+                        item.IsSelected = true;
                         Redraw();
-                        foreach (var a in _onItemSelected.ToArray()) a(this, new PickerItemSelectedEvent<TPickerItem>(current));
+                        foreach (var a in _onItemSelected.ToArray()) a(this, new PickerItemSelectedEvent<TPickerItem>(item));
                     });
                     _options.appendChild(el);
                 }
