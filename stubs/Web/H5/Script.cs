@@ -1,4 +1,4 @@
-// Stand-in for the H5 compiler's runtime surface: Script, the compiler attributes and the small JS-array helpers.
+// Stand-in for the H5 compiler's runtime surface: Script, the compiler attributes and the As<T> cast.
 using System;
 using System.Linq;
 using System.Text;
