@@ -103,13 +103,13 @@ namespace Mosaik.Components.NLP.PatternSpotter
                                    // with the tree that is currently rendered.
                                    clone = clone.LeftSide.Clone();
                                    clone.Mode = PatternMatchingMode.Single;
-                                   clone.LeftSide = null; ;
+                                   clone.LeftSide = null;
                                    clone.RightSide = null;
                                }
                                else
                                {
                                    clone.Mode = PatternMatchingMode.Single;
-                                   clone.LeftSide = null; ;
+                                   clone.LeftSide = null;
                                    clone.RightSide = null;
                                }
                                onEdit(clone);
@@ -167,7 +167,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
                                {
                                    clone = clone.LeftSide.Clone();
                                    clone.Mode = PatternMatchingMode.Not;
-                                   clone.LeftSide = null;; 
+                                   clone.LeftSide = null;
                                    clone.RightSide = null;
                                }
                                else
