@@ -209,7 +209,7 @@ namespace Mosaik.Components.Data
                 }
                 // The sum is checked before this entry is added, so the entry that crosses the
                 // threshold still gets its own bar.
-                h += (float)kv.Value;
+                h += kv.Value;
             }
 
             return UI.Plotly(

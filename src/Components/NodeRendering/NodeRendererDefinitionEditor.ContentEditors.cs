@@ -562,7 +562,7 @@ namespace Mosaik.Components.NodeRendering
                                if (This.EndpointTypeViewArguments == null) This.EndpointTypeViewArguments = JsonConvert.SerializeObject(new GraphExplorerView.GraphExplorerViewArguments());
 
                                var args = JsonConvert.DeserializeObject<GraphExplorerView.GraphExplorerViewArguments>(This.EndpointTypeViewArguments);
-                               if (args.EnableInteraction != (bool)s.IsChecked)
+                               if (args.EnableInteraction != s.IsChecked)
                                {
                                    args.EnableInteraction = s.IsChecked;
                                    This.EndpointTypeViewArguments = JsonConvert.SerializeObject(args);

@@ -195,7 +195,7 @@ namespace Mosaik.Components.QuickActions
 			});
 
 			var testView = CreateTestView(new PatternEditor(observablePatterns),
-				new System.Action<TemporaryModelTestRequest>(request =>
+				request =>
 				{
 					// The test uses the language picked in the dropdown, falling back to Any when
 					// nothing is selected.
@@ -211,7 +211,7 @@ namespace Mosaik.Components.QuickActions
 					{
 						modelData.Patterns = observablePatterns.Value.Select(p => p.ToResponse()).ToArray();
 					});
-				}));
+				});
 
 			testView.Pivot("", PivotTitle(t("Interesting Patterns")), () =>
 			{

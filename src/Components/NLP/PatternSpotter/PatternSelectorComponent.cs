@@ -711,7 +711,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
                                     }
                                 });
 
-                                return (IComponent)resultComponent;
+                                return resultComponent;
                             }),
                             UI.Dropdown().Items(
                                 UI.DropdownItem(t("Has this Entity"), "").SelectedIf(patternUnit.Type.HasFlag(PatternUnitType.HasEntity)).OnSelected(a =>
