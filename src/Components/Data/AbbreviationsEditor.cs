@@ -43,7 +43,6 @@ namespace Mosaik.Components.Data
             table = UI.DeferSync(() =>
             {
                 var NameWidth = 150.px();
-                var DescWidth = 24.px();
                 var Padding = 4.px();
                 var rows = new List<IComponent>()
                 {
@@ -87,11 +86,10 @@ namespace Mosaik.Components.Data
                            table.Refresh();
                        }))
                        );
-                Button button = null!;
                 rows.Add(UI.Stack()
                             .Children(UI.Label("Import from CSV").Inline().AutoWidth().SetContent(fileSelector),
                                       UI.Label("").Inline().AutoWidth()
-                                        .SetContent(UI.Button("Load CSV File").SetIcon(UIcons.Upload).Var(out button)
+                                        .SetContent(UI.Button("Load CSV File").SetIcon(UIcons.Upload)
                                                       .OnClickSpinWhile(async () =>
                                                        {
                                                            // Loading is refused while no file is selected, so
@@ -137,7 +135,6 @@ namespace Mosaik.Components.Data
                     }
                 }
             }).S();
-            Button save = null!;
             Tesserae.Modal modal = null!;
             return UI.Modal()
                      .Width(80.vw()).Height(80.vh())
@@ -146,7 +143,7 @@ namespace Mosaik.Components.Data
                                   .Medium().SemiBold().Primary())
                      .Content(table)
                      .Var(out modal)
-                     .SetFooterCommands(UI.Button(TNT.T.t("Save")).Primary().Var(out save)
+                     .SetFooterCommands(UI.Button(TNT.T.t("Save")).Primary()
                                           .OnClickSpinWhile(async () =>
                                            {
                                                // An empty list is never posted. The user is told to

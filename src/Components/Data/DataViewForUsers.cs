@@ -26,9 +26,7 @@ namespace Mosaik.Components.Data
             _style = NodeRenderer.GetStyle( _schema.Name );
             _displayName = NodeRenderer.GetDisplayName( _schema.Name );
 
-            _searchArea = UI.Var(
-					UI.SearchArea( belowTypeToScopeBy: true ),
-					out var sa )
+            _searchArea = UI.SearchArea( belowTypeToScopeBy: true )
 				.WithFacets()
 				.OnSearch( sr => sr.SetBeforeTypesFacet( _schema.Name ).SetOnlyTypes( _schema.Name ) )
 				.S();
