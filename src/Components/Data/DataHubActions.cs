@@ -343,8 +343,7 @@ namespace Mosaik.Components.Data
                     // Only pipelines whose language matches the selected one are listed; an empty
                     // result shows an empty centered stack.
                     var pipelinesForLanguage = pipelines.Where(p => p.Language == (LanguageDTO)value).ToArray();
-                    var list = VStack().WS();
-                    return CenteredStack(list.Children(
+                    return CenteredStack(VStack().WS().Children(
                         pipelinesForLanguage.Select(pipe =>
                           {
                               var pipeInfo = SettableObservable.For(pipe);

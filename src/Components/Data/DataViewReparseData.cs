@@ -56,8 +56,7 @@ namespace Mosaik.Components.Data
                         .Select(l => l.IndexOf),
                     NodeTypeAndFieldComparer.Instance);
 
-                var div = ReparsingSettings.CreateList(nt => capturesThis.Contains(nt));
-                return Mosaik.UI.CenteredCardWithBackground(div);
+                return Mosaik.UI.CenteredCardWithBackground(ReparsingSettings.CreateList(nt => capturesThis.Contains(nt)));
             }).S();
         }
     }

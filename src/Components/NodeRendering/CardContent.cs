@@ -106,9 +106,8 @@ namespace Mosaik.Components.NodeRendering
         {
             _tracker.Clear();
             var style = NodeRenderer.GetStyle(node?.Type);
-            var content = new CardContent(Mosaik.Components.Header.CreateDefaultNodeTitle(style, node),
+            return new CardContent(Mosaik.Components.Header.CreateDefaultNodeTitle(style, node),
                 RenderItem(definition?.ContentCard, node));
-            return content;
         }
 
         public Task<Card> ViewAsync(NodeRendererDefinition definition, Node node, Parameters parameters)

@@ -54,9 +54,7 @@ namespace Mosaik.Components.NodeRendering
                         .Items(rewrapOptions
                         .Select(itemOption => UI.ContextMenuItem(itemOption.Item1).OnClick((item, _) =>
                         {
-                            var getPopulatedWrapperItem = itemOption.Item3;
-
-                            var populatedNewParentContent = getPopulatedWrapperItem.Invoke();
+                            var populatedNewParentContent = itemOption.Item3.Invoke();
 
                             wrapper.Content(RenderEditorForNestedItem(populatedNewParentContent, schema, renderingOn, onChange, onCustomise, parentItemIfAny, onReplaced));
 

@@ -214,7 +214,7 @@ namespace Mosaik.Components.NodeRendering
             }, true);
 
             // Tab headings are numbered from 1, so index 0 is shown as "Tab 1".
-            var rendered = EditorBlock($"Tab {index + 1}",
+            return EditorBlock($"Tab {index + 1}",
                 UI.Label("Title").Inline().AutoWidth(1).SetContent(UI.If(
                     Mosaik.FrontEnd.Components.Nodes.CustomRendererHelper.ShouldAllowEdit(schema.Name, This, index),
                     UI.TextBox("").SetText(This.Title).OnChange((tb, e) =>
@@ -251,8 +251,6 @@ namespace Mosaik.Components.NodeRendering
                     () => UI.TextBlock("Note: For this node type, this aspect of the rendering can not be changed").XSmall().Secondary().P(4)
                 )
             );
-
-            return rendered;
         }
 
         static IComponent RenderEditor(
@@ -884,7 +882,7 @@ namespace Mosaik.Components.NodeRendering
                     // In the full view only IHeaderLabelItem blocks may go inside a label.
                     // Elsewhere any ILabelItem is allowed. The icon switches to a pen once content
                     // exists.
-                    var nextAddBtn = renderingOn == RenderingLocationOption.FullView ? 
+                    c.Add(renderingOn == RenderingLocationOption.FullView ? 
                         AddButtonFor<IHeaderLabelItem>("Set label content", content != null ? Icons.Pen : Icons.ChevronRight, newItem =>
                         {
                             // The observable is updated so the deferred area redraws with the
@@ -899,8 +897,7 @@ namespace Mosaik.Components.NodeRendering
                             obsContent.Value = newItem;
                             This.Content = newItem;
                             onChange();
-                        });
-                    c.Add(nextAddBtn);
+                        }));
 
                     return c.AsTask();
                 })

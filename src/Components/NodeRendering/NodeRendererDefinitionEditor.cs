@@ -48,10 +48,8 @@ namespace Mosaik.Components.NodeRendering
             // pointer is over that item.
             void OnCustomise(INodeRendererItem item, IComponent itemRenderedForEditor)
             {
-                var element = itemRenderedForEditor.Render();
-                element.onmouseenter += _ => mouseEntered(item);
-                var element2 = itemRenderedForEditor.Render();
-                element2.onmouseleave += _ => mouseLeft(item);
+                itemRenderedForEditor.Render().onmouseenter += _ => mouseEntered(item);
+                itemRenderedForEditor.Render().onmouseleave += _ => mouseLeft(item);
             }
 
             // The pivot takes each tab's content as a factory, so each editor is built only when
@@ -226,7 +224,6 @@ namespace Mosaik.Components.NodeRendering
 
                     if (i < definition.Footer.Length)
                     {
-                        var globalI = i;
                         obsItems.Add(RemovableBlock("",
                             () =>
                             {
@@ -242,7 +239,7 @@ namespace Mosaik.Components.NodeRendering
                                 null,
                                 replacedWith =>
                                 {
-                                    definition.Footer[globalI] = replacedWith;
+                                    definition.Footer[iLocal] = replacedWith;
                                     onChange();
                                 })
                         ));

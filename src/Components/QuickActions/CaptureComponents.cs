@@ -204,9 +204,8 @@ public static class CaptureComponents
                 )
             );
 
-            var content = UI.Stack(Stack.Orientation.Vertical).MinWidth(400.px())
-                .MaxHeight(50.vh()).Scroll();
-            return content.Children(pipelines.Select(ToggleForPipeline));
+            return UI.Stack(Stack.Orientation.Vertical).MinWidth(400.px())
+                .MaxHeight(50.vh()).Scroll().Children(pipelines.Select(ToggleForPipeline));
         }
 
         IDefer ToggleForPipeline(PipelineInfo p)
@@ -254,9 +253,7 @@ public static class CaptureComponents
         searchableToggle.AsObservable().Observe(seachable => dataObs.Update(data => data.Searchable = seachable));
         relatedFacetsToggle.AsObservable().Observe(relatedFacets => dataObs.Update(data => data.RelatedFacets = relatedFacets));
 
-        var next = UI.Button("Next").SetIcon(UIcons.ArrowRight).Primary().OnClick((b, e)=>onDone());
-
-        return (root, new TextBlock(""), next);
+        return (root, new TextBlock(""), UI.Button("Next").SetIcon(UIcons.ArrowRight).Primary().OnClick((b, e)=>onDone()));
     }
     /// <summary>
     /// The fields list is filled asynchronously in ContentPreview and shared by every checkbox
@@ -434,11 +431,9 @@ public static class CaptureComponents
         Pivot pivot;
         // The pivot variable is set by Var before any tab factory runs, because the tab lambdas
         // are only called when a tab is shown.
-        var newView = UI.Pivot().S().Var(out pivot)
+        return UI.Pivot().S().Var(out pivot)
                     .Pivot("definition", Mosaik.UI.PivotTitle("Definition"), () => CreateDefinitionsTab(editorSide, modelSetter), badge: true)
                     .Pivot("experiments", Mosaik.UI.PivotTitle("Experiments"), () => CreateExperimentsTab(pivot, modelSetter), badge: true);
-
-        return newView;
     }
     private static IComponent CreateDefinitionsTab(IComponent editorSide, Action<TemporaryModelTestRequest> modelSetter)
     {

@@ -422,9 +422,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
 
             T1.Add(PatternSelectorComponent.AddRuleSelector(patternUnit, onEdit));
 
-            var main = UI.HStack().HS().Children(T1, sideButtons);
-            
-            return main;
+            return UI.HStack().HS().Children(T1, sideButtons);
         }
 
         /// <summary>
