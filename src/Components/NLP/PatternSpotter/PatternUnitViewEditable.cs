@@ -283,7 +283,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
         private static IComponent RenderSinglePatternUnit(PatternUnit patternUnit, Action<PatternUnit> onEdit)
         {
             Stack sideButtons = UI.Stack().Vertical().MinHeight(100.percent());
-            Stack T1 = UI.Stack().Vertical().MinHeight(100.percent()).Grow(1);
+            Stack rules = UI.Stack().Vertical().MinHeight(100.percent()).Grow(1);
             // The Multiple icon is highlighted for every mode except Single, so Not counts as
             // highlighted too.
             var btnMultiple = UI.Button("").Width(50.px())
@@ -334,95 +334,95 @@ namespace Mosaik.Components.NLP.PatternSpotter
             // Type is a flag set, and every set flag gets its own selector. The order of the
             // checks below sets the display order.
             if (patternUnit.Type.HasFlag(PatternUnitType.Word))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Word, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Word, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Lemma))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Lemma, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Lemma, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Pos))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Pos, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Pos, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Shape))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Shape, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Shape, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Prefix))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Prefix, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Prefix, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Suffix))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Suffix, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Suffix, patternUnit, onEdit));
 
             if(patternUnit.Type.HasFlag(PatternUnitType.Option))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Option, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Option, patternUnit, onEdit));
             
             if (patternUnit.Type.HasFlag(PatternUnitType.Gender))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Gender, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Gender, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Number))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Number, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Number, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Person))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Person, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Person, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Tense))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Tense, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Tense, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Tokenizer))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Tokenizer, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Tokenizer, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Category))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Category, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Category, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Animacy))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Animacy, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Animacy, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Case))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Case, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Case, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Definiteness))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Definiteness, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Definiteness, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Degree))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Degree, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Degree, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Foreign))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Foreign, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Foreign, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.NumberType))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.NumberType, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.NumberType, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.PronType))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.PronType, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.PronType, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Voice))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Voice, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Voice, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Mood))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Mood, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Mood, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.VerbForm))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.VerbForm, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.VerbForm, patternUnit, onEdit));
 
             if (patternUnit.Type.HasFlag(PatternUnitType.Aspect))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Aspect, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Aspect, patternUnit, onEdit));
 
             // The other kinds of the add-rule menu, in its order.
             foreach (var type in new[] { PatternUnitType.ContainsChars, PatternUnitType.HasPartOfSpeech, PatternUnitType.Set, PatternUnitType.HasEntity, PatternUnitType.IsNotEntity, PatternUnitType.HasLength,
                 PatternUnitType.IsDigit, PatternUnitType.IsNumeric, PatternUnitType.HasNumeric, PatternUnitType.IsAlpha, PatternUnitType.IsLetterOrDigit, PatternUnitType.IsEmoji, PatternUnitType.IsPunctuation,
                 PatternUnitType.IsLowerCase, PatternUnitType.IsUpperCase, PatternUnitType.IsTitleCase, PatternUnitType.LikeURL, PatternUnitType.LikeEmail, PatternUnitType.IsOpeningParenthesis, PatternUnitType.IsClosingParenthesis })
                 if (patternUnit.Type.HasFlag(type))
-                    T1.Add(PatternSelectorComponent.Render(type, patternUnit, onEdit));
+                    rules.Add(PatternSelectorComponent.Render(type, patternUnit, onEdit));
 
             // Any is checked like every other flag. If its value includes other bits, HasFlag is
             // true for it whenever those bits are set.
             if(patternUnit.Type.HasFlag(PatternUnitType.Any))
-                T1.Add(PatternSelectorComponent.Render(PatternUnitType.Any, patternUnit, onEdit));
+                rules.Add(PatternSelectorComponent.Render(PatternUnitType.Any, patternUnit, onEdit));
 
             // This flexible filler pushes the add-rule selector to the bottom of the column.
-            T1.Add(UI.Raw().Grow(1).Height(1.px()));
+            rules.Add(UI.Raw().Grow(1).Height(1.px()));
 
-            T1.Add(PatternSelectorComponent.AddRuleSelector(patternUnit, onEdit));
+            rules.Add(PatternSelectorComponent.AddRuleSelector(patternUnit, onEdit));
 
-            return UI.HStack().HS().Children(T1, sideButtons);
+            return UI.HStack().HS().Children(rules, sideButtons);
         }
 
         /// <summary>
