@@ -28,12 +28,12 @@ namespace Mosaik.Components.NLP.PatternSpotter
                 // Recursive: a side may itself be an Or or And unit, so nesting depth follows the
                 // data. A null side is rendered through the null handling above, not skipped.
                 var left = Render(patternUnit.LeftSide);
-                var operand = Render(patternUnit.RightSide);
+                var right = Render(patternUnit.RightSide);
                 // The join word is the enum member name as written, for example "Or" or "And", not
                 // a localized label.
                 var mode = UI.TextBlock(patternUnit.Mode.ToString());
                 // Left side, join word, then right side, laid out in one horizontal row.
-                root.Add(UI.HStack().Children(left, mode, operand));
+                root.Add(UI.HStack().Children(left, mode, right));
 
                 return root;
             }
