@@ -356,7 +356,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
         /// </summary>
         public static IComponent AddRuleSelector(PatternUnit patternUnit, Action<PatternUnit> addType)
         {
-            return Var(UI.Button("").Foreground("var(--tss-primary-background-color)").Tooltip("Add another rule").Compact().NoMinSize().Width(50.px()).NoPadding().NoMargin().SetIcon(UIcons.Add, "var(--tss-primary-background-color)", weight: UIconsWeight.Bold), out Button btn2).Disabled(AllSelected(patternUnit.Type)).OnClick((s, e) =>
+            return Var(UI.Button("").Foreground("var(--tss-primary-background-color)").Tooltip("Add another rule").Compact().NoMinSize().Width(50.px()).NoPadding().NoMargin().SetIcon(UIcons.Add, "var(--tss-primary-background-color)", weight: UIconsWeight.Bold), out Button addButton).Disabled(AllSelected(patternUnit.Type)).OnClick((s, e) =>
             {
                 // The menu is rebuilt on every click from the current patternUnit.Type, so
                 // already-present kinds are left out.
@@ -367,7 +367,7 @@ namespace Mosaik.Components.NLP.PatternSpotter
                     // gives a unit that has both.
                     newPattern.Type = newPattern.Type | type;
                     addType(newPattern);
-                }).ShowFor(btn2, 1, 1);
+                }).ShowFor(addButton, 1, 1);
             }, true);
         }
         /// <summary>
