@@ -186,11 +186,11 @@ public class DataHub : IComponent
         var nodeTypes = UI.NodeTypesSingleSelectDropdown()
                           .Validation(_ => _.SelectedItem.HasValue ? null : T.t("must have a value"), validator);
         
-        var edgeType1 = UI.EdgeTypesSingleSelectDropdown()
+        var firstEdgeType = UI.EdgeTypesSingleSelectDropdown()
                           .Validation(_ => _.SelectedItem.HasValue ? null : T.t("must have a value"), validator);
-        var edgeType2 = UI.EdgeTypesSingleSelectDropdown()
+        var secondEdgeType = UI.EdgeTypesSingleSelectDropdown()
                           .Validation(_ => _.SelectedItem.HasValue ? null : T.t("must have a value"), validator);
-        var edgeType3 = UI.EdgeTypesSingleSelectDropdown()
+        var resultingEdgeType = UI.EdgeTypesSingleSelectDropdown()
                           .Validation(_ => _.SelectedItem.HasValue ? null : T.t("must have a value"), validator);
         
         var recursive = UI.Toggle(UI.Raw(), UI.Raw()); 
@@ -202,11 +202,11 @@ public class DataHub : IComponent
         // toggled.
         nodeTypes.AsObservable()
                  .ObserveFutureChanges(value => formState.NodeType = value.GetValueOrDefault());
-        edgeType1.AsObservable()
+        firstEdgeType.AsObservable()
                  .ObserveFutureChanges(value => formState.FirstEdgeType = value.GetValueOrDefault());
-        edgeType2.AsObservable()
+        secondEdgeType.AsObservable()
                  .ObserveFutureChanges(value => formState.SecondEdgeType = value.GetValueOrDefault());
-        edgeType3.AsObservable()
+        resultingEdgeType.AsObservable()
                  .ObserveFutureChanges(value => formState.ResultsInEdgeType = value.GetValueOrDefault());
         recursive.AsObservable()
                  .ObserveFutureChanges(value => formState.IsRecursive = value);
@@ -217,9 +217,9 @@ public class DataHub : IComponent
                    .Content(UI.VStack()
                               .WS()
                               .Children(UI.Label(T.t("Node Type")).AutoWidth().Inline().WS().SetContent(nodeTypes),
-                                  UI.Label(T.t("First Edge")).AutoWidth().Inline().WS().SetContent(edgeType1),
-                                  UI.Label(T.t("Second Edge")).AutoWidth().Inline().WS().SetContent(edgeType2),
-                                  UI.Label(T.t("Resulting Edge")).AutoWidth().Inline().WS().SetContent(edgeType3),
+                                  UI.Label(T.t("First Edge")).AutoWidth().Inline().WS().SetContent(firstEdgeType),
+                                  UI.Label(T.t("Second Edge")).AutoWidth().Inline().WS().SetContent(secondEdgeType),
+                                  UI.Label(T.t("Resulting Edge")).AutoWidth().Inline().WS().SetContent(resultingEdgeType),
                                   UI.Label(T.t("Recursive")).AutoWidth().Inline().WS().SetContent(recursive)));
 
         md.SetFooterCommands(UI.Button(T.t("Add")).SetIcon(UIcons.FileCirclePlus)
