@@ -387,16 +387,16 @@ public static class CaptureComponents
                     {
                         if (dataObs.Value.Schema != null)
                         {
-                            SchemaEditor.ShowSchemaEditor(dataObs.Value.Schema, true, true, false, async updatedSchemaName =>
+                            SchemaEditor.ShowSchemaEditor(dataObs.Value.Schema, true, true, false, async updatedSchema =>
                             {
-                                dataObs.Update(data => data.Schema = updatedSchemaName);
+                                dataObs.Update(data => data.Schema = updatedSchema);
                             }, false);
                         }
                         else
                         {
-                            SchemaEditor.ShowSchemaEditor(SchemaDefinition.GetEmpty("Node"), true, false, false, async updatedSchemaName =>
+                            SchemaEditor.ShowSchemaEditor(SchemaDefinition.GetEmpty("Node"), true, false, false, async updatedSchema =>
                             {
-                                dataObs.Update(data => data.Schema = updatedSchemaName);
+                                dataObs.Update(data => data.Schema = updatedSchema);
                             }, false);
                         }
                     }
