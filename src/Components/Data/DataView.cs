@@ -144,14 +144,14 @@ namespace Mosaik.Components.Data
         private IComponent CreateNav(string openNav, bool remembered)
         {
             var anySelected = false;
-            var testLinks = new List<NavLink>();
-            testLinks.Add(NavLink(navId: "overview", TNT.T.t("Overview"), selectable: true, icon: UIcons.ChartPie));
-            testLinks.Add(NavLink(navId: "existing", TNT.T.t("Explore"), selectable: true, icon: UIcons.Search));
+            var existingDataLinks = new List<NavLink>();
+            existingDataLinks.Add(NavLink(navId: "overview", TNT.T.t("Overview"), selectable: true, icon: UIcons.ChartPie));
+            existingDataLinks.Add(NavLink(navId: "existing", TNT.T.t("Explore"), selectable: true, icon: UIcons.Search));
             // Only the abbreviation schema gets the "Disallowed" link, inserted at index 2 so it
             // sits right after Overview and Explore.
             if(_schema.Name == "_Abbreviation")
             {
-                testLinks.Insert(2, NavLink(navId: "disallowed-abbrevs", TNT.T.t("Disallowed"), selectable: true, icon: UIcons.BlockQuestion));
+                existingDataLinks.Insert(2, NavLink(navId: "disallowed-abbrevs", TNT.T.t("Disallowed"), selectable: true, icon: UIcons.BlockQuestion));
             }
 
             return VStack().Children
@@ -176,7 +176,7 @@ namespace Mosaik.Components.Data
                             NavLink(navId: "style/rendering", TNT.T.t("Renderer"), selectable: true, icon: UIcons.Hammer)
                         )
                         .InlineContent(HorizontalSeparator(TNT.T.t("Existing Data")), true)
-                        .Links(testLinks.ToArray())
+                        .Links(existingDataLinks.ToArray())
                         .InlineContent(HorizontalSeparator(TNT.T.t("Search")), true)
                         .Links
                         (
