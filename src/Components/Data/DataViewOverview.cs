@@ -165,7 +165,7 @@ namespace Mosaik.Components.Data
             await ExternalLibraries.LoadPlotlyAsync();
             var histogram = await Graph.EstimateSizesFor(nodeType);
             var totalValues = histogram.Values.Sum();
-            var h = 0f;
+            var runningTotal = 0f;
             // With more than 50 entries, bars are kept only until the running total reaches 95% of
             // the whole. With 50 or fewer, the threshold is twice the total, so it is never
             // reached and every entry gets its own bar.
@@ -186,7 +186,7 @@ namespace Mosaik.Components.Data
             // own bar only if the sizes before it sum to less than 950.
             foreach (var kv in histogram.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value))
             {
-                if (h < treshold)
+                if (runningTotal < treshold)
                 {
                     data.Add(kv.Value);
                     // Keys starting with "!" skip the style lookup. They are labelled with the "!"
@@ -209,7 +209,7 @@ namespace Mosaik.Components.Data
                 }
                 // The sum is checked before this entry is added, so the entry that crosses the
                 // threshold still gets its own bar.
-                h += kv.Value;
+                runningTotal += kv.Value;
             }
 
             return UI.Plotly(
