@@ -273,7 +273,7 @@ namespace Mosaik.Components.NodeRendering
                 observableListOfAdditionalFooterCommands.Clear();
                 // An add button that inserts at index 0 always comes first. When there are no
                 // links, it is the only entry.
-                UpdateObservableListOfAdditionalFooterCommands(0);
+                AddNewLinkButtonAt(0);
                 // A null or empty AdditionalCommands array shows only the leading add button.
                 if (footerCommands.AdditionalCommands != null && footerCommands.AdditionalCommands.Any())
                 {
@@ -303,13 +303,13 @@ namespace Mosaik.Components.NodeRendering
 
                     // A trailing add button appends after the last link. For example, 2 links
                     // give: add@0, link0, link1, add@2. There are no add buttons between links.
-                    UpdateObservableListOfAdditionalFooterCommands(footerCommands.AdditionalCommands.Length);
+                    AddNewLinkButtonAt(footerCommands.AdditionalCommands.Length);
                 }
             }
 
             // The index is fixed when the button is created. Each rebuild makes new buttons with
             // fresh indexes.
-            void UpdateObservableListOfAdditionalFooterCommands(int additionalCommandsIndexToInsertAt)
+            void AddNewLinkButtonAt(int additionalCommandsIndexToInsertAt)
             {
                 observableListOfAdditionalFooterCommands.Add(AddButtonFor<LinkContent>(T.t("Add new link"), UIcons.Plus, newLink =>
                 {
