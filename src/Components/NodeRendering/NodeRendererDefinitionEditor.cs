@@ -48,10 +48,8 @@ namespace Mosaik.Components.NodeRendering
             // pointer is over that item.
             void OnCustomise(INodeRendererItem item, IComponent itemRenderedForEditor)
             {
-                var element = itemRenderedForEditor.Render();
-                element.onmouseenter += _ => mouseEntered(item);
-                var element2 = itemRenderedForEditor.Render();
-                element2.onmouseleave += _ => mouseLeft(item);
+                itemRenderedForEditor.Render().onmouseenter += _ => mouseEntered(item);
+                itemRenderedForEditor.Render().onmouseleave += _ => mouseLeft(item);
             }
 
             // The pivot takes each tab's content as a factory, so each editor is built only when
@@ -226,7 +224,6 @@ namespace Mosaik.Components.NodeRendering
 
                     if (i < definition.Footer.Length)
                     {
-                        var globalI = i;
                         obsItems.Add(RemovableBlock("",
                             () =>
                             {
@@ -242,7 +239,7 @@ namespace Mosaik.Components.NodeRendering
                                 null,
                                 replacedWith =>
                                 {
-                                    definition.Footer[globalI] = replacedWith;
+                                    definition.Footer[iLocal] = replacedWith;
                                     onChange();
                                 })
                         ));
@@ -276,7 +273,7 @@ namespace Mosaik.Components.NodeRendering
                 observableListOfAdditionalFooterCommands.Clear();
                 // An add button that inserts at index 0 always comes first. When there are no
                 // links, it is the only entry.
-                UpdateObservableListOfAdditionalFooterCommands(0);
+                AddNewLinkButtonAt(0);
                 // A null or empty AdditionalCommands array shows only the leading add button.
                 if (footerCommands.AdditionalCommands != null && footerCommands.AdditionalCommands.Any())
                 {
@@ -306,13 +303,13 @@ namespace Mosaik.Components.NodeRendering
 
                     // A trailing add button appends after the last link. For example, 2 links
                     // give: add@0, link0, link1, add@2. There are no add buttons between links.
-                    UpdateObservableListOfAdditionalFooterCommands(footerCommands.AdditionalCommands.Length);
+                    AddNewLinkButtonAt(footerCommands.AdditionalCommands.Length);
                 }
             }
 
             // The index is fixed when the button is created. Each rebuild makes new buttons with
             // fresh indexes.
-            void UpdateObservableListOfAdditionalFooterCommands(int additionalCommandsIndexToInsertAt)
+            void AddNewLinkButtonAt(int additionalCommandsIndexToInsertAt)
             {
                 observableListOfAdditionalFooterCommands.Add(AddButtonFor<LinkContent>(T.t("Add new link"), UIcons.Plus, newLink =>
                 {
