@@ -45,7 +45,7 @@ namespace Mosaik.Settings
         {
             // This holds the negation of App.IsDesktopApp, so the Terms of Service selector below
             // is shown only when the page is not running in the desktop app.
-            var isDesktopApp = !App.IsDesktopApp;
+            var isNotDesktopApp = !App.IsDesktopApp;
             
             return UI.VStack()
                 .WS()
@@ -78,7 +78,7 @@ namespace Mosaik.Settings
                                 .WS()
                                 .OnFileSelected((fs, file) => SaveLogoAsync(file).FireAndForget())
                         ),
-                    UI.If(isDesktopApp,
+                    UI.If(isNotDesktopApp,
                         UI.Label(t("Terms of Service (Word)"))
                             .Inline()
                             .AutoWidth()
