@@ -95,7 +95,7 @@ namespace Mosaik.Settings
 
 
             // This list is rebuilt whenever either dropdown selection changes.
-            var infoNotFoundList = UI.Defer(languageDropdown.AsObservable(), modelTypesDropdown.AsObservable(),
+            var modelsList = UI.Defer(languageDropdown.AsObservable(), modelTypesDropdown.AsObservable(),
             async (selLang, selTypes) =>
             {
 
@@ -131,7 +131,7 @@ namespace Mosaik.Settings
                             UI.Label(t("Language")).Inline().W(1).Grow(1).SetContent(languageDropdown),
                             UI.Label(t("Model Type")).Inline().W(1).Grow(1).SetContent(modelTypesDropdown)
                         ).PB(8),
-                        infoNotFoundList.Height(100.px()).Grow(1)
+                        modelsList.Height(100.px()).Grow(1)
                     ).S();
         }
 
