@@ -33,7 +33,7 @@ namespace Mosaik.Settings
         IComponent CreateView()
         {
             var serverURL = window.location.href.Split(new char[] { '#' }, 2, StringSplitOptions.RemoveEmptyEntries).First();
-            var panel1 = Defer(async () =>
+            var connectorsPanel = Defer(async () =>
             {
                 // The desktop app never queries the scheduler and always sees an empty list, which
                 // leads to the benefits view.
@@ -84,7 +84,7 @@ namespace Mosaik.Settings
 
             // A height of 10 with grow lets the list take the remaining space and scroll inside
             // it, keeping the toolbar visible below.
-            return VStack().S().Children(panel1.H(10).Grow(1), toolbar);
+            return VStack().S().Children(connectorsPanel.H(10).Grow(1), toolbar);
         }
 
         /// <summary>
