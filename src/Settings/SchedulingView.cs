@@ -343,20 +343,20 @@ internal class SchedulingView : IComponent
     /// </summary>
     public static Task<IComponent> RenderTasksList(string name, IReadOnlyList<ScheduledTask> tasks, UID128 taskToOpenInitially, ScheduledTaskType? responsibleForScheduledTaskType, Func<Task> onChange)
     {
-        Button? manualConfig = null;
-        Button getEnabled;
+        Button? btnConnectNow = null;
+        Button btnConfigure;
         // Sources that have OAuth support get a "Connect Now" button that leaves the page for the
-        // sign-in URL, plus a manual setup button. In that branch the manualConfig variable holds
-        // "Connect Now" and getEnabled holds "Manual Configuration".
+        // sign-in URL, plus a manual setup button. In that branch the btnConnectNow variable holds
+        // "Connect Now" and btnConfigure holds "Manual Configuration".
         if (responsibleForScheduledTaskType.HasValue && DataSourcesMeta.HasCuriosityOAuth(responsibleForScheduledTaskType.Value))
         {
-            getEnabled = UI.Button("Manual Configuration").H(48).Tooltip(T.t("Use your own app credentials"))
+            btnConfigure = UI.Button("Manual Configuration").H(48).Tooltip(T.t("Use your own app credentials"))
                 .OnClick((b, e) => Task.Run(async () =>
                 { 
                     await TaskEditor(responsibleForScheduledTaskType.Value, onChange);
                 }).FireAndForget());
 
-            manualConfig = UI.Button("Connect Now").H(48).SetIcon(UIcons.Add_user).OnClickSpinWhile(async () =>
+            btnConnectNow = UI.Button("Connect Now").H(48).SetIcon(UIcons.Add_user).OnClickSpinWhile(async () =>
             {
                 var authUrl = await OAuth.GetCuriosityAuthUrl(responsibleForScheduledTaskType.Value.ToString());
                 window.location.href = authUrl;
@@ -366,7 +366,7 @@ internal class SchedulingView : IComponent
         {
             // This branch reads responsibleForScheduledTaskType.Value without a check, so it
             // expects callers to pass a type.
-            getEnabled = UI.Button(T.t("Configure New Source")).Primary().H(48).OnClick(async (b, e) => 
+            btnConfigure = UI.Button(T.t("Configure New Source")).Primary().H(48).OnClick(async (b, e) => 
             {
                 var hasRoom = await Scheduling.CanCreateNewTask(responsibleForScheduledTaskType.Value);
 
@@ -399,14 +399,14 @@ internal class SchedulingView : IComponent
                 task?.Click();
             }
 
-            IComponent actions = manualConfig is null ? getEnabled : UI.HStack().Children(manualConfig.Primary(), getEnabled);
+            IComponent actions = btnConnectNow is null ? btnConfigure : UI.HStack().Children(btnConnectNow.Primary(), btnConfigure);
             IComponent list = UI.SearchableList(tasksToShow).AfterSearchBox(actions);
             return list.AsTask();
         }
 
         // With no tasks yet, the action buttons are stacked vertically and centred in place of the
         // list.
-        IComponent buttons = manualConfig is null ? getEnabled : UI.VStack().Children(manualConfig.Primary(), getEnabled);
+        IComponent buttons = btnConnectNow is null ? btnConfigure : UI.VStack().Children(btnConnectNow.Primary(), btnConfigure);
 		var content = UI.VStack().AlignItemsCenter().Children(buttons);
 
         IComponent centered = Mosaik.UI.CenteredWithBackground(content.P(32)).Background("var(--tss-default-background-color)");
