@@ -35,14 +35,14 @@ namespace Mosaik.Settings
 
         private Tesserae.IComponent CreateHiddenTypesSearch()
         {
-            ObservableList<SearchableHiddenTypeConfig> relatedFacets = [];
+            ObservableList<SearchableHiddenTypeConfig> hiddenTypes = [];
 
             async Task refreshIndexList()
             {
                 var defaultIgnoreTypes = (await API.Search.GetOnlyFacetSettings()).DefaultIgnoreTypes;
 
-                relatedFacets.Clear();
-                relatedFacets.AddRange(
+                hiddenTypes.Clear();
+                hiddenTypes.AddRange(
                     defaultIgnoreTypes.OrderBy(n => NodeRenderer.GetDisplayName(n))
                     .Select(n => new SearchableHiddenTypeConfig(n, true))
                 );
@@ -56,11 +56,11 @@ namespace Mosaik.Settings
             // the settings arrive.
             refreshIndexList().FireAndForget();
 
-            var searchArea = SearchableList(relatedFacets).S()
+            var searchArea = SearchableList(hiddenTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
-                    .OnClick(() => ShowAddHiddenTypes(relatedFacets, refreshIndexList))
+                    .OnClick(() => ShowAddHiddenTypes(hiddenTypes, refreshIndexList))
                 );
 
             return searchArea;
