@@ -55,12 +55,12 @@ namespace Mosaik.Settings
         }
 
         private void ShowAdd(
-            ObservableList<SearchableInferencedFacetConfig> saveViewsOf,
+            ObservableList<SearchableInferencedFacetConfig> configuredNodeTypes,
             Func<Task> refreshIndexList)
         {
             // Snapshot of the types already enabled, used to mark them as selected in the picker.
             var existing = new System.Collections.Generic.HashSet<string>(
-                saveViewsOf.Value.Select(f => f.NodeType));
+                configuredNodeTypes.Value.Select(f => f.NodeType));
 
             SchemaSelectors.ShowForNodes(
                 s => existing.Contains(s.Name),
