@@ -43,7 +43,7 @@ namespace Mosaik.Settings
 
 			void UpdateBtnState()
 			{
-				triggerBtn.IsEnabled = renderedToggles.Any(t => t.Item2.IsChecked);
+				triggerBtn.IsEnabled = renderedToggles.Any(t => t.toggle.IsChecked);
 			}
 
 			async Task TriggerReparse()
