@@ -141,7 +141,7 @@ namespace Mosaik.Settings
                 var request = new TemporaryModelTestRequest
                 {
                     Data = text,
-                    Language = (LanguageDTO)model.Language,
+                    Language = model.Language,
                     Model = new TemporaryModel { PatternSpotterPatterns = patterns }
                 };
                 var doc = await NLP.TestTemporaryModel(request);
