@@ -139,8 +139,8 @@ namespace Mosaik.Settings
                 PlotlyH5.Plot.traces(
                     Traces.scatter(
                         PlotlyH5.Scatter.name("Training Data"),
-                        PlotlyH5.Scatter.x((training.Cutoffs)),
-                        PlotlyH5.Scatter.y((training.F1s)),
+                        PlotlyH5.Scatter.x(training.Cutoffs),
+                        PlotlyH5.Scatter.y(training.F1s),
                         PlotlyH5.Scatter.text(training.Text),
                         PlotlyH5.Scatter.mode(
                             PlotlyH5.Scatter.Mode.lines(),
@@ -149,8 +149,8 @@ namespace Mosaik.Settings
                     ),
                     Traces.scatter(
                         PlotlyH5.Scatter.name("Test Data"),
-                        PlotlyH5.Scatter.x((testing.Cutoffs)),
-                        PlotlyH5.Scatter.y((testing.F1s)),
+                        PlotlyH5.Scatter.x(testing.Cutoffs),
+                        PlotlyH5.Scatter.y(testing.F1s),
                         PlotlyH5.Scatter.text(testing.Text),
                         PlotlyH5.Scatter.mode(
                             PlotlyH5.Scatter.Mode.lines(),
@@ -197,8 +197,8 @@ namespace Mosaik.Settings
                 PlotlyH5.Plot.traces(
                     Traces.scatter(
                         PlotlyH5.Scatter.name("Training Data"),
-                        PlotlyH5.Scatter.x((training.Recalls)),
-                        PlotlyH5.Scatter.y((training.Precisions)),
+                        PlotlyH5.Scatter.x(training.Recalls),
+                        PlotlyH5.Scatter.y(training.Precisions),
                         PlotlyH5.Scatter.text(training.Text),
                         PlotlyH5.Scatter.mode(
                             PlotlyH5.Scatter.Mode.lines(),
@@ -207,8 +207,8 @@ namespace Mosaik.Settings
                     ),
                     Traces.scatter(
                         PlotlyH5.Scatter.name("Test Data"),
-                        PlotlyH5.Scatter.x((testing.Recalls)),
-                        PlotlyH5.Scatter.y((testing.Precisions)),
+                        PlotlyH5.Scatter.x(testing.Recalls),
+                        PlotlyH5.Scatter.y(testing.Precisions),
                         PlotlyH5.Scatter.text(testing.Text),
                         PlotlyH5.Scatter.mode(
                             PlotlyH5.Scatter.Mode.lines(),
