@@ -374,9 +374,7 @@ namespace Mosaik.Settings
             
             async Task LoadSettingsAsync()
             {
-                var sh = await API.UI.GetOptions();
-
-                settingsHolder.Value = sh;
+                settingsHolder.Value = await API.UI.GetOptions();
             }
             
             async Task SaveSettingsAsync(SettingsHolder settings, Action reload)

@@ -128,8 +128,7 @@ namespace Mosaik.Settings
 
         async Task LoadCloudServicesSettings()
         {
-            var sh = await Graph.GetCloudServicesSettings();
-            _cloudServicesSettings.Value = sh;
+            _cloudServicesSettings.Value = await Graph.GetCloudServicesSettings();
         }
 
         private async Task SaveSettingsAsync(SettingsHolder settings)
@@ -149,8 +148,7 @@ namespace Mosaik.Settings
 
         async Task LoadProxySettingsAsync()
         {
-            var sh = await Graph.GetProxySettings();
-            _proxySettings.Value = sh;
+            _proxySettings.Value = await Graph.GetProxySettings();
         }
 
         private async Task SaveProxySettingsAsync(SettingsHolder settings)
