@@ -58,15 +58,12 @@ namespace Mosaik.Settings
             Refresh().FireAndForget();
 
 
-            var list = UI.SearchableList(indexesWithSearch).S()
+            return UI.SearchableList(indexesWithSearch).S()
                 .AfterSearchBox(
                     UI.Button(t("Add more")).SetIcon(UIcons.Add).OnClick(() => {
                         ShowAddNewMiniLMIndex(indexesWithSearch, Refresh, nodeType);
                     })
                 );
-
-
-            return list;
         }
 
         private static void ShowAddNewMiniLMIndex(ObservableList<SearchableMiniLMIndexConfig> indexesWithSearch, Func<Task> refreshIndexList, string nodeType)

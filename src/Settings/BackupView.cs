@@ -98,7 +98,7 @@ namespace Mosaik.Settings
                 if (availableBackups.Length == 0)
                     return Tesserae.UI.TextBlock(T.t("No existing backups found in storage."));
 
-                var stack = Tesserae.UI.VStack().WS().Children(availableBackups.Select(b =>
+                return Tesserae.UI.VStack().WS().Children(availableBackups.Select(b =>
                 {
                     return Tesserae.UI.Label(T.t($"Backup from {b.Timestamp}")).Inline().AutoWidth().WS()
                         .SetContent(Tesserae.UI.Button(T.t("Restore")).NoWrap()
@@ -106,8 +106,6 @@ namespace Mosaik.Settings
                             .Danger()
                             .OnClickSpinWhile(() => RestoreFrom(b)));
                 }).ToArray());
-
-                return stack;
             })
             .WS();
 

@@ -53,15 +53,12 @@ namespace Mosaik.Settings
             Refresh().FireAndForget();
 
 
-            var list = UI.SearchableList(indexesWithSearch).S()
+            return UI.SearchableList(indexesWithSearch).S()
                 .AfterSearchBox(
                     UI.Button(t("Add more")).SetIcon(UIcons.Add).OnClick(() => {
                         ShowAddNewFullTextSearch(indexesWithSearch, Refresh, nodeType);
                     })
                 );
-
-
-            return list;
         }
 
         private static void ShowAddNewFullTextSearch(ObservableList<SearchableFullTextIndexConfig> indexesWithSearch, Func<Task> refreshIndexList, string nodeType)

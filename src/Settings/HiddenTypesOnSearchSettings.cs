@@ -56,14 +56,12 @@ namespace Mosaik.Settings
             // the settings arrive.
             refreshIndexList().FireAndForget();
 
-            var searchArea = SearchableList(hiddenTypes).S()
+            return SearchableList(hiddenTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
                     .OnClick(() => ShowAddHiddenTypes(hiddenTypes, refreshIndexList))
                 );
-
-            return searchArea;
         }
 
         private void ShowAddHiddenTypes(

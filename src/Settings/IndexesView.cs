@@ -145,8 +145,7 @@ namespace Mosaik.Settings
 
             var sgl = UI.SearchableGroupedList(indexes, grp =>
             {
-                var txt = UI.TextBlock(grp).SemiBold().PT(16);
-                return txt;
+                return UI.TextBlock(grp).SemiBold().PT(16);
             }).SearchBox(s => sb = s).AfterSearchBox(
                 addNewIndex,
                 pause,

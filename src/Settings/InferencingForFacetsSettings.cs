@@ -44,14 +44,12 @@ namespace Mosaik.Settings
             // once the node types load.
             refreshIndexList().FireAndForget();
 
-            var searchArea = SearchableList(configuredNodeTypes).S()
+            return SearchableList(configuredNodeTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
                     .OnClick(() => ShowAdd(configuredNodeTypes, refreshIndexList))
                 );
-
-            return searchArea;
         }
 
         private void ShowAdd(

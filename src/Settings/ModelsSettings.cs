@@ -49,13 +49,11 @@ namespace Mosaik.Settings
 
             // This view is rebuilt each time obsModels changes, so the filters and list reset
             // after every refresh.
-            var ui = UI.Defer(obsModels, async models =>
+            return UI.Defer(obsModels, async models =>
             {
                 Action refresh = () => updateModels().FireAndForget();
                 return CreateModelsSearch(models, refresh);
-            }).S();
-
-            return ui.AsTask();
+            }).S().AsTask();
         }
 
         static IComponent CreateModelsSearch(IReadOnlyList<ModelInfo> models, Action refresh)

@@ -506,8 +506,7 @@ namespace Mosaik.Settings
                                                                                                                                    _refresh))
                                                                      );
 
-                                        var allOtherNodes = UI.SearchableList(ntfs.ToArray()).S();
-                                        return allOtherNodes;
+                                        return UI.SearchableList(ntfs.ToArray()).S();
                                     }
 
                                     var showAllBtn = UI.Button(T.t("Show all node types"))
