@@ -66,8 +66,7 @@ namespace Mosaik.Settings
                 var toggle = Toggle(T.t("Process"), T.t("Skip")).Checked(type.Enabled);
                 toggle.OnChange((tg, e) =>
                 {
-                    var enabled = tg.IsChecked;
-                    SetFileTypeAsync(type, enabled, tg).FireAndForget();
+                    SetFileTypeAsync(type, tg.IsChecked, tg).FireAndForget();
                 });
                 grid.Add(Label(type.Extension + (string.IsNullOrWhiteSpace(type.Description) ? "" : " - " + type.Description))
                     .Inline().AutoWidth().SetContent(toggle));
