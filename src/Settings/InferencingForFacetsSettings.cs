@@ -44,23 +44,21 @@ namespace Mosaik.Settings
             // once the node types load.
             refreshIndexList().FireAndForget();
 
-            var searchArea = SearchableList(configuredNodeTypes).S()
+            return SearchableList(configuredNodeTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
                     .OnClick(() => ShowAdd(configuredNodeTypes, refreshIndexList))
                 );
-
-            return searchArea;
         }
 
         private void ShowAdd(
-            ObservableList<SearchableInferencedFacetConfig> saveViewsOf,
+            ObservableList<SearchableInferencedFacetConfig> configuredNodeTypes,
             Func<Task> refreshIndexList)
         {
             // Snapshot of the types already enabled, used to mark them as selected in the picker.
             var existing = new System.Collections.Generic.HashSet<string>(
-                saveViewsOf.Value.Select(f => f.NodeType));
+                configuredNodeTypes.Value.Select(f => f.NodeType));
 
             SchemaSelectors.ShowForNodes(
                 s => existing.Contains(s.Name),

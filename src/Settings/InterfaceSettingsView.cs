@@ -45,7 +45,7 @@ namespace Mosaik.Settings
         {
             // This holds the negation of App.IsDesktopApp, so the Terms of Service selector below
             // is shown only when the page is not running in the desktop app.
-            var isDesktopApp = !App.IsDesktopApp;
+            var isNotDesktopApp = !App.IsDesktopApp;
             
             return UI.VStack()
                 .WS()
@@ -78,7 +78,7 @@ namespace Mosaik.Settings
                                 .WS()
                                 .OnFileSelected((fs, file) => SaveLogoAsync(file).FireAndForget())
                         ),
-                    UI.If(isDesktopApp,
+                    UI.If(isNotDesktopApp,
                         UI.Label(t("Terms of Service (Word)"))
                             .Inline()
                             .AutoWidth()
@@ -374,9 +374,7 @@ namespace Mosaik.Settings
             
             async Task LoadSettingsAsync()
             {
-                var sh = await API.UI.GetOptions();
-
-                settingsHolder.Value = sh;
+                settingsHolder.Value = await API.UI.GetOptions();
             }
             
             async Task SaveSettingsAsync(SettingsHolder settings, Action reload)

@@ -49,13 +49,11 @@ namespace Mosaik.Settings
 
             // This view is rebuilt each time obsModels changes, so the filters and list reset
             // after every refresh.
-            var ui = UI.Defer(obsModels, async models =>
+            return UI.Defer(obsModels, async models =>
             {
                 Action refresh = () => updateModels().FireAndForget();
                 return CreateModelsSearch(models, refresh);
-            }).S();
-
-            return ui.AsTask();
+            }).S().AsTask();
         }
 
         static IComponent CreateModelsSearch(IReadOnlyList<ModelInfo> models, Action refresh)
@@ -95,7 +93,7 @@ namespace Mosaik.Settings
 
 
             // This list is rebuilt whenever either dropdown selection changes.
-            var infoNotFoundList = UI.Defer(languageDropdown.AsObservable(), modelTypesDropdown.AsObservable(),
+            var modelsList = UI.Defer(languageDropdown.AsObservable(), modelTypesDropdown.AsObservable(),
             async (selLang, selTypes) =>
             {
 
@@ -131,7 +129,7 @@ namespace Mosaik.Settings
                             UI.Label(t("Language")).Inline().W(1).Grow(1).SetContent(languageDropdown),
                             UI.Label(t("Model Type")).Inline().W(1).Grow(1).SetContent(modelTypesDropdown)
                         ).PB(8),
-                        infoNotFoundList.Height(100.px()).Grow(1)
+                        modelsList.Height(100.px()).Grow(1)
                     ).S();
         }
 
