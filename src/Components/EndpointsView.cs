@@ -102,7 +102,7 @@ namespace Mosaik.Components
             var uploadButton = UI.Button( T.t( "Import Selected File" ) )
             .SetIcon( UIcons.FileImport ).Disabled( true ).OnClickSpinWhile( async () =>
             {
-                var newId = await REQ.New( "cce", "import" ).WithBlob( fileToUpload!, "file" ).PostAsync();
+                await REQ.New( "cce", "import" ).WithBlob( fileToUpload!, "file" ).PostAsync();
                 await LoadEndpointsAsync();
             } );
 

@@ -131,9 +131,7 @@ namespace Mosaik.Components
 
             if(codeExecutionResult.Success)
             {
-                var thingy = codeExecutionResult.Result;
-
-                var graphWrapper = thingy as string;
+                var graphWrapper = codeExecutionResult.Result as string;
 
                 QueryResults resultObj;
 
@@ -359,9 +357,7 @@ namespace Mosaik.Components
                     }
                 }
                 
-                var thingy = codeExecutionResult.Result;
-
-                var graphWrapper = thingy as string;
+                var graphWrapper = codeExecutionResult.Result as string;
                
                 string resultToDisplay;
                 

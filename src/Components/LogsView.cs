@@ -101,14 +101,12 @@ namespace Mosaik.Components
             level.style.color = GetFontColorForLogLevel(message.l);
             level.style.backgroundColor = GetBackgroundColorForLogLevel(message.l);
 
-            long t = ParseTimestamp(message.t);
+            ParseTimestamp(message.t);
 
-            var tr = TRow(_("logs-row"),
+            return TRow(_("logs-row"),
                 level,
                 Td(_(text: message.m.Replace("[" + level.textContent + "]", "")))
                 );
-
-            return tr;
         }
 
         static long ParseTimestamp(string t)

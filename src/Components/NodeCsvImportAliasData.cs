@@ -447,8 +447,7 @@ namespace Mosaik.Components {
                 // Card rendering is deferred so each preview row appears without waiting for every
                 // card.
                 var renderedNode = UI.Defer(async () => {
-                    CardContent renderedCard = nodeRenderer.CompactView(node);
-                    return renderedCard.Merge();
+                    return nodeRenderer.CompactView(node).Merge();
                 });
                 
                 var renderedAliases = UI.Stack()

@@ -439,8 +439,7 @@ namespace Mosaik.Components
                 var renderedFromNode = UI.If(firstFiveFromNodes.TryGetValue(fromKey, out var fromNode),
                     UI.Defer(async () =>
                     {
-                        var renderedCard = fromNodeRenderer.CompactView(fromNode);
-                        return renderedCard.Merge();
+                        return fromNodeRenderer.CompactView(fromNode).Merge();
                     })
                     ,
                     UI.TextBlock(
@@ -452,8 +451,7 @@ namespace Mosaik.Components
                 var renderedToNode = UI.If(firstFiveToNodes.TryGetValue(toKey, out var toNode),
                     UI.Defer(async () =>
                     {
-                        var renderedCard = toNodeRenderer.CompactView(toNode);
-                        return renderedCard.Merge();
+                        return toNodeRenderer.CompactView(toNode).Merge();
                     })
                     ,
                     UI.TextBlock(

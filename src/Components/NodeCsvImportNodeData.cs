@@ -215,9 +215,7 @@ namespace Mosaik.Components
             if (!string.IsNullOrEmpty(_forceNodeType))
             {
                 // Single throws unless exactly one record type matches the forced name.
-                SchemaDefinition sd = existingSchemas.Single();
-
-                _selectedSchema = sd;
+                _selectedSchema = existingSchemas.Single();
                 _createNewSchema = false;
 
                 yield break;

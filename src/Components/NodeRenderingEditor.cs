@@ -66,8 +66,7 @@ namespace Mosaik.Components
 
 		NodeRendererDefinition GetEmpty(string schemaName)
 		{
-			var empty = CustomRendererHelper.GetEmpty(schemaName) ?? NodeRendererDefinition.GetEmpty();
-			return empty;
+			return CustomRendererHelper.GetEmpty(schemaName) ?? NodeRendererDefinition.GetEmpty();
 		}
 
 		async Task LoadDefinitionAsync()
@@ -161,7 +160,7 @@ namespace Mosaik.Components
 				return UI.CenteredCardWithBackground(UI.TextBlock(T.t("No data to use as sample for rendering, create some data first using a data connector or the [Import] option on the left.")));
 			}
 
-			var viewTabs = UI
+			return UI
 				.Pivot()
 				.Pivot(
 					NodeRendererDefinitionEditor.CompactViewTabId,
@@ -218,8 +217,6 @@ namespace Mosaik.Components
 				.Select(_currentPreviewTab)
 				.OnNavigate(ev => _currentPreviewTab = ev.CurrentPivot)
 				.S();
-			
-			return viewTabs;
 		}
 
 		public HTMLElement Render()

@@ -116,11 +116,10 @@ namespace Mosaik
             if (style == null) throw new ArgumentNullException(nameof(style));
             await REQ.New("schema", "styles").WithBody(style).PutAsync();
 
-            var styles = new Dictionary<string, SchemaStyleInfo>(Styles)
+            Styles = new Dictionary<string, SchemaStyleInfo>(Styles)
             {
                 [style.Name] = style
             };
-            Styles = styles;
             NodeRenderer.RecreateFor(style.Name);
         }
     }

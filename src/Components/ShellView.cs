@@ -57,8 +57,7 @@ Microsoft.Extensions.Logging.ILogger Logger;
             // History button always acts on the editor currently shown.
             var historyAction = new SettableObservable<Action>();
             
-            Dropdown dropdown = null;
-            dropdown = Tesserae.UI.Dropdown().Items(
+            Dropdown dropdown = Tesserae.UI.Dropdown().Items(
                 Tesserae.UI.DropdownItem(
                     Tesserae.UI.TextBlock(T.t("Code")).TextLeft().Medium().Secondary().SemiBold().NoWrap().PR(16).PL(16)
                 ).OnSelected(_ => sel.Value = CreateSimpleGraphView(code, historyAction)
@@ -92,7 +91,7 @@ Microsoft.Extensions.Logging.ILogger Logger;
 
         private static IComponent CreateAdvancedGraphView(string initialCode, SettableObservable<Action> historyAction)
         {
-            var r = ExecutableCodeViewRenderer.CreateView(
+            return ExecutableCodeViewRenderer.CreateView(
                 historyAction,
                 CodeLanguage.CSharp,
                 "Code Execution Problem",
@@ -109,13 +108,11 @@ Microsoft.Extensions.Logging.ILogger Logger;
                 code => REQ.New("code", "resultsonly").WithStringBody(code).TryToDownloadViaPostAsync("results.json"),
                 extraCode: extraCodeAdvanced,
                 localStorageKeyForHistory: "CodeView-History");
-
-            return r;
         }
 
         private static IComponent CreateSimpleGraphView(string initialCode, SettableObservable<Action> historyAction)
         {
-            var r = ExecutableCodeViewRenderer.CreateView(
+            return ExecutableCodeViewRenderer.CreateView(
                 historyAction,
                 CodeLanguage.CSharp,
                 "Unable to execute query",
@@ -127,8 +124,6 @@ Microsoft.Extensions.Logging.ILogger Logger;
                 extraCode: extraCodeSimple,
                 localStorageKeyForHistory: "QueryView-History",
                 simpleGraphQueryResults: true);
-
-            return r;
         }
     }
 
