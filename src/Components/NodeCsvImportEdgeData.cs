@@ -426,10 +426,10 @@ namespace Mosaik.Components
             // would make ToDictionary throw.
             var firstFiveFromNodes = (await API.Query.StartAt(options.FromNodeType, rowsToPreview.Select(row => row.from).ToArray()).GetAsync())
                 .Nodes
-                .ToDictionary(n => ((Schema.NodeOrEdge)n).GetString(fromNodeTypeSchema.Key));
+                .ToDictionary(n => n.GetString(fromNodeTypeSchema.Key));
 
             var firstFiveToNodes = (await API.Query.StartAt(options.ToNodeType, rowsToPreview.Select(row => row.to).ToArray()).GetAsync())
-                .Nodes.ToDictionary(n => ((Schema.NodeOrEdge)n).GetString(toNodeTypeSchema.Key));
+                .Nodes.ToDictionary(n => n.GetString(toNodeTypeSchema.Key));
             if (!isCurrent()) return;
 
             foreach (var (fromKey, toKey) in rowsToPreview)

@@ -489,7 +489,7 @@ namespace Mosaik.Components
 			
 			Node node = await Mosaik.API.Nodes.GetAsync(nodeUID);
 
-			string nodeType = (string) node["Type"];
+			string nodeType = node["Type"];
 			var nodeStyle = NodeRenderer.GetStyle(nodeType);
 
 			var (content, saveButton) = Render(node,

@@ -67,7 +67,7 @@ namespace Mosaik.Components
             
             ownedNodes.ObserveFutureChanges((newOwnerUIDs) => state.Value = state.Value.SetOwners(newOwnerUIDs));
             
-            return (rendered: (IComponent)rendered, state);
+            return (rendered, state);
             
             // The parameter is the public flag, so true collapses the selector.
             void updateSelectorVisibility(bool visible)
