@@ -372,7 +372,7 @@ namespace Mosaik.Components
                         (graphWrapper.StartsWith("[") && graphWrapper.EndsWith("]"))
                     )
                     {
-                        resultToDisplay = ats(JSON.parse(graphWrapper));
+                        resultToDisplay = ToIndentedJson(JSON.parse(graphWrapper));
 
                         resultsEditor.SetLanguage("json");
                     }
@@ -385,7 +385,7 @@ namespace Mosaik.Components
                 }
                 else
                 {
-                    resultToDisplay = ats(codeExecutionResult.Result);
+                    resultToDisplay = ToIndentedJson(codeExecutionResult.Result);
 
                     resultsEditor.SetLanguage("json");
                 }
@@ -484,6 +484,6 @@ namespace Mosaik.Components
         /// <summary>
         /// Indents with 2 spaces; the replacer returns each value unchanged.
         /// </summary>
-        internal static string ats(object result) => JSON.stringify(result, (k, v) => v, 2);
+        internal static string ToIndentedJson(object result) => JSON.stringify(result, (k, v) => v, 2);
     }
 }
