@@ -45,7 +45,7 @@ namespace Mosaik.Components
 
             IDefer deferredHistory = null;
 
-            var info = codeEditor.Build(null, "100%", "100%").MinWidth(800.px()).Render();
+            var editorControl = codeEditor.Build(null, "100%", "100%").MinWidth(800.px()).Render();
 
             Tesserae.Modal modal = null;
 
@@ -113,7 +113,7 @@ namespace Mosaik.Components
             )
             .Content
             (
-                Tesserae.UI.Raw(info).HS()
+                Tesserae.UI.Raw(editorControl).HS()
             )
             .Show();
         }
