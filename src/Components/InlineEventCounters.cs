@@ -63,15 +63,15 @@ namespace Mosaik.Components
 
             return UI.Defer(async () =>
             {
-                // This is the start of the query window in Unix milliseconds, despite the name. It
+                // This is the start of the query window in Unix milliseconds. It
                 // is the current time minus the since span.
-                var to = DateTimeOffset.UtcNow.Subtract(since).ToUnixTimeMilliseconds();
+                var windowStart = DateTimeOffset.UtcNow.Subtract(since).ToUnixTimeMilliseconds();
 
-                double[][] y;
+                double[][] samples;
 
                 try
                 {
-                    y = await Maintenance.EventCounter(key, to, -1);
+                    samples = await Maintenance.EventCounter(key, windowStart, -1);
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -84,16 +84,16 @@ namespace Mosaik.Components
 
                 // Column 0 of each sample is a Unix-millisecond timestamp and column 1 is the
                 // value.
-                IEnumerable<DateTime> x = y.Select(t => DateTimeOffset.FromUnixTimeMilliseconds((long)t[0]).DateTime);
+                IEnumerable<DateTime> x = samples.Select(t => DateTimeOffset.FromUnixTimeMilliseconds((long)t[0]).DateTime);
 
-                var y2 = y.Select(d => scale * (float)d[1]).ToArray();
+                var y = samples.Select(d => scale * (float)d[1]).ToArray();
 
                 if (plot != null)
                 {
                     plot.Update(traces(
                         scatter(
                             PlotlyH5.Scatter.x(x),
-                            PlotlyH5.Scatter.y(y2),
+                            PlotlyH5.Scatter.y(y),
                             PlotlyH5.Scatter.connectgaps(true),
                             PlotlyH5.Scatter.line(
                                 PlotlyH5.Line.simplify(true)))));
@@ -104,7 +104,7 @@ namespace Mosaik.Components
                         traces(
                             scatter(
                                 PlotlyH5.Scatter.x(x),
-                                PlotlyH5.Scatter.y(y2),
+                                PlotlyH5.Scatter.y(y),
                                 PlotlyH5.Scatter.connectgaps(true),
                                 PlotlyH5.Scatter.line(
                                     PlotlyH5.Line.simplify(true)))),
