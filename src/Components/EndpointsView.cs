@@ -294,12 +294,12 @@ string GetDownloadTokenForFile(UID128 fileUID, TimeSpan validity) => null;
                             // Only the first error goes into the toast; a failed result is assumed
                             // to carry at least one error. Line numbers come back zero-based, so a
                             // Start.Line of 4 is shown as line 5.
-                            var x = r.Errors[ 0 ];
+                            var firstError = r.Errors[ 0 ];
 
                             // Throwing routes compile failures into the same error toast as
                             // request failures, and it skips md.Hide so the modal stays open for
                             // correction.
-                            throw new System.Exception( $"Failed to compile: {x.Message} on line {x.Location.Start.Line + 1}" );
+                            throw new System.Exception( $"Failed to compile: {firstError.Message} on line {firstError.Location.Start.Line + 1}" );
                         }
 
                         Toast().Success( T.t( "Endpoint created" ), $"POST to /api/endpoints/run/{endpointPath}" );
