@@ -133,10 +133,10 @@ namespace Mosaik.Components
             Notify(toNodeType, value => options.ToNodeType = value);
             Notify(returnEdgeType, value => options.ReturnEdgeType = value);
 
-            var errorDisplayToggle = UI.Toggle("Ignore all errors".t(), "Stop on first error".t()).Checked();
+            var ignoreErrors = UI.Toggle("Ignore all errors".t(), "Stop on first error".t()).Checked();
             // Updates the option and the preview; with errors not ignored, the import sends no
             // further batch after one that reported errors.
-            errorDisplayToggle.AsObservable().Observe(newValue =>
+            ignoreErrors.AsObservable().Observe(newValue =>
                 {
                     options.IgnoreErrors = newValue;
                     ReloadPreview();
@@ -186,7 +186,7 @@ namespace Mosaik.Components
                         UI.Label("Return edge type:".t()).Inline().AutoWidth().SetContent(returnEdgeType).PB(8),
                         UI.TextBlock("The return edge type is optional and may be left blank if one-way connections are desired").XSmall().Secondary()
                             .Padding("0 8px 8px 8px"),
-                        UI.Label("Ignore errors:".t()).Inline().AutoWidth().SetContent(errorDisplayToggle).PB(8),
+                        UI.Label("Ignore errors:".t()).Inline().AutoWidth().SetContent(ignoreErrors).PB(8),
                         UI.Label("Delimiter:".t()).Inline().AutoWidth().SetContent(separatorDropdown)
                     )
                 ),
