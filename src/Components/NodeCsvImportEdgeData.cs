@@ -301,9 +301,9 @@ namespace Mosaik.Components
         Task LoadFileAsync(File selectedFile, Options options, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking)
         {
             return LoadContentAsync(
-                _ => selectedFile == null
-                    ? Task.FromResult(Papa.parse("", _))
-                    : Papa.parseFileAsync(selectedFile, _),
+                config => selectedFile == null
+                    ? Task.FromResult(Papa.parse("", config))
+                    : Papa.parseFileAsync(selectedFile, config),
                 options,
                 progressBar,
                 submitButtonToDisableWhileWorking
@@ -313,7 +313,7 @@ namespace Mosaik.Components
         Task LoadFreeTextAsync(string text, Options options, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking)
         {
             return LoadContentAsync(
-                _ => Task.FromResult(Papa.parse(text, _)),
+                config => Task.FromResult(Papa.parse(text, config)),
                 options,
                 progressBar,
                 submitButtonToDisableWhileWorking
