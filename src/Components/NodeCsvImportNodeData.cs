@@ -90,13 +90,13 @@ namespace Mosaik.Components
         IComponent GetImportDataTab()
         {
             // With "noheaders=1" in the query string, the header toggle starts off.
-            bool cleanRecordSet = RouteQueryString.TryToGet("noheaders") == "1";
+            bool noHeaders = RouteQueryString.TryToGet("noheaders") == "1";
 
             // All the UI Components
 
             Toggle
                 hasHeader = Toggle(T.t("CSV has headers"), T.t("No headers"))
-                .Checked(!cleanRecordSet),
+                .Checked(!noHeaders),
                 ignoreErrors = Toggle(T.t("Ignore all errors"), T.t("Stop on first error"))
                                 .Checked(true);
 
