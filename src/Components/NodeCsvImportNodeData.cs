@@ -727,13 +727,13 @@ namespace Mosaik.Components
             // slashes.
             string schemaName = text.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).Last();
 
-            foreach (var extensions in new[] { "csv", "tsv", "txt" })
+            foreach (var extension in new[] { "csv", "tsv", "txt" })
             {
                 // Only the first matching extension is removed, for example "Sales.Data.csv"
                 // becomes "Sales.Data" and then "Sales_Data".
-                if (schemaName.EndsWith("." + extensions, StringComparison.OrdinalIgnoreCase))
+                if (schemaName.EndsWith("." + extension, StringComparison.OrdinalIgnoreCase))
                 {
-                    schemaName = schemaName.Substring(0, schemaName.Length - (extensions.Length + 1));
+                    schemaName = schemaName.Substring(0, schemaName.Length - (extension.Length + 1));
                     break;
                 }
             }
