@@ -15,10 +15,10 @@ namespace Mosaik.Components
         /// </summary>
         public static async Task OpenPermissionsModal(Mosaik.Schema.Node node)
         {
-            var renderer = Mosaik.NodeRenderer.GetStyle(node.Type);
+            var style = Mosaik.NodeRenderer.GetStyle(node.Type);
 
             var modal = UI.Modal(
-                    UI.TextBlock(t($"Owner(s) for: {Helpers.Labels.Get(node, renderer.LabelField)}"))
+                    UI.TextBlock(t($"Owner(s) for: {Helpers.Labels.Get(node, style.LabelField)}"))
                         .Primary()
                         .SemiBold()
                         .Medium()
