@@ -105,11 +105,11 @@ namespace Mosaik.Components
 				.Primary()
 				.OnClick(() => SaveDefinitionAsync(definition).FireAndForget());
 
-			var clearCachedDefinition = UI.Button(T.t("Another node"))
+			var anotherNodeButton = UI.Button(T.t("Another node"))
 				.SetIcon(UIcons.Refresh);
 
 			double debounceAction = 0;
-			clearCachedDefinition.OnClick(() => LoadRandomSampleAsync().FireAndForget());
+			anotherNodeButton.OnClick(() => LoadRandomSampleAsync().FireAndForget());
 
 			var definitionEditor = NodeRendererDefinitionEditor
 				.Render(
@@ -135,7 +135,7 @@ namespace Mosaik.Components
 				.Children(
 					ScrollBar
 						.Scroll(definitionEditor),
-					UI.HStack().Children(saveBtn, clearCachedDefinition)
+					UI.HStack().Children(saveBtn, anotherNodeButton)
 				);
 			return (editorComponent, definitionEditor);
 		}
