@@ -70,9 +70,9 @@ namespace Mosaik.Components
             return (rendered, state);
             
             // The parameter is the public flag, so true collapses the selector.
-            void updateSelectorVisibility(bool visible)
+            void updateSelectorVisibility(bool publicAccess)
             {
-                if (visible)
+                if (publicAccess)
                 {
                     nodeSelector.Collapse();    
                 }
