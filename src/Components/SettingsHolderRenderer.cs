@@ -139,7 +139,7 @@ internal static class SettingsHolderRenderer
             addValueFacetModal.Show();
         });
 
-        var facetDisplayTypeDrowpdown = Mosaik.UI.EnumDropdown(search.FacetDisplayType, options => search.FacetDisplayType = options);
+        var facetDisplayTypeDropdown = Mosaik.UI.EnumDropdown(search.FacetDisplayType, options => search.FacetDisplayType = options);
 
         var queryTextBox = UI.TextBox("")
             .SetText(search?.Query)
@@ -154,7 +154,7 @@ internal static class SettingsHolderRenderer
                 .Pivot("value-facets", Mosaik.UI.PivotTitle("Value Facets"),
                     () => UI.VStack().Children(valueFacetsSelector, addValueFacetBtn))
                 .Pivot("show-search-facets", Mosaik.UI.PivotTitle("Show Facets on Search"),
-                    () => UI.Label("Facets Type: ").SetContent(facetDisplayTypeDrowpdown))
+                    () => UI.Label("Facets Type: ").SetContent(facetDisplayTypeDropdown))
 
                 .Pivot("search-query", Mosaik.UI.PivotTitle("Show Results only For Query"),
                     () => UI.Label("Search Query").SetContent(queryTextBox))
