@@ -176,7 +176,7 @@ namespace Mosaik.Components
 			modal.Hide();
 		}
 
-		public static Stack EditNodeStack(SchemaDefinition schema, Dictionary<string, TextBox> fieldsDict, Node existingNode = null, HashSet<string> filterFields = null, bool @ignoreNonEditable = false)
+		public static Stack EditNodeStack(SchemaDefinition schema, Dictionary<string, TextBox> fieldsDict, Node existingNode = null, HashSet<string> filterFields = null, bool ignoreNonEditable = false)
 		{
 			Stack stack = Tesserae.UI.Stack(Tesserae.Stack.Orientation.Vertical).Vertical().PR(8);
 
@@ -238,7 +238,7 @@ namespace Mosaik.Components
 					// A field counts as non-editable here when it was disabled above, whether as
 					// key, hidden or lacking a validator; when skipped it never enters fieldsDict,
 					// so the save handlers never send it.
-					if (@ignoreNonEditable && newTextBox.IsEnabled == false)
+					if (ignoreNonEditable && newTextBox.IsEnabled == false)
 					{
 						// skip this field: not editable and nonEditable is true
 					}
