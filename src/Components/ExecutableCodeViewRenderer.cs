@@ -45,7 +45,7 @@ namespace Mosaik.Components
 
             IDefer deferredHistory = null;
 
-            var info = codeEditor.Build(null, "100%", "100%").MinWidth(800.px()).Render();
+            var editorControl = codeEditor.Build(null, "100%", "100%").MinWidth(800.px()).Render();
 
             Tesserae.Modal modal = null;
 
@@ -113,7 +113,7 @@ namespace Mosaik.Components
             )
             .Content
             (
-                Tesserae.UI.Raw(info).HS()
+                Tesserae.UI.Raw(editorControl).HS()
             )
             .Show();
         }
@@ -131,9 +131,7 @@ namespace Mosaik.Components
 
             if(codeExecutionResult.Success)
             {
-                var thingy = codeExecutionResult.Result;
-
-                var graphWrapper = thingy as string;
+                var graphWrapper = codeExecutionResult.Result as string;
 
                 QueryResults resultObj;
 
@@ -359,9 +357,7 @@ namespace Mosaik.Components
                     }
                 }
                 
-                var thingy = codeExecutionResult.Result;
-
-                var graphWrapper = thingy as string;
+                var graphWrapper = codeExecutionResult.Result as string;
                
                 string resultToDisplay;
                 
@@ -376,7 +372,7 @@ namespace Mosaik.Components
                         (graphWrapper.StartsWith("[") && graphWrapper.EndsWith("]"))
                     )
                     {
-                        resultToDisplay = ats(JSON.parse(graphWrapper));
+                        resultToDisplay = ToIndentedJson(JSON.parse(graphWrapper));
 
                         resultsEditor.SetLanguage("json");
                     }
@@ -389,7 +385,7 @@ namespace Mosaik.Components
                 }
                 else
                 {
-                    resultToDisplay = ats(codeExecutionResult.Result);
+                    resultToDisplay = ToIndentedJson(codeExecutionResult.Result);
 
                     resultsEditor.SetLanguage("json");
                 }
@@ -488,6 +484,6 @@ namespace Mosaik.Components
         /// <summary>
         /// Indents with 2 spaces; the replacer returns each value unchanged.
         /// </summary>
-        internal static string ats(object result) => JSON.stringify(result, (k, v) => v, 2);
+        internal static string ToIndentedJson(object result) => JSON.stringify(result, (k, v) => v, 2);
     }
 }

@@ -133,10 +133,10 @@ namespace Mosaik.Components
             Notify(toNodeType, value => options.ToNodeType = value);
             Notify(returnEdgeType, value => options.ReturnEdgeType = value);
 
-            var errorDisplayToggle = UI.Toggle("Ignore all errors".t(), "Stop on first error".t()).Checked();
+            var ignoreErrors = UI.Toggle("Ignore all errors".t(), "Stop on first error".t()).Checked();
             // Updates the option and the preview; with errors not ignored, the import sends no
             // further batch after one that reported errors.
-            errorDisplayToggle.AsObservable().Observe(newValue =>
+            ignoreErrors.AsObservable().Observe(newValue =>
                 {
                     options.IgnoreErrors = newValue;
                     ReloadPreview();
@@ -186,7 +186,7 @@ namespace Mosaik.Components
                         UI.Label("Return edge type:".t()).Inline().AutoWidth().SetContent(returnEdgeType).PB(8),
                         UI.TextBlock("The return edge type is optional and may be left blank if one-way connections are desired").XSmall().Secondary()
                             .Padding("0 8px 8px 8px"),
-                        UI.Label("Ignore errors:".t()).Inline().AutoWidth().SetContent(errorDisplayToggle).PB(8),
+                        UI.Label("Ignore errors:".t()).Inline().AutoWidth().SetContent(ignoreErrors).PB(8),
                         UI.Label("Delimiter:".t()).Inline().AutoWidth().SetContent(separatorDropdown)
                     )
                 ),
@@ -301,9 +301,9 @@ namespace Mosaik.Components
         Task LoadFileAsync(File selectedFile, Options options, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking)
         {
             return LoadContentAsync(
-                _ => selectedFile == null
-                    ? Task.FromResult(Papa.parse("", _))
-                    : Papa.parseFileAsync(selectedFile, _),
+                config => selectedFile == null
+                    ? Task.FromResult(Papa.parse("", config))
+                    : Papa.parseFileAsync(selectedFile, config),
                 options,
                 progressBar,
                 submitButtonToDisableWhileWorking
@@ -313,7 +313,7 @@ namespace Mosaik.Components
         Task LoadFreeTextAsync(string text, Options options, ProgressIndicator progressBar, Button submitButtonToDisableWhileWorking)
         {
             return LoadContentAsync(
-                _ => Task.FromResult(Papa.parse(text, _)),
+                config => Task.FromResult(Papa.parse(text, config)),
                 options,
                 progressBar,
                 submitButtonToDisableWhileWorking
@@ -426,10 +426,10 @@ namespace Mosaik.Components
             // would make ToDictionary throw.
             var firstFiveFromNodes = (await API.Query.StartAt(options.FromNodeType, rowsToPreview.Select(row => row.from).ToArray()).GetAsync())
                 .Nodes
-                .ToDictionary(n => ((Schema.NodeOrEdge)n).GetString(fromNodeTypeSchema.Key));
+                .ToDictionary(n => n.GetString(fromNodeTypeSchema.Key));
 
             var firstFiveToNodes = (await API.Query.StartAt(options.ToNodeType, rowsToPreview.Select(row => row.to).ToArray()).GetAsync())
-                .Nodes.ToDictionary(n => ((Schema.NodeOrEdge)n).GetString(toNodeTypeSchema.Key));
+                .Nodes.ToDictionary(n => n.GetString(toNodeTypeSchema.Key));
             if (!isCurrent()) return;
 
             foreach (var (fromKey, toKey) in rowsToPreview)
@@ -439,8 +439,7 @@ namespace Mosaik.Components
                 var renderedFromNode = UI.If(firstFiveFromNodes.TryGetValue(fromKey, out var fromNode),
                     UI.Defer(async () =>
                     {
-                        var renderedCard = fromNodeRenderer.CompactView(fromNode);
-                        return renderedCard.Merge();
+                        return fromNodeRenderer.CompactView(fromNode).Merge();
                     })
                     ,
                     UI.TextBlock(
@@ -452,8 +451,7 @@ namespace Mosaik.Components
                 var renderedToNode = UI.If(firstFiveToNodes.TryGetValue(toKey, out var toNode),
                     UI.Defer(async () =>
                     {
-                        var renderedCard = toNodeRenderer.CompactView(toNode);
-                        return renderedCard.Merge();
+                        return toNodeRenderer.CompactView(toNode).Merge();
                     })
                     ,
                     UI.TextBlock(

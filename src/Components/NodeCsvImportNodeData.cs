@@ -90,13 +90,13 @@ namespace Mosaik.Components
         IComponent GetImportDataTab()
         {
             // With "noheaders=1" in the query string, the header toggle starts off.
-            bool cleanRecordSet = RouteQueryString.TryToGet("noheaders") == "1";
+            bool noHeaders = RouteQueryString.TryToGet("noheaders") == "1";
 
             // All the UI Components
 
             Toggle
                 hasHeader = Toggle(T.t("CSV has headers"), T.t("No headers"))
-                .Checked(!cleanRecordSet),
+                .Checked(!noHeaders),
                 ignoreErrors = Toggle(T.t("Ignore all errors"), T.t("Stop on first error"))
                                 .Checked(true);
 
@@ -215,9 +215,7 @@ namespace Mosaik.Components
             if (!string.IsNullOrEmpty(_forceNodeType))
             {
                 // Single throws unless exactly one record type matches the forced name.
-                SchemaDefinition sd = existingSchemas.Single();
-
-                _selectedSchema = sd;
+                _selectedSchema = existingSchemas.Single();
                 _createNewSchema = false;
 
                 yield break;
@@ -729,13 +727,13 @@ namespace Mosaik.Components
             // slashes.
             string schemaName = text.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).Last();
 
-            foreach (var extensions in new[] { "csv", "tsv", "txt" })
+            foreach (var extension in new[] { "csv", "tsv", "txt" })
             {
                 // Only the first matching extension is removed, for example "Sales.Data.csv"
                 // becomes "Sales.Data" and then "Sales_Data".
-                if (schemaName.EndsWith("." + extensions, StringComparison.OrdinalIgnoreCase))
+                if (schemaName.EndsWith("." + extension, StringComparison.OrdinalIgnoreCase))
                 {
-                    schemaName = schemaName.Substring(0, schemaName.Length - (extensions.Length + 1));
+                    schemaName = schemaName.Substring(0, schemaName.Length - (extension.Length + 1));
                     break;
                 }
             }

@@ -67,12 +67,12 @@ namespace Mosaik.Components
             
             ownedNodes.ObserveFutureChanges((newOwnerUIDs) => state.Value = state.Value.SetOwners(newOwnerUIDs));
             
-            return (rendered: (IComponent)rendered, state);
+            return (rendered, state);
             
             // The parameter is the public flag, so true collapses the selector.
-            void updateSelectorVisibility(bool visible)
+            void updateSelectorVisibility(bool publicAccess)
             {
-                if (visible)
+                if (publicAccess)
                 {
                     nodeSelector.Collapse();    
                 }
