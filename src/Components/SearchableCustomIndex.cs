@@ -75,7 +75,7 @@ namespace Mosaik.Components
 				.YesNoAsync(b => b.SetText(t("Delete")).SetIcon(UIcons.Trash).Danger());
 
 			// Closing the dialog or choosing No leaves the index untouched and skips _onChange.
-			if (resp == Tesserae.Dialog.Response.Affirmative) {
+			if (resp == Tesserae.Dialog.Response.Yes) {
 				try {
 					await API.Indexes.DeleteIndex(IndexInfo.NodeType, IndexInfo.IndexUID);
 					UI.Toast().Success(t("Custom Index deleted"));

@@ -97,10 +97,7 @@ namespace Tesserae
             Ok,
             Cancel,
             Yes,
-            No,
-            OK = Ok,
-            Confirm = Ok,
-            Affirmative = Yes
+            No
         }
 
         public Dialog(IComponent content = null, IComponent title = null, bool showCloseButton = false) : base(title)
