@@ -5,11 +5,7 @@ using H5;
 namespace Mosaik.Helpers
 {
     /// <summary>
-    /// Helpers that reach browser-side JavaScript libraries. src uses JS as a class (JS.EncodeURIComponent(...),
-    /// JS.FontAwesome.AppendStyle(...), JS.MsgPack.DecodeAsync(...), using static Mosaik.Helpers.JS), so JS cannot also
-    /// be a namespace: the ForceGraph wrappers belong in a nested part of this partial class
-    /// (public static partial class JS { public static class ForceGraph { ... public static class Graph3D { ... } } }),
-    /// imported with using static.
+    /// Helpers that reach browser-side JavaScript libraries. The ForceGraph wrappers are a nested part of this partial class.
     /// </summary>
     public static partial class JS
     {
