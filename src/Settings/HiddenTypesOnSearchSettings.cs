@@ -37,7 +37,7 @@ namespace Mosaik.Settings
         {
             ObservableList<SearchableHiddenTypeConfig> hiddenTypes = [];
 
-            async Task refreshIndexList()
+            async Task refreshList()
             {
                 var defaultIgnoreTypes = (await API.Search.GetOnlyFacetSettings()).DefaultIgnoreTypes;
 
@@ -54,19 +54,19 @@ namespace Mosaik.Settings
 
             // Not awaited: the view is returned at once with an empty list, which fills in when
             // the settings arrive.
-            refreshIndexList().FireAndForget();
+            refreshList().FireAndForget();
 
             return SearchableList(hiddenTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
-                    .OnClick(() => ShowAddHiddenTypes(hiddenTypes, refreshIndexList))
+                    .OnClick(() => ShowAddHiddenTypes(hiddenTypes, refreshList))
                 );
         }
 
         private void ShowAddHiddenTypes(
             ObservableList<SearchableHiddenTypeConfig> hiddenTypes,
-            Func<Task> refreshIndexList)
+            Func<Task> refreshList)
         {
             // Snapshot taken when the dialog opens; types already hidden are shown as selected in
             // the schema picker.
@@ -92,7 +92,7 @@ namespace Mosaik.Settings
 
                     await API.Search.SetFacetSettings(facetSettings);
 
-                    await refreshIndexList();
+                    await refreshList();
                 });
         }
     }

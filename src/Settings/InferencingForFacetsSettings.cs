@@ -29,7 +29,7 @@ namespace Mosaik.Settings
 
             ObservableList<SearchableInferencedFacetConfig> configuredNodeTypes = [];
 
-            async Task refreshIndexList()
+            async Task refreshList()
             {
                 var nodeTypes = await API.Search.GetNodeTypesEnabledForInferencingForFacets();
 
@@ -42,19 +42,19 @@ namespace Mosaik.Settings
 
             // Not awaited, so CreateView returns without waiting for the server; the list fills in
             // once the node types load.
-            refreshIndexList().FireAndForget();
+            refreshList().FireAndForget();
 
             return SearchableList(configuredNodeTypes).S()
                 .AfterSearchBox(
                     Button(t("Add more"))
                     .SetIcon(UIcons.AddCircle)
-                    .OnClick(() => ShowAdd(configuredNodeTypes, refreshIndexList))
+                    .OnClick(() => ShowAdd(configuredNodeTypes, refreshList))
                 );
         }
 
         private void ShowAdd(
             ObservableList<SearchableInferencedFacetConfig> configuredNodeTypes,
-            Func<Task> refreshIndexList)
+            Func<Task> refreshList)
         {
             // Snapshot of the types already enabled, used to mark them as selected in the picker.
             var existing = new System.Collections.Generic.HashSet<string>(
@@ -74,7 +74,7 @@ namespace Mosaik.Settings
                         await API.Search.EnableInferencingForFacetsForNodeType(s.Name);
                     }
 
-                    await refreshIndexList();
+                    await refreshList();
                 });
         }
     }

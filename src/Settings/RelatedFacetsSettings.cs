@@ -33,9 +33,9 @@ namespace Mosaik.Settings
 			// The list starts empty and is filled when the fetch below completes, so the view
 			// renders immediately.
 			var relatedFacets = new ObservableList<SearchableRelatedFacetConfig>();
-			refreshIndexList().FireAndForget();
+			refreshList().FireAndForget();
 
-			async Task refreshIndexList()
+			async Task refreshList()
 			{
 				var fc = await Mosaik.API.Search.GetOnlyFacetSettings();
 
@@ -52,10 +52,10 @@ namespace Mosaik.Settings
 			}
 
 			return UI.SearchableList(relatedFacets).S()
-				.AfterSearchBox(UI.Button("Add more".t()).SetIcon(UIcons.Plus).OnClick(() => ShowAddRelatedFacets(relatedFacets, refreshIndexList)));
+				.AfterSearchBox(UI.Button("Add more".t()).SetIcon(UIcons.Plus).OnClick(() => ShowAddRelatedFacets(relatedFacets, refreshList)));
 		}
 
-		static void ShowAddRelatedFacets(ObservableList<SearchableRelatedFacetConfig> relatedFacets, Func<Task> refreshIndexList)
+		static void ShowAddRelatedFacets(ObservableList<SearchableRelatedFacetConfig> relatedFacets, Func<Task> refreshList)
 		{
 			// Snapshot of node types already present; the selector uses it to mark them, so
 			// re-adding one is not offered as new.
@@ -71,7 +71,7 @@ namespace Mosaik.Settings
 				fc.DefaultRelatedFacets = fc.DefaultRelatedFacets.Concat(results.Select(s => s.Name)).Distinct().ToArray();
 				await Mosaik.API.Search.SetFacetSettings(fc);
 				// Reloading from the server makes the list show what was actually stored.
-				await refreshIndexList();
+				await refreshList();
 			});
 		}
 	}

@@ -28,26 +28,26 @@ namespace Mosaik.Settings
 		IComponent CreateSearchHistoryConfig()
 		{
 			// Filled asynchronously by the fetch below; the list is empty until it completes.
-			var relatedFacets = new ObservableList<SearchableSaveViewsOf>();
-			refreshIndexList().FireAndForget();
+			var saveViewsOf = new ObservableList<SearchableSaveViewsOf>();
+			refreshList().FireAndForget();
 
-			async Task refreshIndexList()
+			async Task refreshList()
 			{
 				var fc = await Mosaik.API.Search.GetOnlyFacetSettings();
 
 				// Clearing first makes each refresh a full replacement, sorted by display name.
-				relatedFacets.Clear();
-				relatedFacets.AddRange(fc.SaveViewsOf
+				saveViewsOf.Clear();
+				saveViewsOf.AddRange(fc.SaveViewsOf
 					.OrderBy(n=>NodeRenderer.GetDisplayName(n)).Select(n => new SearchableSaveViewsOf(n, true)));
 
 				await App.RefreshUISettings();
 			}
 
-			return UI.SearchableList(relatedFacets).S()
-				.AfterSearchBox(UI.Button("Add more".t()).SetIcon(UIcons.Plus).OnClick(() => ShowAddSaveViewsOf(relatedFacets, refreshIndexList)));
+			return UI.SearchableList(saveViewsOf).S()
+				.AfterSearchBox(UI.Button("Add more".t()).SetIcon(UIcons.Plus).OnClick(() => ShowAddSaveViewsOf(saveViewsOf, refreshList)));
 		}
 
-		void ShowAddSaveViewsOf(ObservableList<SearchableSaveViewsOf> saveViewsOf, Func<Task> refreshIndexList)
+		void ShowAddSaveViewsOf(ObservableList<SearchableSaveViewsOf> saveViewsOf, Func<Task> refreshList)
 		{
 			// Node types already saved are marked as existing in the selector.
 			var existing = new HashSet<string>(saveViewsOf.Value.Select(f => f.NodeType));
@@ -60,7 +60,7 @@ namespace Mosaik.Settings
 				// Distinct prevents the same node type being stored twice.
 				fc.SaveViewsOf = fc.SaveViewsOf.Concat(results.Select(s => s.Name)).Distinct().ToArray();
 				await Mosaik.API.Search.SetFacetSettings(fc);
-				await refreshIndexList();
+				await refreshList();
 			});
 		}
 	}

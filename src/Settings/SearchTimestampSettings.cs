@@ -36,7 +36,7 @@ namespace Mosaik.Settings
 
         IComponent CreateSearchTimestampConfig()
         {
-            ObservableList<SearchableIncludeTimestampOf> relatedFacets = new ObservableList<SearchableIncludeTimestampOf>(System.Array.Empty<SearchableIncludeTimestampOf>());
+            ObservableList<SearchableIncludeTimestampOf> excludedFromTimestamp = new ObservableList<SearchableIncludeTimestampOf>(System.Array.Empty<SearchableIncludeTimestampOf>());
 
             // Local reload shared with ShowAdd, so the list and the cached UI settings refresh
             // together after a save.
@@ -44,9 +44,9 @@ namespace Mosaik.Settings
             {
                 var settings = await Search.GetOnlyFacetSettings();
 
-                relatedFacets.Clear();
+                excludedFromTimestamp.Clear();
                 // Sorted by display name, not by type name, so the order matches what users read.
-                relatedFacets.AddRange(settings.ExcludedFromTimestamp.OrderBy(n => NodeRenderer.GetDisplayName(n)).Select(n => new SearchableIncludeTimestampOf(n, false)));
+                excludedFromTimestamp.AddRange(settings.ExcludedFromTimestamp.OrderBy(n => NodeRenderer.GetDisplayName(n)).Select(n => new SearchableIncludeTimestampOf(n, false)));
                 // Refreshes the app-wide UI settings so other views pick up the changed exclusion
                 // list.
                 await App.RefreshUISettings(true, false, false);
@@ -54,7 +54,7 @@ namespace Mosaik.Settings
 
             load().FireAndForget();
 
-            return UI.SearchableList(relatedFacets).S().AfterSearchBox(UI.Button(T.t("Add more")).SetIcon(UIcons.Plus, size: TextSize.Small).OnClick(() => ShowAdd(relatedFacets, load)));
+            return UI.SearchableList(excludedFromTimestamp).S().AfterSearchBox(UI.Button(T.t("Add more")).SetIcon(UIcons.Plus, size: TextSize.Small).OnClick(() => ShowAdd(excludedFromTimestamp, load)));
         }
 
 
@@ -63,9 +63,9 @@ namespace Mosaik.Settings
         /// Types already listed are passed to the picker's selection test, so they show as selected
         /// when it opens.
         /// </summary>
-        void ShowAdd(ObservableList<SearchableIncludeTimestampOf> saveViewsOf, Func<Task> refreshIndexList)
+        void ShowAdd(ObservableList<SearchableIncludeTimestampOf> excludedFromTimestamp, Func<Task> refreshList)
         {
-            var existing = new HashSet<string>(saveViewsOf.Value.Select(f => f.NodeType));
+            var existing = new HashSet<string>(excludedFromTimestamp.Value.Select(f => f.NodeType));
 
             SchemaSelectors.ShowForNodes(s => existing.Contains(s.Name), T.t("Exclude these node types from time filter"), T.t("Exclude from timestamp"), T.t("Include in Time Facet"), async results =>
             {
@@ -79,7 +79,7 @@ namespace Mosaik.Settings
 
                 await Search.SetFacetSettings(settings);
 
-                await refreshIndexList();
+                await refreshList();
             });
         }
 
